@@ -1,0 +1,345 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+namespace ValvoLor;
+
+public partial class MainWindow : Window
+{
+    private sealed class AppearanceSection
+    {
+        public List<(Border, bool)> tiles;
+        public List<(Border, string)> accentRings;
+        public ComboBox langBox;
+        public gp scope;
+        public void RefreshThemeTiles()
+        {
+            foreach ((var b, bool dark) in tiles)
+            {
+                bool on = dark == scope.bvf._settings.DarkTheme;
+                b.SetResourceReference(Border.BorderBrushProperty, on ? "Accent" : "Line");
+                b.BorderThickness = new Thickness(on ? 2 : 1);
+            }
+        }
+        public void RefreshAccentRings()
+        {
+            foreach ((var b, var key) in accentRings)
+                b.BorderThickness = new Thickness(key == (scope.bvf._settings.AccentColor == "Teal" ? "Mint" : scope.bvf._settings.AccentColor) ? 2 : 0);
+        }
+        public void OnLanguageChanged(object a, SelectionChangedEventArgs b)
+        {
+            scope.bvf._settings.UiLanguage = langBox.SelectedIndex == 1 ? "kk" : langBox.SelectedIndex == 2 ? "en" : "ru";
+            scope.bvf.Language = System.Windows.Markup.XmlLanguage.GetLanguage(scope.bvf._settings.UiLanguage switch { "kk" => "kk-KZ", "en" => "en-US", _ => "ru-RU" });
+            scope.bvf.LocalizeUi(scope.bvf);
+            scope.bvf.LocalizeUi(scope.window);
+            scope.bvf.RefreshVisuals();
+            scope.bvf.UpdateAccountButton();
+            scope.bwo(null);
+        }
+    }
+
+    private sealed class ThemeTileHandler
+    {
+        public bool isDark;
+        public AppearanceSection section;
+        public void OnTileClick(object? a, MouseButtonEventArgs b)
+        {
+            if (section.scope.bvf._settings.DarkTheme == isDark) return;
+            section.scope.bvf._settings.DarkTheme = isDark;
+            section.scope.bvf.ApplyAppearance();
+            section.scope.bvf.RefreshVisuals();
+            section.scope.bvf.Navigate(section.scope.bvf._view);
+            section.RefreshThemeTiles();
+            section.scope.bwo("Тема");
+        }
+    }
+
+    private sealed class AccentHandler
+    {
+        public string k;
+        public AppearanceSection section;
+        public void OnAccentClick(object? a, MouseButtonEventArgs b)
+        {
+            section.scope.bvf._settings.AccentColor = k;
+            section.scope.bvf.ApplyAppearance();
+            section.scope.bvf.RefreshVisuals();
+            section.scope.bvf.Navigate(section.scope.bvf._view);
+            section.RefreshAccentRings();
+            section.scope.bwo("Цвет акцента");
+        }
+    }
+
+    private sealed class FocusChoices
+    {
+        public int[] goals;
+        public int[] lengths;
+        public gp scope;
+        public void SetFocusGoal(int i)
+        {
+            scope.bvf._settings.FocusGoalWords = goals[i];
+            scope.bvf.UpdateFocusSession(false);
+        }
+        public void SetMeditationLength(int i) => scope.bvf._settings.MeditationMinutes = lengths[i];
+    }
+
+    private sealed class AuthorField
+    {
+        public TextBox authorBox;
+        public gp scope;
+        public void OnAuthorLostFocus(object? a, KeyboardFocusChangedEventArgs b)
+        {
+            if (authorBox.Text.Trim() != scope.bvf._settings.DefaultAuthor)
+            {
+                scope.bvf._settings.DefaultAuthor = authorBox.Text.Trim();
+                scope.bwo("Автор по умолчанию");
+            }
+        }
+    }
+
+    private sealed class AccountSection
+    {
+        public ContentControl accountBody;
+        public ContentControl cloudBody;
+        public gp scope;
+        public void Rebuild()
+        {
+            var acc = Account.Current;
+            var body = new DockPanel();
+            if (acc != null)
+            {
+                var avatar = scope.bvf.AccountAvatar(acc, 40, scope.bvf.AccountIsPro);
+                avatar.Margin = new Thickness(0, 0, 14, 0);
+                DockPanel.SetDock(avatar, System.Windows.Controls.Dock.Left);
+                body.Children.Add(avatar);
+
+                var signOut = new Button { Content = scope.bvf.TranslateUi("Выйти"), Height = 36, MinWidth = 100, BorderThickness = new Thickness(1) };
+                signOut.SetResourceReference(Control.BorderBrushProperty, "Line");
+                signOut.Click += OnSignOut;
+                DockPanel.SetDock(signOut, System.Windows.Controls.Dock.Right);
+                body.Children.Add(signOut);
+
+                var who = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+                var nameRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+                nameRow.Children.Add(scope.bvf.UiText(acc.Display, 14, bold: true));
+                var pill = scope.bvf.PlanPill(scope.bvf.AccountIsPro);
+                pill.Margin = new Thickness(8, 0, 0, 0);
+                nameRow.Children.Add(pill);
+                who.Children.Add(nameRow);
+                who.Children.Add(scope.bvf.UiText((acc.Email.Length > 0 ? acc.Email + " · " : "") + scope.bvf.TranslateUi("вход через") + " " + acc.ProviderName,
+                    12, muted: true));
+                body.Children.Add(who);
+            }
+            else if (AuthConfig.AnyEnabled)
+            {
+                var signIn = new Button { Content = scope.bvf.TranslateUi("Войти…"), Style = (Style)scope.bvf.FindResource("PrimaryButton"), Height = 36, MinWidth = 120 };
+                signIn.Click += OnSignIn;
+                DockPanel.SetDock(signIn, System.Windows.Controls.Dock.Right);
+                body.Children.Add(signIn);
+                var hint = scope.bvf.UiText("Вы не вошли. Войдите через Google или Apple — это нужно для ValvoLor Pro.", 12.5, muted: true);
+                hint.TextWrapping = TextWrapping.Wrap;
+                hint.VerticalAlignment = VerticalAlignment.Center;
+                hint.Margin = new Thickness(0, 0, 14, 0);
+                body.Children.Add(hint);
+            }
+            else
+            {
+                var note = scope.bvf.UiText(
+                    "Вход через Google и Apple появится, когда его подключат в этой сборке. Без аккаунта ValvoLor работает полностью.",
+                    12.5, muted: true);
+                note.TextWrapping = TextWrapping.Wrap;
+                body.Children.Add(note);
+            }
+            accountBody.Content = body;
+            if (scope.window.IsLoaded) scope.bvf.LocalizeUi(body);
+            cloudBody.Content = scope.bvf.CloudSettingsBlock();   // слой облака зависит от того, вошёл ли
+            if (scope.window.IsLoaded) scope.bvf.LocalizeUi(cloudBody);
+        }
+        public void OnSignOut(object? a, RoutedEventArgs b)
+        {
+            scope.bvf.SignOutAccount();
+            Rebuild();
+        }
+        public void OnSignIn(object? a, RoutedEventArgs b)
+        {
+            scope.bvf.ShowSignIn(false, false, false);
+            Rebuild();
+        }
+    }
+
+    private sealed class PageLoader
+    {
+        public int i;
+        public gp scope;
+        public void Load()
+        {
+            if (scope.bvf._settings.DarkTheme) scope.bvf.ApplyDarkThemeTree(scope.pages[i]);
+            scope.bwp();
+        }
+    }
+
+    private sealed class AutoLockChoices
+    {
+        public int[] lockChoices;
+        public gp scope;
+        public void SetAutoLock(int i)
+        {
+            scope.bvf._settings.AutoLockMinutes = lockChoices[i];
+        }
+    }
+
+    private sealed class SearchQuery
+    {
+        public string q;
+        public gp scope;
+        public bool Matches(string s) => s.Contains(q, StringComparison.CurrentCultureIgnoreCase)
+                                    || scope.bvf.TranslateUi(s).Contains(q, StringComparison.CurrentCultureIgnoreCase);
+        public bool RowMatches(SettingRow r) => Matches(r.Title) || Matches(r.Description);
+    }
+
+    private sealed class SearchHit
+    {
+        public SettingRow r;
+        public SearchQuery query;
+        public void OnHitClick(object? a, RoutedEventArgs b)
+        {
+            query.scope.search.Text = "";
+            query.scope.bwu(r.Page);
+            r.Element.BringIntoView();
+            // подсветка найденной строки: смена фона, которая плавно гаснет.
+            var positions = new SolidColorBrush((query.scope.bvf.ThemeBrush("AccentSoft") as SolidColorBrush)?.Color ?? Colors.Transparent);
+            if (r.Element is Panel p) { p.Background = positions; positions.BeginAnimation(Brush.OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(1600)) { BeginTime = TimeSpan.FromMilliseconds(400) }); }
+        }
+    }
+
+    private sealed class PageLink
+    {
+        public int index;
+        public gp scope;
+        public void OnClick(object? a, RoutedEventArgs b)
+        {
+            scope.search.Text = "";
+            scope.bwu(index);
+        }
+    }
+
+    private sealed class CellHover
+    {
+        public Border cell;
+        public void OnEnter(object? a, MouseEventArgs b) => cell.SetResourceReference(Border.BackgroundProperty, "Hover");
+        public void OnLeave(object? a, MouseEventArgs b) => cell.Background = Brushes.Transparent;
+    }
+
+    private sealed class ToggleRow
+    {
+        public Action<bool> changed;
+        public string rowTitle;
+        public gp scope;
+        public void OnChecked(object? a, RoutedEventArgs b)
+        {
+            changed(true);
+            scope.bwo(rowTitle);
+        }
+        public void OnUnchecked(object? a, RoutedEventArgs b)
+        {
+            changed(false);
+            scope.bwo(rowTitle);
+        }
+    }
+
+    private sealed class ChoiceRow
+    {
+        public ComboBox box;
+        public Action<int> changed;
+        public string rowTitle;
+        public gp scope;
+        public void OnSelectionChanged(object? a, SelectionChangedEventArgs b) { if (box.SelectedIndex >= 0) { changed(box.SelectedIndex); scope.bwo(rowTitle); } }
+    }
+
+    private sealed class NumberRow
+    {
+        public TextBox box;
+        public double min;
+        public double max;
+        public double last;
+        public string format;
+        public string unit;
+        public Action<double> changed;
+        public string rowTitle;
+        public gp scope;
+        public void Commit()
+        {
+            if (!double.TryParse(box.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
+                || !double.IsFinite(v) || v < min || v > max)
+            {
+                box.Text = last.ToString(format, CultureInfo.InvariantCulture);
+                scope.savedNote.Text = scope.bvf.TranslateUi("Допустимо") + $": {min.ToString(format, CultureInfo.InvariantCulture)}–{max.ToString(format, CultureInfo.InvariantCulture)} {scope.bvf.TranslateUi(unit)}";
+                scope.savedNote.SetResourceReference(TextBlock.ForegroundProperty, "Danger");
+                return;
+            }
+            scope.savedNote.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+            if (Math.Abs(v - last) < 1e-9) return;
+            last = v;
+            changed(v);
+            scope.bwo(rowTitle);
+        }
+        public void OnLostFocus(object? a, KeyboardFocusChangedEventArgs b) => Commit();
+        public void OnKeyDown(object? a, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter) { Commit(); e.Handled = true; }
+        }
+    }
+
+    private sealed class ActionButton
+    {
+        public Action act;
+        public void OnClick(object? a, RoutedEventArgs b) => act();
+    }
+
+    private sealed partial class CommentThread
+    {
+        public TextBlock status;
+        public MainWindow owner;
+        public SocialReply view;
+        public TextBox addBox;
+        public string typed;
+        public StackPanel root;
+        public Window window;
+        public async void RunPublish(Func<Task> work)
+        {
+            if (status is not null) status.Text = owner.TranslateUi("Публикуем…");
+            try { await work(); await ReloadComments(); if (status is not null) status.Text = ""; }
+            catch (Exception ex) { if (status is not null) status.Text = owner.TranslateUi("Ошибка:") + " " + ex.Message; }
+        }
+
+        public async Task ReloadComments()
+        {
+            var comments = await Social.Comments(view.Id);
+            root.Children.Clear();
+            if (comments.Count == 0)
+                root.Children.Add(owner.UiText(owner.TranslateUi("Ещё без комментариев. Начните разговор."), 12.5, muted: true));
+            foreach (var c in comments)
+                root.Children.Add(new Border
+                {
+                    Background = owner.ThemeBrush("Surface"), BorderBrush = owner.ThemeBrush("Line"), BorderThickness = new Thickness(1),
+                    CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 9, 12, 9), Margin = new Thickness(0, 0, 0, 7),
+                    Child = new DockPanel
+                    {
+                        Children =
+                        {
+                            owner.ChipList(c.Mine && Social.NickIsFeatured ? Social.Nick : c.AuthorName, initial:
+                                c.Mine ? ((Account.Current?.Display ?? Social.Nick) + " ✓") : c.AuthorName, rank: c.Rank, middle: Social.IsClan),
+                            owner.UiText(c.Created[..Math.Min(10, c.Created.Length)], 11, muted: true, margin: new Thickness(10, 1, 0, 0)),
+                        },
+                    },
+                });
+        }
+    }
+}

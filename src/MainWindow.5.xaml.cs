@@ -1,0 +1,583 @@
+using System;
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Packaging;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Xps.Packaging;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using Path = System.IO.Path;
+
+namespace ValvoLor;
+
+public partial class MainWindow : Window
+{
+    private sealed partial class ek
+    {
+        internal void OnExportAll(object sender, RoutedEventArgs e) {
+            bmo.RunSafely("Экспорт", new Action(ExportAllNow));
+            paper.Text = bmz();
+        }
+
+        internal void ExportAllNow() => bmo.ExportAll(window);
+
+        internal void OnExportSelected(object sender, RoutedEventArgs e) {
+            bmo.RunSafely("Экспорт", new Action(ExportSelectedNow));
+            paper.Text = bmz();
+        }
+
+        internal void ExportSelectedNow() => bmo.ExportOne(chosen.Extension, window);
+
+        internal void StageImport(string file)
+        {
+            bmo.RunSafely("Импорт", () =>
+            {
+                ProjectData read = StudioImport.Read(file);
+                ProjectStorage.Validate(read);
+                pending = read;
+                staged.Children.Clear();
+                staged.Children.Add(bmo.UiText(Path.GetFileName(file), 16, false, true));
+                staged.Children.Add(bmo.UiText($"{read.Scenes.Count} сцен · {WriterAnalysis.Analyze(read).Words:N0} слов · ≈ {RuntimeEstimate.Clock(RuntimeEstimate.Build(read).Sum(t => t.Seconds))}", 12, true, false));
+                TextBlock preview = bmo.UiText(string.Join("\n", read.Scenes.Take(5).Select((s, i) => $"{i + 1:00}   {s.Title}")), 13);
+                preview.FontFamily = WriterFont;
+                preview.Margin = new Thickness(0, 14, 0, 0);
+                staged.Children.Add(preview);
+                stagedCard.Visibility = actions.Visibility = Visibility.Visible;
+                bmo.AnimateIn(stagedCard);
+            });
+        }
+
+        internal void OnBrowseImport(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog fileDialog = new OpenFileDialog
+            {
+                Title = "Импорт сценария",
+                Filter = "Сценарии и документы|*.docx;*.odt;*.fdx;*.fountain;*.txt;*.md|Word|*.docx|OpenDocument|*.odt|Final Draft|*.fdx|Fountain|*.fountain|Текст и Markdown|*.txt;*.md"
+            };
+            if (fileDialog.ShowDialog(window) == true)
+            {
+                StageImport(fileDialog.FileName);
+            }
+        }
+
+        internal void OnDragOver(object sender, DragEventArgs e)
+        {
+            e.Effects = (e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None);
+            dash.SetResourceReference(Shape.StrokeProperty, ((e.Effects == DragDropEffects.Copy) ? "Accent" : "InputBorder"));
+            e.Handled = true;
+        }
+
+        internal void OnDragLeave(object sender, DragEventArgs e)
+        {
+            dash.SetResourceReference(Shape.StrokeProperty, "InputBorder");
+        }
+
+        internal void OnDrop(object sender, DragEventArgs e)
+        {
+            dash.SetResourceReference(Shape.StrokeProperty, "InputBorder");
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] { Length: > 0 } array)
+            {
+                StageImport(array[0]);
+            }
+            e.Handled = true;
+        }
+
+        internal void OnOpenAsNew(object sender, RoutedEventArgs e)
+        {
+            if (pending != null && bmo.EnsureCanCreateProject(window) && bmo.ConfirmLeave())
+            {
+                StoryStructure.AssignActs(pending);
+                bmo.DeleteRecovery();
+                bmo.LoadProject(pending);
+                bmo._savedSignature = "";
+                bmo.MarkDirty(true);
+                bmo.RegisterNewProject();
+                window.Close();
+            }
+        }
+
+        internal void OnAppendScenes(object sender, RoutedEventArgs e)
+        {
+            if (pending != null)
+            {
+                bmo.RunSafely("Добавление сцен", new Action(AppendScenesNow));
+            }
+        }
+
+        internal void AppendScenesNow()
+        {
+            bmo.CaptureCurrent();
+            ProjectData result = StudioImport.AppendScenes(bmo._project, pending);
+            bmo.RecordHistory();
+            string savedSignature = bmo._savedSignature;
+            DateTime? fileStamp = bmo._fileStamp;
+            int num = bmo._project.Scenes.Count;
+            bmo.LoadProject(result, bmo._filePath, preserveStoryModel: true);
+            bmo._savedSignature = savedSignature;
+            bmo._fileStamp = fileStamp;
+            bmo.MarkDirty(preserveDraftSources: true);
+            bmo.SelectScene(bmo._project.Scenes[num]);
+            window.Close();
+        }
+
+        internal void OpenProjectInstead()
+        {
+            window.Close();
+            bmo.OpenProject_Click(bmo, new RoutedEventArgs());
+        }
+
+        internal void ShowPane(bool imp)
+        {
+            bool? flag = selected;
+            bool flag2 = imp;
+            bool flag3 = !(flag.GetValueOrDefault() == flag2 && flag.HasValue);
+            selected = imp;
+            importPane.Visibility = ((!imp) ? Visibility.Collapsed : Visibility.Visible);
+            exportPane.Visibility = ((!imp) ? Visibility.Visible : Visibility.Collapsed);
+            importTab.SetResourceReference(Control.BackgroundProperty, (imp ? "Pressed" : "SurfaceAlt"));
+            exportTab.SetResourceReference(Control.BackgroundProperty, (!imp) ? "Pressed" : "SurfaceAlt");
+            primary.IsDefault = !imp;
+            if (flag3 && window.IsLoaded)
+            {
+                MainWindow bmo = this.bmo;
+                FrameworkElement element;
+                if (!imp)
+                {
+                    FrameworkElement exportPane = this.exportPane;
+                    element = exportPane;
+                }
+                else
+                {
+                    FrameworkElement importPane = this.importPane;
+                    element = importPane;
+                }
+                bmo.AnimateIn(element);
+            }
+        }
+
+        internal void OnImportTab(object sender, RoutedEventArgs e)
+        {
+            ShowPane(imp: true);
+        }
+
+        internal void OnExportTab(object sender, RoutedEventArgs e)
+        {
+            ShowPane(imp: false);
+        }
+
+        internal async void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            if (!importing)
+            {
+                bmo.AnimateChildrenIn(exportList, 40, 18, AiKeep);
+            }
+            try
+            {
+                pages = await Task.Run(() => WriterPagination.Layout(layoutSnapshot).Pages.Count);
+            }
+            catch (Exception ex)
+            {
+                Diagnostics.Log(ex);
+                return;
+            }
+            if (!window.IsVisible)
+            {
+                return;
+            }
+            paper.Text = bmz();
+            facts.Text = $"{bmo._project.Scenes.Count} {bmo.TranslateUi("сцен")} · ≈ {RuntimeEstimate.Clock(bmo.Timings().Sum((SceneTiming t) => t.Seconds))}\n{pages} {bmo.TranslateUi("стр.")} · {bmo._project.PaperSize}";
+        }
+    }
+
+    private sealed class ExportTileHandlers
+    {
+        public ExportFormat format;
+
+        public ek dialog;
+
+        internal void OnTileMouseDown(object sender, MouseButtonEventArgs e) {
+            if (e.ClickCount == 2) {
+                e.Handled = true;
+                dialog.bmu(format);
+                dialog.bmo.ExportOne(format.Extension, dialog.window);
+            }
+        }
+
+        internal void OnTileKeyDown(object sender, KeyEventArgs e) {
+            if (e.Key == Key.Return || e.Key == Key.Space) {
+                dialog.bmu(format);
+                e.Handled = e.Key == Key.Space;
+            }
+        }
+    }
+
+    private sealed class ExportTileFocus
+    {
+        public Border tile;
+
+        public ExportTileHandlers handlers;
+
+        internal void OnTileClick(object sender, MouseButtonEventArgs e)
+        {
+            handlers.dialog.bmu(handlers.format);
+            tile.Focus();
+        }
+    }
+
+    private sealed class CloudPanel
+    {
+        public MainWindow owner;
+
+        public CheckBox auto;
+
+        public TextBlock used;
+
+        public Border fill;
+
+        public Grid meter;
+
+        internal void OpenFromCloud()
+        {
+            owner.OpenFromCloudWindow();
+        }
+
+        internal void OnAutoChanged(object sender, RoutedEventArgs e)
+        {
+            owner._settings.CloudAuto = auto.IsChecked == true;
+            owner._settings.Save();
+            if (!owner._settings.CloudAuto)
+            {
+                owner._cloudPending = null;
+                owner._cloudTimer?.Stop();
+            }
+        }
+
+        internal async void LoadUsage()
+        {
+            try
+            {
+                CloudDrive.Space space = await CloudDrive.UsageAsync(CancellationToken.None);
+                used.Text = $"{owner.TranslateUi("Занято")} {CloudSize(space.Used)} {owner.TranslateUi("из")} {CloudSize(space.Quota)}" + ((space.Count > 0) ? $" · {owner.TranslateUi("проектов:")} {space.Count}" : "");
+                if (meter.IsLoaded)
+                {
+                    on();
+                }
+                else
+                {
+                    meter.Loaded += delegate
+                    {
+                        on();
+                    };
+                }
+                void on()
+                {
+                    fill.Width = ((space.Quota == 0L) ? 0.0 : Math.Max((space.Used > 0L) ? 4.0 : 0.0, meter.ActualWidth * Math.Clamp((double)space.Used / (double)space.Quota, 0.0, 1.0)));
+                }
+            }
+            catch (Exception ex) when (ex is CloudException || ex is HttpRequestException || ex is TaskCanceledException)
+            {
+                used.Text = ((ex is CloudException) ? owner.TranslateUi(ex.Message) : owner.TranslateUi("Нет связи с selvarel.kz — место в облаке покажем позже."));
+            }
+            catch (Exception ex) when (!(ex is OutOfMemoryException))
+            {
+                Diagnostics.Log(ex);
+            }
+        }
+
+        internal void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            LoadUsage();
+        }
+    }
+
+    private sealed class AvatarLoader
+    {
+        public Image image;
+
+        public MainWindow owner;
+
+        public byte[] data;
+
+        public AvatarCrop crop;
+
+        public int rev;
+
+        public int px;
+
+        internal void Apply(AvatarFrames frames)
+        {
+            image.Source = frames.Frames[0];
+            if (frames.Animation != null && owner._settings.AvatarAnimate && !owner._editorFullscreen)
+            {
+                image.BeginAnimation(Image.SourceProperty, (AnimationTimeline)frames.Animation);
+            }
+        }
+
+        internal async Task LoadAsync()
+        {
+            AvatarFrames avatarFrames = await AvatarFrames.GetAsync(data, crop, rev, px);
+            if (avatarFrames != null)
+            {
+                Apply(avatarFrames);
+                if (SystemParameters.MenuAnimation)
+                {
+                    image.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(220.0)));
+                    return;
+                }
+                image.Opacity = 1.0;
+            }
+        }
+    }
+
+    private sealed class NewProjectForm
+    {
+        public MainWindow owner;
+
+        public StackPanel left;
+
+        public List<(Button, string)> chipButtons;
+
+        public string paper;
+
+        public int chosen;
+
+        public List<(Border, Border)> cards;
+
+        public TextBox title;
+
+        public TextBlock error;
+
+        public CheckBox cover;
+
+        public TextBox author;
+
+        public ProjectData result;
+
+        public Window window;
+
+        public UniformGrid gallery;
+
+        internal TextBox AddField(string label, string value, string hint)
+        {
+            TextBlock textBlock = owner.UiText(owner.TranslateUi(label), 12.0, true, true);
+            textBlock.Margin = new Thickness(2.0, 12.0, 0.0, 6.0);
+            left.Children.Add(textBlock);
+            TextBox textBox = new TextBox
+            {
+                Text = value,
+                MaxLength = 160
+            };
+            textBox.Height = 42.0;
+            textBox.Tag = owner.TranslateUi(hint);
+            TextBox textBox2 = textBox;
+            left.Children.Add(textBox2);
+            return textBox2;
+        }
+
+        internal void RefreshPaperChips()
+        {
+            foreach (var chipButton in chipButtons)
+            {
+                Button item = chipButton.Item1;
+                bool flag = chipButton.Item2 == paper;
+                item.SetResourceReference(Control.BackgroundProperty, flag ? "AccentSoft" : "Surface");
+                item.SetResourceReference(Control.BorderBrushProperty, flag ? "Accent" : "Line");
+                item.SetResourceReference(Control.ForegroundProperty, flag ? "Accent" : "PrimaryText");
+                item.FontWeight = ((!flag) ? FontWeights.Normal : FontWeights.SemiBold);
+            }
+        }
+
+        internal void RefreshCards()
+        {
+            for (int i = 0; i < cards.Count; i++)
+            {
+                bool flag = i == chosen;
+                cards[i].Item1.SetResourceReference(Border.BorderBrushProperty, flag ? "Accent" : "Line");
+                cards[i].Item1.BorderThickness = new Thickness(flag ? 2 : 1);
+                cards[i].Item1.Padding = new Thickness(flag ? 17 : 18);
+                cards[i].Item2.Visibility = ((!flag) ? Visibility.Collapsed : Visibility.Visible);
+            }
+        }
+
+        internal void OnCardMouseLeave(object sender, MouseEventArgs e)
+        {
+            RefreshCards();
+        }
+
+        internal void OnCreate(object sender, RoutedEventArgs e)
+        {
+            if (string.IsNullOrWhiteSpace(title.Text))
+            {
+                error.Text = owner.TranslateUi("Введите название сценария.");
+                title.Focus();
+                return;
+            }
+            ProjectData projectData = new ProjectData
+            {
+                Title = title.Text.Trim(),
+                PaperSize = paper,
+                TitlePage = new TitlePageData
+                {
+                    Enabled = (cover.IsChecked == true),
+                    Author = author.Text.Trim(),
+                    Draft = "Первая редакция · " + DateTime.Now.ToString("dd.MM.yyyy")
+                }
+            };
+            int templateScenes;
+            {
+                templateScenes = ScriptTemplates[chosen].Scenes;
+                for (int i = 0; i < templateScenes; i++)
+                {
+                    projectData.Scenes.Add(new SceneData
+                    {
+                        Title = ((templateScenes == 1) ? "Первая сцена" : (PhaseNames[StoryStructure.TemplateAct(i, templateScenes)] + " · Сцена " + (i + 1))),
+                        Phase = StoryStructure.TemplateAct(i, templateScenes),
+                        Blocks = new List<BlockData>
+                        {
+                            BlockData.TextBlock(BlockKind.Heading, "ИНТ. МЕСТО — ДЕНЬ"),
+                            BlockData.TextBlock(BlockKind.Action, "")
+                        }
+                    });
+                }
+            }
+            result = projectData;
+            window.DialogResult = true;
+        }
+
+        internal void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            title.Focus();
+            owner.AnimateChildrenIn(gallery, 80, 50, 4);
+        }
+    }
+
+    private sealed class PaperChipHandler
+    {
+        public string k;
+
+        public NewProjectForm form;
+
+        internal void OnClick(object sender, RoutedEventArgs e) {
+            form.paper = k;
+            form.RefreshPaperChips();
+        }
+    }
+
+    private sealed class TemplateCardHandlers
+    {
+        public int index;
+
+        public Border card;
+
+        public NewProjectForm form;
+
+        internal void OnMouseDown(object sender, MouseButtonEventArgs e) {
+            form.chosen = index;
+            form.RefreshCards();
+        }
+
+        internal void OnKeyDown(object sender, KeyEventArgs e) {
+            if (e.Key == Key.Return || e.Key == Key.Space) {
+                form.chosen = index;
+                form.RefreshCards();
+                e.Handled = e.Key == Key.Space;
+            }
+        }
+
+        internal void OnHover(object sender, MouseEventArgs e)
+        {
+            if (index != form.chosen)
+            {
+                card.SetResourceReference(Border.BorderBrushProperty, "AccentLine");
+            }
+        }
+    }
+
+    private sealed class UsagePanel
+    {
+        public MainWindow owner;
+
+        public StackPanel list;
+
+        internal UIElement UsageCard(string title, int used, int limit, string note)
+        {
+            StackPanel stackPanel = new StackPanel();
+            DockPanel dockPanel = new DockPanel();
+            TextBlock textBlock = owner.UiText(Usage.IsPro ? "∞" : $"{used} / {limit}", 15.0, false, true);
+            textBlock.FontFamily = new FontFamily("Consolas");
+            DockPanel.SetDock(textBlock, Dock.Right);
+            dockPanel.Children.Add(textBlock);
+            dockPanel.Children.Add(owner.UiText(title, 14.5, false, true));
+            stackPanel.Children.Add(dockPanel);
+            Border track = new Border
+            {
+                Height = 6.0,
+                CornerRadius = new CornerRadius(3.0),
+                Margin = new Thickness(0.0, 10.0, 0.0, 8.0)
+            };
+            track.SetResourceReference(Border.BackgroundProperty, "SurfaceSubtle");
+            double share = (Usage.IsPro || limit <= 0) ? 0.0 : Math.Clamp((double)used / (double)limit, 0.0, 1.0);
+            Border fill = new Border
+            {
+                Height = 6.0,
+                CornerRadius = new CornerRadius(3.0),
+                HorizontalAlignment = HorizontalAlignment.Left
+            };
+            fill.SetResourceReference(Border.BackgroundProperty, (share >= 1.0) ? "Warning" : "Accent");
+            track.Child = fill;
+            track.SizeChanged += delegate
+            {
+                fill.Width = Math.Max((share > 0.0) ? 6 : 0, track.ActualWidth * share);
+            };
+            stackPanel.Children.Add(track);
+            TextBlock textBlock2 = owner.UiText(note, 12.0, true, false);
+            textBlock2.TextWrapping = TextWrapping.Wrap;
+            stackPanel.Children.Add(textBlock2);
+            return owner.UiCard(stackPanel, 18.0);
+        }
+
+        internal void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            owner.AnimateChildrenIn(list, 40, 50, 8);
+        }
+    }
+
+    private sealed partial class fu
+    {
+        public MainWindow owner;
+
+        public TextBlock status;
+
+        public WrapPanel buttons;
+
+        public Window window;
+
+        internal Button CheckPlanButton()
+        {
+            fv state = new fv();
+            state.brm = this;
+            state.b = null;
+            state.b = owner.UiButton(owner.TranslateUi("Проверить тариф"), new Action(state.brn), false);
+            return state.b;
+        }
+    }
+}

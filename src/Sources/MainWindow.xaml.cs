@@ -1,0 +1,521 @@
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using System.Text.Encodings.Web;
+using System.Text.Unicode;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using MessageBox = System.Windows.MessageBox;
+using SystemColors = System.Windows.SystemColors;
+using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
+
+namespace ValvoLor;
+
+public partial class MainWindow
+{
+    private sealed class CloudDialog
+    {
+        private readonly MainWindow bjw;
+        private List<CloudFile>? files;
+        private CloudDrive.Space? space;
+        private string? openVersions;
+        private List<CloudVersion>? versions;
+        private string? chosen;
+
+        public CloudDialog(MainWindow bjw) => this.bjw = bjw;
+
+        public async Task ShowAsync()
+        {
+            if (!Account.SignedIn)
+            {
+                if (bjw.ShowModernDialog(
+                        bjw.TranslateUi("Нужен аккаунт ValvoLor", false),
+                        bjw.TranslateUi("Облако проектов доступно после входа в аккаунт ValvoLor. Сохранение на свой компьютер не требует регистрации.", false),
+                        MessageBoxButton.OKCancel, MessageBoxImage.Information, "Войти", "Отмена") == MessageBoxResult.OK)
+                    bjw.ShowSignIn(false, false);
+                return;
+            }
+
+            var list = new StackPanel();
+            var window = bjw.UiModal("Облако ValvoLor", list, 720, 600);
+            var status = new TextBlock { Margin = new Thickness(0, 16, 0, 0) };
+
+            var meter = new Grid { Height = 4, Background = bjw.Res<Brush>("Border") };
+            var fill = new Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Background = bjw.Res<Brush>("Accent") };
+            meter.Children.Add(fill);
+            meter.Loaded += (_, _) => fill.Width = space == null || space.Quota == 0 ? 0
+                : Math.Max(space.Used > 0 ? 4 : 0, meter.ActualWidth * Math.Clamp((double)space.Used / space.Quota, 0, 1));
+            var auto = new CheckBox
+            {
+                Content = bjw.TranslateUi("Автоматическая синхронизация", false),
+                IsChecked = bjw._settings.CloudAuto,
+                Margin = new Thickness(0, 12, 0, 0)
+            };
+            auto.Click += (_, _) =>
+            {
+                bjw._settings.CloudAuto = auto.IsChecked == true;
+                bjw._settings.Save();
+                if (!bjw._settings.CloudAuto)
+                {
+                    bjw._cloudPending = null;
+                    bjw._cloudTimer?.Stop();
+                }
+            };
+
+            async Task LoadAsync()
+            {
+                if (!Account.SignedIn) return;
+                try
+                {
+                    var listed = await CloudDrive.ListAsync(CancellationToken.None);
+                    files = listed.files;
+                    space = listed.space;
+                    status.Text = "";
+                }
+                catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
+                {
+                    files ??= [];
+                    status.Text = ex is CloudException ? bjw.TranslateUi(ex.Message, false) : bjw.TranslateUi("Нет связи с selvarel.kz. Проверьте интернет и попробуйте ещё раз.", false);
+                }
+                Render();
+            }
+
+            async Task OpenVersions(CloudFile file)
+            {
+                if (openVersions == file.Project) { openVersions = null; Render(); return; }
+                openVersions = file.Project;
+                versions = null;
+                Render();
+                try
+                {
+                    versions = await CloudDrive.VersionsAsync(file.Project, CancellationToken.None);
+                }
+                catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
+                {
+                    versions = [];
+                    status.Text = bjw.TranslateUi(ex.Message, false);
+                }
+                Render();
+            }
+
+            async Task Open(CloudFile file, int rev)
+            {
+                if (bjw._dirty && !bjw.ConfirmLeave()) return;
+                status.Text = bjw.TranslateUi("Скачиваем проект…", false);
+                try
+                {
+                    var doc = await CloudDrive.GetAsync(file.Project, rev, CancellationToken.None);
+                    string dest;
+                    if (rev == 0)
+                    {
+                        dest = bjw._settings.CloudPaths.TryGetValue(file.Project, out var known) && File.Exists(known)
+                            ? known : CloudDrive.LocalPath(doc.Title, doc.Ext, null);
+                        WriteFromCloud(dest, doc.File);
+                        bjw._settings.CloudPaths[file.Project] = dest;
+                        bjw._settings.CloudRevs[file.Project] = doc.Rev;
+                    }
+                    else
+                    {
+                        dest = CloudDrive.LocalPath(doc.Title, doc.Ext,
+                            $"{bjw.TranslateUi("версия от", false)} {doc.Updated?.ToString("dd.MM HH-mm") ?? DateTime.Now.ToString("dd.MM HH-mm")}");
+                        File.WriteAllBytes(dest, doc.File);
+                    }
+                    bjw._settings.Save();
+                    chosen = dest;
+                    window.DialogResult = true;
+                }
+                catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException
+                    or IOException or UnauthorizedAccessException)
+                {
+                    status.Text = ex is HttpRequestException ? bjw.TranslateUi("Нет связи с selvarel.kz. Проверьте интернет и попробуйте ещё раз.", false) : bjw.TranslateUi(ex.Message, false);
+                }
+            }
+
+            async Task Delete(CloudFile file)
+            {
+                if (bjw.ShowModernDialog("Удалить из облака",
+                    bjw.TranslateUi("Удалить из облака проект", false) + " «" + file.Title + "» " +
+                    bjw.TranslateUi("и все его версии? Файлы на компьютерах останутся. Если сохранить проект снова, его копия появится опять.", false),
+                    MessageBoxButton.YesNo, MessageBoxImage.Question, "Удалить", "Отмена") != MessageBoxResult.Yes) return;
+                try
+                {
+                    space = await CloudDrive.DeleteAsync(file.Project, CancellationToken.None);
+                    files?.Remove(file);
+                    bjw._settings.CloudRevs.Remove(file.Project);
+                    bjw._settings.Save();
+                }
+                catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
+                {
+                    status.Text = bjw.TranslateUi(ex.Message, false);
+                }
+                Render();
+            }
+
+            void RenderMeter()
+            {
+                if (space != null)
+                {
+                    meter.Visibility = Visibility.Visible;
+                    fill.Width = space.Quota == 0 ? 0
+                        : Math.Max(space.Used > 0 ? 4 : 0, meter.ActualWidth * Math.Clamp((double)space.Used / space.Quota, 0, 1));
+                }
+                else meter.Visibility = Visibility.Collapsed;
+            }
+
+            void Render()
+            {
+                list.Children.Clear();
+                RenderMeter();
+                AddHeader(list, bjw, "Облако ValvoLor", "Хранение и синхронизация · даже Free-аккаунт хранит 50 МБ в облаке");
+
+                if (files == null)
+                {
+                    list.Children.Add(bjw.UiButton("Обновить список", () => _ = LoadAsync(), true));
+                    list.Children.Add(status);
+                    return;
+                }
+                if (files.Count == 0)
+                {
+                    var empty = bjw.UiText(bjw.TranslateUi("В облаке пока нет проектов. Сохраняйте проект через меню «Файл» — он появится здесь с полной историей версий.", false), 13, true, false);
+                    empty.TextWrapping = TextWrapping.Wrap;
+                    list.Children.Add(empty);
+                    list.Children.Add(status);
+                    return;
+                }
+
+                foreach (var file in files)
+                {
+                    var card = new StackPanel();
+                    var head = new DockPanel();
+                    var open = bjw.UiButton(bjw.TranslateUi("Открыть", false), () => _ = Open(file, 0), true);
+                    open.Padding = new Thickness(28, 10, 28, 10);
+                    open.Margin = new Thickness(0, 0, 10, 0);
+                    DockPanel.SetDock(open, Dock.Right);
+                    head.Children.Add(open);
+
+                    var info = new StackPanel();
+                    string format = file.Ext == ".fdx" ? bjw.TranslateUi("формат Final Draft", false) : "Celtx";
+                    string subtitle = $"{format} · {CloudDrive.Age(file.Updated).ToLower()} · {CloudDrive.Size(file.Size)}" +
+                                      (file.Versions > 1 ? $" · {file.Versions} {bjw.TranslateUi("версии", false)}" : "");
+                    info.Children.Add(bjw.UiText(file.Title + file.Ext, 15, false, true));
+                    info.Children.Add(bjw.UiText(subtitle, 12, true, false));
+                    head.Children.Add(info);
+                    card.Children.Add(head);
+
+                    var links = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
+                    var versionsButton = bjw.UiButton(openVersions == file.Project
+                        ? bjw.TranslateUi("▾ История версий", false)
+                        : bjw.TranslateUi("▸ История версий", false), () => _ = OpenVersions(file));
+                    versionsButton.Margin = new Thickness(0, 0, 8, 0);
+                    links.Children.Add(versionsButton);
+                    var delete = new Button
+                    {
+                        Content = bjw.TranslateUi("Удалить из облака", false),
+                        Margin = new Thickness(0, 0, 8, 0)
+                    };
+                    delete.Click += (_, _) => _ = Delete(file);
+                    links.Children.Add(delete);
+                    card.Children.Add(links);
+
+                    if (openVersions == file.Project)
+                    {
+                        var panel = new StackPanel { Margin = new Thickness(0, 12, 0, 2) };
+                        if (versions == null)
+                            panel.Children.Add(bjw.UiText(bjw.TranslateUi("Загружаем историю…", false), 13, true, false));
+                        else if (versions.Count == 0)
+                            panel.Children.Add(bjw.UiText(bjw.TranslateUi("Независимых снимков пока нет — каждое сохранение перезаписывает текущую версию.", false), 13, true, false));
+                        else
+                        {
+                            panel.Children.Add(bjw.UiText(bjw.TranslateUi("Сохранённые версии проекта. Если что-то пошло не так, откройте любую из них — она скачается байт-в-байт, как была.", false), 13, true, true));
+                            var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+                            var seen = new HashSet<string>();
+                            var unique = versions.Where(v => seen.Add(CloudDrive.LocalPath(file.Title, file.Ext, $"{bjw.TranslateUi("версия от", false)} {v.Updated:dd.MM HH-mm}"))).ToList();
+                            foreach (var version in unique)
+                            {
+                                bool latest = version.Rev == file.Revision;
+                                string label = $"{version.Updated:dd.MM · HH:mm}" + (latest ? " " + bjw.TranslateUi("(текущая)", false) : "");
+                                var b = bjw.UiButton(label, () => _ = Open(file, latest ? 0 : version.Rev));
+                                b.Margin = new Thickness(0, 0, 6, 6);
+                                row.Children.Add(b);
+                            }
+                            panel.Children.Add(row);
+                        }
+                        card.Children.Add(panel);
+                    }
+                    list.Children.Add(bjw.UiCard(card, 16));
+                    list.Children.Add(new Border { Height = 8 });
+                }
+                list.Children.Add(meter);
+                list.Children.Add(auto);
+                list.Children.Add(new Border { Height = 10 });
+                list.Children.Add(bjw.UiText(bjw.TranslateUi("Сервер хранит по каждому проекту несколько последних версий — по ним же сверяется синхронизация: если ваш компьютер был не в сети, проект подтянется сам. Объём занятого места не показываем по принципу.", false), 12, true, false));
+                list.Children.Add(status);
+            }
+
+            window.Loaded += (_, _) => bjw.AnimateChildrenIn(list, 40);
+            _ = LoadAsync();
+            window.ShowDialog();
+            if (chosen != null) bjw.LoadFile(chosen);
+        }
+    }
+
+    private void CollaborationMenu_SubmenuOpened(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (!IsInitialized || sender is not MenuItem menu)
+            return;
+
+        var contentKey = LocalizationRuntime.ContentKey(_uiLang);
+        menu.Tag = contentKey;
+
+        foreach (var child in menu.Items.OfType<MenuItem>())
+            LocalizationRuntime.ApplyLanguage(child, _uiLang);
+    }
+
+    private void ShowCloud() => _ = new CloudDialog(this).ShowAsync();
+
+    private static readonly JsonSerializerOptions CloudJson = new()
+    {
+        PropertyNameCaseInsensitive = true,
+        Encoder = JavaScriptEncoder.Create(UnicodeRanges.BasicLatin, UnicodeRanges.Cyrillic)
+    };
+
+    private sealed class CollabDialog
+    {
+        private readonly MainWindow bjw;
+
+        public CollabDialog(MainWindow bjw) => this.bjw = bjw;
+
+        public void Show()
+        {
+            var list = new StackPanel();
+            var window = bjw.UiModal("Совместная работа", list, 720, 600);
+            var status = new TextBlock { Margin = new Thickness(0, 16, 0, 0) };
+
+            void Render()
+            {
+                list.Children.Clear();
+                var kicker = bjw.UiText(bjw.TranslateUi("Совместная работа", false), 13, false, true);
+                kicker.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
+                list.Children.Add(kicker);
+                var title = bjw.UiText(bjw.CollabActive
+                    ? bjw.TranslateUi("Проект открыт для соавторов", false)
+                    : bjw.TranslateUi("Пишите сценарий вместе", false), 24, false, true);
+                title.FontFamily = new System.Windows.Media.FontFamily("Segoe UI Variable Display, Segoe UI");
+                title.TextWrapping = TextWrapping.Wrap;
+                title.Margin = new Thickness(0, 6, 0, 0);
+                list.Children.Add(title);
+
+                if (!bjw.CollabActive)
+                {
+                    var about = bjw.UiText("Соавторы работают над одним проектом из разных городов и стран. Каждую сцену пишет один человек — остальные видят её текст через пару секунд. Сценарий шифруется на вашем компьютере: ключ есть только у соавторов, сервер SelvaRel прочитать текст не может.", 13, true, false);
+                    about.TextWrapping = TextWrapping.Wrap;
+                    about.LineHeight = 20;
+                    about.Margin = new Thickness(0, 8, 0, 18);
+                    list.Children.Add(about);
+
+                    var steps = new StackPanel();
+                    foreach (var (number, text) in new[]
+                    {
+                        ("1", "Откройте доступ — появится код приглашения."),
+                        ("2", "Отправьте код соавтору в мессенджер или на почту."),
+                        ("3", "Соавтор: Файл → «Присоединиться к проекту…» и вставляет код.")
+                    })
+                    {
+                        var row = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
+                        var index = bjw.UiText(number, 13, false, true);
+                        index.Width = 22;
+                        index.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
+                        DockPanel.SetDock(index, Dock.Left);
+                        row.Children.Add(index);
+                        var body = bjw.UiText(bjw.TranslateUi(text, false), 13, false, false);
+                        body.TextWrapping = TextWrapping.Wrap;
+                        row.Children.Add(body);
+                        steps.Children.Add(row);
+                    }
+                    list.Children.Add(bjw.UiCard(steps, 16));
+
+                    string? licenceNote = !Account.SignedIn
+                        ? "Для соавторства нужен аккаунт ValvoLor и тариф Pro — у каждого соавтора."
+                        : !Usage.IsPro ? "Соавторство входит в ValvoLor Pro — он нужен вам и каждому соавтору."
+                        : null;
+
+                    var accessRow = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
+                    if (licenceNote != null)
+                    {
+                        var note = bjw.UiText(bjw.TranslateUi(licenceNote, false), 13, false, true);
+                        note.TextWrapping = TextWrapping.Wrap;
+                        note.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
+                        list.Children.Add(note);
+                        var upgrade = Account.SignedIn
+                            ? bjw.UiButton(bjw.TranslateUi("Тариф и лимиты…", false), () => { window.Close(); bjw.ShowPlanWindow(); }, true)
+                            : bjw.UiButton(bjw.TranslateUi("Войти", false), () => { window.Close(); bjw.ShowSignIn(false, false, false); }, true);
+                        upgrade.Margin = new Thickness(0, 0, 8, 0);
+                        accessRow.Children.Add(upgrade);
+                    }
+                    else
+                    {
+                        Button? share = null;
+                        share = bjw.UiButton(bjw.TranslateUi("Открыть доступ соавторам", false), async () =>
+                        {
+                            if (share is not null) share.IsEnabled = false;
+                            status.Text = bjw.TranslateUi("Проверяем доступ к облачной карте проекта…", false);
+                            var result = await CollabClient.CreateAsync(bjw.CollaborationMapSnapshot(), bjw.CollaborationPath());
+                            if (share is not null) share.IsEnabled = true;
+                            status.Text = result.Session == null ? bjw.TranslateUi(result.Error ?? "Облако SelvaRel временно недоступно.", false) : "";
+                            if (result.Session == null)
+                                return;
+
+                            bjw.ApplyCollaboration(result.Session);
+                            var established = new string[]
+                            {
+                                "Создали защищённую комнату проекта.",
+                                "Записали канал синхронизации в папку проекта и на ваш компьютер.",
+                                "Сгенерировали ключ шифрования. Его получат только люди, которым отправите код.",
+                                "Открыли контактный чат между соавторами."
+                            };
+                            try
+                            {
+                                foreach (string label in established)
+                                {
+                                    var row = new TaskChecklistRow(label, Brushes.White, Brushes.Black)
+                                    {
+                                        Margin = new Thickness(0, 0, 0, 7)
+                                    };
+                                    list.Children.Add(row);
+                                    await row.MarkCompletedAsync();
+                                    await bjw.ReadyMotionDelay(Localized.Get(bjw._uiLang, "PlannerCheckDelay"), 190);
+                                }
+                            }
+                            catch
+                            {
+                            }
+                            Render();
+                        }, true);
+                        accessRow.Children.Add(share);
+                    }
+                    list.Children.Add(accessRow);
+                    list.Children.Add(status);
+                    return;
+                }
+
+                var session = bjw._collab!;
+                string code = "";
+                try { code = CollabCrypto.MakeCode(session.Link); } catch (CollabException) { }
+
+                var inviteBody = new StackPanel();
+                inviteBody.Children.Add(bjw.UiText(bjw.TranslateUi("Код приглашения", false), 14, false, true));
+                var inviteNote = bjw.UiText("Отправьте его соавтору. Он открывает ValvoLor → Файл → «Присоединиться к проекту…» и вставляет код. В коде — ключ шифрования: передавайте его только тем, кому доверяете.", 12, true, false);
+                inviteNote.TextWrapping = TextWrapping.Wrap;
+                inviteNote.Margin = new Thickness(0, 4, 0, 10);
+                inviteBody.Children.Add(inviteNote);
+                var box = new TextBox { Text = code, IsReadOnly = true, FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Padding = new Thickness(10, 8, 10, 8) };
+                inviteBody.Children.Add(box);
+                var actionRow = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+                var copy = bjw.UiButton(bjw.TranslateUi("Скопировать код", false), () =>
+                {
+                    try { Clipboard.SetText(code); status.Text = bjw.TranslateUi("Код скопирован.", false); }
+                    catch (Exception) { box.SelectAll(); box.Focus(); }
+                }, true);
+                copy.Margin = new Thickness(0, 0, 8, 0);
+                actionRow.Children.Add(copy);
+                if (session.Link.Role == "owner")
+                {
+                    actionRow.Children.Add(bjw.UiButton(bjw.TranslateUi("Новый код", false), async () =>
+                    {
+                        var reply = await CollabClient.NewInviteAsync(session);
+                        status.Text = reply == null ? bjw.TranslateUi("Не удалось создать код.", false) : bjw.TranslateUi("Создали новый код. Старый код перестал работать.", false);
+                        Render();
+                    }, false));
+                }
+                inviteBody.Children.Add(actionRow);
+                list.Children.Add(new Border { Height = 14 });
+                list.Children.Add(bjw.UiCard(inviteBody, 16));
+
+                var people = new StackPanel();
+                people.Children.Add(bjw.UiText(bjw.TranslateUi("Соавторы", false), 14, false, true));
+                foreach (var m in session.Members)
+                {
+                    var row = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
+                    var color = new Border { Width = 30, Height = 30, CornerRadius = new CornerRadius(15), Margin = new Thickness(0, 0, 10, 0), Background = (Brush)new BrushConverter().ConvertFromString(CollabColors[m.Color % CollabColors.Length])! };
+                    color.Child = new TextBlock { Text = m.Name.Length > 0 ? m.Name.Substring(0, 1).ToUpperInvariant() : "?", Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+                    DockPanel.SetDock(color, Dock.Left);
+                    row.Children.Add(color);
+                    if (session.Link.Role == "owner" && !m.Me)
+                    {
+                        var id = m.Id;
+                        var name = m.Name;
+                        var remove = bjw.UiButton(bjw.TranslateUi("Убрать", false), async () =>
+                        {
+                            var reply = await CollabClient.RemoveMemberAsync(session, id);
+                            status.Text = reply == null ? bjw.TranslateUi($"У {name} сохранена копия — можно убрать.", false) : bjw.TranslateUi($"{name} выведен из проекта. Ключ он больше не получит.", false);
+                            Render();
+                        }, false);
+                        DockPanel.SetDock(remove, Dock.Right);
+                        row.Children.Add(remove);
+                    }
+                    var texts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+                    texts.Children.Add(bjw.UiText(m.Name + (m.Me ? " (" + bjw.TranslateUi("вы", false) + ")" : ""), 13.5, false, true));
+                    string line = (m.Title.Length > 0 ? m.Title : (m.Role == "owner" ? bjw.TranslateUi("автор проекта", false) : bjw.TranslateUi("соавтор", false))) + " · " + (m.Online ? bjw.TranslateUi("в сети", false) : bjw.TranslateUi("не в сети", false));
+
+                    var activeWriting = session.Locks.FirstOrDefault(CollabOwnsLock);
+                    if (activeWriting != null)
+                    {
+                        var scene = bjw._project.Scenes.FirstOrDefault(scene => scene.Key == activeWriting.Key);
+                        if (scene != null)
+                            line += " · " + bjw.TranslateUi("пишет сцену", false) + " " + scene.Number;
+                    }
+                    texts.Children.Add(bjw.UiText(line, 12, true, false));
+                    row.Children.Add(texts);
+                    people.Children.Add(row);
+                }
+                list.Children.Add(new Border { Height = 14 });
+                list.Children.Add(bjw.UiCard(people, 16));
+
+                list.Children.Add(bjw.UiCard(bjw.BuildTitleEditor(session, status, () =>
+                {
+                    Render();
+                    if (window.IsLoaded) bjw.LocalizeUi(list);
+                }), 16));
+
+                var chatRow = new WrapPanel { Margin = new Thickness(0, 0, 0, 4) };
+                chatRow.Children.Add(bjw.UiButton(bjw.TranslateUi("Чат проекта…", false), () => bjw.ShowProjectChat(), false));
+                chatRow.Children.Add(bjw.UiButton(bjw.TranslateUi("Друзья и сообщения…", false), () => bjw.ShowFriendsWindow(), false));
+                list.Children.Add(chatRow);
+
+                var finish = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
+                var owner = session.Link.Role == "owner";
+                finish.Children.Add(bjw.UiButton(bjw.TranslateUi(owner ? "Закрыть совместную работу" : "Выйти из проекта", false), async () =>
+                {
+                    var result = await CollabClient.LeaveAsync(session, !owner);
+                    if (!result.Finished)
+                    {
+                        status.Text = bjw.TranslateUi(result.Error ?? "Не удалось выйти из проекта.", false);
+                        return;
+                    }
+                    bjw.ApplyCollaboration(null);
+                    status.Text = bjw.TranslateUi(result.Kept ? "Вы вышли — проект и ключи остались у остальных." : "Готово — проект остался у всех соавторов.", false);
+                }, false));
+                list.Children.Add(finish);
+                list.Children.Add(status);
+            }
+
+            Render();
+            window.Loaded += (_, _) => bjw.AnimateChildrenIn(list, 40, 50, 8);
+            window.ShowDialog();
+        }
+    }
+
+    private void ShowCollaboration() => new CollabDialog(this).Show();
+
+    private static readonly string[] CollabColors =
+    [
+        "#3B8FF0", "#E05A95", "#2FA37A", "#D98A2E", "#8B67E6", "#1E9B9B", "#CC5A4A", "#6277B8"
+    ];
+}

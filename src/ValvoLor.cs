@@ -1,0 +1,414 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Threading;
+using WpfPoint = System.Windows.Point;
+using WpfRect = System.Windows.Rect;
+using WpfRectangle = System.Windows.Shapes.Rectangle;
+using WpfPen = System.Windows.Media.Pen;
+using WpfBrushes = System.Windows.Media.Brushes;
+using WpfDashStyles = System.Windows.Media.DashStyles;
+using WpfAlignment = System.Windows.VerticalAlignment;
+using WpfMatrix = System.Windows.Media.Matrix;
+namespace ValvoLor;
+
+public partial class MainWindow : Window
+{
+    private void History_Click(object sender, RoutedEventArgs e)
+    {
+        if (_filePath == null)
+        {
+            Info("Сначала сохраните проект через Ctrl+S.");
+            return;
+        }
+        var original = _filePath;
+        try
+        {
+            var backups = ProjectStorage.Backups(original);
+            if (backups.Count == 0)
+            {
+                Info("История появится после повторного сохранения или создания контрольной версии.");
+                return;
+            }
+            var dialog = NewToolWindow("История версий · ValvoLor", 620, 570);
+            var content = new DockPanel { Margin = new Thickness(18) };
+            var intro = UiText("Выберите сохранённую версию сценария. Исходный файл не изменится, пока вы не сохраните восстановленную версию.", 13, true); intro.TextWrapping = TextWrapping.Wrap;
+            intro.Margin = new Thickness(0, 0, 0, 15);
+            DockPanel.SetDock(intro, Dock.Top);
+            content.Children.Add(intro);
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 15, 0, 0) };
+            var close = new Button { Content = "Закрыть", MinWidth = 96, Margin = new Thickness(0, 0, 10, 0) };
+            var restore = new Button { Content = "Восстановить версию", MinWidth = 165, Style = (Style)FindResource("PrimaryButton") };
+            buttons.Children.Add(close); buttons.Children.Add(restore);
+            close.Click += (_, _) => dialog.Close();
+            DockPanel.SetDock(buttons, Dock.Bottom);
+            content.Children.Add(buttons);
+            var list = new ListBox { Background = ThemeBrush("Surface"), BorderBrush = ThemeBrush("Line"), BorderThickness = new Thickness(1), Padding = new Thickness(8) }; foreach (var backup in backups) {
+                var time = File.GetLastWriteTime(backup);
+                var kind = Path.GetFileName(backup).StartsWith("manual_", StringComparison.OrdinalIgnoreCase) ? "Контрольная" : "Автоматическая";
+                list.Items.Add(new ListBoxItem { Content = $"{kind} · {time:dd.MM.yyyy HH:mm:ss}", Tag = backup, ToolTip = backup, Padding = new Thickness(9) });
+            }
+            if (list.Items.Count > 0) list.SelectedIndex = 0;
+            restore.Click += (_, _) =>
+            {
+                if (list.SelectedItem is not ListBoxItem { Tag: string backup }) return;
+                try
+                {
+                    var data = ReadProject(backup); if (!ConfirmLeave()) return;
+                    if (!_project.PrivateModeEnabled && original.EndsWith(".valvolor", StringComparison.OrdinalIgnoreCase)) ProjectStorage.CreateManualVersion(original, _project);
+                    var signature = _savedSignature; LoadProject(data, original, false); _savedSignature = signature; MarkDirty(true); SetSaveState("Восстановлена версия · Ctrl+S", true); dialog.Close();
+                }
+                catch (Exception ex) { Diagnostics.Log(ex); Info("Не удалось восстановить версию:\n" + ex.Message); }
+            };
+            content.Children.Add(list);
+            dialog.Content = content;
+            dialog.ShowDialog();
+        }
+        catch (Exception ex) { Diagnostics.Log(ex); Info("Не удалось открыть историю:\n" + ex.Message); }
+    }
+
+    private void Settings_Click(object sender, RoutedEventArgs e) => SettingsWorkspace();
+
+    // Checks a dialog's required/numeric fields and shows a friendly message
+    // instead of letting a malformed value crash the save. Returns false on error.
+    private bool ValidateDialogFields(string[] labels, string[] values, Window owner)
+    {
+        for (int i = 0; i < labels.Length; i++)
+        {
+            string? error = null;
+            if (labels[i] is "Название" or "Имя" && string.IsNullOrWhiteSpace(values[i])) error = "Заполните поле «" + labels[i] + "».";
+            if (labels[i].StartsWith("Длительность") &&
+                (!int.TryParse(values[i], out int d) || d < 1 || d > 240)) error = "Длительность: от 1 до 240 минут.";
+            if (labels[i].StartsWith("Цель") &&
+                (!int.TryParse(values[i], out int g) || g < 50 || g > 100000)) error = "Цель: от 50 до 100 000 слов.";
+            if (labels[i].StartsWith("Резервная") &&
+                (!int.TryParse(values[i], out int s) || s < 10 || s > 300)) error = "Интервал: от 10 до 300 секунд.";
+            if (error != null) { ShowModernDialog(TipApp, error, icon: MessageBoxImage.Information); return false; }
+        }
+        return true;
+    }
+
+    // Crash recovery: if the app exits without leaving the editor — crash,
+    // forced close, power loss, sleep — the current project is kept on disk and
+    // restored on the next start.
+    // The recovery file is JSON: a small metadata envelope plus the exact
+    // serialized project. Older versions stored the project directly, which is
+    // still accepted on read for a seamless upgrade.
+    private RecoverySession ReadRecovery()
+    {
+        var info = new FileInfo(_recoveryPath);
+        if (info.Length > 83890176L) throw new InvalidDataException("Резервная копия слишком большая.");
+        var text = File.ReadAllText(_recoveryPath, Encoding.UTF8);
+        if (Encoding.UTF8.GetByteCount(text) > 83890176L) throw new InvalidDataException("Резервная копия слишком большая.");
+        using var document = JsonDocument.Parse(text);
+        if (document.RootElement.TryGetProperty("Project", out _))
+        {
+            var session = JsonSerializer.Deserialize<RecoverySession>(text, JsonOptions) ?? throw new InvalidDataException("Пустая резервная копия.");
+            ProjectStorage.Validate(session.Project);
+            if (session.Project.PrivateModeEnabled) throw new InvalidDataException("Незашифрованная копия защищённого проекта не восстанавливается.");
+            if (!File.Exists(session.FilePath)) session.FilePath = null;
+            return session;
+        }
+        return new RecoverySession { Project = ProjectStorage.Deserialize(text) };
+    }
+
+    private void WriteRecoverySnapshot(string state) =>
+        ProjectStorage.AtomicWrite(_recoveryPath, RecoveryJson(_filePath, state));
+
+    private static string RecoveryJson(string? filePath, string state)
+    {
+        var path = JsonSerializer.Serialize(filePath, (JsonSerializerOptions?)null);
+        var savedAt = JsonSerializer.Serialize(DateTimeOffset.UtcNow, (JsonSerializerOptions?)null);
+        return "{\"FilePath\":" + path + ",\"SavedAt\":" + savedAt + ",\"Project\":" + state + "}";
+    }
+
+    // An independent emergency writer: no normalization, settings, JSON options,
+    // or line getter. It is used both by the app and by the global exit handler.
+    public void EmergencyRecovery()
+    {
+        if (_project.PrivateModeEnabled) return;
+        try { if (_safeSnapshot.Length > 0) WriteRecoverySnapshot(_safeSnapshot); }
+        catch (Exception ex) { Diagnostics.Log(ex); }
+    }
+
+    public void BeginFatalShutdown()
+    {
+        _fatalShutdown = true;
+        _loading = true; _statsTimer.Stop(); _recoveryTimer.Stop(); _pageTimer.Stop(); _searchTimer.Stop();
+    }
+
+    // Open the local error log in the default text editor.
+    private void OpenLog_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            Directory.CreateDirectory(UserSettings.DataFolder);
+            if (!File.Exists(Diagnostics.LogPath)) File.WriteAllText(Diagnostics.LogPath, "Ошибок пока не зарегистрировано.\n");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Diagnostics.LogPath) { UseShellExecute = true });
+        }
+        catch (Exception ex) { Info("Не удалось открыть журнал:\n" + ex.Message); }
+    }
+
+    private void InitializeFocusMode()
+    {
+        if (_focusSessionInitialized) return;
+        _focusSessionInitialized = true;
+        _focusSessionTimer.Tick += (_, _) => UpdateFocusSession(false);
+        PreviewMouseMove += (_, e) =>
+        {
+            if (!_focusChromeDimmed) return;
+            var p = e.GetPosition(this);
+            if (double.IsNaN(_focusDimMousePoint.X)) { _focusDimMousePoint = p; return; }
+            if ((p - _focusDimMousePoint).Length > 8) RestoreChromeFromFocus();
+        };
+        Deactivated += (_, _) => RestoreChromeFromFocus();
+        if (TypewriterFocusBadge is not null) TypewriterFocusBadge.ContextMenuOpening += (_, _) => BuildFocusMenu();
+        if (TypewriterFocusBadge is not null && TypewriterFocusBadge.ContextMenu == null)
+            TypewriterFocusBadge.ContextMenu = new ContextMenu(); // attach target for opening event
+    }
+
+    private IEnumerable<FrameworkElement> FocusChromeElements()
+    {
+        if (TopCommandPanel is not null) yield return TopCommandPanel;
+        if (FloatingEditorToolbar is not null) yield return FloatingEditorToolbar;
+        if (WorkspaceRail is not null) yield return WorkspaceRail;
+        if (RightPanel is not null) yield return RightPanel;
+        if (TimelinePanel is not null) yield return TimelinePanel;
+        if (TitleBarPanel is not null) yield return TitleBarPanel;
+    }
+
+    private void DimChromeForFocus()
+    {
+        var now = Environment.TickCount64;
+        _focusLastKeyTick = now;
+        _focusKeyTicks.Enqueue(now);
+        while (_focusKeyTicks.Count > 0 && now - _focusKeyTicks.Peek() > FocusBurstWindowMs)
+            _focusKeyTicks.Dequeue();
+        if (_focusKeyTicks.Count < 4) return;
+        if (!_settings.Typewriter || _focusChromeDimmed || _editorFullscreen || _view != "Editor") return;
+        if (Mouse.LeftButton == MouseButtonState.Pressed) return;
+        _focusChromeDimmed = true;
+        _focusDimMousePoint = new WpfPoint(double.NaN, double.NaN);
+        foreach (var el in FocusChromeElements())
+            FadeTo(el, FocusChromeDimmedOpacity, 620,
+                new SineEase { EasingMode = EasingMode.EaseInOut });
+    }
+
+    private void RestoreChromeFromFocus()
+    {
+        _focusKeyTicks.Clear();
+        if (!_focusChromeDimmed) return;
+        _focusChromeDimmed = false;
+        foreach (var el in FocusChromeElements())
+            FadeTo(el, 1.0, 220, new CubicEase { EasingMode = EasingMode.EaseOut });
+    }
+
+    private static void FadeTo(UIElement element, double to, int ms, IEasingFunction easing)
+    {
+        if (!System.Windows.SystemParameters.MenuAnimation)
+        {
+            element.BeginAnimation(UIElement.OpacityProperty, null);
+            element.Opacity = to;
+            return;
+        }
+        var animation = new DoubleAnimation { To = to, Duration = TimeSpan.FromMilliseconds(ms), EasingFunction = easing, FillBehavior = FillBehavior.HoldEnd };
+        if (to >= 1) animation.Completed += (_, _) => { element.BeginAnimation(UIElement.OpacityProperty, null); element.Opacity = 1; };
+        element.BeginAnimation(UIElement.OpacityProperty, animation);
+    }
+
+    // Total words across all scenes (from the word-count cache).
+    private int ProjectWordCount()
+    {
+        CaptureCurrent();
+        var total = 0;
+        foreach (var scene in _project.Scenes)
+        {
+            if (!_wordCounts.TryGetValue(scene.Id, out var n))
+            {
+                n = scene.Blocks.Sum(b => ScreenplayRules.WordCount(ScreenplayRules.Text(b)));
+                _wordCounts[scene.Id] = n;
+            }
+            total += n;
+        }
+        return total;
+    }
+
+    private void StartFocusSession()
+    {
+        NoteWorkday("focus");
+        _focusSessionStart = _focusLastTick = DateTime.Now;
+        _focusActiveSeconds = 0;
+        _focusLastKeyTick = 0;
+        _focusSessionBaseWords = ProjectWordCount();
+        _focusLastDelta = 0;
+        _focusGoalReached = false;
+        _focusSessionRunning = true;
+        if (FocusPulseDot is not null) FocusPulseDot.SetResourceReference(Border.BackgroundProperty, "Accent");
+        if (FocusGoalBar is not null) FocusGoalBar.SetResourceReference(Border.BackgroundProperty, "Accent");
+        UpdateFocusSession();
+        _focusSessionTimer.Start();
+        AnimateFocusHud(true);
+    }
+
+    private void StopFocusSession()
+    {
+        _focusSessionTimer.Stop();
+        RestoreChromeFromFocus();
+        if (!_focusSessionRunning) return;
+        _focusSessionRunning = false;
+        UpdateFocusSession(true);
+        var minutes = (int)Math.Round(_focusActiveSeconds / FocusIdleSeconds);
+        if (_focusLastDelta != 0 || minutes > 0)
+        {
+            var sign = _focusLastDelta >= 0 ? "+" : "−";
+            SetSaveState($"Сессия фокуса: {sign}{Math.Abs(_focusLastDelta):N0} {WordsLabel(Math.Abs(_focusLastDelta))} за {minutes} мин", true);
+        }
+    }
+
+    private void UpdateFocusSession(bool final = false)
+    {
+        if (TypewriterSessionText is null) return;
+        if (!_settings.Typewriter && !final) { _focusSessionTimer.Stop(); return; }
+        var now = DateTime.Now;
+        var dt = Math.Max(0, (now - _focusLastTick).TotalSeconds);
+        _focusLastTick = now;
+        var idle = _focusLastKeyTick == 0 ? double.MaxValue : (Environment.TickCount64 - _focusLastKeyTick) / 1000.0;
+        if (idle < FocusIdleSeconds) _focusActiveSeconds += Math.Min(dt, FocusIdleSeconds);
+
+        var words = ProjectWordCount();
+        var delta = words - _focusSessionBaseWords;
+        _focusLastDelta = delta;
+        var minutes = (int)(_focusActiveSeconds / FocusIdleSeconds);
+        var sign = delta >= 0 ? "+" : "−";
+        var text = $"{sign}{Math.Abs(delta):N0} {WordsLabel(Math.Abs(delta))} · {minutes} мин";
+        if (minutes >= 3 && delta > 0) text += $" · {delta / Math.Max(1, _focusActiveSeconds / FocusIdleSeconds):0} сл/мин";
+        if (idle >= FocusIdleSeconds && _focusLastKeyTick != 0) text += " · пауза";
+        if (TypewriterSessionText.Text != text)
+        {
+            TypewriterSessionText.Text = text;
+            TypewriterSessionText.Foreground = ThemeBrush(delta > 0 ? "Accent" : "Muted");
+        }
+
+        var goal = _settings.FocusGoalWords;
+        if (FocusGoalScale is not null)
+        {
+            var ratio = goal > 0 ? Math.Clamp(delta / (double)goal, 0, 1) : 0;
+            Glide(FocusGoalScale, ScaleTransform.ScaleXProperty, ratio, 600, !final);
+            if (FocusGoalTrack is not null) FocusGoalTrack.Visibility = goal > 0 ? Visibility.Visible : Visibility.Collapsed;
+            if (FocusGoalBar is not null) FocusGoalBar.Visibility = goal > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+        if (TypewriterFocusBadge is not null)
+            TypewriterFocusBadge.ToolTip = goal > 0
+                ? $"Цель сессии: {goal:N0} {WordsLabel(goal)}. Правый щелчок — изменить цель."
+                : "Цель сессии не задана. Правый щелчок — выбрать цель.";
+        if (!final && goal > 0 && !_focusGoalReached && delta >= goal)
+        {
+            _focusGoalReached = true;
+            CelebrateFocusGoal(goal);
+        }
+    }
+
+    private void CelebrateFocusGoal(int goal)
+    {
+        SetSaveState($"Цель сессии выполнена: {goal:N0} {WordsLabel(goal)}", true);
+        if (FocusPulseDot is not null) FocusPulseDot.SetResourceReference(Border.BackgroundProperty, "Success");
+        if (FocusGoalBar is not null) FocusGoalBar.SetResourceReference(Border.BackgroundProperty, "Success");
+        if (TypewriterFocusBadge is null || !System.Windows.SystemParameters.MenuAnimation) return;
+        var transform = new ScaleTransform(1, 1);
+        TypewriterFocusBadge.RenderTransformOrigin = new WpfPoint(0.5, 0.5);
+        TypewriterFocusBadge.RenderTransform = transform;
+        var pulse = new DoubleAnimationUsingKeyFrames { FillBehavior = FillBehavior.Stop };
+        pulse.KeyFrames.Add(new EasingDoubleKeyFrame(1.08, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(140)),
+            new CubicEase { EasingMode = EasingMode.EaseOut }));
+        pulse.KeyFrames.Add(new EasingDoubleKeyFrame(1.0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(520)),
+            new ElasticEase { EasingMode = EasingMode.EaseOut, Oscillations = 1, Springiness = 5 }));
+        transform.BeginAnimation(ScaleTransform.ScaleXProperty, pulse);
+        transform.BeginAnimation(ScaleTransform.ScaleYProperty, pulse);
+    }
+
+    private void BuildFocusMenu()
+    {
+        if (TypewriterFocusBadge?.ContextMenu is not ContextMenu menu) return;
+        menu.Items.Clear();
+        menu.Items.Add(new MenuItem { Header = "Цель сессии", IsEnabled = false, FontWeight = FontWeights.SemiBold });
+        foreach (var choice in new[] { 0 }.Concat(FocusGoalChoices))
+        {
+            var value = choice;
+            var item = new MenuItem
+            {
+                Header = value == 0 ? "Без цели" : $"{value:N0} {WordsLabel(value)}",
+                IsCheckable = true,
+                IsChecked = _settings.FocusGoalWords == value
+            };
+            item.Click += (_, _) =>
+            {
+                _settings.FocusGoalWords = value;
+                _settings.Save();
+                _focusGoalReached = value > 0 && _focusLastDelta >= value;
+                UpdateFocusSession();
+                ScriptEditor.Focus();
+            };
+            menu.Items.Add(item);
+        }
+        menu.Items.Add(new Separator());
+        var restart = new MenuItem { Header = "Начать сессию заново" };
+        restart.Click += (_, _) => { StartFocusSession(); ScriptEditor.Focus(); };
+        menu.Items.Add(restart);
+        var meditation = new MenuItem { Header = "Передышка: минута дыхания", InputGestureText = "Ctrl+Shift+M" };
+        meditation.Click += (_, _) => ShowMeditation(1);
+        menu.Items.Add(meditation);
+    }
+
+    private static string WordsLabel(int n)
+    {
+        var mod100 = n % 100;
+        var mod10 = n % 10;
+        if (mod100 is >= 11 and <= 14) return "слов";
+        return mod10 == 1 ? "слово" : mod10 is >= 2 and <= 4 ? "слова" : "слов";
+    }
+
+    private void AnimateFocusHud(bool show)
+    {
+        if (TypewriterFocusBadge is null || !System.Windows.SystemParameters.MenuAnimation) return;
+        var transform = new TranslateTransform(0, show ? 14 : 0);
+        TypewriterFocusBadge.RenderTransform = transform;
+        var slide = new DoubleAnimation
+        {
+            From = show ? 14 : 0,
+            To = show ? 0 : 14,
+            Duration = TimeSpan.FromMilliseconds(show ? 380 : 200),
+            EasingFunction = show ? new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.35 } as IEasingFunction : new CubicEase { EasingMode = EasingMode.EaseIn }
+        };
+        transform.BeginAnimation(TranslateTransform.YProperty, slide);
+        TypewriterFocusBadge.BeginAnimation(UIElement.OpacityProperty,
+            new DoubleAnimation { From = show ? 0 : 1, To = show ? 1 : 0, Duration = TimeSpan.FromMilliseconds(show ? 300 : 180), FillBehavior = FillBehavior.Stop });
+    }
+
+    private string TranslateUi(string ru, bool allowComposed = false)
+    {
+        if (_settings.UiLanguage == "ru" || string.IsNullOrEmpty(ru)) return ru;
+        if (Labels.TryGetValue(ru, out var labelTranslation))
+            return _settings.UiLanguage == "kk" ? labelTranslation.Kk : labelTranslation.En;
+        if (SocialLabels.TryGetValue(ru, out var socialTranslation))
+            return _settings.UiLanguage == "kk" ? socialTranslation.Kk : socialTranslation.En;
+        if (!allowComposed || ru.Length > 240 || !HasCyrillic(ru)) return ru;
+        var result = ru;
+        for (var i = 0; i < Words.Length; i++)
+            if (result.IndexOf(Words[i].Ru, StringComparison.OrdinalIgnoreCase) >= 0)
+                result = WordPatterns[i].Replace(result, _settings.UiLanguage == "kk" ? Words[i].Kk : Words[i].En);
+        return result;
+    }
+}

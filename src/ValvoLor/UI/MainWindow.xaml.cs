@@ -1,0 +1,436 @@
+using System.Globalization;
+using System.Media;
+using System.Net.Http;
+using System.Printing;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Media.TextFormatting;
+using System.Windows.Shapes;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using Button = System.Windows.Controls.Button;
+using ColorConverter = System.Windows.Media.ColorConverter;
+using ComboBox = System.Windows.Controls.ComboBox;
+using ContextMenu = System.Windows.Controls.ContextMenu;
+using DataFormats = System.Windows.DataFormats;
+using DataObject = System.Windows.DataObject;
+using Keyboard = System.Windows.Input.Keyboard;
+using MessageBox = System.Windows.MessageBox;
+using Mouse = System.Windows.Input.Mouse;
+using Orientation = System.Windows.Controls.Orientation;
+using UserControl = System.Windows.Controls.UserControl;
+using Panel = System.Windows.Controls.Panel;
+using RichTextBox = System.Windows.Controls.RichTextBox;
+using RadioButton = System.Windows.Controls.RadioButton;
+using TextBox = System.Windows.Controls.TextBox;
+using TextDataFormat = System.Windows.TextDataFormat;
+using KeyEventArgs = System.Windows.Input.KeyEventArgs;
+using ListViewItem = System.Windows.Controls.ListViewItem;
+using MenuItem = System.Windows.Controls.MenuItem;
+using Clipboard = System.Windows.Clipboard;
+using Cursors = System.Windows.Input.Cursors;
+using PixelFormat = System.Windows.Media.PixelFormat;
+using PixelFormats = System.Windows.Media.PixelFormats;
+using Point = System.Windows.Point;
+using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
+using ToolTip = System.Windows.Controls.ToolTip;
+
+namespace ValvoLor;
+
+public partial class MainWindow : Window
+{
+    private const string PrivacyUrl = "https://privacy.example/privacy.html";
+    private static readonly SolidColorBrush Gold;
+    private Window? _accountWindow;
+    private bool _avatarHooked;
+    private AccountProfileInfo? _profile;
+    private string? _profileError;
+    private bool _profileLoading;
+    private StackPanel? _accountList;
+    private AiUsage? _accountAi;
+    private CloudDrive.Space? _accountCloud;
+    private AiKind? _aiRunning;
+    private DateTime _aiStarted;
+    private AiUsage? _aiUsage;
+    private bool _aiUsageLoading;
+    private AiResult? _aiShown;
+    private string? _aiError;
+    private DispatcherTimer? _aiTick;
+    private TextBlock? _aiElapsed;
+    private const int AiKeep = 12;
+
+    private static readonly (string Key, string Title, string? Detail)[] AiTopics =
+    [
+        ("grammar", "diag.grammar.title", "help.ai.grammar.detail"),
+        ("proper-names", "diag.properNames.title", "help.ai.proper.detail"),
+        ("dashboard", "diag.table.title", "help.ai.board.detail"),
+        ("pacing", "diag.pacing.title", "help.ai.pacing.detail"),
+        ("live-coaching", "diag.liveCoaching.title", "help.ai.live.detail"),
+        ("describe", "diag.describe.title", "help.ai.describe.detail"),
+    ];
+
+    private bool _editorFullscreen;
+    private bool _fullscreenDockDimmed;
+    private WindowState _stateBeforeFullscreen;
+    private CloudJob? _cloudPending;
+    private DispatcherTimer? _cloudTimer;
+    private bool _cloudBusy;
+    private bool _cloudWarned;
+    private static readonly TimeSpan CloudDelay;
+    private static readonly TimeSpan CloudRetry;
+    private CollabSession? _collab;
+    private DispatcherTimer? _collabTimer;
+    private bool _collabBusy;
+    private string? _collabScene;
+    private bool _collabReloading;
+    private Border? _collabPill;
+    private TextBlock? _collabPillText;
+    private Button? _collabPillButton;
+    private static readonly string[] CollabColors;
+    private static readonly TimeSpan CollabIdle;
+    private static readonly string[] BrownieWords;
+    private static readonly Brush BrownieBody = Brush("#D9B08C");
+    private static readonly Brush BrownieCrust = Brush("#8B5A2B");
+    private static readonly Brush BrownieNut = Brush("#3E2A14");
+    private static readonly Brush BrownieCard = Brush("#2A2522");
+    private static readonly (string, ExportFormat[])[] ExportGroups;
+    private DateTime? _fileStamp;
+    private const bool _focusMode = false;
+    private bool _historyRestore;
+    private bool _fatalShutdown;
+    private const double FocusChromeDimmedOpacity = 0.22;
+    private const int FocusBurstKeys = 4;
+    private const long FocusBurstWindowMs = 1500L;
+    private const double FocusIdleSeconds = 60d;
+    private static readonly int[] FocusGoalChoices;
+    private bool _focusChromeDimmed;
+    private long _focusLastKeyTick;
+    private DateTime _focusSessionStart;
+    private DateTime _focusLastTick;
+    private double _focusActiveSeconds;
+    private int _focusSessionBaseWords;
+    private int _focusLastDelta;
+    private bool _focusGoalReached;
+    private bool _focusSessionInitialized;
+    private bool _focusSessionRunning;
+    private static readonly ConditionalWeakTable<DependencyObject, Dictionary<DependencyProperty, UiTextState>> TranslationMemory;
+    private static readonly Dictionary<string, (string, string)> Labels;
+    private static readonly (string, string, string)[] Words;
+    private static readonly System.Text.RegularExpressions.Regex[] WordPatterns;
+    private bool _materialCountInitialized;
+    private bool _loadingMaterials;
+    private ProjectData? _materialsProject;
+    private int _materialIndex;
+    private static readonly IEasingFunction GlideEase;
+    private bool _motionInitialized;
+    private bool _blockTagQueued;
+    private BlockKind _blockTagKind;
+    private static readonly ScriptTemplate[] ScriptTemplates;
+    private static readonly CultureInfo Ru;
+    private FlowDocument? _playbackSpanDocument;
+    private PlaybackSpan? _playbackShownSpan;
+    private bool _playbackHighlightVisible;
+    private long _playbackFollowPausedUntil;
+    private long _lastPlaybackFollowTick;
+    private const double PlaybackReadingLine = 0.42;
+    private bool _planBusy;
+    private bool _planHooked;
+    private DispatcherTimer? _planTimer;
+    private Border? _proBanner;
+    private static readonly string[] HubTileColors;
+    private bool _screenLocked;
+    private Grid? _lockOverlay;
+    private int _unlockFailures;
+    private long _unlockBlockedUntil;
+    private Border? _readOnlyBanner;
+    private bool _watchingPower;
+    private Border? _updateBanner;
+    private Popup? _tipPopup;
+    private SocialIdentity? _identity;
+    private DispatcherTimer? _socialTimer;
+    private bool _socialBusy;
+    private bool _prekeyPublished;
+    private int _socialUnread;
+    private int _socialInvites;
+    private int _socialRequests;
+    private int _chatUnread;
+    private Window? _friendsWindow;
+    private Action? _friendsRefresh;
+    private Window? _chatWindow;
+    private Action? _chatRefresh;
+    private long _chatLastId;
+    private string? _chatRoom;
+    private bool _marksBusy;
+    private Action? _marksRefresh;
+    private static readonly Dictionary<string, (string, string)> SocialLabels;
+    private Task<StatisticsResult>? _statisticsTask;
+    private long _statisticsRequest;
+    private ProjectData? _statisticsProject;
+    private int _statStagger;
+    private DispatcherTimer? _statTimer;
+    private static readonly string[] ActColorKeys;
+    private Popup? _headingPopup;
+    private System.Windows.Controls.ListBox? _headingChoices;
+    private TextBlock? _headingStage;
+    private string? _dismissedHeading;
+    private bool _acceptingHint;
+    private bool _inspecting;
+    private bool _fitQueued;
+    private ProjectData? _timingProject;
+    private Point _sceneDragOrigin;
+    private string? _sceneDragId;
+    private double _playheadSeconds;
+    private double _lastElapsed;
+    private bool _timelineResizing;
+    private bool _timelineLayoutPending;
+    private bool _scrubbing;
+    private const string SceneDragFormat = "ValvoLor.SceneId";
+    private TimelineMap? _timelineMap;
+    private double _timelineViewport;
+    private double _renderedZoom;
+    private Line? _dropIndicator;
+    private Line? _playheadLine;
+    private Ellipse? _playheadTriangle;
+    private UpdateManifest? _availableUpdate;
+    private bool _updateExit;
+    private const int WelcomeSteps = 4;
+    private const string WelcomeAppVersion = "2.4.1";
+    private const string TipCraft = "Сценарий";
+    private const string TipApp = "ValvoLor";
+    private const string TipRest = "Передышка";
+    private static readonly (string, string)[] Tips;
+    private static readonly Random TipRandom;
+    private long _lastWritingTick;
+    private long _breakSnoozedUntil;
+    private double _activeWritingSeconds;
+    private const double BreakAfterSeconds = 3000d;
+    private const double BreakResetIdleSeconds = 300d;
+    private static readonly (string, string, BreathStep[])[] BreathPatterns;
+    private static readonly (string, string)[] WhatsNewItems;
+    private string? _privatePassword;
+    private const double SidebarWidth = 228d;
+    private const double SidebarCompactWidth = 208d;
+    private const double InspectorWidth = 248d;
+    private const double TitleBarHeight = 40d;
+    private const double CommandBarHeight = 40d;
+    private const double StatusBarHeight = 26d;
+    private const double EditorToolbarHeight = 46d;
+    private WorkDay? _workday;
+    private ProjectData? _workBaselineProject;
+    private int _workdayTicks;
+    private static readonly CultureInfo ReportCulture;
+    private Window? _previewWindow;
+    private ScrollViewer? _previewScroll;
+    private WrapPanel? _previewPagesHost;
+    private bool _previewTwoPages;
+    private TextBlock? _previewState;
+    private TextBlock? _previewPageBadge;
+    private TextBlock? _previewZoomBadge;
+    private TextBlock? _previewMetaBadge;
+    private Button? _previewOnePageBtn;
+    private Button? _previewTwoPagesBtn;
+    private bool _editorChanged;
+    private bool _snapshotPending;
+    private long _revision;
+    private bool _refreshingSceneCards;
+    private bool _sizingEditor;
+    private const uint SND_ASYNC = 1u;
+    private const uint SND_NODEFAULT = 2u;
+    private const uint SND_MEMORY = 4u;
+    private byte[]? _tapBytes;
+    private byte[]? _spaceBytes;
+    private byte[]? _returnBytes;
+    private GCHandle _tapHandle;
+    private GCHandle _spaceHandle;
+    private GCHandle _returnHandle;
+    private volatile bool _soundThreadStop;
+    private long _lastKeyDownSoundTick;
+    private bool _isTypewriterScrolling;
+    private long _lastGlideTick;
+    private bool _typewriterQueued;
+    private bool _typewriterNeedsCenter;
+    private Paragraph? _focusParaRef;
+    private double _focusParaZoom;
+    private double _focusParaWidth;
+    private Rect _focusParaStart;
+    private Rect _focusParaEnd;
+    private static readonly string[] ExportExtensions;
+    private SceneData? _current;
+    private string? _filePath;
+    private bool _updatingType;
+    private BlockKind? _lastSyncedBlockKind;
+    private bool _autoFormatting;
+    private bool _smartEnterCommand;
+    private bool _dirty;
+    private static readonly string[] PhaseNames;
+    private static readonly string[] PhaseColors;
+    private static readonly string[] StripeColors;
+    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions;
+    private static readonly Dictionary<string, Brush> BrushCache;
+    private int _previousParagraphCount;
+    private bool _closing;
+    private long _scriptRevision;
+    private int _inspectorTab;
+    private bool _smartIntroPending;
+    private bool _renderingTimeline;
+    private bool _saving;
+    private int _recoveryGeneration;
+    private int _recoveryBusy;
+
+    [DllImport("winmm.dll", EntryPoint = "PlaySound")]
+    private static extern bool PlaySound(nint pszSound, nint hmod, uint fdwSound);
+
+    private void AccountButton_Click(object sender, RoutedEventArgs e)
+    {
+        var account = Account.Current;
+        if (account == null)
+        {
+            ShowSignIn(false, false, false);
+            return;
+        }
+        var menu = new ContextMenu { PlacementTarget = AccountButton, Placement = PlacementMode.Bottom };
+
+        var identity = new DockPanel { Margin = new Thickness(2, 2, 2, 4) };
+        var avatar = AccountAvatar(account, 38, AccountIsPro);
+        avatar.Margin = new Thickness(0, 0, 12, 0);
+        avatar.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+        DockPanel.SetDock(avatar, Dock.Left);
+        identity.Children.Add(avatar);
+        var text = new StackPanel();
+        var nameRow = new StackPanel { Orientation = Orientation.Horizontal };
+        nameRow.Children.Add(UiText(account.Display, 13, false, true));
+        var plan = PlanPill(AccountIsPro);
+        plan.Margin = new Thickness(8, 0, 0, 0);
+        nameRow.Children.Add(plan);
+        text.Children.Add(nameRow);
+        if (account.Email.Length > 0 && account.Email != account.Display)
+            text.Children.Add(UiText(account.Email, 11.5, true, false));
+        text.Children.Add(UiText(TranslateUi("Вход через", false) + " " + account.ProviderName, 11.5, true, false));
+        text.Children.Add(UiText(PlanLine(account), 11.5, false, true));
+        identity.Children.Add(text);
+
+        var header = new MenuItem { Header = identity };
+        header.Click += (_, _) => ShowAccountWindow();
+        menu.Items.Add(header);
+        menu.Items.Add(new Separator());
+
+        var myAccount = new MenuItem { Header = TranslateUi("Мой аккаунт…", false), FontWeight = FontWeights.SemiBold };
+        myAccount.Click += (_, _) => ShowAccountWindow();
+        menu.Items.Add(myAccount);
+
+        var cloud = new MenuItem { Header = TranslateUi("Облако", false) + "…" };
+        cloud.Click += (_, _) => OpenFromCloudWindow();
+        menu.Items.Add(cloud);
+        _ = FillCloudItemAsync(cloud);
+
+        var planItem = new MenuItem { Header = TranslateUi("Тариф и лимиты…", false) };
+        planItem.Click += (_, _) => ShowPlanWindow();
+        menu.Items.Add(planItem);
+
+        var checkPlan = new MenuItem { Header = TranslateUi("Проверить тариф", false) };
+        checkPlan.Click += async (_, _) => await RefreshPlanAsync(true, false);
+        menu.Items.Add(checkPlan);
+
+        var signOut = new MenuItem { Header = TranslateUi("Выйти из аккаунта", false) };
+        signOut.Click += (_, _) => SignOutAccount();
+        menu.Items.Add(signOut);
+
+        AccountButton.ContextMenu = menu;
+        menu.IsOpen = true;
+    }
+
+    private async Task FillCloudItemAsync(MenuItem item)
+    {
+        try
+        {
+            CloudDrive.Space space = await CloudDrive.UsageAsync(CancellationToken.None);
+            item.Header = CloudLine(space) + "…";
+        }
+        catch (Exception error) when (error is CloudException or HttpRequestException or TaskCanceledException)
+        {
+        }
+    }
+
+    private void SignIn_Click(object sender, RoutedEventArgs e)
+    {
+        ShowSignIn(false, false, false);
+    }
+
+    private void SignOutAccount()
+    {
+        if (ShowModernDialog("Выйти из аккаунта",
+                "ValvoLor забудет аккаунт на этом компьютере. Сценарии и настройки останутся на месте, а ValvoLor Pro вернётся, когда вы снова войдёте.",
+                MessageBoxButton.YesNo, MessageBoxImage.Question, "Выйти", "Отмена") != MessageBoxResult.Yes)
+            return;
+        string session = Account.Current?.Session ?? "";
+        Account.SignOut();
+        AvatarStore.Clear();
+        Usage.ApplyServerPlan(false);
+        CloudAccount.SignOutAsync(session);
+        UpdateAccountButton();
+    }
+
+    private string PlanLine(AccountInfo account)
+    {
+        if (!CloudAccount.CachedPro(account))
+            return TranslateUi("Бесплатный тариф", false);
+        DateTimeOffset? until = CloudAccount.CachedProUntil(account);
+        if (!until.HasValue)
+            return TranslateUi("ValvoLor Pro навсегда", false);
+        string culture = _settings.UiLanguage switch
+        {
+            "kk" => "kk-KZ",
+            "en" => "en-US",
+            _ => "ru-RU"
+        };
+        return TranslateUi("ValvoLor Pro до", false) + " " +
+            until.Value.ToLocalTime().ToString("d MMMM yyyy", CultureInfo.GetCultureInfo(culture));
+    }
+
+    private void UpdateAccountButton()
+    {
+        if (!_loading && _project.Collab != null && (_collab == null) == Account.SignedIn)
+        {
+            if (Account.SignedIn) StartCollabIfShared();
+            else StopCollab();
+        }
+        CloudOnSignIn();
+        if (AccountButton == null) return;
+        var account = Account.Current;
+        AccountButton.Visibility = Visibility.Visible;
+        if (account == null)
+        {
+            var icon = new TextBlock
+            {
+                Text = "\uE77B",
+                FontFamily = new System.Windows.Media.FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
+                FontSize = 16,
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                VerticalAlignment = System.Windows.VerticalAlignment.Center
+            };
+            icon.SetResourceReference(TextBlock.ForegroundProperty, "PrimaryText");
+            AccountButton.Content = icon;
+            AccountButton.ToolTip = TranslateUi("Войти через Google или Apple", false);
+            return;
+        }
+        AccountButton.Content = AccountAvatar(account, 26, AccountIsPro);
+        AccountButton.ToolTip = account.Display
+            + (account.Email.Length > 0 ? "\n" + account.Email : "")
+            + "\n" + (AccountIsPro ? "ValvoLor Pro" : TranslateUi("Бесплатный тариф", false));
+    }
+
+    private void OfferSignInOnce(bool preview, bool afterWelcome = false)
+    {
+        if (Account.SignedIn || _settings.SignInOffered && !preview) return;
+        if (!AuthConfig.AnyEnabled && !preview && !afterWelcome) return;
+        ShowSignIn(true, preview, false);
+    }
+}

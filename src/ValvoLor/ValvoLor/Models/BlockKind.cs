@@ -1,0 +1,3 @@
+namespace ValvoLor;
+
+public enum BlockKind { Heading, Action, Character, Dialogue, Parenthetical, Transition, Shot }

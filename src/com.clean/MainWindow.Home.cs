@@ -1,0 +1,5 @@
+namespace ValvoLor;
+
+public partial class MainWindow
+{
+}
