@@ -238,23 +238,24 @@ public partial class MainWindow : Window
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var mono = WriterFont;
+        var state = new AboutWindowState { mono = mono, owner = this, root = root, window = window };
 
         var hero = new Grid();
         hero.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         hero.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var center = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var presents = CrStamp("SelvaRel представляет", 12.5, false, false, 0);
-        var title = CrStamp("VALVOLOR", EditorToolbarHeight, true, false, 16);
-        var subtitle = CrStamp("редактор сценариев для Windows", 13.5, false, false, 14);
-        var based = CrStamp("по мотивам тысячи пустых страниц", 11.5, false, true, StatusBarHeight);
+        var presents = state.Text("SelvaRel представляет", 12.5, false, false, 0);
+        var title = state.Text("VALVOLOR", EditorToolbarHeight, true, false, 16);
+        var subtitle = state.Text("редактор сценариев для Windows", 13.5, false, false, 14);
+        var based = state.Text("по мотивам тысячи пустых страниц", 11.5, false, true, StatusBarHeight);
         based.Foreground = new SolidColorBrush(Color.FromRgb(74, 74, 80));
         foreach (var part in new[] { presents, title, subtitle, based }) center.Children.Add(part);
         hero.Children.Add(center);
 
         var corners = new DockPanel { Margin = new Thickness(0, 18, 0, 0) };
         var version = new TextBlock { Text = "Версия 2.4.1\nBrownie", FontFamily = mono, FontSize = 11.5, Foreground = System.Windows.Media.Brushes.Black, TextAlignment = TextAlignment.Right, Background = System.Windows.Media.Brushes.Transparent };
-        _candyClicks = 0;
-        version.MouseLeftButtonUp += CrCandy;
+        state.candyClicks = 0;
+        version.MouseLeftButtonUp += state.Candy_MouseDown;
         DockPanel.SetDock(version, Dock.Right);
         corners.Children.Add(version);
         corners.Children.Add(new TextBlock { Text = "Алексей Смирнов\nselvarel.example", FontFamily = mono, FontSize = 11.5, Foreground = System.Windows.Media.Brushes.Black });

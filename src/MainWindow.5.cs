@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         {
             foreach ((var b, bool dark) in tiles)
             {
-                bool on = dark == scope.bvf._settings.DarkTheme;
+                bool on = dark == scope.owner._settings.DarkTheme;
                 b.SetResourceReference(Border.BorderBrushProperty, on ? "Accent" : "Line");
                 b.BorderThickness = new Thickness(on ? 2 : 1);
             }
@@ -32,17 +32,17 @@ public partial class MainWindow : Window
         public void RefreshAccentRings()
         {
             foreach ((var b, var key) in accentRings)
-                b.BorderThickness = new Thickness(key == (scope.bvf._settings.AccentColor == "Teal" ? "Mint" : scope.bvf._settings.AccentColor) ? 2 : 0);
+                b.BorderThickness = new Thickness(key == (scope.owner._settings.AccentColor == "Teal" ? "Mint" : scope.owner._settings.AccentColor) ? 2 : 0);
         }
         public void OnLanguageChanged(object a, SelectionChangedEventArgs b)
         {
-            scope.bvf._settings.UiLanguage = langBox.SelectedIndex == 1 ? "kk" : langBox.SelectedIndex == 2 ? "en" : "ru";
-            scope.bvf.Language = System.Windows.Markup.XmlLanguage.GetLanguage(scope.bvf._settings.UiLanguage switch { "kk" => "kk-KZ", "en" => "en-US", _ => "ru-RU" });
-            scope.bvf.LocalizeUi(scope.bvf);
-            scope.bvf.LocalizeUi(scope.window);
-            scope.bvf.RefreshVisuals();
-            scope.bvf.UpdateAccountButton();
-            scope.bwo(null);
+            scope.owner._settings.UiLanguage = langBox.SelectedIndex == 1 ? "kk" : langBox.SelectedIndex == 2 ? "en" : "ru";
+            scope.owner.Language = System.Windows.Markup.XmlLanguage.GetLanguage(scope.owner._settings.UiLanguage switch { "kk" => "kk-KZ", "en" => "en-US", _ => "ru-RU" });
+            scope.owner.LocalizeUi(scope.owner);
+            scope.owner.LocalizeUi(scope.window);
+            scope.owner.RefreshVisuals();
+            scope.owner.UpdateAccountButton();
+            scope.Saved(null);
         }
     }
 
@@ -52,13 +52,13 @@ public partial class MainWindow : Window
         public AppearanceSection section;
         public void OnTileClick(object? a, MouseButtonEventArgs b)
         {
-            if (section.scope.bvf._settings.DarkTheme == isDark) return;
-            section.scope.bvf._settings.DarkTheme = isDark;
-            section.scope.bvf.ApplyAppearance();
-            section.scope.bvf.RefreshVisuals();
-            section.scope.bvf.Navigate(section.scope.bvf._view);
+            if (section.scope.owner._settings.DarkTheme == isDark) return;
+            section.scope.owner._settings.DarkTheme = isDark;
+            section.scope.owner.ApplyAppearance();
+            section.scope.owner.RefreshVisuals();
+            section.scope.owner.Navigate(section.scope.owner._view);
             section.RefreshThemeTiles();
-            section.scope.bwo("Тема");
+            section.scope.Saved("Тема");
         }
     }
 
@@ -68,12 +68,12 @@ public partial class MainWindow : Window
         public AppearanceSection section;
         public void OnAccentClick(object? a, MouseButtonEventArgs b)
         {
-            section.scope.bvf._settings.AccentColor = k;
-            section.scope.bvf.ApplyAppearance();
-            section.scope.bvf.RefreshVisuals();
-            section.scope.bvf.Navigate(section.scope.bvf._view);
+            section.scope.owner._settings.AccentColor = k;
+            section.scope.owner.ApplyAppearance();
+            section.scope.owner.RefreshVisuals();
+            section.scope.owner.Navigate(section.scope.owner._view);
             section.RefreshAccentRings();
-            section.scope.bwo("Цвет акцента");
+            section.scope.Saved("Цвет акцента");
         }
     }
 
@@ -84,10 +84,10 @@ public partial class MainWindow : Window
         public gp scope;
         public void SetFocusGoal(int i)
         {
-            scope.bvf._settings.FocusGoalWords = goals[i];
-            scope.bvf.UpdateFocusSession(false);
+            scope.owner._settings.FocusGoalWords = goals[i];
+            scope.owner.UpdateFocusSession(false);
         }
-        public void SetMeditationLength(int i) => scope.bvf._settings.MeditationMinutes = lengths[i];
+        public void SetMeditationLength(int i) => scope.owner._settings.MeditationMinutes = lengths[i];
     }
 
     private sealed class AuthorField
@@ -96,10 +96,10 @@ public partial class MainWindow : Window
         public gp scope;
         public void OnAuthorLostFocus(object? a, KeyboardFocusChangedEventArgs b)
         {
-            if (authorBox.Text.Trim() != scope.bvf._settings.DefaultAuthor)
+            if (authorBox.Text.Trim() != scope.owner._settings.DefaultAuthor)
             {
-                scope.bvf._settings.DefaultAuthor = authorBox.Text.Trim();
-                scope.bwo("Автор по умолчанию");
+                scope.owner._settings.DefaultAuthor = authorBox.Text.Trim();
+                scope.Saved("Автор по умолчанию");
             }
         }
     }
@@ -115,12 +115,12 @@ public partial class MainWindow : Window
             var body = new DockPanel();
             if (acc != null)
             {
-                var avatar = scope.bvf.AccountAvatar(acc, 40, scope.bvf.AccountIsPro);
+                var avatar = scope.owner.AccountAvatar(acc, 40, scope.owner.AccountIsPro);
                 avatar.Margin = new Thickness(0, 0, 14, 0);
                 DockPanel.SetDock(avatar, System.Windows.Controls.Dock.Left);
                 body.Children.Add(avatar);
 
-                var signOut = new Button { Content = scope.bvf.TranslateUi("Выйти"), Height = 36, MinWidth = 100, BorderThickness = new Thickness(1) };
+                var signOut = new Button { Content = scope.owner.TranslateUi("Выйти"), Height = 36, MinWidth = 100, BorderThickness = new Thickness(1) };
                 signOut.SetResourceReference(Control.BorderBrushProperty, "Line");
                 signOut.Click += OnSignOut;
                 DockPanel.SetDock(signOut, System.Windows.Controls.Dock.Right);
@@ -128,22 +128,22 @@ public partial class MainWindow : Window
 
                 var who = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 var nameRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-                nameRow.Children.Add(scope.bvf.UiText(acc.Display, 14, bold: true));
-                var pill = scope.bvf.PlanPill(scope.bvf.AccountIsPro);
+                nameRow.Children.Add(scope.owner.UiText(acc.Display, 14, bold: true));
+                var pill = scope.owner.PlanPill(scope.owner.AccountIsPro);
                 pill.Margin = new Thickness(8, 0, 0, 0);
                 nameRow.Children.Add(pill);
                 who.Children.Add(nameRow);
-                who.Children.Add(scope.bvf.UiText((acc.Email.Length > 0 ? acc.Email + " · " : "") + scope.bvf.TranslateUi("вход через") + " " + acc.ProviderName,
+                who.Children.Add(scope.owner.UiText((acc.Email.Length > 0 ? acc.Email + " · " : "") + scope.owner.TranslateUi("вход через") + " " + acc.ProviderName,
                     12, muted: true));
                 body.Children.Add(who);
             }
             else if (AuthConfig.AnyEnabled)
             {
-                var signIn = new Button { Content = scope.bvf.TranslateUi("Войти…"), Style = (Style)scope.bvf.FindResource("PrimaryButton"), Height = 36, MinWidth = 120 };
+                var signIn = new Button { Content = scope.owner.TranslateUi("Войти…"), Style = (Style)scope.owner.FindResource("PrimaryButton"), Height = 36, MinWidth = 120 };
                 signIn.Click += OnSignIn;
                 DockPanel.SetDock(signIn, System.Windows.Controls.Dock.Right);
                 body.Children.Add(signIn);
-                var hint = scope.bvf.UiText("Вы не вошли. Войдите через Google или Apple — это нужно для ValvoLor Pro.", 12.5, muted: true);
+                var hint = scope.owner.UiText("Вы не вошли. Войдите через Google или Apple — это нужно для ValvoLor Pro.", 12.5, muted: true);
                 hint.TextWrapping = TextWrapping.Wrap;
                 hint.VerticalAlignment = VerticalAlignment.Center;
                 hint.Margin = new Thickness(0, 0, 14, 0);
@@ -151,25 +151,25 @@ public partial class MainWindow : Window
             }
             else
             {
-                var note = scope.bvf.UiText(
+                var note = scope.owner.UiText(
                     "Вход через Google и Apple появится, когда его подключат в этой сборке. Без аккаунта ValvoLor работает полностью.",
                     12.5, muted: true);
                 note.TextWrapping = TextWrapping.Wrap;
                 body.Children.Add(note);
             }
             accountBody.Content = body;
-            if (scope.window.IsLoaded) scope.bvf.LocalizeUi(body);
-            cloudBody.Content = scope.bvf.CloudSettingsBlock();   // слой облака зависит от того, вошёл ли
-            if (scope.window.IsLoaded) scope.bvf.LocalizeUi(cloudBody);
+            if (scope.window.IsLoaded) scope.owner.LocalizeUi(body);
+            cloudBody.Content = scope.owner.CloudSettingsBlock();   // слой облака зависит от того, вошёл ли
+            if (scope.window.IsLoaded) scope.owner.LocalizeUi(cloudBody);
         }
         public void OnSignOut(object? a, RoutedEventArgs b)
         {
-            scope.bvf.SignOutAccount();
+            scope.owner.SignOutAccount();
             Rebuild();
         }
         public void OnSignIn(object? a, RoutedEventArgs b)
         {
-            scope.bvf.ShowSignIn(false, false, false);
+            scope.owner.ShowSignIn(false, false, false);
             Rebuild();
         }
     }
@@ -180,8 +180,8 @@ public partial class MainWindow : Window
         public gp scope;
         public void Load()
         {
-            if (scope.bvf._settings.DarkTheme) scope.bvf.ApplyDarkThemeTree(scope.pages[i]);
-            scope.bwp();
+            if (scope.owner._settings.DarkTheme) scope.owner.ApplyDarkThemeTree(scope.pages[i]);
+            scope.RestoreFixedPaint();
         }
     }
 
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         public gp scope;
         public void SetAutoLock(int i)
         {
-            scope.bvf._settings.AutoLockMinutes = lockChoices[i];
+            scope.owner._settings.AutoLockMinutes = lockChoices[i];
         }
     }
 
@@ -200,21 +200,21 @@ public partial class MainWindow : Window
         public string q;
         public gp scope;
         public bool Matches(string s) => s.Contains(q, StringComparison.CurrentCultureIgnoreCase)
-                                    || scope.bvf.TranslateUi(s).Contains(q, StringComparison.CurrentCultureIgnoreCase);
+                                    || scope.owner.TranslateUi(s).Contains(q, StringComparison.CurrentCultureIgnoreCase);
         public bool RowMatches(SettingRow r) => Matches(r.Title) || Matches(r.Description);
     }
 
-    private sealed class SearchHit
+    private sealed class SettingsSearchHit
     {
         public SettingRow r;
         public SearchQuery query;
         public void OnHitClick(object? a, RoutedEventArgs b)
         {
             query.scope.search.Text = "";
-            query.scope.bwu(r.Page);
+            query.scope.ShowPage(r.Page);
             r.Element.BringIntoView();
             // подсветка найденной строки: смена фона, которая плавно гаснет.
-            var positions = new SolidColorBrush((query.scope.bvf.ThemeBrush("AccentSoft") as SolidColorBrush)?.Color ?? Colors.Transparent);
+            var positions = new SolidColorBrush((query.scope.owner.ThemeBrush("AccentSoft") as SolidColorBrush)?.Color ?? Colors.Transparent);
             if (r.Element is Panel p) { p.Background = positions; positions.BeginAnimation(Brush.OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(1600)) { BeginTime = TimeSpan.FromMilliseconds(400) }); }
         }
     }
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
         public void OnClick(object? a, RoutedEventArgs b)
         {
             scope.search.Text = "";
-            scope.bwu(index);
+            scope.ShowPage(index);
         }
     }
 
@@ -245,12 +245,12 @@ public partial class MainWindow : Window
         public void OnChecked(object? a, RoutedEventArgs b)
         {
             changed(true);
-            scope.bwo(rowTitle);
+            scope.Saved(rowTitle);
         }
         public void OnUnchecked(object? a, RoutedEventArgs b)
         {
             changed(false);
-            scope.bwo(rowTitle);
+            scope.Saved(rowTitle);
         }
     }
 
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
         public Action<int> changed;
         public string rowTitle;
         public gp scope;
-        public void OnSelectionChanged(object? a, SelectionChangedEventArgs b) { if (box.SelectedIndex >= 0) { changed(box.SelectedIndex); scope.bwo(rowTitle); } }
+        public void OnSelectionChanged(object? a, SelectionChangedEventArgs b) { if (box.SelectedIndex >= 0) { changed(box.SelectedIndex); scope.Saved(rowTitle); } }
     }
 
     private sealed class NumberRow
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
                 || !double.IsFinite(v) || v < min || v > max)
             {
                 box.Text = last.ToString(format, CultureInfo.InvariantCulture);
-                scope.savedNote.Text = scope.bvf.TranslateUi("Допустимо") + $": {min.ToString(format, CultureInfo.InvariantCulture)}–{max.ToString(format, CultureInfo.InvariantCulture)} {scope.bvf.TranslateUi(unit)}";
+                scope.savedNote.Text = scope.owner.TranslateUi("Допустимо") + $": {min.ToString(format, CultureInfo.InvariantCulture)}–{max.ToString(format, CultureInfo.InvariantCulture)} {scope.owner.TranslateUi(unit)}";
                 scope.savedNote.SetResourceReference(TextBlock.ForegroundProperty, "Danger");
                 return;
             }
@@ -288,19 +288,13 @@ public partial class MainWindow : Window
             if (Math.Abs(v - last) < 1e-9) return;
             last = v;
             changed(v);
-            scope.bwo(rowTitle);
+            scope.Saved(rowTitle);
         }
         public void OnLostFocus(object? a, KeyboardFocusChangedEventArgs b) => Commit();
         public void OnKeyDown(object? a, KeyEventArgs e)
         {
             if (e.Key == Key.Enter) { Commit(); e.Handled = true; }
         }
-    }
-
-    private sealed class ActionButton
-    {
-        public Action act;
-        public void OnClick(object? a, RoutedEventArgs b) => act();
     }
 
     private sealed partial class CommentThread

@@ -31,38 +31,38 @@ namespace ValvoLor;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class ek
+    private sealed partial class ExportDialogScope
     {
         internal void OnExportAll(object sender, RoutedEventArgs e) {
-            bmo.RunSafely("Экспорт", new Action(ExportAllNow));
-            paper.Text = bmz();
+            main.RunSafely("Экспорт", new Action(ExportAllNow));
+            paper.Text = PaperLine();
         }
 
-        internal void ExportAllNow() => bmo.ExportAll(window);
+        internal void ExportAllNow() => main.ExportAll(window);
 
         internal void OnExportSelected(object sender, RoutedEventArgs e) {
-            bmo.RunSafely("Экспорт", new Action(ExportSelectedNow));
-            paper.Text = bmz();
+            main.RunSafely("Экспорт", new Action(ExportSelectedNow));
+            paper.Text = PaperLine();
         }
 
-        internal void ExportSelectedNow() => bmo.ExportOne(chosen.Extension, window);
+        internal void ExportSelectedNow() => main.ExportOne(chosen.Extension, window);
 
         internal void StageImport(string file)
         {
-            bmo.RunSafely("Импорт", () =>
+            main.RunSafely("Импорт", () =>
             {
                 ProjectData read = StudioImport.Read(file);
                 ProjectStorage.Validate(read);
                 pending = read;
                 staged.Children.Clear();
-                staged.Children.Add(bmo.UiText(Path.GetFileName(file), 16, false, true));
-                staged.Children.Add(bmo.UiText($"{read.Scenes.Count} сцен · {WriterAnalysis.Analyze(read).Words:N0} слов · ≈ {RuntimeEstimate.Clock(RuntimeEstimate.Build(read).Sum(t => t.Seconds))}", 12, true, false));
-                TextBlock preview = bmo.UiText(string.Join("\n", read.Scenes.Take(5).Select((s, i) => $"{i + 1:00}   {s.Title}")), 13);
+                staged.Children.Add(main.UiText(Path.GetFileName(file), 16, false, true));
+                staged.Children.Add(main.UiText($"{read.Scenes.Count} сцен · {WriterAnalysis.Analyze(read).Words:N0} слов · ≈ {RuntimeEstimate.Clock(RuntimeEstimate.Build(read).Sum(t => t.Seconds))}", 12, true, false));
+                TextBlock preview = main.UiText(string.Join("\n", read.Scenes.Take(5).Select((s, i) => $"{i + 1:00}   {s.Title}")), 13);
                 preview.FontFamily = WriterFont;
                 preview.Margin = new Thickness(0, 14, 0, 0);
                 staged.Children.Add(preview);
                 stagedCard.Visibility = actions.Visibility = Visibility.Visible;
-                bmo.AnimateIn(stagedCard);
+                main.AnimateIn(stagedCard);
             });
         }
 
@@ -103,14 +103,14 @@ public partial class MainWindow : Window
 
         internal void OnOpenAsNew(object sender, RoutedEventArgs e)
         {
-            if (pending != null && bmo.EnsureCanCreateProject(window) && bmo.ConfirmLeave())
+            if (pending != null && main.EnsureCanCreateProject(window) && main.ConfirmLeave())
             {
                 StoryStructure.AssignActs(pending);
-                bmo.DeleteRecovery();
-                bmo.LoadProject(pending);
-                bmo._savedSignature = "";
-                bmo.MarkDirty(true);
-                bmo.RegisterNewProject();
+                main.DeleteRecovery();
+                main.LoadProject(pending);
+                main._savedSignature = "";
+                main.MarkDirty(true);
+                main.RegisterNewProject();
                 window.Close();
             }
         }
@@ -119,30 +119,30 @@ public partial class MainWindow : Window
         {
             if (pending != null)
             {
-                bmo.RunSafely("Добавление сцен", new Action(AppendScenesNow));
+                main.RunSafely("Добавление сцен", new Action(AppendScenesNow));
             }
         }
 
         internal void AppendScenesNow()
         {
-            bmo.CaptureCurrent();
-            ProjectData result = StudioImport.AppendScenes(bmo._project, pending);
-            bmo.RecordHistory();
-            string savedSignature = bmo._savedSignature;
-            DateTime? fileStamp = bmo._fileStamp;
-            int num = bmo._project.Scenes.Count;
-            bmo.LoadProject(result, bmo._filePath, preserveStoryModel: true);
-            bmo._savedSignature = savedSignature;
-            bmo._fileStamp = fileStamp;
-            bmo.MarkDirty(preserveDraftSources: true);
-            bmo.SelectScene(bmo._project.Scenes[num]);
+            main.CaptureCurrent();
+            ProjectData result = StudioImport.AppendScenes(main._project, pending);
+            main.RecordHistory();
+            string savedSignature = main._savedSignature;
+            DateTime? fileStamp = main._fileStamp;
+            int num = main._project.Scenes.Count;
+            main.LoadProject(result, main._filePath, preserveStoryModel: true);
+            main._savedSignature = savedSignature;
+            main._fileStamp = fileStamp;
+            main.MarkDirty(preserveDraftSources: true);
+            main.SelectScene(main._project.Scenes[num]);
             window.Close();
         }
 
         internal void OpenProjectInstead()
         {
             window.Close();
-            bmo.OpenProject_Click(bmo, new RoutedEventArgs());
+            main.OpenProject_Click(main, new RoutedEventArgs());
         }
 
         internal void ShowPane(bool imp)
@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             primary.IsDefault = !imp;
             if (flag3 && window.IsLoaded)
             {
-                MainWindow bmo = this.bmo;
+                MainWindow main = this.main;
                 FrameworkElement element;
                 if (!imp)
                 {
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
                     FrameworkElement importPane = this.importPane;
                     element = importPane;
                 }
-                bmo.AnimateIn(element);
+                main.AnimateIn(element);
             }
         }
 
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
         {
             if (!importing)
             {
-                bmo.AnimateChildrenIn(exportList, 40, 18, AiKeep);
+                main.AnimateChildrenIn(exportList, 40, 18, AiKeep);
             }
             try
             {
@@ -203,8 +203,8 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            paper.Text = bmz();
-            facts.Text = $"{bmo._project.Scenes.Count} {bmo.TranslateUi("сцен")} · ≈ {RuntimeEstimate.Clock(bmo.Timings().Sum((SceneTiming t) => t.Seconds))}\n{pages} {bmo.TranslateUi("стр.")} · {bmo._project.PaperSize}";
+            paper.Text = PaperLine();
+            facts.Text = $"{main._project.Scenes.Count} {main.TranslateUi("сцен")} · ≈ {RuntimeEstimate.Clock(main.Timings().Sum((SceneTiming t) => t.Seconds))}\n{pages} {main.TranslateUi("стр.")} · {main._project.PaperSize}";
         }
     }
 
@@ -212,19 +212,19 @@ public partial class MainWindow : Window
     {
         public ExportFormat format;
 
-        public ek dialog;
+        public ExportDialogScope dialog;
 
         internal void OnTileMouseDown(object sender, MouseButtonEventArgs e) {
             if (e.ClickCount == 2) {
                 e.Handled = true;
-                dialog.bmu(format);
-                dialog.bmo.ExportOne(format.Extension, dialog.window);
+                dialog.SelectFormat(format);
+                dialog.main.ExportOne(format.Extension, dialog.window);
             }
         }
 
         internal void OnTileKeyDown(object sender, KeyEventArgs e) {
             if (e.Key == Key.Return || e.Key == Key.Space) {
-                dialog.bmu(format);
+                dialog.SelectFormat(format);
                 e.Handled = e.Key == Key.Space;
             }
         }
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
 
         internal void OnTileClick(object sender, MouseButtonEventArgs e)
         {
-            handlers.dialog.bmu(handlers.format);
+            handlers.dialog.SelectFormat(handlers.format);
             tile.Focus();
         }
     }
@@ -573,11 +573,11 @@ public partial class MainWindow : Window
 
         internal Button CheckPlanButton()
         {
-            fv state = new fv();
-            state.brm = this;
-            state.b = null;
-            state.b = owner.UiButton(owner.TranslateUi("Проверить тариф"), new Action(state.brn), false);
-            return state.b;
+            PlanCheck state = new PlanCheck();
+            state.owner = this;
+            state.button = null;
+            state.button = owner.UiButton(owner.TranslateUi("Проверить тариф"), new Action(state.Run), false);
+            return state.button;
         }
     }
 }

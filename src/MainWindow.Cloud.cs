@@ -151,7 +151,7 @@ public partial class MainWindow
                             Button rv = UiButton(TranslateUi(latest ? "Открыть" : "Открыть эту версию"), () => _ = OpenCloudFile(file, latest ? 0 : version.Rev), false);
                             DockPanel.SetDock(rv, Dock.Right);
                             line.Children.Add(rv);
-                            line.Children.Add(UiText((latest ? TranslateUi("Сейчас") + " · " : "") + version.Updated.ToString("d MMMM, HH:mm", UiCulture)
+                            line.Children.Add(UiText((latest ? TranslateUi("Сейчас") + " · " : "") + version.Updated.ToString("d MMMM, HH:mm", Culture)
                                                      + (version.DeviceName.Length > 0 ? " · " + version.DeviceName : "") + " · " + CloudSize(version.Size),
                                 12.5, !latest, false));
                             vers.Children.Add(line);

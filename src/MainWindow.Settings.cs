@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using System;
 using System.Linq;
-using ValvoLor.Authoring;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -30,100 +29,100 @@ namespace ValvoLor
             // --- Writing -------------------------------------------------
             internal void BuildWritingPage()
             {
-                var editSection = bww(edit, "Ввод сценария");
-                bwy(editSection, "Подсказки ИНТ./НАТ., мест, героев и ремарок",
+                var editSection = SettingsGroup(edit, "Ввод сценария");
+                SettingsCheck(editSection, "Подсказки ИНТ./НАТ., мест, героев и ремарок",
                     "Tab или Enter принимает подсказку, Ctrl+Пробел открывает список.",
-                    bvf._settings.HeadingSuggestions, v => { bvf._settings.HeadingSuggestions = v; bvf.CloseHeadingHints(); });
-                bwy(editSection, "Автоформат: тип блока, тире и «ёлочки»",
+                    owner._settings.HeadingSuggestions, v => { owner._settings.HeadingSuggestions = v; owner.CloseHeadingHints(); });
+                SettingsCheck(editSection, "Автоформат: тип блока, тире и «ёлочки»",
                     "«--» становится «—», прямые кавычки — «ёлочками», ремарка получает скобки.",
-                    bvf._settings.AutoFormat, v => bvf._settings.AutoFormat = v);
-                bwy(editSection, "Умный Enter",
+                    owner._settings.AutoFormat, v => owner._settings.AutoFormat = v);
+                SettingsCheck(editSection, "Умный Enter",
                     "Заголовок → действие → персонаж → диалог; новые герои добавляются сами.",
-                    bvf._settings.SmartEnter, v => bvf._settings.SmartEnter = v);
+                    owner._settings.SmartEnter, v => owner._settings.SmartEnter = v);
 
-                var fixSection = bww(edit, "Язык");
-                bwy(fixSection, "Исправлять опечатки при вводе",
+                var fixSection = SettingsGroup(edit, "Язык");
+                SettingsCheck(fixSection, "Исправлять опечатки при вводе",
                     "Перестановки букв, жи/ши, ча/ща и строчная буква в начале предложения.",
-                    bvf._settings.AutoCorrect, v =>
+                    owner._settings.AutoCorrect, v =>
                     {
-                        bvf._settings.AutoCorrect = v;
-                        if (bvf.AutoCorrectMenuItem != null) bvf.AutoCorrectMenuItem.IsChecked = v;
-                        if (bvf.FullscreenAutoCorrectMenuItem != null) bvf.FullscreenAutoCorrectMenuItem.IsChecked = v;
+                        owner._settings.AutoCorrect = v;
+                        if (owner.AutoCorrectMenuItem != null) owner.AutoCorrectMenuItem.IsChecked = v;
+                        if (owner.FullscreenAutoCorrectMenuItem != null) owner.FullscreenAutoCorrectMenuItem.IsChecked = v;
                     });
-                bwy(fixSection, "Проверка орфографии Windows",
+                SettingsCheck(fixSection, "Проверка орфографии Windows",
                     "Подчёркивает слова, которых нет в словаре Windows.",
-                    bvf._settings.SpellCheck, v =>
+                    owner._settings.SpellCheck, v =>
                     {
-                        bvf._settings.SpellCheck = v;
-                        SpellCheck.SetIsEnabled(bvf.ScriptEditor, v);
+                        owner._settings.SpellCheck = v;
+                        SpellCheck.SetIsEnabled(owner.ScriptEditor, v);
                     });
 
-                var layoutSection = bww(edit, "Страница");
-                bwy(layoutSection, "Вписывать страницу по ширине окна", null,
-                    bvf._settings.AutoFitEditor, v =>
+                var layoutSection = SettingsGroup(edit, "Страница");
+                SettingsCheck(layoutSection, "Вписывать страницу по ширине окна", null,
+                    owner._settings.AutoFitEditor, v =>
                     {
-                        bvf._settings.AutoFitEditor = v;
-                        if (v) bvf.QueueEditorFit();
+                        owner._settings.AutoFitEditor = v;
+                        if (v) owner.QueueEditorFit();
                     });
-                bxb(layoutSection, "Масштаб листа", "Когда вписывание выключено.", Math.Round(bvf._zoom * 100), 45, 150, "%",
-                    v => bvf.SetZoom(v / 100d), "0");
-                bwy(layoutSection, "Обновлять открытый предпросмотр", "После паузы в наборе.",
-                    bvf._settings.PreviewAutoRefresh, v => bvf._settings.PreviewAutoRefresh = v);
-                bxb(layoutSection, "Цель проекта", "Полоска в строке состояния.", bvf._settings.WordGoal, 50, 100_000, "слов",
-                    v => { bvf._settings.WordGoal = (int)v; bvf.UpdateStats(); }, "0");
+                SettingsNumber(layoutSection, "Масштаб листа", "Когда вписывание выключено.", Math.Round(owner._zoom * 100), 45, 150, "%",
+                    v => owner.SetZoom(v / 100d), "0");
+                SettingsCheck(layoutSection, "Обновлять открытый предпросмотр", "После паузы в наборе.",
+                    owner._settings.PreviewAutoRefresh, v => owner._settings.PreviewAutoRefresh = v);
+                SettingsNumber(layoutSection, "Цель проекта", "Полоска в строке состояния.", owner._settings.WordGoal, 50, 100_000, "слов",
+                    v => { owner._settings.WordGoal = (int)v; owner.UpdateStats(); }, "0");
             }
 
             // --- Focus ---------------------------------------------------
             internal void BuildFocusPage()
             {
-                var focusSection = bww(focus, "Режим фокуса");
-                bwy(focusSection, "Режим фокуса",
+                var focusSection = SettingsGroup(focus, "Режим фокуса");
+                SettingsCheck(focusSection, "Режим фокуса",
                     "Строка набора в центре, остальной текст приглушён. Ctrl+Shift+T.",
-                    bvf._settings.Typewriter, v => bvf.ApplyTypewriterMode(v, false));
-                bwy(focusSection, "Звук печатной машинки", "Только в режиме фокуса.",
-                    bvf._settings.TypewriterSound, v =>
+                    owner._settings.Typewriter, v => owner.ApplyTypewriterMode(v, false));
+                SettingsCheck(focusSection, "Звук печатной машинки", "Только в режиме фокуса.",
+                    owner._settings.TypewriterSound, v =>
                     {
-                        bvf._settings.TypewriterSound = v;
-                        bvf.UpdateTypewriterSoundButtonState();
+                        owner._settings.TypewriterSound = v;
+                        owner.UpdateTypewriterSoundButtonState();
                     });
 
                 var goals = new[] { 0, 150, 300, 500, 750, 1000 };
-                bwz(focusSection, "Цель сессии",
+                SettingsCombo(focusSection, "Цель сессии",
                     "ValvoLor отметит, когда цель выполнена.",
                     goals.Select(g => g == 0 ? "Без цели" : $"{g} слов").ToArray(),
-                    Math.Max(0, Array.IndexOf(goals, bvf._settings.FocusGoalWords)),
-                    i => bvf._settings.FocusGoalWords = goals[i], 200);
+                    Math.Max(0, Array.IndexOf(goals, owner._settings.FocusGoalWords)),
+                    i => owner._settings.FocusGoalWords = goals[i], 200);
 
-                var body = bww(focus, TipRest);
-                bwy(body, "Предлагать передышку после 50 минут работы",
+                var body = SettingsGroup(focus, TipRest);
+                SettingsCheck(body, "Предлагать передышку после 50 минут работы",
                     "Тихое предложение внизу листа: минута дыхания или «позже».",
-                    bvf._settings.BreakReminders, v => bvf._settings.BreakReminders = v);
-                bwz(body, "Ритм дыхания", null, BreathPatterns.Select(p => p.Label).ToArray(),
-                    Math.Clamp(bvf._settings.MeditationPattern, 0, BreathPatterns.Length - 1),
-                    i => bvf._settings.MeditationPattern = i, 240);
+                    owner._settings.BreakReminders, v => owner._settings.BreakReminders = v);
+                SettingsCombo(body, "Ритм дыхания", null, BreathPatterns.Select(p => p.Label).ToArray(),
+                    Math.Clamp(owner._settings.MeditationPattern, 0, BreathPatterns.Length - 1),
+                    i => owner._settings.MeditationPattern = i, 240);
                 var meditationChoices = new[] { 1, 3, 5 };
-                bwz(body, "Длительность медитации", null,
+                SettingsCombo(body, "Длительность медитации", null,
                     meditationChoices.Select(m => $"{m} мин").ToArray(),
-                    Math.Max(0, Array.IndexOf(meditationChoices, bvf._settings.MeditationMinutes)),
-                    i => bvf._settings.MeditationMinutes = meditationChoices[i], 200);
-                bxc(body, "Режим медитации", "Ctrl+Shift+M в любой момент.", "Начать", () =>
-                { window.Close(); bvf.ShowMeditation(null); }, false);
+                    Math.Max(0, Array.IndexOf(meditationChoices, owner._settings.MeditationMinutes)),
+                    i => owner._settings.MeditationMinutes = meditationChoices[i], 200);
+                SettingsButton(body, "Режим медитации", "Ctrl+Shift+M в любой момент.", "Начать", () =>
+                { window.Close(); owner.ShowMeditation(null); }, false);
             }
 
             // --- Timing --------------------------------------------------
             internal void BuildTimingPage()
             {
-                var timingSection = bww(timing, "Расчёт времени");
-                bwy(timingSection, "Считать время сцен по тексту",
+                var timingSection = SettingsGroup(timing, "Расчёт времени");
+                SettingsCheck(timingSection, "Считать время сцен по тексту",
                     "Ручное время сцены всегда главнее.",
-                    bvf._project.Timing.Automatic, v => UpdateTiming(t => { var copy = Clone(t); copy.Automatic = v; return copy; }));
-                bxb(timingSection, "Темп диалога", null, bvf._project.Timing.DialogueWordsPerMinute, FocusIdleSeconds, BreakResetIdleSeconds, "слов/мин",
+                    owner._project.Timing.Automatic, v => UpdateTiming(t => { var copy = Clone(t); copy.Automatic = v; return copy; }));
+                SettingsNumber(timingSection, "Темп диалога", null, owner._project.Timing.DialogueWordsPerMinute, FocusIdleSeconds, BreakResetIdleSeconds, "слов/мин",
                     v => UpdateTiming(t => { var copy = Clone(t); copy.DialogueWordsPerMinute = (int)v; return copy; }), "0");
-                bxb(timingSection, "Темп действия", null, bvf._project.Timing.ActionWordsPerMinute, FocusIdleSeconds, 360, "слов/мин",
+                SettingsNumber(timingSection, "Темп действия", null, owner._project.Timing.ActionWordsPerMinute, FocusIdleSeconds, 360, "слов/мин",
                     v => UpdateTiming(t => { var copy = Clone(t); copy.ActionWordsPerMinute = (int)v; return copy; }), "0");
-                bxb(timingSection, "Пауза на смену реплики", null, bvf._project.Timing.PausePerCueSeconds, 0, 5, "с",
+                SettingsNumber(timingSection, "Пауза на смену реплики", null, owner._project.Timing.PausePerCueSeconds, 0, 5, "с",
                     v => UpdateTiming(t => { var copy = Clone(t); copy.PausePerCueSeconds = v; return copy; }), "0.0");
-                var stubTiming = bvf.UiText("Сцену можно растянуть или сжать прямо на таймлайне либо задать время в инспекторе. «По тексту» возвращает расчёт.", 12, true, false);
+                var stubTiming = owner.UiText("Сцену можно растянуть или сжать прямо на таймлайне либо задать время в инспекторе. «По тексту» возвращает расчёт.", 12, true, false);
                 stubTiming.TextWrapping = TextWrapping.Wrap;
                 stubTiming.Margin = new Thickness(2, 12, 0, 0);
                 timing.Children.Add(stubTiming);
@@ -131,75 +130,75 @@ namespace ValvoLor
 
             internal void UpdateTiming(Func<TimingPreferences, TimingPreferences> change)
             {
-                bvf.CaptureCurrent();
-                bvf.RecordHistory();
-                bvf._project.Timing = change(bvf._project.Timing);
-                bvf.MarkDirty(true);
-                bvf.RefreshLiveTiming();
-                bvf._timelineRenderRevision = -1L;
-                bvf.RenderTimeline();
+                owner.CaptureCurrent();
+                owner.RecordHistory();
+                owner._project.Timing = change(owner._project.Timing);
+                owner.MarkDirty(true);
+                owner.RefreshLiveTiming();
+                owner._timelineRenderRevision = -1L;
+                owner.RenderTimeline();
             }
 
             // --- Files ---------------------------------------------------
             internal void BuildFilesPage()
             {
-                var projectsSection = bww(files, "Новые проекты");
-                var authorBox = new TextBox { Width = 240, Height = 36, Text = bvf._settings.DefaultAuthor, MaxLength = 160 };
-                authorBox.LostKeyboardFocus += (_, _) => bvf._settings.DefaultAuthor = authorBox.Text.Trim();
-                bwx(projectsSection, "Автор по умолчанию", "Подставляется в титульную страницу.", authorBox, false);
-                bwz(projectsSection, "Формат бумаги", null, new[] { "A4", "Letter" },
-                    bvf._settings.DefaultPaperSize == "Letter" ? 1 : 0,
-                    i => bvf._settings.DefaultPaperSize = i == 1 ? "Letter" : "A4", 120);
+                var projectsSection = SettingsGroup(files, "Новые проекты");
+                var authorBox = new TextBox { Width = 240, Height = 36, Text = owner._settings.DefaultAuthor, MaxLength = 160 };
+                authorBox.LostKeyboardFocus += (_, _) => owner._settings.DefaultAuthor = authorBox.Text.Trim();
+                SettingsRow(projectsSection, "Автор по умолчанию", "Подставляется в титульную страницу.", authorBox, false);
+                SettingsCombo(projectsSection, "Формат бумаги", null, new[] { "A4", "Letter" },
+                    owner._settings.DefaultPaperSize == "Letter" ? 1 : 0,
+                    i => owner._settings.DefaultPaperSize = i == 1 ? "Letter" : "A4", 120);
 
-                var saveSection = bww(files, "Сохранение");
-                bwy(saveSection, "Автосохранение",
+                var saveSection = SettingsGroup(files, "Сохранение");
+                SettingsCheck(saveSection, "Автосохранение",
                     "После первого сохранения (Ctrl+S): по таймеру, при переходе в другую программу, перед сном и выключением компьютера.",
-                    bvf._settings.AutoSave, v => bvf._settings.AutoSave = v);
-                bxb(saveSection, "Интервал автосохранения", null, bvf._settings.AutoSaveSeconds, 30, 900, "с",
-                    v => { bvf._settings.AutoSaveSeconds = (int)v; bvf._autosaveTimer.Interval = TimeSpan.FromSeconds(v); }, "0");
-                bxb(saveSection, "Снимок восстановления", "На случай сбоя — не чаще этого интервала.", bvf._settings.RecoverySeconds, 10, BreakResetIdleSeconds, "с",
-                    v => { bvf._settings.RecoverySeconds = (int)v; bvf._recoveryTimer.Interval = TimeSpan.FromSeconds(v); }, "0");
+                    owner._settings.AutoSave, v => owner._settings.AutoSave = v);
+                SettingsNumber(saveSection, "Интервал автосохранения", null, owner._settings.AutoSaveSeconds, 30, 900, "с",
+                    v => { owner._settings.AutoSaveSeconds = (int)v; owner._autosaveTimer.Interval = TimeSpan.FromSeconds(v); }, "0");
+                SettingsNumber(saveSection, "Снимок восстановления", "На случай сбоя — не чаще этого интервала.", owner._settings.RecoverySeconds, 10, BreakResetIdleSeconds, "с",
+                    v => { owner._settings.RecoverySeconds = (int)v; owner._recoveryTimer.Interval = TimeSpan.FromSeconds(v); }, "0");
             }
 
             // --- Account -------------------------------------------------
             internal void BuildAccountPage()
             {
-                var accountSection = bww(accountPage, "Мой аккаунт");
+                var accountSection = SettingsGroup(accountPage, "Мой аккаунт");
                 var accountBody = new ContentControl { Focusable = false };
                 var cloudBody = new ContentControl { Focusable = false };
-                RefreshAccountCard(accountBody, cloudBody);
+                new AccountSection { accountBody = accountBody, cloudBody = cloudBody, scope = this }.Rebuild();
                 var card = new Border { Child = accountBody, Padding = new Thickness(18, 16, 18, 16) };
                 accountSection.Children.Add(card);
                 rows.Add(new SettingRow(pages.Count - 1, "Аккаунт", "Вход Google Apple выйти", card));
-                var cloudSection = bww(accountPage, "");
+                var cloudSection = SettingsGroup(accountPage, "");
                 var cloudCardBorder = new Border { Child = cloudBody, Padding = new Thickness(18, 16, 18, 16) };
                 cloudSection.Children.Add(cloudCardBorder);
                 rows.Add(new SettingRow(pages.Count - 1, "Облако", "облако копии проекты другой компьютер версии место", cloudCardBorder));
-                bxc(accountSection, "Мой аккаунт",
+                SettingsButton(accountSection, "Мой аккаунт",
                     "Фото или анимированная аватарка, имя, подписка, компьютеры, удаление аккаунта.",
-                    "Открыть…", () => bvf.ShowAccountWindow(), false);
-                var planSection = bww(accountPage, "");
-                bxc(planSection, Usage.IsPro ? "ValvoLor Pro" : "Бесплатная версия",
-                    $"{bvf.ProjectsLine()} · {bvf.ExportsLine()}",
-                    "Тариф и лимиты…", () => bvf.ShowPlanWindow(), false);
+                    "Открыть…", () => owner.ShowAccountWindow(), false);
+                var planSection = SettingsGroup(accountPage, "");
+                SettingsButton(planSection, Usage.IsPro ? "ValvoLor Pro" : "Бесплатная версия",
+                    $"{owner.ProjectsLine()} · {owner.ExportsLine()}",
+                    "Тариф и лимиты…", () => owner.ShowPlanWindow(), false);
             }
 
             // --- Safety --------------------------------------------------
             internal void BuildSafetyPage()
             {
-                var guardSection = bww(guard, "Защита от случайного изменения");
-                bxc(guardSection, "Защита сценария", "Пароль и шифрование, «только чтение», водяной знак при экспорте.",
-                    "Открыть…", () => bvf.ShowProtectionWindow(), false);
+                var guardSection = SettingsGroup(guard, "Защита от случайного изменения");
+                SettingsButton(guardSection, "Защита сценария", "Пароль и шифрование, «только чтение», водяной знак при экспорте.",
+                    "Открыть…", () => owner.ShowProtectionWindow(), false);
                 var lockChoices = new[] { 0, 5, 10, 15, 30 };
-                bwz(guardSection, "Автоблокировка экрана",
+                SettingsCombo(guardSection, "Автоблокировка экрана",
                     "Для сценариев с паролем: после паузы и при блокировке Windows (Win+L).",
                     lockChoices.Select(m => m == 0 ? "Выкл." : $"{m} мин").ToArray(),
-                    Math.Max(0, Array.IndexOf(lockChoices, bvf._settings.AutoLockMinutes)),
-                    i => bvf._settings.AutoLockMinutes = lockChoices[i], 200);
-                var integrity = bvf.UiText(
+                    Math.Max(0, Array.IndexOf(lockChoices, owner._settings.AutoLockMinutes)),
+                    i => owner._settings.AutoLockMinutes = lockChoices[i], 200);
+                var integrity = owner.UiText(
                     Integrity.State switch
                     {
-                        IntegrityState.Intact => "Подпись программы в порядке.",
+                        IntegrityState.Ok => "Подпись программы в порядке.",
                         IntegrityState.Modified => "Файлы программы изменены после установки — переустановите с downloads.example, если не меняли их сами.",
                         _ => "Файлы программы не изменены после установки.",
                     },
@@ -207,20 +206,20 @@ namespace ValvoLor
                 if (Integrity.State == IntegrityState.Modified)
                     integrity.SetResourceReference(TextBlock.ForegroundProperty, "Warning");
                 integrity.TextWrapping = TextWrapping.Wrap;
-                bwx(guardSection, "Проверка файлов", null, integrity, true);
+                SettingsRow(guardSection, "Проверка файлов", null, integrity, true);
 
-                var updatesSection = bww(guard, "Обновления");
-                bwy(updatesSection, "Проверять обновления при запуске",
+                var updatesSection = SettingsGroup(guard, "Обновления");
+                SettingsCheck(updatesSection, "Проверять обновления при запуске",
                     "Не чаще раза в день, без всплывающих окон — только значок вверху окна.",
-                    bvf._settings.AutoCheckUpdates, v => bvf._settings.AutoCheckUpdates = v);
-                var lastCheck = bvf._settings.LastUpdateCheck is { } checkedAt
-                    ? bvf.TranslateUi("Последняя проверка", false) + ": " + checkedAt.ToString("d MMMM, HH:mm", System.Globalization.CultureInfo.GetCultureInfo("ru-RU"))
+                    owner._settings.AutoCheckUpdates, v => owner._settings.AutoCheckUpdates = v);
+                var lastCheck = owner._settings.LastUpdateCheck is { } checkedAt
+                    ? owner.TranslateUi("Последняя проверка", false) + ": " + checkedAt.ToString("d MMMM, HH:mm", System.Globalization.CultureInfo.GetCultureInfo("ru-RU"))
                     : null;
-                bxc(updatesSection, "Версия " + UpdateService.CurrentVersion.ToString(3), lastCheck,
+                SettingsButton(updatesSection, "Версия " + UpdateService.CurrentVersion.ToString(3), lastCheck,
                     "Проверить сейчас", () =>
                     {
                         window.Close();
-                        bvf.ShowUpdateWindow(bvf._availableUpdate);
+                        owner.ShowUpdateWindow(owner._availableUpdate);
                     }, false);
             }
 
@@ -266,7 +265,7 @@ namespace ValvoLor
                 ];
                 foreach (var (group, items) in shortcuts)
                 {
-                    var groupPanel = bww(keys, group);
+                    var groupPanel = SettingsGroup(keys, group);
                     foreach (var (shortcutKeys, action) in items)
                     {
                         var badge = new Border
@@ -281,7 +280,7 @@ namespace ValvoLor
                         };
                         keysText.SetResourceReference(TextBlock.ForegroundProperty, "PrimaryText");
                         badge.Child = keysText;
-                        bwx(groupPanel, action, null, badge, false);
+                        SettingsRow(groupPanel, action, null, badge, false);
                     }
                 }
             }
@@ -290,20 +289,20 @@ namespace ValvoLor
             internal void OnSearchTextChanged(object sender, TextChangedEventArgs e)
             {
                 string q = search.Text.Trim();
-                if (q.Length == 0) { bwu(Math.Max(0, current)); return; }
-                bwr();
+                if (q.Length == 0) { ShowPage(Math.Max(0, current)); return; }
+                BuildAll();
                 foreach (ScrollViewer pageView in pages) pageView.Visibility = Visibility.Collapsed;
                 resultsScroll.Visibility = Visibility.Visible;
                 results.Children.Clear();
-                var heading = bvf.UiText(bvf.TranslateUi("Поиск", false) + ": «" + q + "»", 20, false, true);
+                var heading = owner.UiText(owner.TranslateUi("Поиск", false) + ": «" + q + "»", 20, false, true);
                 heading.Margin = new Thickness(0, 0, 0, 12); results.Children.Add(heading);
-                var hits = rows.Where(r => Matches(r, q)).Take(40).ToList();
-                if (hits.Count == 0) results.Children.Add(bvf.UiText("Ничего не нашлось. Попробуйте другое слово — например «тема», «звук» или «пароль».", 13, true, false));
+                var hits = rows.Where(new SearchQuery { q = q, scope = this }.RowMatches).Take(40).ToList();
+                if (hits.Count == 0) results.Children.Add(owner.UiText("Ничего не нашлось. Попробуйте другое слово — например «тема», «звук» или «пароль».", 13, true, false));
                 foreach (var row in hits)
                 {
                     var label = new StackPanel();
-                    label.Children.Add(bvf.UiText(bvf.TranslateUi(row.Title, false), 13.5, false, true));
-                    label.Children.Add(bvf.UiText(bvf.TranslateUi(pageTitles[row.Page], false), 12, true, false));
+                    label.Children.Add(owner.UiText(owner.TranslateUi(row.Title, false), 13.5, false, true));
+                    label.Children.Add(owner.UiText(owner.TranslateUi(pageTitles[row.Page], false), 12, true, false));
                     var button = new Button
                     {
                         Content = label,
@@ -312,7 +311,7 @@ namespace ValvoLor
                     };
                     button.SetResourceReference(Control.BackgroundProperty, "Surface");
                     button.SetResourceReference(Control.BorderBrushProperty, "Line");
-                    button.Click += (_, _) => bwu(row.Page);
+                    button.Click += (_, _) => ShowPage(row.Page);
                     results.Children.Add(button);
                 }
             }
@@ -324,18 +323,18 @@ namespace ValvoLor
 
             internal void OnLoaded(object sender, RoutedEventArgs e)
             {
-                bwp();
-                bvf.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(ShowCurrentPage));
+                RestoreFixedPaint();
+                owner.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(ShowCurrentPage));
             }
 
             internal void ShowCurrentPage()
             {
-                bws(Math.Max(0, current), false);
+                MovePill(Math.Max(0, current), false);
             }
 
             internal void OnSizeChanged(object sender, SizeChangedEventArgs e)
             {
-                bws(Math.Max(0, current), false);
+                MovePill(Math.Max(0, current), false);
             }
         }
     }

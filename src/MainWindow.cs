@@ -29,6 +29,7 @@ public partial class MainWindow : Window
         root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var left = new StackPanel { Margin = new Thickness(34, 30, 30, 20) };
+        var form = new NewProjectForm { owner = this, left = left, window = window };
         var leftBorder = new Border
         {
             BorderThickness = new Thickness(0, 0, 1, 0),
@@ -51,24 +52,24 @@ public partial class MainWindow : Window
         intro.Margin = new Thickness(0, 6, 0, 18);
         left.Children.Add(intro);
 
-        var titleBox = Field("Название", "", "Например: Последний автобус");
-        var authorBox = Field("Автор", _settings.DefaultAuthor, "Имя и фамилия");
+        var titleBox = form.title = form.AddField("Название", "", "Например: Последний автобус");
+        var authorBox = form.author = form.AddField("Автор", _settings.DefaultAuthor, "Имя и фамилия");
         var paperLabel = UiText(TranslateUi("Формат листа"), 12, true, true);
         paperLabel.Margin = new Thickness(2, 16, 0, 6);
         left.Children.Add(paperLabel);
-        var paper = _settings.DefaultPaperSize == "Letter" ? "Letter" : "A4";
+        form.paper = _settings.DefaultPaperSize == "Letter" ? "Letter" : "A4";
         var paperPanel = new StackPanel { Orientation = Orientation.Horizontal };
-        var chips = new List<(Button Button, string Value)>();
+        var chips = form.chipButtons = new List<(Button, string)>();
         foreach (var (value, label) in new[] { ("A4", "A4 · Европа, СНГ"), ("Letter", "US Letter") })
         {
             var chip = new Button { Content = TranslateUi(label), Height = 36, Padding = new Thickness(14, 0, 14, 0), Margin = new Thickness(0, 0, 8, 0), BorderThickness = new Thickness(1) };
-            chip.Click += (_, _) => { paper = value; UpdatePaperChips(chips, paper); };
+            chip.Click += (_, _) => { form.paper = value; form.RefreshPaperChips(); };
             chips.Add((chip, value));
             paperPanel.Children.Add(chip);
         }
-        UpdatePaperChips(chips, paper);
+        form.RefreshPaperChips();
         left.Children.Add(paperPanel);
-        var coverCheck = new CheckBox { IsChecked = true, Margin = new Thickness(2, 20, 0, 0) };
+        var coverCheck = form.cover = new CheckBox { IsChecked = true, Margin = new Thickness(2, 20, 0, 0) };
         var coverLabel = new StackPanel();
         coverLabel.Children.Add(UiText(TranslateUi("Титульная страница"), 13.5, false, true));
         var coverHint = UiText(TranslateUi("Название, автор и дата первой редакции — первым листом в PDF."), 12, true);
@@ -76,7 +77,7 @@ public partial class MainWindow : Window
         coverLabel.Children.Add(coverHint);
         coverCheck.Content = coverLabel;
         left.Children.Add(coverCheck);
-        var error = UiText("", 12.5);
+        var error = form.error = UiText("", 12.5);
         error.SetResourceReference(TextBlock.ForegroundProperty, "Danger");
         error.TextWrapping = TextWrapping.Wrap;
         error.Margin = new Thickness(2, 14, 0, 0);
@@ -91,8 +92,7 @@ public partial class MainWindow : Window
         structureHint.TextWrapping = TextWrapping.Wrap;
         structureHint.Margin = new Thickness(0, 4, 0, 16);
         right.Children.Add(structureHint);
-        int chosen = 0;
-        var cards = new List<(Border Card, Border Check)>();
+        var cards = form.cards = new List<(Border, Border)>();
         var gallery = new UniformGrid { Columns = 2 };
         right.Children.Add(gallery);
         var accents = new[] { "Accent", "ChartTeal", "ChartAmber", "ChartPink" };
@@ -133,15 +133,15 @@ public partial class MainWindow : Window
             content.Children.Add(desc);
             var card = new Border { Child = content, CornerRadius = new CornerRadius(14), Padding = new Thickness(18), Margin = new Thickness(0, 0, 12, 12), Cursor = System.Windows.Input.Cursors.Hand, Focusable = true };
             card.SetResourceReference(Border.BackgroundProperty, "Surface");
-            card.MouseLeftButtonUp += (_, _) => { chosen = index; updateCards(); titleBox.Focus(); titleBox.SelectAll(); };
-            card.KeyDown += (_, args) => { if (args.Key is not (System.Windows.Input.Key.Enter or System.Windows.Input.Key.Space)) return; chosen = index; updateCards(); titleBox.Focus(); titleBox.SelectAll(); args.Handled = true; };
+            card.MouseLeftButtonUp += (_, _) => { form.chosen = index; form.RefreshCards(); titleBox.Focus(); titleBox.SelectAll(); };
+            card.KeyDown += (_, args) => { if (args.Key is not (System.Windows.Input.Key.Enter or System.Windows.Input.Key.Space)) return; form.chosen = index; form.RefreshCards(); titleBox.Focus(); titleBox.SelectAll(); args.Handled = true; };
             KeyboardNavigation.SetIsTabStop(card, true);
             card.MouseEnter += (_, _) => { if (card.IsFocused) return; card.SetResourceReference(Border.BackgroundProperty, "SurfaceAlt"); };
             card.MouseLeave += (_, _) => { if (card.IsFocused) return; card.SetResourceReference(Border.BackgroundProperty, "Surface"); };
             cards.Add((card, check)); gallery.Children.Add(card);
         }
 
-        updateCards();
+        form.RefreshCards();
         var foot = new Grid { Margin = new Thickness(34, 14, 34, 20) };
         foot.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         foot.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -162,43 +162,9 @@ public partial class MainWindow : Window
         Grid.SetColumnSpan(footBorder, 2);
         root.Children.Add(footBorder);
 
-        ProjectData? result = null;
-        createButton.Click += (_, _) =>
-        {
-            var title = titleBox.Text.Trim();
-            if (title.Length == 0)
-            {
-                error.Text = TranslateUi("Введите название сценария.");
-                titleBox.Focus();
-                return;
-            }
-
-            var template = ScriptTemplates[chosen];
-            var project = new ProjectData
-            {
-                Title = title,
-                Author = authorBox.Text.Trim(),
-                Subtitle = "",
-                PaperSize = paper,
-                ShowCover = coverCheck.IsChecked == true,
-                ManualPaperSize = true,
-                RequirementTarget = 0,
-                RequirementDays = 10
-            };
-            for (var i = 0; i < Math.Max(1, template.Scenes); i++)
-            {
-                var scene = new SceneEntry { Heading = "НОВАЯ СЦЕНА - ДЕНЬ", Notes = "" };
-                if (template.Scenes > 1) scene.Act = StoryStructure.TemplateAct(i, template.Scenes);
-                project.Scenes.Add(scene);
-            }
-
-            project.Normalize();
-            result = project;
-            window.DialogResult = true;
-            window.Close();
-        };
+        createButton.Click += form.OnCreate;
         window.Content = root;
         window.Loaded += (_, _) => { titleBox.Focus(); titleBox.SelectAll(); };
-        return window.ShowDialog() == true ? result : null;
+        return window.ShowDialog() == true ? form.result : null;
     }
 }

@@ -59,8 +59,8 @@ public partial class MainWindow : Window
             if (text.Length > 350000)
             {
                 Info(TranslateUi("Сценарий длиннее, чем ИИ может прочитать за раз:") + " "
-                    + text.Length.ToString("N0", UiCulture) + " " + TranslateUi("знаков из") + " "
-                    + 350000.ToString("N0", UiCulture) + ".");
+                    + text.Length.ToString("N0", Culture) + " " + TranslateUi("знаков из") + " "
+                    + 350000.ToString("N0", Culture) + ".");
                 return;
             }
         }

@@ -101,6 +101,133 @@ public partial class MainWindow : Window
         return true;
     }
 
+    // Themed replacement for MessageBox: the same buttons/results, optional own labels for Yes/OK (primary) and No (secondary).
+    private MessageBoxResult ShowModernDialog(string title, string message, MessageBoxButton buttons = MessageBoxButton.OK,
+        MessageBoxImage icon = MessageBoxImage.Information, string? primary = null, string? secondary = null)
+    {
+        var scope = new DialogScope
+        {
+            main = this,
+            result = buttons switch { MessageBoxButton.OK => MessageBoxResult.OK, MessageBoxButton.YesNo => MessageBoxResult.No, _ => MessageBoxResult.Cancel },
+            window = NewToolWindow(title, 500, 240),
+            buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 22, 0, 0) }
+        };
+        scope.window.SizeToContent = SizeToContent.Height;
+        scope.window.ResizeMode = ResizeMode.NoResize;
+        var glyph = new TextBlock
+        {
+            Text = icon switch { MessageBoxImage.Warning => "\uE7BA", MessageBoxImage.Error => "\uEA39", MessageBoxImage.Question => "\uE9CE", _ => "\uE946" },
+            FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 24, Margin = new Thickness(0, 2, 16, 0)
+        };
+        glyph.SetResourceReference(TextBlock.ForegroundProperty, icon is MessageBoxImage.Warning or MessageBoxImage.Error ? "Danger" : "Accent");
+        var body = new StackPanel();
+        var heading = UiText(TranslateUi(title), 17, bold: true); heading.Margin = new Thickness(0, 0, 0, 8);
+        body.Children.Add(heading);
+        var text = UiText(TranslateUi(message, true), 13.5); text.LineHeight = 20;
+        body.Children.Add(text);
+        var top = new DockPanel();
+        DockPanel.SetDock(glyph, Dock.Left);
+        top.Children.Add(glyph); top.Children.Add(body);
+        switch (buttons)
+        {
+            case MessageBoxButton.OK:
+                scope.AddButton(primary ?? "ОК", MessageBoxResult.OK, true, true); break;
+            case MessageBoxButton.OKCancel:
+                scope.AddButton(secondary ?? "Отмена", MessageBoxResult.Cancel, isCancel: true);
+                scope.AddButton(primary ?? "ОК", MessageBoxResult.OK, true); break;
+            case MessageBoxButton.YesNo:
+                scope.AddButton(secondary ?? "Нет", MessageBoxResult.No, isCancel: true);
+                scope.AddButton(primary ?? "Да", MessageBoxResult.Yes, true); break;
+            default:
+                scope.AddButton("Отмена", MessageBoxResult.Cancel, isCancel: true);
+                scope.AddButton(secondary ?? "Нет", MessageBoxResult.No);
+                scope.AddButton(primary ?? "Да", MessageBoxResult.Yes, true); break;
+        }
+        var content = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
+        content.Children.Add(top); content.Children.Add(scope.buttons);
+        scope.window.Content = content;
+        scope.window.ShowDialog();
+        return scope.result;
+    }
+
+    private void Info(string message) => ShowModernDialog("ValvoLor", message, MessageBoxButton.OK, MessageBoxImage.Information);
+
+    // Owner when the main window is up, centred on screen before that (startup hub, welcome); the studio frame in both cases.
+    private void ApplyDialogOwner(Window window)
+    {
+        if (IsLoaded) { window.Owner = this; window.WindowStartupLocation = WindowStartupLocation.CenterOwner; }
+        else window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        ApplyStudioWindowChrome(window);
+    }
+
+    private Window NewToolWindow(string title, double width, double height)
+    {
+        var window = new Window { Title = TranslateUi(title), Width = width, Height = height, ShowInTaskbar = false };
+        ApplyDialogOwner(window);
+        window.Loaded += (_, _) => { ApplyToolWindowTheme(window); LocalizeUi(window); };
+        return window;
+    }
+
+    // One text box per label; null when cancelled. Values are checked by ValidateDialogFields before the dialog closes.
+    private string[]? EditFields(string title, string[] labels, string[] values)
+    {
+        var window = NewToolWindow(title, 480, 200);
+        window.SizeToContent = SizeToContent.Height;
+        window.ResizeMode = ResizeMode.NoResize;
+        var panel = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
+        var boxes = new TextBox[labels.Length];
+        for (int i = 0; i < labels.Length; i++)
+        {
+            var label = UiText(labels[i], 12.5, true); label.Margin = new Thickness(0, i == 0 ? 0 : 12, 0, 5);
+            panel.Children.Add(label);
+            boxes[i] = new TextBox { Text = values[i], Padding = new Thickness(8, 6, 8, 6), TextWrapping = TextWrapping.Wrap, MaxHeight = 160 };
+            panel.Children.Add(boxes[i]);
+        }
+        string[]? result = null;
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 22, 0, 0) };
+        var cancel = new Button { Content = "Отмена", MinWidth = 104, Height = 40, IsCancel = true };
+        var ok = new Button { Content = "Готово", MinWidth = 104, Height = 40, Margin = new Thickness(8, 0, 0, 0), IsDefault = true, Style = (Style)FindResource("PrimaryButton") };
+        ok.Click += (_, _) =>
+        {
+            var input = boxes.Select(b => b.Text).ToArray();
+            if (!ValidateDialogFields(labels, input, window)) return;
+            result = input; window.DialogResult = true;
+        };
+        buttons.Children.Add(cancel); buttons.Children.Add(ok);
+        panel.Children.Add(buttons);
+        window.Content = panel;
+        window.Loaded += (_, _) => { if (boxes.Length > 0) { boxes[0].Focus(); boxes[0].SelectAll(); } };
+        window.ShowDialog();
+        return result;
+    }
+
+    // Before replacing or closing the project: true when it is safe to go on.
+    private bool ConfirmLeave()
+    {
+        if (!_dirty) return true;
+        return ShowModernDialog("Несохранённые изменения", "Сохранить изменения в «" + _project.Title + "»?",
+                MessageBoxButton.YesNoCancel, MessageBoxImage.Question, "Сохранить", "Не сохранять") switch
+        {
+            MessageBoxResult.Yes => SaveProject(),
+            MessageBoxResult.No => true,
+            _ => false
+        };
+    }
+
+    internal static void OpenUrl(string url)
+    {
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        catch (Exception ex) { Diagnostics.Log(ex); }
+    }
+
+    // A prepared e-mail to support: version, system and where the error log lies (the log itself is attached by the user).
+    private void ReportBug()
+    {
+        var body = "Версия: ValvoLor " + UpdateService.CurrentVersion.ToString(3) + "\nСистема: " + Environment.OSVersion +
+                   "\nЖурнал ошибок: " + Diagnostics.LogPath + "\n\nЧто произошло:\n";
+        OpenUrl("mailto:" + Plans.SupportEmail + "?subject=" + Uri.EscapeDataString("ValvoLor: ошибка") + "&body=" + Uri.EscapeDataString(body));
+    }
+
     // Crash recovery: if the app exits without leaving the editor — crash,
     // forced close, power loss, sleep — the current project is kept on disk and
     // restored on the next start.

@@ -174,7 +174,7 @@ public static class AccountApi
     static DateTime? Local(DateTime? t) => t is { Kind: DateTimeKind.Utc } utc ? utc.ToLocalTime() : t;
 
     /// Смена отображаемого имени; сервер <b>возвращает итог</b>. Ошибка — исключение с текстом для UI.
-    public static async Task<string> RenameAsync(string name, CancellationToken token)
+    public static async Task<string> RenameAsync(string name, CancellationToken token = default)
     {
         var data = await CallAsync(new Dictionary<string, object?> { ["action"] = "rename", ["name"] = name.Trim() }, token).ConfigureAwait(false);
         return Read(() => data.TryGetProperty("name", out var n) ? (n.GetString() ?? "") : "");
@@ -217,11 +217,11 @@ public static class AccountApi
     }
 
     /// Убрать аватарку.
-    public static async Task AvatarDeleteAsync(CancellationToken token)
+    public static async Task AvatarDeleteAsync(CancellationToken token = default)
         => await CallAsync(new Dictionary<string, object?> { ["action"] = "avatar_delete" }, token).ConfigureAwait(false);
 
     /// Завершить другую сессию из профиля.
-    public static async Task EndSessionAsync(int id, CancellationToken token)
+    public static async Task EndSessionAsync(int id, CancellationToken token = default)
         => await CallAsync(new Dictionary<string, object?> { ["action"] = "session_end", ["id"] = id }, token).ConfigureAwait(false);
 
     /// Завершить все сессии, кроме текущей. <returns>сколько закрыто</returns>
@@ -242,7 +242,7 @@ public static class AccountApi
         }, token).ConfigureAwait(false);
 
     /// Отозвать свою заявку.
-    public static async Task CancelProRequestAsync(CancellationToken token)
+    public static async Task CancelProRequestAsync(CancellationToken token = default)
         => await CallAsync(new Dictionary<string, object?> { ["action"] = "pro_request_cancel" }, token).ConfigureAwait(false);
 
     /// Удалить аккаунт и все его данные (с подтверждением «delete»).

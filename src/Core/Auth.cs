@@ -12,16 +12,21 @@ public partial class MainWindow : Window
 {
     private sealed partial class MeditationSession
     {
+        public MainWindow owner;
+        public System.Diagnostics.Stopwatch clock;
+        public int pattern;
+        public int minutes;
+
         internal void OnClosed(object sender, EventArgs e)
         {
-            CompositionTarget.Rendering -= clg;
+            CompositionTarget.Rendering -= OnFrame;
             clock.Stop();
-            cky._activeWritingSeconds = 0d;
-            cky._breakSnoozedUntil = 0L;
-            cky._settings.Save();
-            cky.Activate();
-            if (cky._view == "Editor")
-                cky.ScriptEditor.Focus();
+            owner._activeWritingSeconds = 0d;
+            owner._breakSnoozedUntil = 0L;
+            owner._settings.Save();
+            owner.Activate();
+            if (owner._view == "Editor")
+                owner.ScriptEditor.Focus();
         }
     }
 
@@ -33,8 +38,8 @@ public partial class MainWindow : Window
         internal void OnClick(object sender, RoutedEventArgs e)
         {
             session.pattern = pattern;
-            session.cky._settings.MeditationPattern = pattern;
-            session.clf();
+            session.owner._settings.MeditationPattern = pattern;
+            session.Restart();
         }
     }
 
@@ -46,8 +51,8 @@ public partial class MainWindow : Window
         internal void OnClick(object sender, RoutedEventArgs e)
         {
             session.minutes = minutes;
-            session.cky._settings.MeditationMinutes = minutes;
-            session.clf();
+            session.owner._settings.MeditationMinutes = minutes;
+            session.Restart();
         }
     }
 
@@ -443,10 +448,10 @@ public partial class MainWindow : Window
 
             var providers = new StackPanel { Margin = new Thickness(0, StatusBarHeight, 0, 0) };
             var google = ProviderButton("Продолжить с Google", false, AuthConfig.GoogleEnabled);
-            google.Click += (_, _) => cqd("Google", AuthService.SignInWithGoogleAsync);
+            google.Click += (_, _) => LogIn("Google", AuthService.SignInWithGoogleAsync);
             providers.Children.Add(google);
             var apple = ProviderButton("Продолжить с Apple", true, AuthConfig.AppleEnabled);
-            apple.Click += (_, _) => cqd("Apple", AuthService.SignInWithAppleAsync);
+            apple.Click += (_, _) => LogIn("Apple", AuthService.SignInWithAppleAsync);
             providers.Children.Add(apple);
             body.Children.Add(providers);
 

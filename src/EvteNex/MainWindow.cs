@@ -82,7 +82,7 @@ public partial class MainWindow
         head.Children.Add(new TextBlock { Text = (scene.Bookmarked ? "★ " : "") + scene.Number + "  " + scene.Title, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
         body.Children.Add(head);
         body.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(scene.Summary) ? "Добавьте описание сцены…" : scene.Summary, TextWrapping = TextWrapping.Wrap, Foreground = ThemeBrush("Muted"), FontSize = 12, Margin = new Thickness(0, 8, 0, 0), MaxHeight = board ? 74 : 38 });
-        if (board) body.Children.Add(new TextBlock { Text = PhaseNames[scene.Phase], Foreground = Color("#8052E5"), FontSize = 11, Margin = new Thickness(0, 14, 0, 0) });
+        if (board) body.Children.Add(new TextBlock { Text = PhaseNames[scene.Phase], Foreground = HexBrush("#8052E5"), FontSize = 11, Margin = new Thickness(0, 14, 0, 0) });
         button.Content = grid;
         button.Click += (_, _) => SelectScene(scene);
         button.MouseDoubleClick += (_, _) => { SelectScene(scene); EditScene_Click(this, new RoutedEventArgs()); };
@@ -128,7 +128,7 @@ public partial class MainWindow
             reply.Click += (_, _) => InsertCharacter(character);
             var edit = new Button { Content = "Изменить", Margin = new Thickness(0, 0, 6, 0) };
             edit.Click += (_, _) => EditCharacter(character);
-            var remove = new Button { Content = "Удалить", Foreground = Color("#B83D4B") };
+            var remove = new Button { Content = "Удалить", Foreground = HexBrush("#B83D4B") };
             remove.Click += (_, _) =>
             {
                 if (ShowModernDialog("Удалить персонажа", "Удалить персонажа «" + character.Name + "»? Текст сценария останется.",

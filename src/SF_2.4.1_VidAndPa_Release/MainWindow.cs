@@ -15,20 +15,12 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using ValvoLor.Core;
 using Microsoft.Win32;
 
 namespace ValvoLor;
 
 public partial class MainWindow : Window
 {
-    private AiKind? _aiRunning;
-    private DateTime _aiStarted;
-    private AiUsage? _aiUsage;
-    private bool _aiUsageLoading;
-    private AiResult? _aiShown;
-    private string? _aiError;
-
     private string AiElapsedText()
     {
         var elapsed = DateTime.Now - _aiStarted;
@@ -202,7 +194,7 @@ public partial class MainWindow : Window
             stack.Children.Add(quoteBorder);
         }
 
-        if (result.Kind == AiKind.Analysis && finding.Scenes.Count > 0)
+        if (result.Kind == AiKind.Script && finding.Scenes.Count > 0)
         {
             var links = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
             foreach (var number in finding.Scenes.Take(8))

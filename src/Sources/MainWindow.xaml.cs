@@ -75,8 +75,8 @@ public partial class MainWindow
                 try
                 {
                     var listed = await CloudDrive.ListAsync(CancellationToken.None);
-                    files = listed.files;
-                    space = listed.space;
+                    files = listed.Files;
+                    space = listed.Space;
                     status.Text = "";
                 }
                 catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
@@ -239,7 +239,7 @@ public partial class MainWindow
                             var unique = versions.Where(v => seen.Add(CloudDrive.LocalPath(file.Title, file.Ext, $"{bjw.TranslateUi("версия от", false)} {v.Updated:dd.MM HH-mm}"))).ToList();
                             foreach (var version in unique)
                             {
-                                bool latest = version.Rev == file.Revision;
+                                bool latest = version.Rev == file.Rev;
                                 string label = $"{version.Updated:dd.MM · HH:mm}" + (latest ? " " + bjw.TranslateUi("(текущая)", false) : "");
                                 var b = bjw.UiButton(label, () => _ = Open(file, latest ? 0 : version.Rev));
                                 b.Margin = new Thickness(0, 0, 6, 6);
@@ -513,9 +513,4 @@ public partial class MainWindow
     }
 
     private void ShowCollaboration() => new CollabDialog(this).Show();
-
-    private static readonly string[] CollabColors =
-    [
-        "#3B8FF0", "#E05A95", "#2FA37A", "#D98A2E", "#8B67E6", "#1E9B9B", "#CC5A4A", "#6277B8"
-    ];
 }

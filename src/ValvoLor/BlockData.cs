@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using static ValvoLor.OdtExport;
-using static ValvoLor.OwnDocTools;
-using static ValvoLor.ValvoLorServices;
 
 namespace ValvoLor;
 

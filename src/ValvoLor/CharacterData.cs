@@ -9,8 +9,6 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using static ValvoLor.OdtExport;
-using static ValvoLor.OwnDocTools;
-using static ValvoLor.ValvoLorServices;
 
 namespace ValvoLor;
 
@@ -172,4 +170,15 @@ internal static XElement Doc(string name, params object[] nodes)
         using var w = new StreamWriter(s, new UTF8Encoding(false));
         w.Write(value);
     }
+}
+
+public sealed class TitlePageData
+{
+    public bool Enabled { get; set; }
+    public string Subtitle { get; set; } = "";
+    public string Author { get; set; } = "";
+    public string BasedOn { get; set; } = "";
+    public string Draft { get; set; } = "";
+    public string Contact { get; set; } = "";
+    public string Copyright { get; set; } = "";
 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -134,6 +135,33 @@ public static class CloudAccount
             throw new InvalidDataException("Ответ сервера аккаунтов не прошёл проверку. Попробуйте ещё раз.");
     }
 
+    /// <summary>
+    /// Re-checks the plan on the server and keeps the new plan token once <see cref="Apply"/>
+    /// accepts it. A session the server no longer knows signs the account out.
+    /// </summary>
+    public static async Task<CloudState> RefreshAsync(CancellationToken token)
+    {
+        var account = Account.Current;
+        if (account == null) { Usage.ApplyServerPlan(false); return CloudState.Unchanged; }
+        if (account.Session.Length == 0) return CloudState.NeedsSignIn;
+        var body = Device();
+        body["session"] = account.Session;
+        HttpStatusCode status; CloudReply? reply;
+        try { (status, reply) = await PostAsync("plan.php", body, token).ConfigureAwait(false); }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return CloudState.Offline; }
+        if (reply?.Error == "signed_out")
+        {
+            Account.SignOut();
+            Usage.ApplyServerPlan(false);
+            return CloudState.SignedOut;
+        }
+        if (status != HttpStatusCode.OK || reply == null || !reply.Ok) return CloudState.Offline;
+        var wasPro = Usage.IsPro;
+        if (Apply(account, reply)) Account.Save(account);
+        Usage.ApplyServerPlan(CachedPro(account));
+        return Usage.IsPro != wasPro ? CloudState.Updated : CloudState.Unchanged;
+    }
+
     public static async Task SignOutAsync(string session)
     {
         if (session.Length == 0) return;
@@ -151,4 +179,22 @@ public sealed class CloudException : Exception
 {
     public string Code { get; }
     public CloudException(string code, string message) : base(message) => Code = code;
+}
+
+/// <summary>Reply of status.php, signin.php, plan.php and signout.php.</summary>
+public sealed class CloudReply
+{
+    [JsonPropertyName("ok")] public bool Ok { get; set; }
+    [JsonPropertyName("error")] public string? Error { get; set; }
+    [JsonPropertyName("message")] public string? Message { get; set; }
+    [JsonPropertyName("accounts")] public bool Accounts { get; set; }
+    [JsonPropertyName("promoTotal")] public int? PromoTotal { get; set; }
+    [JsonPropertyName("promoLeft")] public int? PromoLeft { get; set; }
+    [JsonPropertyName("promo")] public string? Promo { get; set; }
+    [JsonPropertyName("license")] public string? License { get; set; }
+    [JsonPropertyName("signature")] public string? Signature { get; set; }
+    [JsonPropertyName("session")] public string? Session { get; set; }
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("email")] public string? Email { get; set; }
+    [JsonPropertyName("avatar")] public int? Avatar { get; set; }
 }

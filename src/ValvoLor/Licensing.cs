@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace ValvoLor
 {
@@ -70,5 +71,21 @@ namespace ValvoLor
             var until = Until(claims);
             return claims.Until == null || until > now;
         }
+    }
+
+    /// <summary>Содержимое подписанного токена лицензии.</summary>
+    public sealed class LicenseClaims
+    {
+        [JsonPropertyName("version")] public int Version { get; set; }
+        /// <summary>provider:sub аккаунта.</summary>
+        [JsonPropertyName("subject")] public string Subject { get; set; } = "";
+        /// <summary>Licensing.MachineId устройства.</summary>
+        [JsonPropertyName("device")] public string Device { get; set; } = "";
+        [JsonPropertyName("plan")] public string Plan { get; set; } = "";
+        /// <summary>Unix-секунды.</summary>
+        [JsonPropertyName("issued")] public long Issued { get; set; }
+        [JsonPropertyName("expires")] public long Expires { get; set; }
+        /// <summary>Оплачено до (ISO-дата); null — навсегда.</summary>
+        [JsonPropertyName("until")] public string? Until { get; set; }
     }
 }

@@ -356,7 +356,7 @@ public partial class MainWindow : Window
             }
             void Text(string value, double x, double yy, bool strong, bool italic, bool underline)
             {
-                var label = new TextBlock { Text = value, FontFamily = new FontFamily("Courier New"), FontSize = ScreenplayLayout.Pixels(12), LineHeight = page.LineHeight, FontWeight = strong ? FontWeights.Bold : FontWeights.Normal, FontStyle = italic ? FontStyles.Italic : FontStyles.Normal, TextDecorations = underline ? TextDecorations.Underline : null, Foreground = Brushes.Black, Background = Brushes.Transparent };
+                var label = new TextBlock { Text = value, FontFamily = new FontFamily("Courier New"), FontSize = ScreenplayLayout.Pixels(12), LineHeight = WriterPagination.LineHeight, FontWeight = strong ? FontWeights.Bold : FontWeights.Normal, FontStyle = italic ? FontStyles.Italic : FontStyles.Normal, TextDecorations = underline ? TextDecorations.Underline : null, Foreground = Brushes.Black, Background = Brushes.Transparent };
                 TextOptions.SetTextFormattingMode(label, TextFormattingMode.Display);
                 label.Measure(new Size(layout.Width, double.PositiveInfinity));
                 FixedPage.SetLeft(label, x); FixedPage.SetTop(label, yy); fixedPage.Children.Add(label);
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
             if (dialog.ShowDialog() == true) { dialog.PrintDocument(FixedPrintDocument().DocumentPaginator, _project.Title); CountExport(); }
         });
     }
-    private static Brush Color(string hex)
+    private static Brush HexBrush(string hex)
     {
         if (BrushCache.TryGetValue(hex, out var cached)) return cached;
         var brush = (Brush)new BrushConverter().ConvertFromString(hex)!; brush.Freeze(); BrushCache[hex] = brush; return brush;

@@ -94,7 +94,7 @@ public partial class MainWindow : Window
     private void InitializeStudio()
     {
         InspectorAct.ItemsSource = PhaseNames;
-        _liveTimer.Tick += LiveTimer_Tick;
+        _liveTimer.Tick += OnLiveTimerTick;
         _hintTimer.Tick += (_, _) => { _hintTimer.Stop(); ShowHeadingHints(); };
         _headingChoices = new ListBox { BorderThickness = new Thickness(0), MaxHeight = 260, Focusable = false, MinWidth = 290 };
         _headingStage = UiText("", 10, true, true); _headingStage.Margin = new Thickness(12, 10, 12, 6);

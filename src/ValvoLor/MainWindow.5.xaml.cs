@@ -17,6 +17,140 @@ using Microsoft.Win32; namespace ValvoLor;
 
 public partial class MainWindow
 {
+    // Первый запуск: приветствие, внешний вид, письмо, готово — WelcomeSteps страниц с точками и «Назад/Далее».
+    private void ShowWelcome()
+    {
+        var window = NewToolWindow("Добро пожаловать в ValvoLor", 980, 680);
+        window.MinWidth = 760;
+        window.MinHeight = 560;
+        var step = 0;
+        var root = new Grid { Margin = new Thickness(44, 34, 44, 26) };
+        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var host = new ContentControl { Focusable = false };
+        root.Children.Add(host);
+        var foot = new DockPanel { Margin = new Thickness(0, 20, 0, 0) };
+        Grid.SetRow(foot, 1);
+        root.Children.Add(foot);
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+        DockPanel.SetDock(buttons, Dock.Right);
+        foot.Children.Add(buttons);
+        var dots = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        foot.Children.Add(dots);
+        var back = new Button { Content = "Назад", MinWidth = 104, Height = 40, Margin = new Thickness(0, 0, 8, 0) };
+        var next = new Button { MinWidth = 140, Height = 40, IsDefault = true, Style = (Style)FindResource("PrimaryButton") };
+        buttons.Children.Add(back);
+        buttons.Children.Add(next);
+        void Show()
+        {
+            host.Content = step switch { 0 => WelcomeHello(), 1 => WelcomeLook(window, Rebuild), 2 => WelcomeWriting(), _ => WelcomeReady(Rebuild) };
+            back.Visibility = step == 0 ? Visibility.Hidden : Visibility.Visible;
+            next.Content = step == WelcomeSteps - 1 ? "Начать" : "Далее";
+            dots.Children.Clear();
+            for (var i = 0; i < WelcomeSteps; i++)
+            {
+                var dot = new Border { Width = i == step ? 22 : 8, Height = 8, CornerRadius = new CornerRadius(4), Margin = new Thickness(0, 0, 6, 0) };
+                dot.SetResourceReference(Border.BackgroundProperty, i == step ? "Accent" : "Line");
+                dots.Children.Add(dot);
+            }
+            LocalizeUi(window);
+        }
+        void Rebuild() { _welcomeAnimateContent = false; Show(); _welcomeAnimateContent = true; }
+        back.Click += (_, _) => { step--; Show(); };
+        next.Click += (_, _) => { if (step < WelcomeSteps - 1) { step++; Show(); } else window.Close(); };
+        window.Content = root;
+        Show();
+        window.ShowDialog();
+        _settings.WelcomeShown = true;
+        _settings.WelcomeVersion = WelcomeAppVersion;
+        _settings.Save();
+    }
+
+    private FrameworkElement WelcomeHello()
+    {
+        var content = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        if (StartupSplash.LoadLogo() is { } logo) content.Children.Add(new Image { Source = logo, Width = 64, Height = 64, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 22) });
+        content.Children.Add(WelcomeHeading("Добро пожаловать в ValvoLor"));
+        content.Children.Add(WelcomeLede("Редактор сценариев: формат страницы, сцены, хронометраж и статистика — в одном окне. Три коротких шага — и можно писать."));
+        if (_welcomeAnimateContent) AnimateChildrenIn(content, 80, 55, 8);
+        return content;
+    }
+
+    private TextBlock WelcomeHeading(string text)
+    {
+        var heading = UiText(text, 30, false, true);
+        heading.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
+        heading.Margin = new Thickness(0, 0, 0, 8);
+        return heading;
+    }
+
+    private TextBlock WelcomeLede(string text)
+    {
+        var lede = UiText(text, 14.5, true);
+        lede.LineHeight = 22;
+        lede.MaxWidth = 640;
+        lede.HorizontalAlignment = HorizontalAlignment.Left;
+        return lede;
+    }
+
+    private TextBlock WelcomeSection(string text)
+    {
+        var section = UiText(text, 12.5, false, true);
+        section.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
+        section.Margin = new Thickness(0, 24, 0, 10);
+        return section;
+    }
+
+    // Белый лист с тенью — образец страницы сценария.
+    private static Border WelcomePaper(UIElement content, double width) => new()
+    {
+        Child = content,
+        Width = width,
+        Background = Brushes.White,
+        CornerRadius = new CornerRadius(4),
+        VerticalAlignment = VerticalAlignment.Center,
+        Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 24, ShadowDepth = 4, Direction = 270, Opacity = 0.18 }
+    };
+
+    // Строка на листе шрифтом сценария.
+    private static TextBlock PaperLine(string text, double size, bool bold, bool italic, double gap, TextAlignment align) => new()
+    {
+        Text = text,
+        FontFamily = WriterFont,
+        FontSize = size,
+        FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
+        FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
+        Foreground = Brushes.Black,
+        TextAlignment = align,
+        TextWrapping = TextWrapping.Wrap,
+        Margin = new Thickness(0, gap, 0, 0)
+    };
+
+    // После обновления (и из «О программе»): что изменилось; previousVersion пуст, если окно открыто вручную.
+    private void ShowWhatsNew(string previousVersion)
+    {
+        var window = NewToolWindow("Что нового · ValvoLor " + WelcomeAppVersion, 560, 520);
+        window.SizeToContent = SizeToContent.Height;
+        window.ResizeMode = ResizeMode.NoResize;
+        var panel = new StackPanel { Margin = new Thickness(30, 26, 30, 24) };
+        panel.Children.Add(WelcomeHeading(TranslateUi("Что нового в") + " " + WelcomeAppVersion));
+        if (previousVersion.Length > 0) panel.Children.Add(WelcomeLede(TranslateUi("Предыдущая версия:") + " " + previousVersion));
+        foreach (var (title, text) in WhatsNewItems)
+        {
+            var item = new StackPanel { Margin = new Thickness(0, 14, 0, 0) };
+            item.Children.Add(UiText(title, 14, false, true));
+            item.Children.Add(UiText(text, 12.5, true));
+            panel.Children.Add(item);
+        }
+        var close = new Button { Content = "Понятно", MinWidth = 120, Height = 40, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 24, 0, 0), IsDefault = true, IsCancel = true, Style = (Style)FindResource("PrimaryButton") };
+        close.Click += (_, _) => window.Close();
+        panel.Children.Add(close);
+        window.Content = panel;
+        window.ShowDialog();
+        _settings.WelcomeVersion = WelcomeAppVersion;
+        _settings.Save();
+    }
+
     private FrameworkElement WelcomeLook(Window window, Action rebuild)
     {
         var content = new StackPanel();

@@ -93,7 +93,7 @@ public partial class MainWindow
                 }
                 else
                 {
-                    if (kind == BlockKind.Scene && _current is not null)
+                    if (kind == BlockKind.Heading && _current is not null)
                     {
                         var header = new System.Windows.Documents.TextRange(paragraph.ContentStart, paragraph.ContentEnd).Text.Trim();
                         if (_current.Title is "Новая сцена" or "Первая сцена" or "Без названия")

@@ -13,8 +13,20 @@ namespace ValvoLor
 {
     public partial class MainWindow : Window
     {
+        // The collaboration window: its owner, status line and redraw.
+        private sealed class CollabWindowScope
+        {
+            public MainWindow window;
+            public TextBlock status;
+            public Action Refresh;
+        }
+
         private sealed partial class CollabRoomScope
         {
+            public CollabWindowScope view;
+            public CollabSession session;
+            public bool owner;
+
             internal async void IssueNewCode()
             {
                 if (view.window.ShowModernDialog("Новый код",

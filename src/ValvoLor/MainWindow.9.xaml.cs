@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         internal void CloseAndSignIn()
         {
             window.Close();
-            bri.ShowSignIn(false, false, false);
+            owner.ShowSignIn(false, false, false);
         }
     }
 
@@ -35,12 +35,23 @@ public partial class MainWindow : Window
         internal async void Run()
         {
             button.IsEnabled = false;
-            owner.status.Text = owner.bri.TranslateUi("Проверяем тариф…", false);
+            owner.status.Text = owner.owner.TranslateUi("Проверяем тариф…", false);
             owner.status.Visibility = Visibility.Visible;
             TextBlock textBlock = owner.status;
-            textBlock.Text = await owner.bri.RefreshPlanAsync(true, false);
+            textBlock.Text = await owner.owner.RefreshPlanAsync(true, false);
             button.IsEnabled = true;
         }
+    }
+
+    private sealed class HubRemoval
+    {
+        public fw hub;
+
+        public string path;
+
+        internal void Remove() => hub.ForgetRecent(path);
+
+        internal void OnCollapsed(object? sender, EventArgs e) => Remove();
     }
 
     private sealed partial class fw
@@ -269,12 +280,12 @@ public partial class MainWindow : Window
 
         internal void AnimateRemoval(FrameworkElement host, string path)
         {
-            MainWindow.fy removal = new MainWindow.fy();
-            removal.bsk = this;
+            HubRemoval removal = new HubRemoval();
+            removal.hub = this;
             removal.path = path;
             if (!SystemParameters.MenuAnimation)
             {
-                removal.bsl();
+                removal.Remove();
                 return;
             }
             host.IsHitTestVisible = false;
@@ -288,7 +299,7 @@ public partial class MainWindow : Window
                 BeginTime = TimeSpan.FromMilliseconds(80.0)
             };
             collapse.EasingFunction = ease;
-            collapse.Completed += removal.bsm;
+            collapse.Completed += removal.OnCollapsed;
             host.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(1.0, 0.0, TimeSpan.FromMilliseconds(160.0)));
             host.BeginAnimation(FrameworkElement.HeightProperty, collapse);
             host.BeginAnimation(FrameworkElement.MarginProperty, new ThicknessAnimation(host.Margin, default(Thickness), TimeSpan.FromMilliseconds(240.0))

@@ -26,6 +26,9 @@ namespace ValvoLor;
 /// </summary>
 public partial class MainWindow
 {
+    // Страницы строятся внутри окна настроек (gp): страницы, вкладки, поиск и строки — его поля.
+    private sealed partial class gp
+    {
     /// <summary>Обложка страницы: круглая плашка-глиф, заголовок и подзаголовок.</summary>
     StackPanel PageHeader(string glyph, string label, string description)
     {
@@ -39,10 +42,10 @@ public partial class MainWindow
         DockPanel.SetDock(bubble, Dock.Left);
         head.Children.Add(bubble);
         var words = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var title = UiText(label, StatusBarHeight, bold: true);
+        var title = owner.UiText(label, StatusBarHeight, bold: true);
         title.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
         words.Children.Add(title);
-        var lead = UiText(description, 13, secondary: true);
+        var lead = owner.UiText(description, 13, secondary: true);
         lead.TextWrapping = TextWrapping.Wrap;
         lead.Margin = new Thickness(0, 3, 0, 0);
         words.Children.Add(lead);
@@ -63,8 +66,8 @@ public partial class MainWindow
         tile.Child = tileGlyph;
         tabTiles.Add(tile);
         tabPanel.Children.Add(tile);
-        tabPanel.Children.Add(new TextBlock { Text = TranslateUi(label), FontSize = 13.5, VerticalAlignment = VerticalAlignment.Center });
-        var tab = new Button { Content = tabPanel, Style = (Style)FindResource("RailButton"), Height = EditorToolbarHeight, Margin = new Thickness(0, 1, 0, 1), Padding = new Thickness(8, 0, 10, 0), HorizontalContentAlignment = HorizontalAlignment.Left, Background = Brushes.Transparent };
+        tabPanel.Children.Add(new TextBlock { Text = owner.TranslateUi(label), FontSize = 13.5, VerticalAlignment = VerticalAlignment.Center });
+        var tab = new Button { Content = tabPanel, Style = (Style)owner.FindResource("RailButton"), Height = EditorToolbarHeight, Margin = new Thickness(0, 1, 0, 1), Padding = new Thickness(8, 0, 10, 0), HorizontalContentAlignment = HorizontalAlignment.Left, Background = Brushes.Transparent };
         tab.Click += (_, _) => { search.Text = ""; ShowPage(index); };
         tabs.Add(tab);
         nav.Children.Add(tab);
@@ -75,7 +78,7 @@ public partial class MainWindow
     StackPanel SettingsGroup(StackPanel page, string groupTitle)
     {
         var group = new StackPanel();
-        var head = UiText(groupTitle, 12, bold: true); head.SetResourceReference(Control.ForegroundProperty, "Accent");
+        var head = owner.UiText(groupTitle, 12, bold: true); head.SetResourceReference(Control.ForegroundProperty, "Accent");
         head.Margin = new Thickness(18, 14, 18, 2);
         group.Children.Add(head);
         var rows = new StackPanel { Margin = new Thickness(0, 0, 0, 4) };
@@ -104,10 +107,10 @@ public partial class MainWindow
         cell.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 18, 0) };
-        text.Children.Add(UiText(rowTitle, 13.5, bold: true));
+        text.Children.Add(owner.UiText(rowTitle, 13.5, bold: true));
         if (!string.IsNullOrWhiteSpace(description))
         {
-            var desc = UiText(description, 12, secondary: true);
+            var desc = owner.UiText(description, 12, secondary: true);
             desc.TextWrapping = TextWrapping.Wrap;
             desc.LineHeight = 18; desc.Margin = new Thickness(0, 3, 0, 0);
             text.Children.Add(desc);
@@ -135,10 +138,10 @@ public partial class MainWindow
 
     CheckBox SettingsCheck(StackPanel group, string rowTitle, string description, bool value, Action<bool> changed)
     {
-        var box = new CheckBox { IsChecked = value, ToolTip = TranslateUi(rowTitle) };
+        var box = new CheckBox { IsChecked = value, ToolTip = owner.TranslateUi(rowTitle) };
         AutomationProperties.SetName(box, rowTitle);
-        box.Checked += (_, _) => { changed(true); Announce(rowTitle); };
-        box.Unchecked += (_, _) => { changed(false); Announce(rowTitle); };
+        box.Checked += (_, _) => { changed(true); Saved(rowTitle); };
+        box.Unchecked += (_, _) => { changed(false); Saved(rowTitle); };
         SettingsRow(group, rowTitle, description, box);
         return box;
     }
@@ -155,10 +158,10 @@ public partial class MainWindow
             Width = width,
             Height = 36,
             MinHeight = 36,
-            ItemsSource = items.Select(i => TranslateUi(i)).ToArray(),
+            ItemsSource = items.Select(i => owner.TranslateUi(i)).ToArray(),
         };
         box.SelectedIndex = selected;
-        box.SelectionChanged += (_, _) => { changed(box.SelectedIndex); Announce(rowTitle); };
+        box.SelectionChanged += (_, _) => { changed(box.SelectedIndex); Saved(rowTitle); };
         SettingsRow(group, rowTitle, description, box);
         return box;
     }
@@ -169,7 +172,7 @@ public partial class MainWindow
         var panel = new StackPanel { Orientation = Orientation.Horizontal };
         var box = new TextBox { Width = 84, Height = 36, Text = value.ToString(format, CultureInfo.InvariantCulture), TextAlignment = TextAlignment.Center };
         panel.Children.Add(box);
-        var label = UiText(unit, 12.5, secondary: true);
+        var label = owner.UiText(unit, 12.5, secondary: true);
         label.VerticalAlignment = VerticalAlignment.Center;
         label.Margin = new Thickness(8, 0, 0, 0);
         label.MinWidth = 54;
@@ -184,7 +187,7 @@ public partial class MainWindow
             last = number;
             box.Text = number.ToString(format, CultureInfo.InvariantCulture);
             changed(number);
-            Announce(rowTitle);
+            Saved(rowTitle);
         }
         box.LostKeyboardFocus += (_, _) => Commit();
         box.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Commit(); } else if (e.Key == Key.Escape) { box.Text = last.ToString(format, CultureInfo.InvariantCulture); } };
@@ -195,8 +198,8 @@ public partial class MainWindow
     /// <summary>Строка-кнопка: действие прямо в карточке настроек.</summary>
     void SettingsButton(StackPanel group, string rowTitle, string description, string button, Action act, bool primary = false)
     {
-        var btn = new Button { Content = TranslateUi(button), Height = 36, MinWidth = 120, Padding = new Thickness(14, 0, 14, 0), BorderThickness = new Thickness(1) };
-        if (primary) btn.Style = (Style)FindResource("PrimaryButton");
+        var btn = new Button { Content = owner.TranslateUi(button), Height = 36, MinWidth = 120, Padding = new Thickness(14, 0, 14, 0), BorderThickness = new Thickness(1) };
+        if (primary) btn.Style = (Style)owner.FindResource("PrimaryButton");
         else btn.SetResourceReference(Control.BorderBrushProperty, "Line");
         btn.Click += (_, _) => act();
 
@@ -209,11 +212,12 @@ public partial class MainWindow
 
     void BuildAppearancePage()
     {
+        var section = new AppearanceSection { scope = this };
         var theme = SettingsGroup(look, "");
 
         // Плитки схем: одна плитка — одна фиксированная схема листа и окружения.
         var schemes = new StackPanel { Orientation = Orientation.Horizontal };
-        tiles = new List<(Border, bool)>();
+        section.tiles = new List<(Border, bool)>();
         (string name, bool dark)[] options = { ("Светлая", false), ("Тёмная", true) };
         foreach (var (name, isDark) in options)
         {
@@ -229,15 +233,14 @@ public partial class MainWindow
             preview.Children.Add(paper);
             var tile = new StackPanel();
             tile.Children.Add(preview);
-            var label = UiText(name, 12.5, bold: true); label.HorizontalAlignment = HorizontalAlignment.Center; label.Margin = new Thickness(0, 6, 0, 0);
+            var label = owner.UiText(name, 12.5, bold: true); label.HorizontalAlignment = HorizontalAlignment.Center; label.Margin = new Thickness(0, 6, 0, 0);
             tile.Children.Add(label);
             var card = new Border { Child = tile, Padding = new Thickness(6), CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 10, 0), Cursor = Cursors.Hand, Background = Brushes.Transparent };
-            var isDarkTile = isDark;
-            card.MouseLeftButtonUp += (_, _) => SetThemeTile(isDarkTile);
-            tiles.Add((card, isDark));
+            card.MouseLeftButtonUp += new ThemeTileHandler { isDark = isDark, section = section }.OnTileClick;
+            section.tiles.Add((card, isDark));
             schemes.Children.Add(card);
         }
-        RefreshThemeTiles();
+        section.RefreshThemeTiles();
         SettingsRow(theme, "Тема", "Лист сценария всегда белый — так вёрстка совпадает с печатью.", schemes, controlBelow: true);
 
         // Акцент — круглый образец цвета в кольце.
@@ -248,32 +251,28 @@ public partial class MainWindow
             ("Ruby", "#C0344F", "Рубиновый"), ("Slate", "#475569", "Графитовый"),
         };
         var accentPanel = new StackPanel { Orientation = Orientation.Horizontal };
-        accentRings = new List<(Border, string)>();
+        section.accentRings = new List<(Border, string)>();
         foreach (var (key, hex, name) in accents)
         {
-            var swatch = new Border { Width = 24, Height = 24, CornerRadius = new CornerRadius(12), Background = Color(hex) };
-            var ring = new Border { Child = swatch, Padding = new Thickness(3), CornerRadius = new CornerRadius(17), Margin = new Thickness(0, 0, 4, 0), Cursor = Cursors.Hand, ToolTip = TranslateUi(name), Background = Brushes.Transparent };
+            var swatch = new Border { Width = 24, Height = 24, CornerRadius = new CornerRadius(12), Background = HexBrush(hex) };
+            var ring = new Border { Child = swatch, Padding = new Thickness(3), CornerRadius = new CornerRadius(17), Margin = new Thickness(0, 0, 4, 0), Cursor = Cursors.Hand, ToolTip = owner.TranslateUi(name), Background = Brushes.Transparent };
             ring.SetResourceReference(Border.BorderBrushProperty, "PrimaryText");
-            var acc = key;
-            ring.MouseLeftButtonUp += (_, _) => ApplyAccentTile(acc);
-            accentRings.Add((ring, key));
+            ring.MouseLeftButtonUp += new AccentHandler { k = key, section = section }.OnAccentClick;
+            section.accentRings.Add((ring, key));
             accentPanel.Children.Add(ring);
         }
-        RefreshAccentTiles();
+        section.RefreshAccentRings();
         SettingsRow(theme, "Цвет акцента", "Кнопки, выделение, таймлайн и метки.", accentPanel);
 
         var languages = new[] { "Русский", "Қазақша", "English" };
-        langBox = new ComboBox { Width = 200, Height = 36, MinHeight = 36, ItemsSource = languages, SelectedIndex = _settings.UiLanguage switch { "kk" => 1, "en" => 2, _ => 0 } };
-        langBox.SelectionChanged += (_, _) =>
-        {
-            var code = langBox.SelectedIndex switch { 1 => "kk", 2 => "en", _ => "ru" };
-            _settings.UiLanguage = code; SaveSettings(); Loc.Setup(code, _settings.Profile);
-        };
+        var langBox = section.langBox = new ComboBox { Width = 200, Height = 36, MinHeight = 36, ItemsSource = languages, SelectedIndex = owner._settings.UiLanguage switch { "kk" => 1, "en" => 2, _ => 0 } };
+        langBox.SelectionChanged += section.OnLanguageChanged;
         SettingsRow(theme, "Язык интерфейса", "Interface language · Интерфейс тілі. Текст сценария не меняется.", langBox);
 
         var panels = SettingsGroup(look, "");
-        SettingsCheck(panels, "Таймлайн внизу окна", "Карта актов и сцен с перетаскиванием и живым хронометражем.", _settings.ShowTimeline, v => { _settings.ShowTimeline = v; ApplyResponsiveLayout(); });
-        SettingsCheck(panels, "Инспектор справа", "Сцена, умный разбор и заметки — на широком экране.", _settings.ShowSceneCards, v => { _settings.ShowSceneCards = v; ApplyResponsiveLayout(); });
-        SettingsCheck(panels, "Заставка при запуске", "Баннер ValvoLor с номером версии, пока программа загружается.", _settings.ShowSplash, v => _settings.ShowSplash = v);
+        SettingsCheck(panels, "Таймлайн внизу окна", "Карта актов и сцен с перетаскиванием и живым хронометражем.", owner._settings.ShowTimeline, v => { owner._settings.ShowTimeline = v; owner.ApplyResponsiveLayout(); });
+        SettingsCheck(panels, "Инспектор справа", "Сцена, умный разбор и заметки — на широком экране.", owner._settings.ShowSceneCards, v => { owner._settings.ShowSceneCards = v; owner.ApplyResponsiveLayout(); });
+        SettingsCheck(panels, "Заставка при запуске", "Баннер ValvoLor с номером версии, пока программа загружается.", owner._settings.ShowSplash, v => owner._settings.ShowSplash = v);
+    }
     }
 }

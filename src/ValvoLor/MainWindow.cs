@@ -173,6 +173,7 @@ public partial class MainWindow : Window
         var owner = this;
         var window = NewToolWindow("Тариф и лимиты", 660, 640);
         var list = new StackPanel { Margin = new Thickness(32, StatusBarHeight, 32, 24) };
+        var panel = new UsagePanel { owner = this, list = list };
         var badge = UiText(Usage.IsPro ? "ValvoLor Pro" : TranslateUi("Бесплатная версия", false), 13, false, true);
         badge.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
         list.Children.Add(badge);
@@ -185,8 +186,8 @@ public partial class MainWindow : Window
         note.LineHeight = 20;
         note.Margin = new Thickness(0, 8, 0, 18);
         list.Children.Add(note);
-        list.Children.Add(MeterRow(TranslateUi("Сценарии", false), Usage.ActiveProjects, 3, TranslateUi("Считаются сценарии, созданные в ValvoLor, пока их файл существует. Удалили проект — место освободилось. Открывать любые файлы можно без ограничений.", false)));
-        list.Children.Add(MeterRow(TranslateUi("Экспорт в этом месяце", false), Usage.ExportsThisMonth, 10, $"{TranslateUi("Один сохранённый файл или набор «Все 9 форматов» — один экспорт. Печать тоже считается. Счётчик обнулится", false)} {Usage.NextReset.ToString("d MMMM", Ru)}."));
+        list.Children.Add(panel.UsageCard(TranslateUi("Сценарии", false), Usage.ActiveProjects, 3, TranslateUi("Считаются сценарии, созданные в ValvoLor, пока их файл существует. Удалили проект — место освободилось. Открывать любые файлы можно без ограничений.", false)));
+        list.Children.Add(panel.UsageCard(TranslateUi("Экспорт в этом месяце", false), Usage.ExportsThisMonth, 10, $"{TranslateUi("Один сохранённый файл или набор «Все 9 форматов» — один экспорт. Печать тоже считается. Счётчик обнулится", false)} {Usage.NextReset.ToString("d MMMM", Ru)}."));
         list.Children.Add(BuildProCard(window));
         var protection = new StackPanel();
         protection.Children.Add(UiText("Защита программы", 14.5, false, true));

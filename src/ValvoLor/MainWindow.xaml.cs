@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         if (head.Rev == 0) { QueueCloudUpload(path); return; }     // a fresh copy for cloud
         if (head.Rev <= known) return;                   // cloud knows this file or something older
         if (head.Here) { _settings.CloudRevs[id] = head.Rev; return; }     // caught back up earlier
-        var when = head.Updated?.ToString("d MMMM, HH:mm", UiCulture) ?? "";
+        var when = head.Updated?.ToString("d MMMM, HH:mm", Culture) ?? "";
         var message = $"{TranslateUi("Проект")} «{project.Title}» {TranslateUi("сохранён в облаке на другом компьютере")}{(head.DeviceName.Length > 0 ? $" ({head.DeviceName})" : "")}{(when.Length > 0 ? ", " + when : "")} — {TranslateUi("позже, чем копия на этом компьютере. Открыть версию из облака? Файл на этом компьютере сохранится в истории версий.")}";
         _settings.CloudRevs[id] = head.Rev; _settings.Save();      // if the writer declines, do not ask again
         var answer = ShowModernDialog("В облаке есть версия новее",

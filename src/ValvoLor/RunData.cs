@@ -1,7 +1,5 @@
 using System.Text.Json.Serialization;
 using static ValvoLor.OdtExport;
-using static ValvoLor.OwnDocTools;
-using static ValvoLor.ValvoLorServices;
 
 namespace ValvoLor;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
 using static ValvoLor.OdtExport;
-using static ValvoLor.OwnDocTools;
 
 namespace ValvoLor;
 

@@ -23,8 +23,6 @@ public partial class MainWindow
     {
         var window = NewToolWindow("Вход в ValvoLor", 560, 600);
         window.ResizeMode = ResizeMode.NoResize;
-        CancellationTokenSource? cts = null;
-
         var content = new Grid { Margin = new Thickness(40, 34, 40, StatusBarHeight) };
         content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -33,102 +31,11 @@ public partial class MainWindow
         var foot = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
         Grid.SetRow(foot, 1); content.Children.Add(foot);
         window.Content = content;
-        window.Closed += (_, _) =>
-        {
-            // Закрыл, пока вход ещё идёт, — не оставляем поток слушать и блокировать порт до таймаута.
-            cts?.Cancel();
-            if (preview) { if (IsLoaded) LoadSettingsIntoUi(); return; }
-            if (Account.SignedIn) return;
-            if (firstRun) Close();
-            else if (_settings.Entitlement is { IsFresh: true, IsPro: true }) RefreshPlanAsync();
-        };
-
-        window.Loaded += (_, _) =>
-        {
-            AnimateChildrenIn(body, 38, 55, 9);
-            var title = UiText(again && !preview ? "Войти ещё раз" : "Войдите, чтобы начать",
-                               25, bold: true);
-            title.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
-            body.Children.Add(title);
-            var lead = UiText(again && !preview
-                ? "Откроется браузер. Войдите там в этот же аккаунт — откроем ValvoLor сами."
-                : "Откроется браузер. Когда войдёте — вернёмся сюда сами, ничего переносить не придётся.",
-                13.5, muted: true);
-            lead.Margin = new Thickness(0, 10, 0, 0);
-            body.Children.Add(lead);
-
-            var wait = UiText("", 13, muted: true);
-            wait.Margin = new Thickness(0, 16, 0, 10);
-            body.Children.Add(wait);
-
-            Button? signIn = null;
-            signIn = UiButton(preview ? "Войти (пример)" : "Войти", async () =>
-            {
-                if (preview) { window.Close(); return; }
-                if (signIn is not null) signIn.IsEnabled = false;
-                cts?.Cancel();
-                cts = new CancellationTokenSource();
-                wait.Text = "Возьмите JSON здесь и проверьте браузер: если он снова открыл Play, сделайте его браузером по умолчанию.";
-                try
-                {
-                    await Account.BeginSignInAsync(cts.Token);
-                    window.Close();
-                    Info("Вы вошли. Открывается ValvoLor.");
-                }
-                catch (Exception e) when (e is not OutOfMemoryException)
-                {
-                    if (e is OperationCanceledException) { wait.Text = ""; }
-                    else { Diagnostics.Log(e); wait.Text = Account.PublicText(e); }
-                    if (signIn is not null) signIn.IsEnabled = true;
-                }
-            }, primary: true);
-            body.Children.Add(signIn);
-
-            var links = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
-                Margin = new Thickness(0, 28, 0, 0), HorizontalAlignment = HorizontalAlignment.Center };
-            links.Children.Add(TermsLink(TranslateUi("Условия", false), Urls.Terms));
-            links.Children.Add(UiText("  ·  ", 12, muted: true));
-            links.Children.Add(TermsLink(TranslateUi("Конфиденциальность", false), Urls.Privacy));
-            links.Children.Add(UiText("  ·  ", 12, muted: true));
-            links.Children.Add(TermsLink(TranslateUi("site.example", false), Urls.Site));
-            body.Children.Add(links);
-
-            var ver = UiText(CheckUpdates.CurrentDisplay, 11, muted: true);
-            ver.Margin = new Thickness(0, 10, 0, 0);
-            ver.Opacity = 0.7;
-            ver.ToolTip = TranslateUi("Нажмите, чтобы проверить обновления", false);
-            ver.Cursor = System.Windows.Input.Cursors.Hand;
-            ver.MouseLeftButtonUp += (_, _) => ShowUpdatesWindow(false);
-            body.Children.Add(ver);
-
-            var foot2 = UiButton("Скопировать ссылку на вход", () =>
-            {
-                var account = Account.Current;
-                if (account is null) return;
-                try { System.Windows.Clipboard.SetText(AccountApi.OpenUrl(account.Key).AbsoluteUri); }
-                catch (Exception e) when (e is System.Runtime.InteropServices.COMException or System.Runtime.InteropServices.ExternalException) { }
-                wait.Text = "Ссылка скопирована.";
-            });
-            foot2.Height = 28; foot2.MinWidth = 0; foot2.Padding = new Thickness(12, 0, 12, 0);
-            foot2.FontSize = 11.5; foot2.Foreground = ByKey("Subtle");
-            foot2.Margin = new Thickness(0, 10, 0, 0);
-            body.Children.Add(foot2);
-
-            if (!firstRun)
-            {
-                var back = UiButton("Отмена", window.Close);
-                back.HorizontalAlignment = HorizontalAlignment.Center;
-                back.Margin = new Thickness(0, 14, 0, 0);
-                body.Children.Add(back);
-            }
-
-            foot.Children.Add(StatusBarBorder());
-            AddThemeSwitcher(foot);
-
-            if (again && !preview)
-                signIn.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-        };
-
+        // Google/Apple в браузере, затем регистрация на сервере (SignInDialog.LogIn → CloudAccount.RegisterAsync):
+        // без подписанной сервером лицензии вход не сохраняет сессию, тариф остаётся бесплатным.
+        var dialog = new SignInDialog { owner = this, body = body, foot = foot, window = window, firstRun = firstRun, preview = preview, again = again };
+        window.Loaded += dialog.Window_Loaded;
+        window.Closed += dialog.Window_Closed;   // закрыл, пока вход ещё идёт, — не оставляем поток слушать порт
         window.ShowDialog();
     }
 
@@ -259,31 +166,32 @@ public partial class MainWindow
             return block;
         }
 
+        var panel = new CloudPanel { owner = this };
         var head = new DockPanel();
-        var open = UiButton(TranslateUi("Открыть облако…", false), () => { _ = ShowCloudWindowAsync(); }, true);
+        var open = UiButton(TranslateUi("Открыть облако…", false), panel.OpenFromCloud, true);
         open.Margin = new Thickness(12, 0, 0, 0); DockPanel.SetDock(open, Dock.Right); head.Children.Add(open);
         var texts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var usedLabel = UiText(TranslateUi("Считаем место…", false), 13.5, false, true);
+        var usedLabel = panel.used = UiText(TranslateUi("Считаем место…", false), 13.5, false, true);
         texts.Children.Add(usedLabel);
         var hint = UiText("Копия каждого сохранённого проекта и 10 прошлых версий. Откройте их на любом компьютере, где вы вошли в этот аккаунт.",
                           12, muted: true);
         hint.TextWrapping = TextWrapping.Wrap; hint.Margin = new Thickness(0, 2, 0, 0); texts.Children.Add(hint);
         head.Children.Add(texts); block.Children.Add(head);
 
-        var meter = new Grid { Height = 5, Margin = new Thickness(0, 10, 0, 10) };
+        var meter = panel.meter = new Grid { Height = 5, Margin = new Thickness(0, 10, 0, 10) };
         var track = new Border { CornerRadius = new CornerRadius(3) };
         track.SetResourceReference(Border.BackgroundProperty, "Line");
-        var fill = new Border { CornerRadius = new CornerRadius(3), HorizontalAlignment = HorizontalAlignment.Left, Width = 0 };
+        var fill = panel.fill = new Border { CornerRadius = new CornerRadius(3), HorizontalAlignment = HorizontalAlignment.Left, Width = 0 };
         if (AccountIsPro) fill.Background = ProGradient(0);
         else fill.SetResourceReference(Border.BackgroundProperty, "Accent");
         meter.Children.Add(track); meter.Children.Add(fill); block.Children.Add(meter);
 
-        var auto = new System.Windows.Controls.CheckBox { Content = TranslateUi("Сохранять копии проектов в облако автоматически", false),
+        var auto = panel.auto = new System.Windows.Controls.CheckBox { Content = TranslateUi("Сохранять копии проектов в облако автоматически", false),
                                                          IsChecked = _settings.CloudAuto, FontSize = 13 };
-        auto.Click += (_, _) => { _settings.CloudAuto = auto.IsChecked == true; SaveSettings(); };
+        auto.Click += panel.OnAutoChanged;
         block.Children.Add(auto);
 
-        block.Loaded += (_, _) => _ = RefreshCloudLineAsync(usedLabel, fill);
+        block.Loaded += panel.OnLoaded;
         return block;
     }
 
@@ -302,12 +210,13 @@ public partial class MainWindow
                                Clip = new EllipseGeometry(new Point(size / 2, size / 2), size / 2, size / 2) };
         RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
 
+        var loader = new AvatarLoader { image = image, owner = this, data = data, crop = crop, rev = rev, px = px };
         var cached = AvatarFrames.Ready(crop, rev, px);
-        if (cached is not null) ShowFrame(image, cached);
+        if (cached is not null) loader.Apply(cached);
         else
         {
             image.Opacity = 0;                          // вместо кружка — пусто, не мигнёт полупрозрачным
-            _ = LoadAvatarFramesAsync(image, data, crop, rev, px);
+            _ = loader.LoadAsync();
         }
         return image;
     }

@@ -37,6 +37,6 @@ public static class ActivityHistory
         int words = project.Scenes.Sum(scene => scene.Blocks.Sum(block => ScreenplayRules.WordCount(ScreenplayRules.Text(block))));
         List<ActivityPoint> points = Read(projectPath).Where(p => p.Day != DateOnly.FromDateTime(DateTime.Today)).ToList();
         points.Add(new ActivityPoint(DateOnly.FromDateTime(DateTime.Today), words, project.Scenes.Count));
-        ProjectStorage.AtomicWrite(PathFor(projectPath), JsonSerializer.Serialize(points.TakeLast(365)), overwrite: false);
+        ProjectStorage.AtomicWrite(PathFor(projectPath), JsonSerializer.Serialize(points.TakeLast(365)), keepHistory: false);
     }
 }

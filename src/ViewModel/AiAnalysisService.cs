@@ -112,7 +112,7 @@ public static class AiClient
     }
 
     /// <summary>Сколько анализов использовано и какой ИИ подключён.</summary>
-    public static async Task<AiUsage> UsageAsync(CancellationToken token)
+    public static async Task<AiUsage> UsageAsync(CancellationToken token = default)
     {
         Reply reply = await CallAsync(new Dictionary<string, object?> { ["action"] = "usage" }, token).ConfigureAwait(false);
         return new AiUsage(reply.Used, reply.Limit, reply.Left, reply.Ready, reply.Provider ?? "", reply.ProviderName ?? "ИИ", reply.Company ?? "", reply.Trains);
@@ -122,6 +122,28 @@ public static class AiClient
     public static TimeSpan PollEvery { get; set; } = TimeSpan.FromSeconds(3);
     /// <summary>Сколько всего приложение ждёт результата анализа.</summary>
     public static TimeSpan GiveUpAfter { get; set; } = TimeSpan.FromMinutes(6);
+
+    /// <summary>Ставит анализ в очередь на сервере и опрашивает задачу, пока ИИ не ответит.</summary>
+    public static async Task<AiResult> RunAsync(AiKind kind, string text, string language, string title, Action<int> onLeft, CancellationToken token = default)
+    {
+        Reply reply = await CallAsync(new Dictionary<string, object?>
+        {
+            ["action"] = "start", ["kind"] = Kind(kind), ["text"] = text, ["language"] = language, ["title"] = title,
+        }, token).ConfigureAwait(false);
+        onLeft(reply.Left);
+        string job = reply.Job ?? "";
+        DateTime giveUp = DateTime.UtcNow + GiveUpAfter;
+        while (reply.Status != "done")
+        {
+            if (reply.Status == "failed")
+                throw new AiException(reply.Error ?? "failed", reply.Message ?? "ИИ не смог разобрать текст. Попробуйте ещё раз.", reply.Detail);
+            if (DateTime.UtcNow >= giveUp)
+                throw new AiException("timeout", "ИИ слишком долго не отвечает. Попробуйте ещё раз — или разберите одну сцену.");
+            await Task.Delay(PollEvery, token).ConfigureAwait(false);
+            reply = await CallAsync(new Dictionary<string, object?> { ["action"] = "poll", ["job"] = job }, token).ConfigureAwait(false);
+        }
+        return Parse(kind, reply.Result);
+    }
 
     private static string Kind(AiKind kind) => kind switch { AiKind.Scene => "scene", AiKind.Pitch => "pitch", _ => "script" };
 

@@ -317,7 +317,7 @@ public partial class MainWindow
 		// Minutes on which the writer was active, marked on that strip so that
 		// pauses and stretches of work are visible even without a word written.
 		WorkDay workday = _workday != null && _workday.Date == s.Day.ToString("yyyy-MM-dd") ? _workday : WorkdayLog.Load(s.Day);
-		List<int> active = workday.Minutes.Where(m => m.Active).Select(m => m.M).OrderBy(m => m).ToList();
+		List<int> active = workday.Minutes.Where(m => m.A).Select(m => m.M).OrderBy(m => m).ToList();
 		for (int i = 0; i < active.Count;)
 		{
 			int run = i;

@@ -43,7 +43,7 @@ public partial class MainWindow
 {
     // ══════════ Welcome / hub ══════════
 
-    public void ShowWelcomeWindow()
+    public bool ShowWelcomeWindow()
     {
         var window = new Window {
             Title = "ValvoLor",
@@ -58,8 +58,9 @@ public partial class MainWindow
         ApplyDialogOwner(window);
 
         var shell = new Grid();
-        var paths = RecentPaths();
-        var chosen = false;
+        var hub = new fw { owner = this, window = window, dataFolder = Path.GetFullPath(UserSettings.DataFolder), paths = [] };
+        List<string> RecentPaths() => _settings.RecentFiles.Where(hub.IsProjectFile).ToList();
+        void PruneRecent() { foreach (var stale in _settings.RecentFiles.Where(p => !hub.IsProjectFile(p)).ToList()) hub.ForgetRecent(stale); }
 
         // Мягкое свечение сверху.
         shell.Children.Add(new Border {
@@ -114,7 +115,7 @@ public partial class MainWindow
             _savedSignature = "";
             MarkDirty(true);   // fresh project → диск дотянется через ленту, без Ctrl+S
             RegisterNewProject();
-            chosen = true;
+            hub.chosen = true;
             window.DialogResult = true;
         };
         actions.Children.Add(create);
@@ -132,7 +133,7 @@ public partial class MainWindow
                 Filter = "Проекты ValvoLor (*.valvolor;*.valvolorx)|*.valvolor;*.valvolorx|Обычный проект (*.valvolor)|*.valvolor|Защищённый проект (*.valvolorx)|*.valvolorx",
                 Title = "Открыть проект"
             };
-            if (dlg.ShowDialog(window) == true) OpenHubProject(dlg.FileName);
+            if (dlg.ShowDialog(window) == true) hub.OpenProject(dlg.FileName);
         };
         actions.Children.Add(openLocal);
 
@@ -146,7 +147,7 @@ public partial class MainWindow
         };
         openCloud.Click += (_, _) => {
             var cloudPath = ShowCloudWindow();
-            if (cloudPath != null) OpenHubProject(cloudPath);
+            if (cloudPath != null) hub.OpenProject(cloudPath);
         };
         actions.Children.Add(openCloud);
 
@@ -163,7 +164,7 @@ public partial class MainWindow
             LoadProject(CreateDemo(), null, false);
             _savedSignature = "";
             SetSaveState("Демо-сценарий", true);
-            chosen = true;
+            hub.chosen = true;
             window.DialogResult = true;
         };
         actions.Children.Add(demo);
@@ -201,11 +202,11 @@ public partial class MainWindow
         {
             PruneRecent();
             recentStack.Children.Clear();
-            countText.Text = (paths = RecentPaths()).Count.ToString();
-            count.Visibility = paths.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-            footer.Visibility = paths.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+            countText.Text = (hub.paths = RecentPaths()).Count.ToString();
+            count.Visibility = hub.paths.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+            footer.Visibility = hub.paths.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
 
-            if (paths.Count == 0) {
+            if (hub.paths.Count == 0) {
                 // Спокойное «пусто»-состояние: без тяжёлой карточки,
                 // только мягкая подпись и два чётких действия.
                 var emptyState = new StackPanel {
@@ -279,7 +280,7 @@ public partial class MainWindow
                 return;
             }
 
-            foreach (var path in paths) {
+            foreach (var path in hub.paths) {
                 var localPath = path;
 
                 string date = "";
@@ -338,8 +339,8 @@ public partial class MainWindow
                 textStack.Children.Add(pathText);
                 dock.Children.Add(textStack);
                 button.Content = dock;
-                button.Click += (_, _) => OpenHubProject(localPath);
-                button.PreviewKeyDown += (_, e) => { if (e.Key == Input.Key.Delete) { e.Handled = true; HubDelete(host, localPath); } };
+                button.Click += (_, _) => hub.OpenProject(localPath);
+                button.PreviewKeyDown += (_, e) => { if (e.Key == Input.Key.Delete) { e.Handled = true; hub.DeleteProject(host, localPath); } };
                 var menu = new ContextMenu();
                 void Item(string header, Action action, bool danger = false)
                 {
@@ -348,15 +349,15 @@ public partial class MainWindow
                     item.Click += (_, _) => action();
                     menu.Items.Add(item);
                 }
-                Item("Открыть", () => OpenHubProject(localPath));
+                Item("Открыть", () => hub.OpenProject(localPath));
                 Item("Показать в папке", () => RevealInExplorer(localPath));
                 menu.Items.Add(new Separator());
-                Item("Убрать из списка", () => HubForget(host, localPath));
-                Item("Удалить в Корзину…", () => HubDelete(host, localPath), true);
+                Item("Убрать из списка", () => hub.RemoveFromList(host, localPath));
+                Item("Удалить в Корзину…", () => hub.DeleteProject(host, localPath), true);
                 button.ContextMenu = menu;
                 host.Children.Add(button);
                 var delete = new Button { Content = "\uE74D", Style = (Style)FindResource("RoundIconButton"), Margin = new Thickness(0, 0, 12, 0), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, ToolTip = TranslateUi("Удалить проект или убрать из списка (Delete)", false), Opacity = 0 };
-                delete.Click += (_, _) => HubDelete(host, localPath);
+                delete.Click += (_, _) => hub.DeleteProject(host, localPath);
                 host.Children.Add(delete);
                 host.MouseEnter += (_, _) => RevealDelete(1);
                 host.MouseLeave += (_, _) => RevealDelete(0);
@@ -386,9 +387,25 @@ public partial class MainWindow
                 e.Handled = true;
             }
         };
-        window.Closed += (_, _) => { if (!chosen) Application.Current.Shutdown(); };
+        window.Closed += (_, _) => { if (!hub.chosen) Application.Current.Shutdown(); };
         shell.Children.Add(root);
         window.Content = shell;
         window.ShowDialog();
+        return hub.chosen;
     }
+
+    // The badge colour of a project in the list: the same name always gets the same colour.
+    Brush HubColor(string name)
+    {
+        var hash = 0;
+        foreach (var c in name) hash = unchecked(hash * 31 + c);
+        return new SolidColorBrush((Color)ColorConverter.ConvertFromString(HubTileColors[(hash & int.MaxValue) % HubTileColors.Length]));
+    }
+
+    string HubWhen(DateTime when) => (DateTime.Today - when.Date).Days switch
+    {
+        0 => TranslateUi("Сегодня", false) + ", " + when.ToString("HH:mm"),
+        1 => TranslateUi("Вчера", false) + ", " + when.ToString("HH:mm"),
+        _ => when.ToString(when.Year == DateTime.Today.Year ? "d MMM" : "d MMM yyyy", Culture)
+    };
 }

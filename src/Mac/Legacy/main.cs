@@ -18,25 +18,30 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
 {
     private sealed partial class im
     {
+        public MainWindow owner;
+        public StackPanel list;
+        public string sceneId;
+        public Window window;
+
         internal void Render()
         {
-            if (!cee.CollabActive)
+            if (!owner.CollabActive)
             {
                 return;
             }
 
             list.Children.Clear();
-            SceneData scene = cee._project.Scenes.FirstOrDefault(IsScene);
-            TextBlock head = cee.UiText(cee.TranslateUi("Метки в сцене", false) + (scene != null ? (" " + scene.Number) : ""), 22, false, true);
+            SceneData scene = owner._project.Scenes.FirstOrDefault(IsScene);
+            TextBlock head = owner.UiText(owner.TranslateUi("Метки в сцене", false) + (scene != null ? (" " + scene.Number) : ""), 22, false, true);
             head.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
             list.Children.Add(head);
-            var blocks = cee._current?.Id != sceneId ? (new List<string>()) : cee.SceneParagraphs().Select(ParagraphText).ToList();
-            int me = cee.MyCollabId;
-            var all = MarksSync.All(cee._collab.Link, sceneId);
+            var blocks = owner._current?.Id != sceneId ? (new List<string>()) : owner.SceneParagraphs().Select(ParagraphText).ToList();
+            int me = owner.MyCollabId;
+            var all = MarksSync.All(owner._collab.Link, sceneId);
             var resolved = MarkAnchor.Resolve(blocks, all.Select(a => a.Item2)).ToList();
             if (resolved.Count == 0)
             {
-                TextBlock empty = cee.UiText("Пока без меток. Выделите слова в тексте, нажмите правую кнопку мыши → «Выделить цветом».", 13, true, false);
+                TextBlock empty = owner.UiText("Пока без меток. Выделите слова в тексте, нажмите правую кнопку мыши → «Выделить цветом».", 13, true, false);
                 empty.Margin = new Thickness(0, 10, 0, 0);
                 list.Children.Add(empty);
                 return;
@@ -57,22 +62,22 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
                 };
                 DockPanel.SetDock(dot, Dock.Left);
                 header.Children.Add(dot);
-                header.Children.Add(cee.UiText(cee.MemberName(authorId) + (mine ? (" (" + cee.TranslateUi("вы", false) + ")") : ""), 12.5, false, true));
+                header.Children.Add(owner.UiText(owner.MemberName(authorId) + (mine ? (" (" + owner.TranslateUi("вы", false) + ")") : ""), 12.5, false, true));
                 content.Children.Add(header);
                 string quote = mark.Quote.Length > 160 ? mark.Quote.Substring(0, 160) + "…" : mark.Quote;
-                TextBlock quoteText = cee.UiText("«" + quote + "»", 13, false, false);
+                TextBlock quoteText = owner.UiText("«" + quote + "»", 13, false, false);
                 quoteText.Margin = new Thickness(22, 4, 0, 0);
                 content.Children.Add(quoteText);
                 if (mark.Note.Length > 0)
                 {
-                    TextBlock noteText = cee.UiText(mark.Note, 12.5, true, false);
+                    TextBlock noteText = owner.UiText(mark.Note, 12.5, true, false);
                     noteText.Margin = new Thickness(22, 3, 0, 0);
                     content.Children.Add(noteText);
                 }
 
                 if (!place.HasValue)
                 {
-                    TextBlock moved = cee.UiText(cee.TranslateUi("Слов уже нет в тексте — метка не найдена.", false), 12, true, false);
+                    TextBlock moved = owner.UiText(owner.TranslateUi("Слов уже нет в тексте — метка не найдена.", false), 12, true, false);
                     moved.Margin = new Thickness(22, 3, 0, 0);
                     content.Children.Add(moved);
                 }
@@ -81,16 +86,16 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
                 if (place.HasValue)
                 {
                     MarkAnchor.Place found = place.Value;
-                    actions.Children.Add(cee.UiButton(cee.TranslateUi("Перейти", false), () =>
+                    actions.Children.Add(owner.UiButton(owner.TranslateUi("Перейти", false), () =>
                     {
-                        if (cee._current?.Id != sceneId) { return; }
-                        List<Paragraph> paragraphs = cee.SceneParagraphs();
+                        if (owner._current?.Id != sceneId) { return; }
+                        List<Paragraph> paragraphs = owner.SceneParagraphs();
                         if (found.Block >= paragraphs.Count) { return; }
                         TextPointer from = PointerAt(paragraphs[found.Block], found.Start);
                         TextPointer to = PointerAt(paragraphs[found.Block], found.Start + found.Length);
                         if (from == null || to == null) { return; }
-                        cee.ScriptEditor.Focus();
-                        cee.ScriptEditor.Selection.Select(from, to);
+                        owner.ScriptEditor.Focus();
+                        owner.ScriptEditor.Selection.Select(from, to);
                         from.Paragraph?.BringIntoView();
                     }, true));
                 }
@@ -98,19 +103,19 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
                 if (mine)
                 {
                     string markId = mark.Id;
-                    actions.Children.Add(cee.UiButton(cee.TranslateUi("Снять", false), () =>
+                    actions.Children.Add(owner.UiButton(owner.TranslateUi("Снять", false), () =>
                     {
-                        if (cee._current?.Id != sceneId) { return; }
-                        var rest = MarksSync.Get(cee._collab.Link, sceneId, me).Where(m => m.Id != markId).ToList();
-                        cee.StoreMyMarks(rest);
+                        if (owner._current?.Id != sceneId) { return; }
+                        var rest = MarksSync.Get(owner._collab.Link, sceneId, me).Where(m => m.Id != markId).ToList();
+                        owner.StoreMyMarks(rest);
                     }, false));
                 }
 
                 content.Children.Add(actions);
-                list.Children.Add(cee.UiCard(content, 14));
+                list.Children.Add(owner.UiCard(content, 14));
             }
 
-            cee.LocalizeUi(list);
+            owner.LocalizeUi(list);
         }
 
         internal bool IsScene(SceneData s)
@@ -128,7 +133,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
 
         internal void OnWindowClosed(object a, EventArgs b)
         {
-            cee._marksRefresh = null;
+            owner._marksRefresh = null;
         }
     }
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TV.Core.Model;
 
 namespace ValvoLor;
 
@@ -95,13 +94,13 @@ public static class CloudDrive
     // --------------------------------------------------------------- один проект и его версии
 
     // Узнать, надо ли подтягивать, не качая всё.
-    public static async Task<Head> HeadAsync(string project, CancellationToken token)
+    public static async Task<Head> HeadAsync(string project, CancellationToken token = default)
     {
         var r = await CallAsync(new() { ["action"] = "head", ["project"] = project }, token).ConfigureAwait(false);
         return new Head(r.Rev, r.Title ?? "", r.DeviceName ?? "", r.Here, Time(r.Updated));
     }
 
-    public static async Task<(int Rev, Space Space)> PutAsync(string project, string title, string path, CancellationToken token)
+    public static async Task<(int Rev, Space Space)> PutAsync(string project, string title, string path, CancellationToken token = default)
     {
         var original = await File.ReadAllBytesAsync(path, token).ConfigureAwait(false);
         var packed   = Pack(original);
@@ -117,7 +116,7 @@ public static class CloudDrive
         return (r.Rev, new Space(r.Used, r.Quota, r.Count));
     }
 
-    public static async Task<Download> GetAsync(string project, int rev, CancellationToken token)
+    public static async Task<Download> GetAsync(string project, int rev = 0, CancellationToken token = default)
     {
         var r = await CallAsync(new() { ["action"] = "get", ["project"] = project, ["rev"] = rev }, token).ConfigureAwait(false);
 
@@ -131,7 +130,7 @@ public static class CloudDrive
         return new Download(r.Rev, r.Title ?? "Сценарий", r.Ext ?? ".valvolor", r.DeviceName ?? "", Time(r.Updated), original);
     }
 
-    public static async Task<List<CloudVersion>> VersionsAsync(string project, CancellationToken token)
+    public static async Task<List<CloudVersion>> VersionsAsync(string project, CancellationToken token = default)
     {
         var r = await CallAsync(new() { ["action"] = "versions", ["project"] = project }, token).ConfigureAwait(false);
         foreach (var v in r.Versions)
@@ -184,9 +183,47 @@ public static class CloudDrive
         return path;
     }
 
+    // ------------------------------------------------------------------------------ подписи
+
+    public static string Size(long bytes) => bytes >= 1048576 ? (bytes / 1048576.0).ToString("0.#") + " МБ" : Math.Max(1, (int)Math.Round(bytes / 1024.0)) + " КБ";
+
+    // Когда сохранено: «Только что», «5 мин назад», «Вчера», иначе дата.
+    public static string Age(DateTime when)
+    {
+        var age = DateTime.Now - when;
+        if (age.TotalMinutes < 2) return "Только что";
+        if (age.TotalHours < 1) return (int)age.TotalMinutes + " мин назад";
+        if (age.TotalDays < 1) return (int)age.TotalHours + " ч назад";
+        if (when.Date == DateTime.Today.AddDays(-1)) return "Вчера";
+        return when.ToString("d MMMM");
+    }
+
     public sealed record Space(long Used, long Quota, int Count);
     public sealed record Head(int Rev, string Title, string DeviceName, bool Here, DateTime? Updated);
 
     public sealed record Download(
         int Rev, string Title, string Ext, string DeviceName, DateTime? Updated, byte[] File);
+}
+
+// Проект в облаке (ответ list).
+public sealed class CloudFile
+{
+    [JsonPropertyName("project")] public string Project { get; set; } = "";
+    [JsonPropertyName("title")] public string Title { get; set; } = "";
+    [JsonPropertyName("ext")] public string Ext { get; set; } = ".valvolor";
+    [JsonPropertyName("rev")] public int Rev { get; set; }
+    [JsonPropertyName("size")] public long Size { get; set; }
+    [JsonPropertyName("updated")] public DateTime Updated { get; set; }
+    [JsonPropertyName("deviceName")] public string DeviceName { get; set; } = "";
+    [JsonPropertyName("here")] public bool Here { get; set; }
+    [JsonPropertyName("versions")] public int Versions { get; set; }
+}
+
+// Одна сохранённая версия проекта (ответ versions).
+public sealed class CloudVersion
+{
+    [JsonPropertyName("rev")] public int Rev { get; set; }
+    [JsonPropertyName("size")] public long Size { get; set; }
+    [JsonPropertyName("updated")] public DateTime Updated { get; set; }
+    [JsonPropertyName("deviceName")] public string DeviceName { get; set; } = "";
 }

@@ -14,6 +14,7 @@ public static class ProjectStorage
     };
 
     public const long MaxBytes = 80 * 1024 * 1024;
+    public const long MaxFileBytes = MaxBytes;
 
     public static string Serialize(ProjectData project)
     {

@@ -135,6 +135,21 @@ public sealed class UserSettings
 
     public List<string> RecentFiles { get; set; } = new();
 
+    /// <summary>Reads what <see cref="Save"/> wrote; defaults when there is no file or it is damaged.</summary>
+    public static UserSettings Load()
+    {
+        try
+        {
+            if (File.Exists(SettingsPath))
+                return JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(SettingsPath)) ?? new UserSettings();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            Diagnostics.Log(exception);
+        }
+        return new UserSettings();
+    }
+
     /// <summary>Writes atomically through the project storage.</summary>
     public void Save()
     {

@@ -305,7 +305,7 @@ public partial class MainWindow : Window
             else if (PromoOpenForSignIn)
             {
                 stack.Children.Add(PromoNote(TranslateUi("Месяц ValvoLor Pro бесплатно — первым", false) + " " + CloudAccount.PromoTotal + ". " + TranslateUi("Осталось", false) + " " + CloudAccount.PromoLeft + " " + TranslateUi(Places(CloudAccount.PromoLeft), false) + "."));
-                buttons.Children.Add(UiButton(TranslateUi("Войти и получить месяц", false), () => AccountSignIn_Click(this, new RoutedEventArgs()), true));
+                buttons.Children.Add(UiButton(TranslateUi("Войти и получить месяц", false), () => SignIn_Click(this, new RoutedEventArgs()), true));
             }
             buttons.Children.Add(UiButton(TranslateUi("Тарифы на сайте", false), () => OpenUrl("https://selvarel.kz/#pro"), (account is null || !CloudAccount.PromoMember) && !PromoOpenForSignIn));
             if (account is not null && !CloudAccount.PromoMember) buttons.Children.Add(LicenceButton());

@@ -26,14 +26,14 @@ namespace ValvoLor;
 
 public partial class MainWindow
 {
-    private sealed partial class ml
+    private sealed partial class SignInDialog
     {
         internal void ShowConnecting()
         {
             body.Children.Clear();
             foot.Children.Clear();
-            body.Children.Add(cpr("Войдите в ValvoLor"));
-            body.Children.Add(cps("Подключаемся к accounts.example…", 10));
+            body.Children.Add(Heading("Войдите в ValvoLor"));
+            body.Children.Add(Paragraph("Подключаемся к accounts.example…", 10));
             body.Children.Add(new ProgressBar
             {
                 IsIndeterminate = true,
@@ -43,7 +43,7 @@ public partial class MainWindow
 
             var skip = new Button
             {
-                Content = cpq.TranslateUi("Продолжить без входа"),
+                Content = owner.TranslateUi("Продолжить без входа"),
                 Padding = new Thickness(14, 8, 14, 8),
                 BorderThickness = new Thickness(0),
                 Background = Brushes.Transparent,
@@ -59,8 +59,8 @@ public partial class MainWindow
         {
             body.Children.Clear();
             foot.Children.Clear();
-            body.Children.Add(cpr(cpq.TranslateUi("Вход через") + " " + provider));
-            body.Children.Add(cps("Мы открыли страницу входа в браузере. Завершите вход там — ValvoLor подхватит его сам.", 10));
+            body.Children.Add(Heading(owner.TranslateUi("Вход через") + " " + provider));
+            body.Children.Add(Paragraph("Мы открыли страницу входа в браузере. Завершите вход там — ValvoLor подхватит его сам.", 10));
             body.Children.Add(new ProgressBar
             {
                 IsIndeterminate = true,
@@ -70,7 +70,7 @@ public partial class MainWindow
 
             var cancel = new Button
             {
-                Content = cpq.TranslateUi("Отмена"),
+                Content = owner.TranslateUi("Отмена"),
                 Height = 40,
                 MinWidth = 120,
                 BorderThickness = new Thickness(1)
@@ -80,13 +80,13 @@ public partial class MainWindow
             foot.Children.Add(cancel);
 
             if (window.IsLoaded)
-                cpq.AnimateChildrenIn(body, 0, 50, 4);
+                owner.AnimateChildrenIn(body, 0, 50, 4);
         }
 
         internal void ShowFailure(string message)
         {
-            cpu();
-            TextBlock error = cpq.UiText(message, 12.5, false, false);
+            Render();
+            TextBlock error = owner.UiText(message, 12.5, false, false);
             error.TextWrapping = TextWrapping.Wrap;
             error.Margin = new Thickness(0, 14, 0, 0);
             error.SetResourceReference(TextBlock.ForegroundProperty, "Danger");
@@ -107,30 +107,30 @@ public partial class MainWindow
 
                 Account.Save(info);
                 Usage.ApplyServerPlan(CloudAccount.CachedPro(info));
-                _ = cpq.SyncAvatarAsync();
-                cpq.UpdateAccountButton();
+                _ = owner.SyncAvatarAsync();
+                owner.UpdateAccountButton();
                 window.Activate();
                 window.Close();
-                cpq.SetSaveState($"{cpq.TranslateUi("Вы вошли как")} {info.Display}{(Usage.IsPro ? " · ValvoLor Pro" : "")}", true);
-                cpq.HookPlanRefresh();
+                owner.SetSaveState($"{owner.TranslateUi("Вы вошли как")} {info.Display}{(Usage.IsPro ? " · ValvoLor Pro" : "")}", true);
+                owner.HookPlanRefresh();
                 if (CloudAccount.PromoMember && !Usage.IsPro)
-                    cpq.ShowModernDialog(
-                        cpq.TranslateUi("Вы среди первых") + " " + CloudAccount.PromoTotal,
-                        cpq.TranslateUi("Месяц ValvoLor Pro будет включён в ближайшее время. Программа подхватит его сама — перезапускать ничего не нужно."),
+                    owner.ShowModernDialog(
+                        owner.TranslateUi("Вы среди первых") + " " + CloudAccount.PromoTotal,
+                        owner.TranslateUi("Месяц ValvoLor Pro будет включён в ближайшее время. Программа подхватит его сама — перезапускать ничего не нужно."),
                         MessageBoxButton.OK, MessageBoxImage.Information, null, null);
             }
             catch (OperationCanceledException)
             {
                 // Человек сам отменил — просто возвращаем экран входа.
-                if (window.IsVisible) cpu();
+                if (window.IsVisible) Render();
             }
             catch (System.ComponentModel.Win32Exception)
             {
-                ShowFailure(cpq.TranslateUi("Не удалось открыть браузер. Проверьте, что в Windows выбран браузер по умолчанию."));
+                ShowFailure(owner.TranslateUi("Не удалось открыть браузер. Проверьте, что в Windows выбран браузер по умолчанию."));
             }
             catch (HttpRequestException)
             {
-                ShowFailure(cpq.TranslateUi("Нет связи с сервером входа. Проверьте интернет и попробуйте ещё раз."));
+                ShowFailure(owner.TranslateUi("Нет связи с сервером входа. Проверьте интернет и попробуйте ещё раз."));
             }
             catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or JsonException
                                               or CryptographicException or KeyNotFoundException)
@@ -154,21 +154,21 @@ public partial class MainWindow
         {
             if (AuthConfig.AnyEnabled)
             {
-                cpu();
+                Render();
                 if (CloudAccount.PromoLeft < 0)
                 {
                     await CloudAccount.FetchPromoAsync(CancellationToken.None);
                     if (window.IsVisible && cts == null && CloudAccount.PromoLeft > 0)
-                        cpu();
+                        Render();
                 }
                 return;
             }
 
             ShowConnecting();
-            await cpq.RefreshAuthConfigAsync();
+            await owner.RefreshAuthConfigAsync();
             await CloudAccount.FetchPromoAsync(CancellationToken.None);
             if (window.IsVisible && cts == null)
-                cpu();
+                Render();
         }
     }
 
@@ -504,15 +504,4 @@ public static class MemoryCare
             return 0;
         }
     }
-}
-
-public sealed class TitlePageData
-{
-    public bool Enabled { get; set; }
-    public string Subtitle { get; set; } = "";
-    public string Author { get; set; } = "";
-    public string BasedOn { get; set; } = "";
-    public string Draft { get; set; } = "";
-    public string Contact { get; set; } = "";
-    public string Copyright { get; set; } = "";
 }

@@ -29,6 +29,21 @@ public sealed class CollabSession
     /// <summary>Связь комнаты с проектом; она хранится в самом проекте.</summary>
     public CollabLink Link => Project.Collab;
 
+    /// <summary>Этот участник — автор проекта (создал комнату).</summary>
+    public bool IAmOwner => Link.Role == "owner";
+
+    public string RoleText() => IAmOwner ? "вы автор проекта" : "вы соавтор";
+
+    /// <summary>Как в окне называются участники и автор.</summary>
+    public CollabTerm Term { get; } = new("Соавторы", "автор проекта");
+
+    /// <summary>Выдаёт новый код приглашения; старый перестаёт работать.</summary>
+    public async Task RotateCodeAsync(CancellationToken token = default)
+    {
+        CollabReply reply = await CollabClient.NewInviteAsync(Link.RoomId, token);
+        Link.Invite = reply.Invite;
+    }
+
     /// <summary>
     /// Идентификатор сцены, чья отправленная правка проиграла конфликт
     /// соавтору при последней синхронизации.
@@ -251,7 +266,7 @@ public sealed class CollabSession
     /// Занимает сцену перед правкой. Если сцену уже держит другой участник,
     /// возвращает его имя; иначе замок ставится и возвращается null.
     /// </summary>
-    public async Task<string> TryLockAsync(string sceneId, CancellationToken token)
+    public async Task<string> TryLockAsync(string sceneId, CancellationToken token = default)
     {
         string key = CollabEngine.SceneKey(sceneId);
         await _gate.WaitAsync(token);
@@ -275,7 +290,7 @@ public sealed class CollabSession
     /// Отдает сцену: отправляет несохранённый текст и снимает замок, чтобы
     /// другие смогли продолжить.
     /// </summary>
-    public async Task ReleaseAsync(string sceneId, CancellationToken token)
+    public async Task ReleaseAsync(string sceneId, CancellationToken token = default)
     {
         string key = CollabEngine.SceneKey(sceneId);
         await _gate.WaitAsync(token);
@@ -290,3 +305,5 @@ public sealed class CollabSession
         finally { _gate.Release(); }
     }
 }
+
+public sealed record CollabTerm(string Plural, string Title);

@@ -94,13 +94,13 @@ public partial class MainWindow : Window
     private Border? _collabPill;
     private TextBlock? _collabPillText;
     private Button? _collabPillButton;
-    private static readonly string[] CollabColors;
+    private static readonly string[] CollabColors = ["#3B8FF0", "#E05A95", "#2FA37A", "#D98A2E", "#8B67E6", "#1E9B9B", "#CC5A4A", "#6277B8"];
     private static readonly TimeSpan CollabIdle;
     private static readonly string[] BrownieWords;
-    private static readonly Brush BrownieBody = Brush("#D9B08C");
-    private static readonly Brush BrownieCrust = Brush("#8B5A2B");
-    private static readonly Brush BrownieNut = Brush("#3E2A14");
-    private static readonly Brush BrownieCard = Brush("#2A2522");
+    private static readonly Brush BrownieBody = HexBrush("#D9B08C");
+    private static readonly Brush BrownieCrust = HexBrush("#8B5A2B");
+    private static readonly Brush BrownieNut = HexBrush("#3E2A14");
+    private static readonly Brush BrownieCard = HexBrush("#2A2522");
     private static readonly (string, ExportFormat[])[] ExportGroups;
     private DateTime? _fileStamp;
     private const bool _focusMode = false;
@@ -133,7 +133,13 @@ public partial class MainWindow : Window
     private bool _motionInitialized;
     private bool _blockTagQueued;
     private BlockKind _blockTagKind;
-    private static readonly ScriptTemplate[] ScriptTemplates;
+    private static readonly ScriptTemplate[] ScriptTemplates =
+    [
+        new("Чистый лист", "1 сцена", "Одна пустая сцена — структура появится по ходу работы.", "\uE8A5", 1),
+        new("Короткий метр", "6 сцен · 3 акта", "Компактная история на 10–20 минут: завязка, развитие, развязка.", "\uE714", 6),
+        new("Полный метр", "12 сцен · 3 акта", "Классическая трёхактная структура для фильма на 90–120 минут.", "\uE8B2", 12),
+        new("Серия", "8 сцен · 3 акта", "Эпизод сериала: открытие, развитие линий и крючок в финале.", "\uE7F4", 8)
+    ];
     private static readonly CultureInfo Ru;
     private FlowDocument? _playbackSpanDocument;
     private PlaybackSpan? _playbackShownSpan;
@@ -145,7 +151,7 @@ public partial class MainWindow : Window
     private bool _planHooked;
     private DispatcherTimer? _planTimer;
     private Border? _proBanner;
-    private static readonly string[] HubTileColors;
+    private static readonly string[] HubTileColors = ["#5B5BD6", "#C2552F", "#B7700F", "#138A6D", "#C0344F", "#475569", "#2F80ED", "#8B67E6"];
     private bool _screenLocked;
     private Grid? _lockOverlay;
     private int _unlockFailures;
@@ -214,7 +220,13 @@ public partial class MainWindow : Window
     private const double BreakAfterSeconds = 3000d;
     private const double BreakResetIdleSeconds = 300d;
     private static readonly (string, string, BreathStep[])[] BreathPatterns;
-    private static readonly (string, string)[] WhatsNewItems;
+    private static readonly (string, string)[] WhatsNewItems =
+    [
+        ("Новые настройки", "Без задержек и с плавными переходами между разделами."),
+        ("Окно «Проекты»", "При запуске: недавние сценарии, новый сценарий, демо и открытие из облака."),
+        ("Меньше памяти", "ValvoLor бережнее расходует память; исправлен совет дня."),
+        ("Музыка убрана", "Зато внутри — секрет.")
+    ];
     private string? _privatePassword;
     private const double SidebarWidth = 228d;
     private const double SidebarCompactWidth = 208d;
@@ -270,7 +282,7 @@ public partial class MainWindow : Window
     private bool _autoFormatting;
     private bool _smartEnterCommand;
     private bool _dirty;
-    private static readonly string[] PhaseNames;
+    private static readonly string[] PhaseNames = ["Акт I", "Акт II", "Акт III", "Эпилог"];
     private static readonly string[] PhaseColors;
     private static readonly string[] StripeColors;
     private static readonly System.Text.Json.JsonSerializerOptions JsonOptions;

@@ -16,8 +16,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using ValvoLor.Models;
-using ValvoLor.Services;
 
 namespace ValvoLor;
 
@@ -304,5 +302,5 @@ public partial class MainWindow : Window
         public string Last = "";
     }
 
-    private sealed partial record ScriptTemplate(string Name, string Meta, string Description, string Glyph, int Scenes);
+    private sealed record ScriptTemplate(string Name, string Meta, string Description, string Glyph, int Scenes);
 }

@@ -4,6 +4,6 @@ public enum AiKind { Script, Scene, Pitch }
 
 public enum AnalysisTopic { Structure, Pace, Characters, Dialogue, Logic, Pitch }
 
-public enum IntegrityState { Ok, FirstRun, Modified, Unsigned, Unknown }
+public enum IntegrityState { Ok, FirstRun, Modified, Unsigned, Unknown, BadChain }
 
 public enum CloudState { Unchanged, Updated, SignedOut, NeedsSignIn, Offline }

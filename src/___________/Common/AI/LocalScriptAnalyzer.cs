@@ -5,6 +5,13 @@ namespace ValvoLor;
 /// <summary>Итог разбора сценария: сводка, замечания и признак того, что разбор делал ИИ.</summary>
 public sealed record AnalysisReport(QuickFacts Facts, IReadOnlyList<AnalysisFinding> Findings, bool ByAi);
 
+/// <summary>Сводка без ИИ: объём, темп, доля диалогов; ActSeconds — секунды по актам (индекс = Phase).</summary>
+public sealed record QuickFacts(int Scenes, double Seconds, int Words, double DialogueShare, int Speakers,
+    int ScenesWithoutDialogue, string LongestSceneTitle, double LongestSceneSeconds, double[] ActSeconds);
+
+/// <summary>Одно замечание локального разбора.</summary>
+public sealed record AnalysisFinding(AnalysisTopic Topic, string Title, string Detail);
+
 /// <summary>
 /// Карточка сценария, собранная без обращения к ИИ.
 ///
