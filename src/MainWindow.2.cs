@@ -107,38 +107,46 @@ public partial class MainWindow
         var button = new Button { Content = TranslateUi("Открыть"), Style = (Style)FindResource("PrimaryButton"), Height = 42, Margin = new Thickness(0, 10, 0, 0), IsDefault = true };
         card.Children.Add(button);
         overlay.Children.Add(card);
-        button.Click += (_, _) =>
-        {
-            error.Text = "";
-            if (_unlockFailures >= 5)
-            {
-                error.Text = TranslateUi("Слишком много попыток. Закройте сценарий и откройте его снова.");
-                return;
-            }
-            if (!OpenEncryptedAt(_lastGoodSnapshot, false) && !OpenEncryptedAt(_filePath!, true))
-            {
-                _unlockFailures++;
-                error.Text = TranslateUi("Неверный пароль.");
-                if (SystemParameters.MenuAnimation)
-                    shake.BeginAnimation(TranslateTransform.XProperty, new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames
-                    {
-                        KeyFrames =
-                        {
-                            new System.Windows.Media.Animation.LinearDoubleKeyFrame(-6, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(60))),
-                            new System.Windows.Media.Animation.LinearDoubleKeyFrame(6, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(120))),
-                            new System.Windows.Media.Animation.LinearDoubleKeyFrame(-4, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(180))),
-                            new System.Windows.Media.Animation.LinearDoubleKeyFrame(4, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(240))),
-                            new System.Windows.Media.Animation.LinearDoubleKeyFrame(0, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(300)))
-                        }
-                    });
-                box.Clear();
-                box.Focus();
-            }
-        };
+        button.Click += new UnlockAttempt { owner = this, error = error, box = box, shake = shake }.OnUnlockClick;
         _lockOverlay = overlay;
         root.Children.Add(overlay);
         if (SystemParameters.MenuAnimation) overlay.BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)));
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () => box.Focus());
+    }
+
+    // The lock screen opens with the project password, so it exists only for a protected project.
+    bool IsEncrypted => _project.PrivateModeEnabled && !string.IsNullOrEmpty(_privatePassword);
+
+    void LockScreenOrExplain()
+    {
+        if (IsEncrypted) { LockScreen(); return; }
+        if (ShowModernDialog("Блокировка экрана", "Блокировка доступна после защиты паролем: экран открывается паролем сценария.",
+                MessageBoxButton.YesNo, MessageBoxImage.Information, "Защитить паролем…", "Понятно") == MessageBoxResult.Yes)
+            ShowProtectionWindow();
+    }
+
+    void LockScreen_Click(object sender, RoutedEventArgs e) => LockScreenOrExplain();
+
+    // Read-only on/off; a protected project lifts it only with its password.
+    void SetEditLock(bool locked)
+    {
+        if (locked == _project.EditLocked) return;
+        if (!locked && IsEncrypted)
+        {
+            string? error = null;
+            while (true)
+            {
+                var password = AskPassword("Разрешить правки", "Снять запрет можно только с паролем. Введите пароль проекта.", error);
+                if (password is null) return;
+                if (password == _privatePassword) break;
+                error = "Неверный пароль.";
+            }
+        }
+        CaptureCurrent();
+        RecordHistory();
+        _project.EditLocked = locked;
+        MarkDirty();
+        ApplyEditLock();
     }
 
     void UnlockScreen()

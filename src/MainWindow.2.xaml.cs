@@ -418,6 +418,7 @@ public partial class MainWindow : Window
                     _settings.Remember(path);
                     RefreshRecentFiles();
                 }
+                catch (OperationCanceledException) { }
                 catch (Exception ex)
                 {
                     Diagnostics.Log(ex);

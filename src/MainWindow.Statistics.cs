@@ -135,8 +135,9 @@ public partial class MainWindow
         grid.Children.Add(left);
         Grid.SetColumn(right, 1);
         grid.Children.Add(right);
-        grid.SizeChanged += (_, _) => ApplyColumns();
-        grid.Loaded += (_, _) => ApplyColumns();
+        var pair = new CardPairLayout { grid = grid, left = left, right = right };
+        grid.SizeChanged += pair.OnSizeChanged;
+        grid.Loaded += pair.OnLoaded;
         return grid;
     }
 

@@ -222,6 +222,27 @@ public partial class MainWindow : Window
         }));
     }
 
+    // Panels by window width and settings: the sidebar narrows below 1060 px and hides below 760 px,
+    // the inspector (ShowSceneCards) needs 1180 px, the timeline follows ShowTimeline. Full screen keeps its own layout.
+    private void ApplyResponsiveLayout()
+    {
+        if (_editorFullscreen || Content is not Border { Child: Grid root } || BodyGrid == null) return;
+        var width = ActualWidth > 0 ? ActualWidth : Width;
+        var sidebar = width >= 760;
+        var inspector = _settings.ShowSceneCards && width >= 1180;
+        root.ColumnDefinitions[0].Width = new GridLength(!sidebar ? 0 : width < 1060 ? SidebarCompactWidth : SidebarWidth);
+        LeftPanel.Visibility = sidebar ? Visibility.Visible : Visibility.Collapsed;
+        BodyGrid.ColumnDefinitions[0].Width = GridLength.Auto;
+        BodyGrid.ColumnDefinitions[2].Width = new GridLength(inspector ? InspectorWidth : 0);
+        RightPanel.Visibility = inspector ? Visibility.Visible : Visibility.Collapsed;
+        TimelinePanel.Visibility = _settings.ShowTimeline ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        if (e.WidthChanged) ApplyResponsiveLayout();
+    }
+
     private void AnimateFullscreenDockIn()
     {
         if (FullscreenToolbar == null || !SystemParameters.MenuAnimation) return;

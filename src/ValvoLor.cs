@@ -294,6 +294,10 @@ public partial class MainWindow : Window
         if (_focusSessionInitialized) return;
         _focusSessionInitialized = true;
         _focusSessionTimer.Tick += (_, _) => UpdateFocusSession(false);
+        _breakTimer.Tick += (_, _) => CheckBreak();
+        _breakTimer.Start();
+        _workdayTimer.Tick += (_, _) => RecordWorkdayMinute();
+        _workdayTimer.Start();
         PreviewMouseMove += (_, e) =>
         {
             if (!_focusChromeDimmed) return;
@@ -523,6 +527,88 @@ public partial class MainWindow : Window
         TypewriterFocusBadge.BeginAnimation(UIElement.OpacityProperty,
             new DoubleAnimation { From = show ? 0 : 1, To = show ? 1 : 0, Duration = TimeSpan.FromMilliseconds(show ? 300 : 180), FillBehavior = FillBehavior.Stop });
     }
+
+    // Every keystroke: writing time for the break reminder; a pause of 5 minutes is already a break.
+    private void NoteWritingActivity()
+    {
+        var now = Environment.TickCount64;
+        var gap = (now - _lastWritingTick) / 1000d;
+        _activeWritingSeconds = gap > BreakResetIdleSeconds ? 0 : _activeWritingSeconds + Math.Min(gap, FocusIdleSeconds);
+        _lastWritingTick = now;
+    }
+
+    // _breakTimer: after 50 minutes of writing, a quiet offer at the bottom of the sheet.
+    private void CheckBreak()
+    {
+        var now = Environment.TickCount64;
+        if ((now - _lastWritingTick) / 1000d > BreakResetIdleSeconds) _activeWritingSeconds = 0;
+        if (_settings.BreakReminders && !_screenLocked && IsActive && _activeWritingSeconds >= BreakAfterSeconds && now >= _breakSnoozedUntil)
+            ShowBreakToast();
+    }
+
+    private void ShowBreakToast()
+    {
+        if (BreakToast is null || BreakToast.Visibility == Visibility.Visible) return;
+        var row = new StackPanel { Orientation = Orientation.Horizontal };
+        var text = UiText(TranslateUi("Вы пишете уже 50 минут. Минута дыхания?"), 13);
+        text.VerticalAlignment = WpfAlignment.Center;
+        text.Margin = new Thickness(0, 0, 14, 0);
+        row.Children.Add(text);
+        row.Children.Add(UiButton(TranslateUi("Подышать"), () => ShowMeditation(1), true));
+        row.Children.Add(UiButton(TranslateUi("Позже"), () => { _breakSnoozedUntil = Environment.TickCount64 + 10 * 60_000; HideBreakToast(); }));
+        BreakToast.Child = row;
+        BreakToast.Visibility = Visibility.Visible;
+        if (BreakToastShift is not null && System.Windows.SystemParameters.MenuAnimation)
+            BreakToastShift.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(40, 0, TimeSpan.FromMilliseconds(260)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
+    }
+
+    private void HideBreakToast()
+    {
+        if (BreakToast is null || BreakToast.Visibility != Visibility.Visible) return;
+        if (BreakToastShift is null || !System.Windows.SystemParameters.MenuAnimation) { BreakToast.Visibility = Visibility.Collapsed; return; }
+        var slide = new DoubleAnimation(0, 40, TimeSpan.FromMilliseconds(200));
+        slide.Completed += (_, _) => { BreakToast.Visibility = Visibility.Collapsed; BreakToastShift.BeginAnimation(TranslateTransform.YProperty, null); };
+        BreakToastShift.BeginAnimation(TranslateTransform.YProperty, slide);
+    }
+
+    // Today's workday record; on a new date the old day is saved and a new one started.
+    private WorkDay TodayWorkday()
+    {
+        var today = DateOnly.FromDateTime(DateTime.Now);
+        if (_workday?.Date != today.ToString("yyyy-MM-dd"))
+        {
+            if (_workday != null) WorkdayLog.Save(_workday);
+            _workday = WorkdayLog.Load(today);
+        }
+        return _workday;
+    }
+
+    // _workdayTimer, once a minute: was there writing, and how many words came or went (only numbers, never text).
+    private void RecordWorkdayMinute()
+    {
+        if (_loading || _closing) return;
+        var words = ProjectWordCount();
+        if (!ReferenceEquals(_workBaselineProject, _project)) { _workBaselineProject = _project; _workBaselineWords = words; }
+        var delta = words - _workBaselineWords;
+        _workBaselineWords = words;
+        var active = Environment.TickCount64 - _lastWritingTick < 60_000;
+        if (!active && delta == 0) return;
+        var day = TodayWorkday();
+        WorkdayLog.Record(day, (int)DateTime.Now.TimeOfDay.TotalMinutes, active, delta, _project.Title);
+        WorkdayLog.Save(day);
+    }
+
+    // An event of the day for the report: "focus", "meditation", "export", "save".
+    private void NoteWorkday(string kind)
+    {
+        var day = TodayWorkday();
+        WorkdayLog.Note(day, (int)DateTime.Now.TimeOfDay.TotalMinutes, kind);
+        WorkdayLog.Save(day);
+    }
+
+    private void Meditation_Click(object sender, RoutedEventArgs e) => ShowMeditation();
+
+    private void WorkdayReport_Click(object sender, RoutedEventArgs e) => ShowWorkdayReport();
 
     private string TranslateUi(string ru, bool allowComposed = false)
     {

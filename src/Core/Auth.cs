@@ -28,6 +28,108 @@ public partial class MainWindow : Window
             if (owner._view == "Editor")
                 owner.ScriptEditor.Focus();
         }
+
+        public ScaleTransform scale;
+        public TextBlock word;
+        public TextBlock hint;
+        public TextBlock left;
+        public WrapPanel patterns;
+        public WrapPanel durations;
+
+        // One frame: where the breath is inside the pattern's cycle; the circle grows on the inhale and shrinks on the exhale.
+        internal void OnFrame(object? sender, EventArgs e)
+        {
+            var remaining = minutes * 60 - clock.Elapsed.TotalSeconds;
+            if (remaining <= 0)
+            {
+                CompositionTarget.Rendering -= OnFrame;
+                clock.Stop();
+                word.Text = owner.TranslateUi("Готово. Можно возвращаться к тексту.");
+                left.Text = "";
+                scale.ScaleX = scale.ScaleY = 0.6;
+                return;
+            }
+            var steps = BreathPatterns[pattern].Steps;
+            var t = clock.Elapsed.TotalSeconds % steps.Sum(s => s.Seconds);
+            var size = 0.6;
+            foreach (var step in steps)
+            {
+                var to = step.Motion > 0 ? 1.0 : step.Motion < 0 ? 0.6 : size;
+                if (t < step.Seconds)
+                {
+                    var k = (1 - Math.Cos(Math.PI * t / step.Seconds)) / 2;
+                    scale.ScaleX = scale.ScaleY = size + (to - size) * k;
+                    word.Text = owner.TranslateUi(step.Word);
+                    break;
+                }
+                t -= step.Seconds;
+                size = to;
+            }
+            left.Text = $"{(int)remaining / 60}:{(int)remaining % 60:00}";
+        }
+
+        // A new pattern or length starts the session over.
+        internal void Restart()
+        {
+            hint.Text = owner.TranslateUi(BreathPatterns[pattern].Hint);
+            foreach (var button in patterns.Children.OfType<Button>().Concat(durations.Children.OfType<Button>()))
+            {
+                var on = (int)button.Tag == (button.Parent == patterns ? pattern : minutes);
+                button.SetResourceReference(Control.BackgroundProperty, on ? "AccentSoft" : "SurfaceAlt");
+                button.SetResourceReference(Control.ForegroundProperty, on ? "Accent" : "PrimaryText");
+            }
+            CompositionTarget.Rendering -= OnFrame;
+            CompositionTarget.Rendering += OnFrame;
+            clock.Restart();
+        }
+    }
+
+    // Передышка (Ctrl+Shift+M, напоминание о перерыве): дыхание по кругу 1, 3 или 5 минут.
+    private void ShowMeditation(int? minutes = null)
+    {
+        HideBreakToast();
+        NoteWorkday("meditation");
+        var window = NewToolWindow("Передышка", 460, 600);
+        var session = new MeditationSession
+        {
+            owner = this, clock = new System.Diagnostics.Stopwatch(),
+            pattern = Math.Clamp(_settings.MeditationPattern, 0, BreathPatterns.Length - 1),
+            minutes = minutes ?? _settings.MeditationMinutes,
+            scale = new ScaleTransform(0.6, 0.6), word = UiText("", 22, bold: true), hint = UiText("", 12.5, true),
+            left = UiText("", 13, true), patterns = new WrapPanel(), durations = new WrapPanel(),
+        };
+        var panel = new StackPanel { Margin = new Thickness(28, 22, 28, 24) };
+        session.hint.TextAlignment = TextAlignment.Center;
+        var circle = new System.Windows.Shapes.Ellipse { Width = 220, Height = 220, StrokeThickness = 2, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = session.scale };
+        circle.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "AccentSoft");
+        circle.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "Accent");
+        panel.Children.Add(session.hint);
+        panel.Children.Add(new Grid { Height = 250, Margin = new Thickness(0, 10, 0, 10), Children = { circle } });
+        foreach (var text in new[] { session.word, session.left })
+        {
+            text.HorizontalAlignment = HorizontalAlignment.Center;
+            panel.Children.Add(text);
+        }
+        void Option(WrapPanel row, string label, int value, RoutedEventHandler click)
+        {
+            var button = new Button { Content = TranslateUi(label), Tag = value, Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 6, 6), BorderThickness = new Thickness(0) };
+            button.Click += click;
+            row.Children.Add(button);
+        }
+        for (var i = 0; i < BreathPatterns.Length; i++)
+            Option(session.patterns, BreathPatterns[i].Label, i, new PatternOption { pattern = i, session = session }.OnClick);
+        foreach (var m in new[] { 1, 3, 5 })
+            Option(session.durations, m + " мин", m, new DurationOption { minutes = m, session = session }.OnClick);
+        foreach (var row in new[] { session.patterns, session.durations })
+        {
+            row.HorizontalAlignment = HorizontalAlignment.Center;
+            row.Margin = new Thickness(0, 14, 0, 0);
+            panel.Children.Add(row);
+        }
+        window.Content = panel;
+        window.Closed += session.OnClosed;
+        session.Restart();
+        window.Show();
     }
 
     private sealed class PatternOption

@@ -91,7 +91,7 @@ public partial class MainWindow
         item("Изменить", () => EditScene_Click(this, new RoutedEventArgs()));
         item("Переместить выше", () => MoveScene(-1));
         item("Переместить ниже", () => MoveScene(1));
-        item("Дублировать", () => DuplicateScene(scene));
+        item("Дублировать", () => DuplicateScene_Click(this, new RoutedEventArgs()));
         item("Удалить", () => DeleteScene_Click(this, new RoutedEventArgs()));
         button.ContextMenu = menu;
         return button;
@@ -238,6 +238,21 @@ public partial class MainWindow
         // Даже пустая новая сцена начинается заглавным словом — меню
         // появляется по обещанию из раздела «Что нового», без escape-скана.
         QueueHeadingHints();
+    }
+
+    // Locked numbering (shooting script): a new scene takes the highest number + 1, as StudioImport.AppendScenes does.
+    private string NextLockedNumber() =>
+        (_project.Scenes.Select(s => int.TryParse(s.Number, out int n) ? n : 0).DefaultIfEmpty(0).Max() + 1).ToString("00");
+
+    // Locked numbering: a scene inserted after 12 becomes 12A, then 12B, … (the first letter not yet taken).
+    private string LockedInsertedNumber(string after)
+    {
+        var stem = string.Concat(after.TakeWhile(char.IsDigit));
+        if (stem.Length == 0) stem = after;
+        var used = _project.Scenes.Select(s => s.Number).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        for (var letter = 'A'; letter <= 'Z'; letter++)
+            if (!used.Contains(stem + letter)) return stem + letter;
+        return NextLockedNumber();
     }
 
     private bool ValidateSceneInput(string[] input, out int minutes, out int phase)

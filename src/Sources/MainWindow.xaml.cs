@@ -31,7 +31,8 @@ public partial class MainWindow
 
         public CloudDialog(MainWindow bjw) => this.bjw = bjw;
 
-        public async Task ShowAsync()
+        // Returns the path of the downloaded copy to open, or null.
+        public string? Show()
         {
             if (!Account.SignedIn)
             {
@@ -40,15 +41,15 @@ public partial class MainWindow
                         bjw.TranslateUi("Облако проектов доступно после входа в аккаунт ValvoLor. Сохранение на свой компьютер не требует регистрации.", false),
                         MessageBoxButton.OKCancel, MessageBoxImage.Information, "Войти", "Отмена") == MessageBoxResult.OK)
                     bjw.ShowSignIn(false, false);
-                return;
+                return null;
             }
 
             var list = new StackPanel();
             var window = bjw.UiModal("Облако ValvoLor", list, 720, 600);
             var status = new TextBlock { Margin = new Thickness(0, 16, 0, 0) };
 
-            var meter = new Grid { Height = 4, Background = bjw.Res<Brush>("Border") };
-            var fill = new Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Background = bjw.Res<Brush>("Accent") };
+            var meter = new Grid { Height = 4, Background = bjw.ThemeBrush("Line") };
+            var fill = new Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Background = bjw.ThemeBrush("Accent") };
             meter.Children.Add(fill);
             meter.Loaded += (_, _) => fill.Width = space == null || space.Quota == 0 ? 0
                 : Math.Max(space.Used > 0 ? 4 : 0, meter.ActualWidth * Math.Clamp((double)space.Used / space.Quota, 0, 1));
@@ -201,7 +202,7 @@ public partial class MainWindow
                     head.Children.Add(open);
 
                     var info = new StackPanel();
-                    string format = file.Ext == ".fdx" ? bjw.TranslateUi("формат Final Draft", false) : "Celtx";
+                    string format = file.Ext == ".valvolorx" ? bjw.TranslateUi("защищённый проект", false) : "ValvoLor";
                     string subtitle = $"{format} · {CloudDrive.Age(file.Updated).ToLower()} · {CloudDrive.Size(file.Size)}" +
                                       (file.Versions > 1 ? $" · {file.Versions} {bjw.TranslateUi("версии", false)}" : "");
                     info.Children.Add(bjw.UiText(file.Title + file.Ext, 15, false, true));
@@ -262,23 +263,30 @@ public partial class MainWindow
             window.Loaded += (_, _) => bjw.AnimateChildrenIn(list, 40);
             _ = LoadAsync();
             window.ShowDialog();
-            if (chosen != null) bjw.LoadFile(chosen);
+            return chosen;
         }
     }
 
-    private void CollaborationMenu_SubmenuOpened(object sender, System.Windows.RoutedEventArgs e)
+    // A tool window whose content scrolls (cloud and collaboration windows).
+    private Window UiModal(string title, FrameworkElement content, double width, double height)
     {
-        if (!IsInitialized || sender is not MenuItem menu)
-            return;
-
-        var contentKey = LocalizationRuntime.ContentKey(_uiLang);
-        menu.Tag = contentKey;
-
-        foreach (var child in menu.Items.OfType<MenuItem>())
-            LocalizationRuntime.ApplyLanguage(child, _uiLang);
+        var window = NewToolWindow(title, width, height);
+        content.Margin = new Thickness(32, StatusBarHeight, 32, 24);
+        window.Content = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        return window;
     }
 
-    private void ShowCloud() => _ = new CloudDialog(this).ShowAsync();
+    // Title and a muted line under it.
+    private static void AddHeader(StackPanel list, MainWindow owner, string title, string sub)
+    {
+        var heading = owner.UiText(owner.TranslateUi(title, false), 24, false, true);
+        heading.FontFamily = new System.Windows.Media.FontFamily("Segoe UI Variable Display, Segoe UI");
+        list.Children.Add(heading);
+        var note = owner.UiText(owner.TranslateUi(sub, false), 13, true, false);
+        note.TextWrapping = TextWrapping.Wrap;
+        note.Margin = new Thickness(0, 6, 0, 18);
+        list.Children.Add(note);
+    }
 
     private static readonly JsonSerializerOptions CloudJson = new()
     {
@@ -297,6 +305,8 @@ public partial class MainWindow
             var list = new StackPanel();
             var window = bjw.UiModal("Совместная работа", list, 720, 600);
             var status = new TextBlock { Margin = new Thickness(0, 16, 0, 0) };
+            var view = new CollabWindowScope { window = bjw, status = status };
+            view.Refresh = Render;
 
             void Render()
             {
@@ -361,44 +371,10 @@ public partial class MainWindow
                     }
                     else
                     {
-                        Button? share = null;
-                        share = bjw.UiButton(bjw.TranslateUi("Открыть доступ соавторам", false), async () =>
-                        {
-                            if (share is not null) share.IsEnabled = false;
-                            status.Text = bjw.TranslateUi("Проверяем доступ к облачной карте проекта…", false);
-                            var result = await CollabClient.CreateAsync(bjw.CollaborationMapSnapshot(), bjw.CollaborationPath());
-                            if (share is not null) share.IsEnabled = true;
-                            status.Text = result.Session == null ? bjw.TranslateUi(result.Error ?? "Облако SelvaRel временно недоступно.", false) : "";
-                            if (result.Session == null)
-                                return;
-
-                            bjw.ApplyCollaboration(result.Session);
-                            var established = new string[]
-                            {
-                                "Создали защищённую комнату проекта.",
-                                "Записали канал синхронизации в папку проекта и на ваш компьютер.",
-                                "Сгенерировали ключ шифрования. Его получат только люди, которым отправите код.",
-                                "Открыли контактный чат между соавторами."
-                            };
-                            try
-                            {
-                                foreach (string label in established)
-                                {
-                                    var row = new TaskChecklistRow(label, Brushes.White, Brushes.Black)
-                                    {
-                                        Margin = new Thickness(0, 0, 0, 7)
-                                    };
-                                    list.Children.Add(row);
-                                    await row.MarkCompletedAsync();
-                                    await bjw.ReadyMotionDelay(Localized.Get(bjw._uiLang, "PlannerCheckDelay"), 190);
-                                }
-                            }
-                            catch
-                            {
-                            }
-                            Render();
-                        }, true);
-                        accessRow.Children.Add(share);
+                        // Комната, ключ и первая отправка — CollabSession.ShareAsync.
+                        var sharing = new ShareScope { dashboard = new CollabRoomScope { view = view } };
+                        sharing.share = bjw.UiButton(bjw.TranslateUi("Открыть доступ соавторам", false), sharing.Share, true);
+                        accessRow.Children.Add(sharing.share);
                     }
                     list.Children.Add(accessRow);
                     list.Children.Add(status);
@@ -406,8 +382,9 @@ public partial class MainWindow
                 }
 
                 var session = bjw._collab!;
-                string code = "";
-                try { code = CollabCrypto.MakeCode(session.Link); } catch (CollabException) { }
+                var owner = session.Link.Role == "owner";
+                var room = new CollabRoomScope { view = view, session = session, owner = owner };
+                string code = session.Link.Code;     // CollabCrypto.MakeCode: комната, приглашение и ключ
 
                 var inviteBody = new StackPanel();
                 inviteBody.Children.Add(bjw.UiText(bjw.TranslateUi("Код приглашения", false), 14, false, true));
@@ -425,15 +402,8 @@ public partial class MainWindow
                 }, true);
                 copy.Margin = new Thickness(0, 0, 8, 0);
                 actionRow.Children.Add(copy);
-                if (session.Link.Role == "owner")
-                {
-                    actionRow.Children.Add(bjw.UiButton(bjw.TranslateUi("Новый код", false), async () =>
-                    {
-                        var reply = await CollabClient.NewInviteAsync(session);
-                        status.Text = reply == null ? bjw.TranslateUi("Не удалось создать код.", false) : bjw.TranslateUi("Создали новый код. Старый код перестал работать.", false);
-                        Render();
-                    }, false));
-                }
+                if (owner)
+                    actionRow.Children.Add(bjw.UiButton(bjw.TranslateUi("Новый код", false), room.IssueNewCode, false));
                 inviteBody.Children.Add(actionRow);
                 list.Children.Add(new Border { Height = 14 });
                 list.Children.Add(bjw.UiCard(inviteBody, 16));
@@ -442,21 +412,16 @@ public partial class MainWindow
                 people.Children.Add(bjw.UiText(bjw.TranslateUi("Соавторы", false), 14, false, true));
                 foreach (var m in session.Members)
                 {
+                    var memberScope = new MemberScope { member = m, dashboard = room };
+                    var writingScope = new WritingScope { memberScope = memberScope, writing = session.Locks.FirstOrDefault(memberScope.HoldsLock) };
                     var row = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
                     var color = new Border { Width = 30, Height = 30, CornerRadius = new CornerRadius(15), Margin = new Thickness(0, 0, 10, 0), Background = (Brush)new BrushConverter().ConvertFromString(CollabColors[m.Color % CollabColors.Length])! };
                     color.Child = new TextBlock { Text = m.Name.Length > 0 ? m.Name.Substring(0, 1).ToUpperInvariant() : "?", Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                     DockPanel.SetDock(color, Dock.Left);
                     row.Children.Add(color);
-                    if (session.Link.Role == "owner" && !m.Me)
+                    if (owner && !m.Me)
                     {
-                        var id = m.Id;
-                        var name = m.Name;
-                        var remove = bjw.UiButton(bjw.TranslateUi("Убрать", false), async () =>
-                        {
-                            var reply = await CollabClient.RemoveMemberAsync(session, id);
-                            status.Text = reply == null ? bjw.TranslateUi($"У {name} сохранена копия — можно убрать.", false) : bjw.TranslateUi($"{name} выведен из проекта. Ключ он больше не получит.", false);
-                            Render();
-                        }, false);
+                        var remove = bjw.UiButton(bjw.TranslateUi("Убрать", false), new RemovalScope { name = m.Name, id = m.Id, writingScope = writingScope }.Remove, false);
                         DockPanel.SetDock(remove, Dock.Right);
                         row.Children.Add(remove);
                     }
@@ -464,10 +429,9 @@ public partial class MainWindow
                     texts.Children.Add(bjw.UiText(m.Name + (m.Me ? " (" + bjw.TranslateUi("вы", false) + ")" : ""), 13.5, false, true));
                     string line = (m.Title.Length > 0 ? m.Title : (m.Role == "owner" ? bjw.TranslateUi("автор проекта", false) : bjw.TranslateUi("соавтор", false))) + " · " + (m.Online ? bjw.TranslateUi("в сети", false) : bjw.TranslateUi("не в сети", false));
 
-                    var activeWriting = session.Locks.FirstOrDefault(CollabOwnsLock);
-                    if (activeWriting != null)
+                    if (writingScope.writing != null)
                     {
-                        var scene = bjw._project.Scenes.FirstOrDefault(scene => scene.Key == activeWriting.Key);
+                        var scene = bjw._project.Scenes.FirstOrDefault(writingScope.IsWritingScene);
                         if (scene != null)
                             line += " · " + bjw.TranslateUi("пишет сцену", false) + " " + scene.Number;
                     }
@@ -490,18 +454,7 @@ public partial class MainWindow
                 list.Children.Add(chatRow);
 
                 var finish = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
-                var owner = session.Link.Role == "owner";
-                finish.Children.Add(bjw.UiButton(bjw.TranslateUi(owner ? "Закрыть совместную работу" : "Выйти из проекта", false), async () =>
-                {
-                    var result = await CollabClient.LeaveAsync(session, !owner);
-                    if (!result.Finished)
-                    {
-                        status.Text = bjw.TranslateUi(result.Error ?? "Не удалось выйти из проекта.", false);
-                        return;
-                    }
-                    bjw.ApplyCollaboration(null);
-                    status.Text = bjw.TranslateUi(result.Kept ? "Вы вышли — проект и ключи остались у остальных." : "Готово — проект остался у всех соавторов.", false);
-                }, false));
+                finish.Children.Add(bjw.UiButton(bjw.TranslateUi(owner ? "Закрыть совместную работу" : "Выйти из проекта", false), room.Leave, false));
                 list.Children.Add(finish);
                 list.Children.Add(status);
             }
@@ -511,6 +464,4 @@ public partial class MainWindow
             window.ShowDialog();
         }
     }
-
-    private void ShowCollaboration() => new CollabDialog(this).Show();
 }

@@ -10,10 +10,6 @@ namespace ValvoLor
 {
     public partial class MainWindow
     {
-        // Все исключения сетевого слоя — одна рубрика, независимо от класса.
-        static bool NetworkError(Exception x) => x is HttpRequestException or TimeoutException
-            or TaskCanceledException or OperationCanceledException or JsonException;
-
         // LLM-ошибка: из Economy — готовый понятный текст; HTTP даём человекочитаемый класс.
         static string LlmError(Exception x) => Economy.ResolveError(x).Replace(" (console) (console)", " (console)");
 
@@ -46,15 +42,6 @@ namespace ValvoLor
             UpdateSocialMenu();
             MessageBox.Show(this, string.Format(TranslateUi("Владелец закрыл проект «{0}». Локальная копия остаётся — можно открыть через импорт ZIP."), name),
                 TranslateInterface("MainWindow.MessageBox.Общий_проект"), MessageBoxButton.OK, MessageBoxImage.Information);
-        }
-
-        // Имя участника для лога; goneWho, если участник уже выбыл из снимка.
-        string MemberName(int userId, string goneWho = null)
-        {
-            if (_collab != null)
-                foreach (var m in _collab.Members)
-                    if (m.Id == userId) return m.Name;
-            return goneWho ?? (TranslateUi("участник") + " #" + userId);
         }
 
         void SetStatus(string text, bool error = false)

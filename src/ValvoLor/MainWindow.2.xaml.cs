@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -59,6 +60,133 @@ public partial class MainWindow : Window
         window.Loaded += (_, _) => { LoadProjectChatAsync(scroll, list, status, () => shown, value => shown = value); input.Focus(); timer.Start(); };
         window.Closed += (_, _) => { timer.Stop(); _chatWindow = null; _chatRefresh = null; };
         window.Show();
+    }
+
+    private void ProjectChat_Click(object sender, RoutedEventArgs e) => ShowProjectChat();
+
+    // The chat window's refresh: new messages of the room, then their bubbles; shown = lines already in this window.
+    async void LoadProjectChatAsync(ScrollViewer scroll, StackPanel list, TextBlock status, Func<int> getShown, Action<int> setShown)
+    {
+        try { await PullChatAsync(); status.Text = ""; }
+        catch (Exception x) when (SocialNetworkError(x)) { status.Text = TranslateUi(SocialError(x)); }
+        if (!CollabActive) return;
+        _chatUnread = 0;
+        var shown = getShown();
+        if (shown > _chatLines.Count) { list.Children.Clear(); shown = 0; }     // another room since
+        var atEnd = scroll.VerticalOffset >= scroll.ScrollableHeight - 24;
+        var meId = _collab.Members.FirstOrDefault(m => m.Me)?.Id ?? -1;
+        while (shown < _chatLines.Count)
+        {
+            var line = _chatLines[shown];
+            var mine = line.User == meId;
+            var who = _collab.Members.FirstOrDefault(m => m.Id == line.User);
+            var bubble = new Border
+            {
+                CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(11, 7, 11, 7),
+                MaxWidth = 340,
+                Margin = new Thickness(0, 3, 0, 3),
+                HorizontalAlignment = mine ? HorizontalAlignment.Right : HorizontalAlignment.Left
+            };
+            bubble.SetResourceReference(Border.BackgroundProperty, mine ? "AccentSoft" : "Surface");
+            var stack = new StackPanel();
+            if (!mine)
+            {
+                var nameText = UiText(MemberName(line.User), 11.5, bold: true);
+                nameText.Foreground = (Brush)new BrushConverter().ConvertFromString(CollabColors[(who?.Color ?? 0) % CollabColors.Length]);
+                stack.Children.Add(nameText);
+            }
+            stack.Children.Add(line.Unreadable
+                ? UiText(TranslateUi("Сообщение не удалось расшифровать."), 12.5, muted: true).Also(t => t.FontStyle = FontStyles.Italic)
+                : UiText(line.Text, 13.5));
+            if (line.Scene != null)
+            {
+                var scene = _project.Scenes.FirstOrDefault(s => s.Id == line.Scene);
+                if (scene != null)
+                {
+                    var chip = new TextBlock
+                    {
+                        Text = $"{TranslateUi("Сцена")} {scene.Number}",
+                        FontSize = 11.5,
+                        Cursor = Cursors.Hand,
+                        TextDecorations = TextDecorations.Underline,
+                        Margin = new Thickness(0, 2, 0, 0)
+                    };
+                    chip.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
+                    var target = scene;
+                    chip.MouseLeftButtonUp += (_, _) =>
+                    {
+                        if (SceneList.Items.Contains(target)) SceneList.SelectedItem = target;
+                    };
+                    stack.Children.Add(chip);
+                }
+            }
+            stack.Children.Add(new TextBlock { Text = TimeText(line.At), FontSize = 10.5, Opacity = 0.6, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 2, 0, 0), Foreground = ThemeBrush("PrimaryText") });
+            bubble.Child = stack;
+            list.Children.Add(bubble);
+            shown++;
+        }
+        if (atEnd) scroll.ScrollToEnd();
+        setShown(shown);
+    }
+
+    async void SendProjectChatAsync(TextBox input, TextBlock status)
+    {
+        var text = input.Text.Trim();
+        if (text.Length == 0 || !CollabActive) return;
+        input.IsEnabled = false;
+        try
+        {
+            var version = _current?.Id;   // id открытой сейчас сцены — куда стрелка приведёт
+            // Текст шифруется до отправки.
+            await CollabClient.ChatSendAsync(_collab.Link.RoomId, ChatPayload.Seal(_collab.Link, text, version), CancellationToken.None);
+            input.Text = "";
+            status.Text = "";
+            _chatRefresh?.Invoke();
+        }
+        catch (Exception x) when (SocialNetworkError(x)) { status.Text = TranslateUi(SocialError(x)); }
+        finally
+        {
+            input.IsEnabled = true;
+            input.Focus();
+        }
+    }
+
+    // New messages of the project chat, decrypted with the room key; one that does not open stays as unreadable.
+    async Task PullChatAsync()
+    {
+        if (!CollabActive) return;
+        var link = _collab!.Link;
+        if (_chatRoom != link.RoomId) { _chatRoom = link.RoomId; _chatLines.Clear(); _chatLastId = 0; }
+        var reply = await CollabClient.ChatPullAsync(link.RoomId, _chatLastId, CancellationToken.None);
+        if (_chatRoom != link.RoomId) return;
+        foreach (var m in reply.Messages.Where(m => m.Id > _chatLastId))
+        {
+            var payload = ChatPayload.Open(link, m.Data);
+            _chatLines.Add(new ChatLine(m.Id, m.User, m.At.Kind == DateTimeKind.Utc ? m.At.ToLocalTime() : m.At, payload?.Text ?? "", payload?.Scene, payload == null));
+            _chatLastId = m.Id;
+        }
+    }
+
+    // "14:05" today, the date as well on other days.
+    string TimeText(DateTime at) => at.ToString(at.Date == DateTime.Today ? "HH:mm" : "d MMM, HH:mm", Culture);
+
+    // Все исключения сетевого слоя — одна рубрика, независимо от класса.
+    static bool NetworkError(Exception x) => x is HttpRequestException or TimeoutException
+        or TaskCanceledException or OperationCanceledException or JsonException;
+
+    // Chat, friends and marks: the network or the server's refusal (CollabException, also from social.php).
+    static bool SocialNetworkError(Exception x) => NetworkError(x) || x is CollabException;
+
+    static string SocialError(Exception x) => x is CollabException ? x.Message : "Нет связи с selvarel.kz. Проверьте интернет и попробуйте ещё раз.";
+
+    // Имя участника для лога; goneWho, если участник уже выбыл из снимка.
+    string MemberName(int userId, string goneWho = null)
+    {
+        if (_collab != null)
+            foreach (var m in _collab.Members)
+                if (m.Id == userId) return m.Name;
+        return goneWho ?? (TranslateUi("участник") + " #" + userId);
     }
 
     /// <summary>Editor for the member's own title in the project - "the writer", "the editor"... Preset titles are translated.</summary>
@@ -303,12 +431,16 @@ public partial class MainWindow : Window
         var window = NewToolWindow(TranslateUi("Метки в сцене"), 520, 600);
         var list = new StackPanel { Margin = new Thickness(StatusBarHeight, 22, StatusBarHeight, 22) };
         string sceneId = _current.Id;
-        RenderMarksList(window, list, sceneId);
+        var marks = new im { owner = this, window = window, list = list, sceneId = sceneId };
+        marks.Render();
         window.Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        _marksRefresh = () => RenderMarksList(window, list, sceneId);
-        window.Closed += (_, _) => _marksRefresh = null;
+        _marksRefresh = marks.RefreshIfLoaded;
+        window.Closed += marks.OnWindowClosed;
         window.Show();
     }
+
+    void RenderMarksList(Window window, StackPanel list, string sceneId) =>
+        new im { owner = this, window = window, list = list, sceneId = sceneId }.Render();
 
     async void RenderStatistics()
     {

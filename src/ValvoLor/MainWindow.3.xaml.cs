@@ -308,4 +308,11 @@ public partial class MainWindow : Window
         DragDrop.DoDragDrop(SceneList, new DataObject(SceneDragFormat, id), DragDropEffects.Move);
     }
     private void SceneList_DragOver(object sender, DragEventArgs e) { e.Effects = e.Data.GetDataPresent(SceneDragFormat) ? DragDropEffects.Move : DragDropEffects.None; e.Handled = true; }
+
+    // The nearest T up the tree; text runs are not visuals, so they climb the logical tree.
+    private static T? Ancestor<T>(DependencyObject? d) where T : DependencyObject
+    {
+        while (d != null && d is not T) d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+        return d as T;
+    }
 }

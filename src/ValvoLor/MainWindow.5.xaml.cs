@@ -566,10 +566,10 @@ public partial class MainWindow
         text.LineHeight = 19;
         text.Margin = new Thickness(0, 6, 0, 0);
         stack.Children.Add(text);
-        text.Text = TranslateUi(NextTip(IsCardTip).Item2, false);
+        text.Text = TranslateUi(NextTip(IsBuiltInTag).Item2, false);
         more.Click += (_, _) =>
         {
-            text.Text = TranslateUi(NextTip(IsCardTip).Item2, false);
+            text.Text = TranslateUi(NextTip(IsBuiltInTag).Item2, false);
             if (SystemParameters.MenuAnimation)
             {
                 text.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0.2, 1, TimeSpan.FromMilliseconds(260)));

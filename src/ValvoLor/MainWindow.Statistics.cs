@@ -13,7 +13,7 @@ public partial class MainWindow
     private void RenderStatisticsCharts(IReadOnlyList<SceneTiming> timings)
     {
         var secondsByScene = timings.GroupBy(timing => timing.SceneId).ToDictionary(group => group.Key, group => group.Sum(timing => timing.Seconds));
-        var points = _project.Scenes.Select((scene, index) => new StatisticScenePoint(index, scene, secondsByScene.GetValueOrDefault(scene.Id))).ToArray();
+        var points = _project.Scenes.Select((scene, index) => new StatisticScenePoint(scene, index, secondsByScene.GetValueOrDefault(scene.Id))).ToArray();
         if (points.Length == 0) return;
         var durationStack = new StackPanel();
         var longest = points.OrderByDescending(point => point.Seconds).First();
@@ -53,8 +53,9 @@ public partial class MainWindow
         grid.Children.Add(durationCard);
         Grid.SetColumn(actCard, 1);
         grid.Children.Add(actCard);
-        grid.SizeChanged += (_, _) => AdaptPair(grid, durationCard, actCard);
-        grid.Loaded += (_, _) => AdaptPair(grid, durationCard, actCard);
+        var pair = new CardPairLayout { grid = grid, left = durationCard, right = actCard };
+        grid.SizeChanged += pair.OnSizeChanged;
+        grid.Loaded += pair.OnLoaded;
         StatsContent.Children.Add(grid);
     }
 
@@ -125,7 +126,7 @@ public partial class MainWindow
             // Hover gently enlarges the dot.
             dot.MouseEnter += (_, _) => dot.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(1, 1.4, TimeSpan.FromMilliseconds(130)));
             dot.MouseLeave += (_, _) => dot.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(1.4, 1, TimeSpan.FromMilliseconds(160)));
-            dot.MouseLeftButtonUp += (_, _) => { SelectScene(point.Index); SetWorkspaceSection("Draft"); FocusActiveEditor(); };
+            dot.MouseLeftButtonUp += (_, _) => { SelectScene(point.Scene); Navigate("Editor"); ScriptEditor.Focus(); };
             canvas.Children.Add(dot); Canvas.SetLeft(dot, X(point) - r); Canvas.SetTop(dot, TimeY(point.Seconds) - r);
         }
     }
@@ -183,7 +184,7 @@ public partial class MainWindow
         graph = new Canvas { Height = 150, ClipToBounds = true };
         // The progress curve draws progressively on entry too (clipped growth).
         double reveal = 0; clip = new RectangleGeometry(); graph.Clip = clip;
-        graph.SizeChanged += (_, _) => DrawProgressGraph(graph, history);
+        graph.SizeChanged += (_, _) => DrawActivityGraph(graph, history);
         StatAnimate(1000, NextStagger(80), progress => { reveal = progress; if (clip is not null) clip.Rect = new Rect(0, 0, graph.ActualWidth * reveal, graph.ActualHeight); });
         graphStack.Children.Add(graph);
         StatsContent.Children.Add(StatisticsSectionCard(graphStack));

@@ -225,63 +225,8 @@ public partial class MainWindow : Window
 
     static string CloudSize(long bytes) => bytes >= 1048576 ? (bytes / 1048576.0).ToString("0.#") + " МБ" : Math.Max(1, (int)Math.Round(bytes / 1024.0)) + " КБ";
 
-    string? ShowCloudWindow()
-    {
-        var window = NewToolWindow("Облако", 720, 640);
-        string? chosen = null;
-        var list = new StackPanel { Margin = new Thickness(32, StatusBarHeight, 32, 24) };
-        var status = UiText("", 12.5, muted: true); status.TextWrapping = TextWrapping.Wrap; status.Margin = new Thickness(2, 8, 0, 0);
-        // Versions are reached from a file's own row — never fetched or shown on their own.
-        System.Action? files = null, space = null;
-        Guid? openVersions = null;
-        List<CloudDrive.Entry>? versions = null;     // the open file's saved copies, newest first
-        async Task Versions(Guid project)
-        {
-            var mine = ++_cloudSeq;
-            versions = null;
-            try
-            {
-                var versionEntries = await CloudDrive.VersionsAsync(project);
-                if (mine != _cloudSeq || openVersions != project) return;
-                versions = new List<CloudDrive.Entry>(versionEntries);
-            }
-            catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
-            {
-                if (mine == _cloudSeq) versions = FailedGhosts();
-            }
-            if (mine == _cloudSeq) files?.Invoke();
-        }
-        List<CloudDrive.Entry> FailedGhosts() => [new CloudDrive.Entry { Project = Guid.Empty, Title = TranslateUi("Не удалось загрузить список") }];
-        files = () =>
-        {
-            list.Children.Clear();
-            if (versions != null)
-            {
-                var versionList = versions;
-                list.Children.Add(new BackStrip(TranslateUi("Все файлы"), () => { openVersions = null; versions = null; files(); }));
-                if (versionList.Count == 0 || versionList[0].Project == Guid.Empty)
-                    list.Children.Add(UiText(versionList.Count == 0 ? TranslateUi("Копий нет") : versionList[0].Title, 13.5));
-                else foreach (var version in versionList)
-                    list.Children.Add(CloudVersionRow(version, versionList.First(), ref chosen, window));
-                return;
-            }
-            _cloudFolders = null;
-            AddList(list, window, name => { chosen = name; window.DialogResult = true; }, () => { }, space, file => { openVersions = file.Id; _ = Versions(file.Id); }, null);
-        };
-        space = () =>
-        {
-            list.Children.Clear();
-            AddSpaceRow(list);
-        };
-        files();
-        window.Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        window.Loaded += async (_, _) =>
-        {
-            await TimedAsync(lastOnly: true, () => EnsureCloudListAsync(true), () => { space(); files(); });   // usage row late, never stale
-        };
-        window.ShowDialog();
-        return chosen;
-    }
+    // The cloud browser (CloudDialog): the path of the copy it downloaded, or null.
+    string? ShowCloudWindow() => new CloudDialog(this).Show();
 
     // Shared-project session: present whenever the open project is a collaborative one.
     bool CollabActive => _collab != null && _project.Collab != null;
@@ -346,6 +291,44 @@ public partial class MainWindow : Window
     }
 
     void CollabTick(object? sender, EventArgs e) => _ = CollabSyncAsync();
+
+    // Every 3 seconds: the co-authors' changes and locks come in, ours go out, then the marks; the pill shows the state.
+    async Task CollabSyncAsync()
+    {
+        if (!CollabActive || _collabBusy) return;
+        var session = _collab!;
+        _collabBusy = true;
+        try
+        {
+            CaptureCurrent();
+            // A scene nobody typed in for a while is given back, so that a co-author can write it.
+            if (_collabScene is { } held && DateTime.Now - _collabTyped > CollabIdle)
+            {
+                _collabScene = null;
+                SetCollabReadOnly();
+                await session.ReleaseAsync(held);
+            }
+            var applied = await session.SyncAsync(CancellationToken.None);
+            if (session != _collab) return;
+            _collabOnline = DateTime.Now;
+            CollabApply(applied, session.LostWork);
+            await MarksSyncAsync();
+        }
+        catch (CollabException ex) when (ex.Code is "gone" or "not_member" or "removed")
+        {
+            // The room was closed or this writer was removed: the file stays as an ordinary project.
+            StopCollab();
+            _project.Collab = null;
+            SetCollabReadOnly();
+            MarkDirty(true);
+            SetSaveState(TranslateUi(ex.Message), true);
+        }
+        catch (Exception ex) when (ex is CollabException or HttpRequestException or TaskCanceledException or JsonException)
+        {
+            // Offline or the server struck: the pill turns stale, the next tick tries again.
+        }
+        finally { _collabBusy = false; UpdateCollabPill(); }
+    }
 
     void CollabApply(CollabEngine.Applied applied, string? lost)
     {
@@ -539,108 +522,63 @@ public partial class MainWindow : Window
         ShowJoinWindow();
     }
 
-    void ShowCollabWindow()
+    // Joining by invite code (SFJ1-…): the room's project opens here and gets its own file.
+    void ShowJoinWindow(string code = "")
     {
-        var window = NewToolWindow("Соавторство", 600, 640);
-        var list = new StackPanel { Margin = new Thickness(32, StatusBarHeight, 32, 24) };
-        var status = UiText("", 12.5, muted: true); status.TextWrapping = TextWrapping.Wrap; status.Margin = new Thickness(0, 10, 0, 0);
-        void Render()
+        if (!Account.SignedIn)
         {
-            list.Children.Clear();
-            if (CollabActive)
-            {
-                var session = _collab!;
-                list.Children.Add(UiText(session.Term.Plural + " — " + session.RoleText(), 13.5));
-                var members = session.Members.Count == 0 ? TranslateUi("Пока нет информации об участниках") :
-                    string.Join(", ", session.Members.Select(m => $"{m.Name}{(m.Me ? " (" + TranslateUi("вы") + ")" : "")}{(m.Online ? "" : " · " + TranslateUi("не в сети"))}{(m.IsOwner ? " · " + TranslateUi(session.Term.Title) : "")}"));
-                list.Children.Add(UiText(TranslateUi("Участники:") + " " + members, 13));
-                if (session.Members.Count <= 1)
-                {
-                    list.Children.Add(UiText(TranslateUi("Код, который можно передать автору:"), 13, top: 12));
-                    AddCodeRow(list, window, session.Link.Code.Length == 0 ? TranslateUi("Получаем код…") : session.Link.Code);
-                    if (session.Link.Code.Length == 0) _ = RefreshCodeAsync(window);
-                }
-                else if (session.IAmOwner)
-                {
-                    list.Children.Add(UiButton(TranslateUi("Сбросить код"), async (_, _) =>
-                    {
-                        try { await session.RotateCodeAsync(); Render(); }
-                        catch (CollabException ex) when (ex.Code == "owner_only") { Render(); }   // left the team in the meantime
-                        catch (Exception ex) when (ex is CollabException or HttpRequestException or TaskCanceledException) { status.Text = TranslateUi("Связь с сервером прервалась — попробуйте ещё раз позже."); }
-                    }, top: 10));
-                }
-                if (!session.IAmOwner)
-                {
-                    list.Children.Add(UiButton(TranslateUi("Выйти из проекта"), (_, _) =>
-                    {
-                        if (ConfirmDanger(TranslateUi("Выйти из проекта?"), TranslateUi("Что уже написано — остаётся у всех, кто в проекте. Свой файл на этом компьютере удаляется (резервные копии остаются)."), TranslateUi("Выйти"), TranslateUi("Остаться")) != MessageBoxResult.Yes) return;
-                        LeaveSharedProject();
-                        window.DialogResult = true;
-                    }, top: 14));
-                }
-                else if (session.Members.Count <= 1)
-                {
-                    list.Children.Add(UiButton(TranslateUi("Удалить проект безвозвратно"), (_, _) =>
-                    {
-                        if (ConfirmDanger(TranslateUi("Удалить проект?"), TranslateUi("Проект со всеми у всех удаляется безвозвратно. Код перестаёт работать. Отменить это действие нельзя."), TranslateUi("Удалить безвозвратно"), TranslateUi("Оставить")) != MessageBoxResult.Yes) return;
-                        _ = UnshareAsync();
-                        window.DialogResult = true;
-                    }, top: 14));
-                }
-                return;
-            }
-            if (Account.SignedIn)
-            {
-                list.Children.Add(UiText(TranslateUi("Соавторство и иерархия проектов работают в облаке (бета). Файл остаётся на этом компьютере. Резервные копии сохраняются локально на клиенте."), 13.5, lh: 1.4));
-                list.Children.Add(UiButton(TranslateUi("Сделать совместным…"), (_, _) => _ = BetaPipelineStep(MakeShared), top: 14));
-                list.Children.Add(UiButton(TranslateUi("Маркетинговый сайт…"), (_, _) => { if (CreateOwnedProject(CloudAccount.BetaKindMarketing)) window.DialogResult = true; }, top: 8));
-            }
-            else
-            {
-                list.Children.Add(UiText(TranslateUi("Соавторство и иерархия проектов доступны при работе в облаке. Войдите в аккаунт (СписокВыберитеi → Аккаунт → «Войти…»)."), 13.5, lh: 1.4));
-            }
+            if (ShowModernDialog("Присоединиться к проекту", "Совместная работа доступна после входа в аккаунт ValvoLor.",
+                    MessageBoxButton.OKCancel, MessageBoxImage.Information, "Войти", "Отмена") == MessageBoxResult.OK)
+                ShowSignIn(false);
+            return;
         }
-        UiButton MakeShared(UIElement? parent)
+        if (!ConfirmLeave()) return;
+        var window = NewToolWindow("Присоединиться к проекту", 520, 340);
+        window.SizeToContent = SizeToContent.Height;
+        window.ResizeMode = ResizeMode.NoResize;
+        var panel = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
+        panel.Children.Add(UiText(TranslateUi("Код приглашения"), 16, false, true));
+        var hint = UiText("Вставьте код, который прислал автор проекта. Он начинается с «SFJ1-».", 12.5, true);
+        hint.TextWrapping = TextWrapping.Wrap; hint.Margin = new Thickness(0, 4, 0, 10);
+        panel.Children.Add(hint);
+        var box = new TextBox { Text = code, TextWrapping = TextWrapping.Wrap, Height = 64, FontFamily = new FontFamily("Consolas"), Padding = new Thickness(8, 6, 8, 6) };
+        panel.Children.Add(box);
+        var status = UiText("", 12.5, true); status.TextWrapping = TextWrapping.Wrap; status.Margin = new Thickness(0, 8, 0, 0);
+        panel.Children.Add(status);
+        CollabSession? joined = null;
+        Button? join = null;
+        join = UiButton(TranslateUi("Присоединиться"), async () =>
         {
-            UiButton? b = null;
-            b = UiButton(TranslateUi("Продолжить →"), async (_, _) =>
+            join!.IsEnabled = false;
+            status.Text = TranslateUi("Подключаемся к проекту…");
+            try
             {
-                b!.IsEnabled = false; status.Text = ""; status.Foreground = Brushes.Transparent;
-                try
-                {
-                    await UploadSaveAsync();
-                    var mine = ++_toolSeq;
-                    window.Close();       // the window is gone by the time the call answers
-                    var made = await CloudDrive.MakeSharedAsync(_project.ProjectId);
-                    if (mine != _toolSeq) return;
-                    _project.Collab = new CollabState { Role = CollabRole.Owner };
-                    _settings.CloudRevs[_project.ProjectId] = made.Rev; _settings.Save();
-                    StartCollabIfShared();
-                    SetClosingInterface(false);
-                    SavePreservingScroll(() => { UpdateProjectModeUI(); RenderCurrentView(); UpdateCalendarDeadlineLine(); });
-                    UpdateStats();
-                    ShowModernDialog(TranslateUi("Проект общий"),
-                        made.Code == null
-                            ? TranslateUi("С этого момента проект читается и пишется напрямую в облаке: дальнейших вручную сохранений, выбора имени или импорта пенала больше не нужно.")
-                            : TranslateUi("Код для соавтора:") + " " + made.Code + ". " +
-                              TranslateUi("Передайте его — тогда соавтор сможет присоединиться к этому проекту онлайн. Пока соавтора нет, правки пишутся напрямую в облако."),
-                        MessageBoxButton.OK, MessageBoxImage.Information, Theme.BrandBlue);
-                }
-                catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException)
-                {
-                    Diagnostics.Log(ex);
-                    status.Foreground = Theme.BrandBlue;
-                    status.Text = TranslateUi("Проект не сделан общим:") + " " + TranslateUi(ex.Message);
-                    b!.IsEnabled = true;
-                }
-            }, parent);
-            return b;
-        }
-        Render();
-        window.Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        window.Loaded += async (_, _) => { if (CollabActive) await RefreshCodeAsync(window); };
-        window.ShowDialog();
+                joined = await CollabSession.JoinAsync(box.Text, CancellationToken.None);
+                window.DialogResult = true;
+            }
+            catch (Exception ex) when (ex is CollabException or HttpRequestException or TaskCanceledException or JsonException)
+            {
+                status.Text = ex is CollabException ? TranslateUi(ex.Message) : TranslateUi("Нет связи с сервером соавторства. Проверьте интернет и попробуйте ещё раз.");
+                join.IsEnabled = true;
+            }
+        }, true);
+        var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
+        var cancel = UiButton(TranslateUi("Отмена"), window.Close);
+        cancel.Margin = new Thickness(0, 0, 8, 0);
+        row.Children.Add(cancel);
+        row.Children.Add(join);
+        panel.Children.Add(row);
+        window.Content = panel;
+        window.Loaded += (_, _) => box.Focus();
+        if (window.ShowDialog() != true || joined == null) return;
+        DeleteRecovery();
+        LoadProject(joined.Project, null);     // starts the 3-second sync of the room
+        MarkDirty(true);
+        SaveProject();
     }
+
+    // The collaboration window (CollabDialog on the CollabRoomScope/ShareScope/MemberScope/RemovalScope scopes).
+    void ShowCollabWindow() => new CollabDialog(this).Show();
 
     void StartTimerOnly()
     {

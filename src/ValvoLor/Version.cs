@@ -12,6 +12,7 @@ namespace ValvoLor;
 public static class UpdateService
 {
     public const string ManifestUrl = "https://selvarel.example/downloads/latest.json";
+    public static string? ManifestOverride { get; set; }
 
     /// <summary>Hosts we are willing to download an installer from. The manifest is served from one of these, and the
     /// installer address taken from it must be on the same list — never an arbitrary URL from the internet.</summary>
@@ -91,7 +92,7 @@ public static class UpdateService
     public static async Task<UpdateManifest> CheckAsync(CancellationToken token)
     {
         // A fresh query string and an explicit no-cache keep any cache on the way from handing back a stale manifest.
-        using var request = new HttpRequestMessage(HttpMethod.Get, ManifestUrl + "?t=" + DateTime.UtcNow.Ticks);
+        using var request = new HttpRequestMessage(HttpMethod.Get, (ManifestOverride ?? ManifestUrl) + "?t=" + DateTime.UtcNow.Ticks);
         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
         // The check is always bounded, whatever the caller's token allows.

@@ -27,7 +27,7 @@ public partial class MainWindow
 
 		TextBlock Section(string text)
 		{
-			TextBlock t = Word(TranslateUi(text), 13, ink, bold: true);
+			TextBlock t = MakeText(TranslateUi(text), 13, ink, bold: true);
 			t.Margin = new Thickness(0, 28, 0, 10);
 			return t;
 		}
@@ -38,20 +38,20 @@ public partial class MainWindow
 		StackPanel stack = new();
 
 		DockPanel top = new();
-		TextBlock date = Word(day.Day.ToDateTime(TimeOnly.MinValue).ToString("d MMMM yyyy, dddd", ReportCulture), 13, muted);
+		TextBlock date = MakeText(day.Day.ToDateTime(TimeOnly.MinValue).ToString("d MMMM yyyy, dddd", ReportCulture), 13, muted);
 		DockPanel.SetDock(date, Dock.Right);
 		date.VerticalAlignment = VerticalAlignment.Center;
 		top.Children.Add(date);
-		top.Children.Add(Word(TranslateUi("ЕЖЕДНЕВНЫЙ ОТЧЁТ"), 15, ink, bold: true, font: new FontFamily("Courier New")));
+		top.Children.Add(MakeText(TranslateUi("ЕЖЕДНЕВНЫЙ ОТЧЁТ"), 15, ink, bold: true, family: new FontFamily("Courier New")));
 		stack.Children.Add(top);
 
-		TextBlock kicker = Word(TranslateUi("Рабочий день сценариста · ValvoLor"), 12, muted);
+		TextBlock kicker = MakeText(TranslateUi("Рабочий день сценариста · ValvoLor"), 12, muted);
 		kicker.Margin = new Thickness(0, 2, 0, 18);
 		stack.Children.Add(kicker);
 
 		if (day.IsEmpty)
 		{
-			TextBlock empty = Word(TranslateUi("В этот день ValvoLor не записал работы. Отчёт заполняется сам, пока вы пишете: каждую минуту отмечается время за текстом и сколько слов прибавилось или ушло."), 14, muted);
+			TextBlock empty = MakeText(TranslateUi("В этот день ValvoLor не записал работы. Отчёт заполняется сам, пока вы пишете: каждую минуту отмечается время за текстом и сколько слов прибавилось или ушло."), 14, muted);
 			empty.LineHeight = 22;
 			empty.Margin = new Thickness(0, 30, 0, 30);
 			empty.MaxWidth = 560;
@@ -69,23 +69,13 @@ public partial class MainWindow
 			cards.RowDefinitions.Add(new RowDefinition());
 			cards.RowDefinitions.Add(new RowDefinition());
 
-			(string Label, string Value)[] cells =
-			{
-				("Начало", WorkdayLog.Clock(day.First)),
-				("Конец", WorkdayLog.Clock(day.Last + 1)),
-				("За столом", WorkdayLog.Duration(day.Span)),
-				("Активно", WorkdayLog.Duration(day.ActiveMinutes)),
-				("Слов добавлено", "+" + day.Added.ToString("N0", ReportCulture)),
-				("Слов убрано", "−" + day.Removed.ToString("N0", ReportCulture)),
-				("Итог за день", (day.Net >= 0 ? "+" : "−") + Math.Abs(day.Net).ToString("N0", ReportCulture)),
-				("Перерывы", day.Breaks.Count + " · " + WorkdayLog.Duration(day.Breaks.Sum(b => b.Length))),
-			};
+			(string Label, string Value)[] cells = ReportCells(day);
 
 			for (int i = 0; i < cells.Length; i++)
 			{
 				StackPanel cell = new() { Margin = new Thickness(12, 9, 12, 10) };
-				cell.Children.Add(Word(TranslateUi(cells[i].Label), 11.5, muted));
-				TextBlock value = Word(cells[i].Value, 19, ink, bold: true, font: mono);
+				cell.Children.Add(MakeText(TranslateUi(cells[i].Label), 11.5, muted));
+				TextBlock value = MakeText(cells[i].Value, 19, ink, bold: true, family: mono);
 				value.Margin = new Thickness(0, 3, 0, 0);
 				cell.Children.Add(value);
 
@@ -118,7 +108,7 @@ public partial class MainWindow
 				string[] cellsText = { a, b, c, d };
 				for (int i = 0; i < 4; i++)
 				{
-					TextBlock t = Word(cellsText[i], 13, header ? muted : ink, font: i == 0 ? null : mono);
+					TextBlock t = MakeText(cellsText[i], 13, header ? muted : ink, family: i == 0 ? null : mono);
 					if (header)
 					{
 						t.FontSize = 11.5;
@@ -167,13 +157,13 @@ public partial class MainWindow
 			}
 			foreach (string note in notes)
 			{
-				TextBlock t = Word("— " + note, 13, ink);
+				TextBlock t = MakeText("— " + note, 13, ink);
 				t.Margin = new Thickness(0, 0, 0, 6);
 				stack.Children.Add(t);
 			}
 		}
 
-		TextBlock footer = Word(TranslateUi("Учитываются только время и число слов — текст сценария в отчёт не попадает."), 11, muted);
+		TextBlock footer = MakeText(TranslateUi("Учитываются только время и число слов — текст сценария в отчёт не попадает."), 11, muted);
 		footer.Margin = new Thickness(0, 26, 0, 0);
 		stack.Children.Add(footer);
 
@@ -188,6 +178,107 @@ public partial class MainWindow
 			BorderThickness = new Thickness(1),
 		};
 		return sheet;
+	}
+
+	/// <summary>The day's punch card: the same eight figures on the sheet and in the saved HTML.</summary>
+	private static (string Label, string Value)[] ReportCells(WorkdaySummary day) =>
+	[
+		("Начало", WorkdayLog.Clock(day.First)),
+		("Конец", WorkdayLog.Clock(day.Last + 1)),
+		("За столом", WorkdayLog.Duration(day.Span)),
+		("Активно", WorkdayLog.Duration(day.ActiveMinutes)),
+		("Слов добавлено", "+" + day.Added.ToString("N0", ReportCulture)),
+		("Слов убрано", "−" + day.Removed.ToString("N0", ReportCulture)),
+		("Итог за день", (day.Net >= 0 ? "+" : "−") + Math.Abs(day.Net).ToString("N0", ReportCulture)),
+		("Перерывы", day.Breaks.Count + " · " + WorkdayLog.Duration(day.Breaks.Sum(b => b.Length))),
+	];
+
+	/// <summary>Ctrl+Shift+R: the report window, today first; ← → browse the days.</summary>
+	private void ShowWorkdayReport()
+	{
+		Window window = NewToolWindow("Отчёт за рабочий день", 1000, 820);
+		ReportViewer viewer = new() { owner = this, window = window, dayTitle = UiText("", 15, bold: true), scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto } };
+		Button Tool(string text, RoutedEventHandler click)
+		{
+			Button button = new() { Content = TranslateUi(text), Height = 34, Padding = new Thickness(12, 0, 12, 0), Margin = new Thickness(0, 0, 8, 0) };
+			button.Click += click;
+			return button;
+		}
+		StackPanel days = new() { Orientation = Orientation.Horizontal };
+		days.Children.Add(Tool("←", viewer.OnPrevious));
+		days.Children.Add(viewer.next = Tool("→", viewer.OnNext));
+		days.Children.Add(viewer.today = Tool("Сегодня", viewer.OnToday));
+		StackPanel actions = new() { Orientation = Orientation.Horizontal };
+		actions.Children.Add(Tool("Обновить", viewer.OnReload));
+		actions.Children.Add(Tool("Сохранить HTML", viewer.OnSaveHtml));
+		actions.Children.Add(Tool("Печать", viewer.OnPrint));
+		DockPanel bar = new() { Margin = new Thickness(28, 18, 28, 10) };
+		DockPanel.SetDock(days, Dock.Left);
+		DockPanel.SetDock(actions, Dock.Right);
+		bar.Children.Add(days);
+		bar.Children.Add(actions);
+		viewer.dayTitle.VerticalAlignment = VerticalAlignment.Center;
+		viewer.dayTitle.TextAlignment = TextAlignment.Center;
+		bar.Children.Add(viewer.dayTitle);
+		viewer.scroll.SetResourceReference(Control.BackgroundProperty, "EditorBackdrop");
+		DockPanel root = new();
+		DockPanel.SetDock(bar, Dock.Top);
+		root.Children.Add(bar);
+		root.Children.Add(viewer.scroll);
+		window.Content = root;
+		window.PreviewKeyDown += viewer.OnKeyDown;
+		viewer.Show(DateOnly.FromDateTime(DateTime.Now), false);
+		window.Show();
+	}
+
+	/// <summary>The day's summary and its week (Monday to Sunday); today comes from the record in memory.</summary>
+	private ReportData LoadReport(DateOnly day)
+	{
+		WorkdaySummary Of(DateOnly d) => WorkdayLog.Summarize(_workday != null && _workday.Date == d.ToString("yyyy-MM-dd") ? _workday : WorkdayLog.Load(d));
+		DateOnly monday = day.AddDays(-(((int)day.DayOfWeek + 6) % 7));
+		return new ReportData(Of(day), Enumerable.Range(0, 7).Select(i => Of(monday.AddDays(i))).ToArray());
+	}
+
+	/// <summary>The report as a plain HTML page: the day's figures, the week and the projects.</summary>
+	private void SaveReportHtml(ReportData data, Window owner)
+	{
+		WorkdaySummary day = data.Day;
+		Microsoft.Win32.SaveFileDialog dialog = new() { Filter = "HTML|*.html", FileName = "ValvoLor-" + day.Day.ToString("yyyy-MM-dd") + ".html" };
+		if (dialog.ShowDialog(owner) != true)
+		{
+			return;
+		}
+		RunSafely("Сохранение отчёта", () =>
+		{
+			System.Text.StringBuilder html = new("<!doctype html><html><head><meta charset=\"utf-8\"><title>ValvoLor</title><style>"
+				+ "body{font-family:'Segoe UI',sans-serif;color:#15171F;max-width:860px;margin:40px auto}table{border-collapse:collapse;width:100%;margin-bottom:24px}"
+				+ "th,td{padding:6px 10px;border-bottom:1px solid #E3E5EC;text-align:right}th:first-child,td:first-child{text-align:left}th{color:#5D6475;font-weight:normal}"
+				+ "</style></head><body>");
+			html.Append("<h1>").Append(HtmlText(TranslateUi("Ежедневный отчёт"))).Append("</h1><p>")
+				.Append(HtmlText(day.Day.ToDateTime(TimeOnly.MinValue).ToString("d MMMM yyyy, dddd", ReportCulture))).Append("</p>");
+			void Table(string title, string[] head, IEnumerable<string[]> rows)
+			{
+				html.Append("<h2>").Append(HtmlText(TranslateUi(title))).Append("</h2><table><tr>");
+				foreach (string cell in head)
+				{
+					html.Append("<th>").Append(HtmlText(TranslateUi(cell))).Append("</th>");
+				}
+				foreach (string[] row in rows)
+				{
+					html.Append("</tr><tr>");
+					foreach (string cell in row)
+					{
+						html.Append("<td>").Append(HtmlText(cell)).Append("</td>");
+					}
+				}
+				html.Append("</tr></table>");
+			}
+			Table("День", ["", ""], ReportCells(day).Select(c => new[] { TranslateUi(c.Label), c.Value }));
+			Table("Неделя", ["День", "Активно", "Слов +", "Слов −"], data.Week.Select(d => new[] { d.Day.ToDateTime(TimeOnly.MinValue).ToString("ddd d MMMM", ReportCulture), WorkdayLog.Duration(d.ActiveMinutes), "+" + d.Added.ToString("N0", ReportCulture), "−" + d.Removed.ToString("N0", ReportCulture) }));
+			Table("Проекты", ["Проект", "Активно", "Слов +", "Слов −"], day.Projects.Select(p => new[] { p.Name, WorkdayLog.Duration(p.Active), "+" + p.Added.ToString("N0", ReportCulture), "−" + p.Removed.ToString("N0", ReportCulture) }));
+			html.Append("<p>").Append(HtmlText(TranslateUi("Учитываются только время и число слов — текст сценария в отчёт не попадает."))).Append("</p></body></html>");
+			File.WriteAllText(dialog.FileName, html.ToString(), System.Text.Encoding.UTF8);
+		});
 	}
 
 	/// <summary>Formats text with the invariant culture for anything the report keeps in its model.</summary>

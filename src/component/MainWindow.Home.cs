@@ -378,8 +378,8 @@ public partial class MainWindow
             var shellLogo = StartupSplash.LoadLogo();
             if (shellLogo != null) logoHost.Content = new Image { Source = shellLogo, Width = 44, Height = 44 };
             LocalizeUi(shell);
-            AnimateChildrenIn(recentStack, staggerMs: 15, offset: 22, keepOpacity: AiKeep);
-            AnimateChildrenIn(actions, staggerMs: 60, offset: 40, keepOpacity: 6);
+            AnimateChildrenIn(recentStack, stepMs: 15, maxAnimated: AiKeep);
+            AnimateChildrenIn(actions, stepMs: 60, maxAnimated: 6);
         };
         window.PreviewKeyDown += (_, e) => {
             if (e.Key == Input.Key.Escape && Input.Keyboard.FocusedElement is Visual focused && !recentStack.IsAncestorOf(focused)) {

@@ -1,6 +1,9 @@
 using ValvoLor;
 using Xunit;
 
+// Классы программы держат общее состояние (Account, CloudAccount.ApiOverride, Usage): тесты идут по одному.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ValvoLor.Tests;
 
 // Задачи 3, 4, 6: открыть, сохранить, версии проекта (ProjectStorage, как их вызывает окно).

@@ -260,6 +260,7 @@ public partial class MainWindow : Window
         status.TextWrapping = TextWrapping.Wrap;
         status.Margin = new Thickness(0, 10, 0, 0);
         status.Visibility = Visibility.Collapsed;
+        var scope = new fu { owner = this, status = status, buttons = buttons, window = window };
 
         if (Usage.IsPro && account is not null)
         {
@@ -270,7 +271,7 @@ public partial class MainWindow : Window
             stack.Children.Add(since);
             if (CloudAccount.CachedProUntil(account) is not null)
                 buttons.Children.Add(UiButton(TranslateUi("Продлить", false), () => OpenUrl("https://selvarel.kz/#pro"), true));
-            buttons.Children.Add(LicenceButton());
+            buttons.Children.Add(scope.CheckPlanButton());
         }
         else
         {
@@ -300,7 +301,7 @@ public partial class MainWindow : Window
             if (account is not null && CloudAccount.PromoMember)
             {
                 stack.Children.Add(PromoNote(TranslateUi("Вы среди первых", false) + " " + CloudAccount.PromoTotal + " — " + TranslateUi("месяц Pro скоро включится, перезапускать ничего не нужно.", false)));
-                buttons.Children.Add(LicenceButton());
+                buttons.Children.Add(scope.CheckPlanButton());
             }
             else if (PromoOpenForSignIn)
             {
@@ -308,7 +309,7 @@ public partial class MainWindow : Window
                 buttons.Children.Add(UiButton(TranslateUi("Войти и получить месяц", false), () => SignIn_Click(this, new RoutedEventArgs()), true));
             }
             buttons.Children.Add(UiButton(TranslateUi("Тарифы на сайте", false), () => OpenUrl("https://selvarel.kz/#pro"), (account is null || !CloudAccount.PromoMember) && !PromoOpenForSignIn));
-            if (account is not null && !CloudAccount.PromoMember) buttons.Children.Add(LicenceButton());
+            if (account is not null && !CloudAccount.PromoMember) buttons.Children.Add(scope.CheckPlanButton());
         }
 
         stack.Children.Add(buttons);

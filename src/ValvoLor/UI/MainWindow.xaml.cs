@@ -48,7 +48,7 @@ namespace ValvoLor;
 public partial class MainWindow : Window
 {
     private const string PrivacyUrl = "https://privacy.example/privacy.html";
-    private static readonly SolidColorBrush Gold;
+    private static readonly SolidColorBrush Gold = Frozen(Color.FromRgb(0xF2, 0xC1, 0x4E));
     private Window? _accountWindow;
     private bool _avatarHooked;
     private AccountProfileInfo? _profile;
@@ -84,8 +84,8 @@ public partial class MainWindow : Window
     private DispatcherTimer? _cloudTimer;
     private bool _cloudBusy;
     private bool _cloudWarned;
-    private static readonly TimeSpan CloudDelay;
-    private static readonly TimeSpan CloudRetry;
+    private static readonly TimeSpan CloudDelay = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan CloudRetry = TimeSpan.FromMinutes(1);
     private CollabSession? _collab;
     private DispatcherTimer? _collabTimer;
     private bool _collabBusy;
@@ -95,8 +95,9 @@ public partial class MainWindow : Window
     private TextBlock? _collabPillText;
     private Button? _collabPillButton;
     private static readonly string[] CollabColors = ["#3B8FF0", "#E05A95", "#2FA37A", "#D98A2E", "#8B67E6", "#1E9B9B", "#CC5A4A", "#6277B8"];
-    private static readonly TimeSpan CollabIdle;
-    private static readonly string[] BrownieWords;
+    private static readonly TimeSpan CollabIdle = TimeSpan.FromMinutes(3);
+    private static readonly string[] BrownieWords = ["брауни", "brownie"];
+    private static readonly Dictionary<string, Brush> BrushCache = new(); // до полей ниже: HexBrush читает кэш
     private static readonly Brush BrownieBody = HexBrush("#D9B08C");
     private static readonly Brush BrownieCrust = HexBrush("#8B5A2B");
     private static readonly Brush BrownieNut = HexBrush("#3E2A14");
@@ -129,7 +130,7 @@ public partial class MainWindow : Window
     private bool _loadingMaterials;
     private ProjectData? _materialsProject;
     private int _materialIndex;
-    private static readonly IEasingFunction GlideEase;
+    private static readonly IEasingFunction GlideEase = new CubicEase { EasingMode = EasingMode.EaseOut };
     private bool _motionInitialized;
     private bool _blockTagQueued;
     private BlockKind _blockTagKind;
@@ -140,7 +141,7 @@ public partial class MainWindow : Window
         new("Полный метр", "12 сцен · 3 акта", "Классическая трёхактная структура для фильма на 90–120 минут.", "\uE8B2", 12),
         new("Серия", "8 сцен · 3 акта", "Эпизод сериала: открытие, развитие линий и крючок в финале.", "\uE7F4", 8)
     ];
-    private static readonly CultureInfo Ru;
+    private static readonly CultureInfo Ru = CultureInfo.GetCultureInfo("ru-RU");
     private FlowDocument? _playbackSpanDocument;
     private PlaybackSpan? _playbackShownSpan;
     private bool _playbackHighlightVisible;
@@ -213,13 +214,18 @@ public partial class MainWindow : Window
     private const string TipApp = "ValvoLor";
     private const string TipRest = "Передышка";
     private static readonly (string, string)[] Tips;
-    private static readonly Random TipRandom;
+    private static readonly Random TipRandom = new();
     private long _lastWritingTick;
     private long _breakSnoozedUntil;
     private double _activeWritingSeconds;
     private const double BreakAfterSeconds = 3000d;
     private const double BreakResetIdleSeconds = 300d;
-    private static readonly (string, string, BreathStep[])[] BreathPatterns;
+    private static readonly (string Label, string Hint, BreathStep[] Steps)[] BreathPatterns =
+    [
+        ("Спокойное 4–6", "Выдох длиннее вдоха — это успокаивает.", [new("Вдох", 4, 1), new("Выдох", 6, -1)]),
+        ("Квадрат 4–4–4–4", "Ровный счёт собирает внимание.", [new("Вдох", 4, 1), new("Пауза", 4, 0), new("Выдох", 4, -1), new("Пауза", 4, 0)]),
+        ("Расслабление 4–7–8", "Долгая пауза и медленный выдох.", [new("Вдох", 4, 1), new("Пауза", 7, 0), new("Выдох", 8, -1)]),
+    ];
     private static readonly (string, string)[] WhatsNewItems =
     [
         ("Новые настройки", "Без задержек и с плавными переходами между разделами."),
@@ -238,7 +244,7 @@ public partial class MainWindow : Window
     private WorkDay? _workday;
     private ProjectData? _workBaselineProject;
     private int _workdayTicks;
-    private static readonly CultureInfo ReportCulture;
+    private static readonly CultureInfo ReportCulture = CultureInfo.GetCultureInfo("ru-RU");
     private Window? _previewWindow;
     private ScrollViewer? _previewScroll;
     private WrapPanel? _previewPagesHost;
@@ -285,8 +291,7 @@ public partial class MainWindow : Window
     private static readonly string[] PhaseNames = ["Акт I", "Акт II", "Акт III", "Эпилог"];
     private static readonly string[] PhaseColors;
     private static readonly string[] StripeColors;
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions;
-    private static readonly Dictionary<string, Brush> BrushCache;
+    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = ProjectStorage.Options;
     private int _previousParagraphCount;
     private bool _closing;
     private long _scriptRevision;

@@ -49,8 +49,9 @@ public partial class MainWindow
             $"{d.Characters:N0} символов в тексте", "Warning", "\uE707"));
         StatsContent.Children.Add(tiles);
 
-        tiles.Loaded += (_, _) => tiles.SizeChanged += (_, _) => PositionDialogueRatioSegments();
-        StatsContent.SizeChanged += (_, _) => PositionDialogueRatioSegments();
+        var tilesLayout = new StatsTilesLayout { owner = this, tiles = tiles };
+        tiles.Loaded += tilesLayout.OnLoaded;
+        StatsContent.SizeChanged += tilesLayout.OnStatsContentSizeChanged;
 
         StatsContent.Children.Add(StatisticsKicker("Графики и динамика"));
         RenderStatisticsCharts(result.Times);

@@ -62,6 +62,23 @@ public partial class MainWindow {
         timer.Start();
     }
 
+    private static bool IsBrownieQuery(string query) => BrownieWords.Any(w => query.Contains(w, StringComparison.OrdinalIgnoreCase));
+
+    // One falling piece: the crumb, a crust on top and a few nuts.
+    private static FrameworkElement Brownie(Random rng, double size) {
+        var piece = new Grid { Width = size, Height = size * .8 };
+        piece.Children.Add(new Border { CornerRadius = new CornerRadius(size * .14), Background = BrownieBody });
+        piece.Children.Add(new Border { Height = size * .24, VerticalAlignment = VerticalAlignment.Top, CornerRadius = new CornerRadius(size * .14, size * .14, 0, 0), Background = BrownieCrust });
+        var nuts = new Canvas();
+        for (int i = 0; i < 3; i++) {
+            var nut = new System.Windows.Shapes.Ellipse { Width = size * .14, Height = size * .1, Fill = BrownieNut };
+            Canvas.SetLeft(nut, rng.NextDouble() * size * .8); Canvas.SetTop(nut, size * (.3 + rng.NextDouble() * .4));
+            nuts.Children.Add(nut);
+        }
+        piece.Children.Add(nuts);
+        return piece;
+    }
+
     private void BakeBrownie() {
         var dialog = NewToolWindow("Брауни", 420, 250); dialog.ResizeMode = ResizeMode.NoResize;
         var body = new StackPanel { Margin = new Thickness(30, 26, 30, 24) };

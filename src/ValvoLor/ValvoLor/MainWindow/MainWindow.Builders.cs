@@ -34,6 +34,14 @@ public partial class MainWindow
             UpdatePreviewBadges();
     }
 
+    private void SetPreviewZoom(double percent)
+    {
+        _previewZoom = Math.Clamp(Math.Round(percent), 40, 200);
+        if (_previewScaleTransform != null)
+            _previewScaleTransform.ScaleX = _previewScaleTransform.ScaleY = _previewZoom / 100;
+        UpdatePreviewBadges();
+    }
+
     private void UpdateSpreadButtonsVisualState()
     {
         if (_previewOnePageBtn != null)

@@ -66,4 +66,9 @@ public partial class MainWindow
         }
         menu.IsOpen = true;
     }
+
+    private static IEnumerable<string> SceneCharacters(SceneData scene) =>
+        scene.Blocks.Where(b => b.Kind == BlockKind.Character)
+            .Select(b => WriterAnalysis.SpeakerName(ScreenplayRules.Text(b)))
+            .Where(name => name.Length > 0);
 }

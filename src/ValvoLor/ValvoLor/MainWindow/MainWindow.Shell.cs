@@ -69,6 +69,20 @@ public partial class MainWindow
         if (_previewScroll != null) _previewScroll.Background = ThemeBrush("EditorBackdrop");
     }
 
+    /// <summary>Лист в редакторе — цвета бумаги правки (ревизии по WGA: белая, голубая, розовая…) текущей сцены.</summary>
+    private void ApplyRevisionPaper()
+    {
+        if (EditorPaper == null) return;
+        var paper = HexBrush((_current?.Production.RevisionColor ?? _project.RevisionColor) switch
+        {
+            "Голубая" => "#E3EEFB", "Розовая" => "#FBE4EC", "Жёлтая" => "#FBF6D9", "Зелёная" => "#E4F4E1",
+            "Золотистая" => "#F6E7C1", "Бежевая" => "#F3EADB", "Лососевая" => "#FBE1D6", "Вишнёвая" => "#F4D3D8",
+            _ => "#FFFFFF"
+        });
+        EditorPaper.Background = paper;
+        if (ScriptEditor?.Document != null) ScriptEditor.Document.Background = paper;
+    }
+
     /// <summary>Подгоняет отдельные окна (предпросмотр, настройки, выбор блока, таймлайн) под тёмную палитру.</summary>
     private void ApplyToolWindowTheme(System.Windows.Window window)
     {
