@@ -170,6 +170,21 @@ public partial class MainWindow
         _watchingPower = true;
         Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerModeChanged;
         Closed += (_, _) => Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerModeChanged;
+        // Auto-lock of a protected script: after the chosen minutes without input, and with Windows (Win+L).
+        Microsoft.Win32.SystemEvents.SessionSwitch += OnSessionSwitch;
+        Closed += (_, _) => Microsoft.Win32.SystemEvents.SessionSwitch -= OnSessionSwitch;
+        PreviewKeyDown += (_, _) => _lastInputTick = Environment.TickCount64;
+        PreviewMouseMove += (_, _) => _lastInputTick = Environment.TickCount64;
+        _autoLockTimer.Tick += (_, _) =>
+        {
+            if (_settings.AutoLockMinutes > 0 && Environment.TickCount64 - _lastInputTick >= _settings.AutoLockMinutes * 60_000L) LockScreen();
+        };
+        _autoLockTimer.Start();
+    }
+
+    void OnSessionSwitch(object? sender, Microsoft.Win32.SessionSwitchEventArgs e)
+    {
+        if (e.Reason == Microsoft.Win32.SessionSwitchReason.SessionLock && _settings.AutoLockMinutes > 0) Dispatcher.BeginInvoke(LockScreen);
     }
 
     void OnPowerModeChanged(object? sender, Microsoft.Win32.PowerModeChangedEventArgs e)

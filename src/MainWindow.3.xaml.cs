@@ -56,7 +56,7 @@ namespace ValvoLor
             if (animatePaper) AnimatePaperTransition();
             CollabSceneOpened();
             if (_inspectorTab == 1 && RightPanel.Visibility == Visibility.Visible) RenderSmartDiagnostics();
-            QueueTypewriterLayout(force:true);
+            QueueTypewriterLayout(centerCaret: true);
         }
 
         private void UpdateBookmarkButtonState()
@@ -171,9 +171,9 @@ namespace ValvoLor
                 if (_settings.AutoFormat) TryAutoFormatCurrentParagraph();
             }
             finally { _autoFormatting = false; }
-            MarkDirty(coalesce: true);
+            MarkDirty();
             QueueHeadingHints();
-            QueueTypewriterLayout(force:true);
+            QueueTypewriterLayout(centerCaret: true);
         }
 
         private void TryAutoFormatCurrentParagraph()
@@ -235,7 +235,7 @@ namespace ValvoLor
                     .Replace("\r", "").Replace("\n", "").Trim();
                 var content = visibleText.Trim(new[] { '(', ')', ' ' });
                 var wrapped = "(" + content + ")";
-                if (visibleText != wrapped) FormatParagraphAsParenthetical(paragraph, content, normalizeNow: true);
+                if (visibleText != wrapped) FormatParagraphAsParenthetical(paragraph, content);
                 return;
             }
             if (kind != BlockKind.Heading && kind != BlockKind.Character && kind != BlockKind.Transition && kind != BlockKind.Shot)
@@ -252,7 +252,7 @@ namespace ValvoLor
             {
                 SyncBlockType(force:false);
                 QueueHeadingHints();
-                QueueTypewriterLayout(force:true);
+                QueueTypewriterLayout(centerCaret: true);
                 QueueBlockMarginTag(GetKind(ScriptEditor.CaretPosition?.Paragraph));
             }
         }
@@ -335,11 +335,11 @@ namespace ValvoLor
                 {
                     var emptyParenthetical = new Paragraph();
                     ScriptEditor.Document.Blocks.InsertAfter(paragraph, emptyParenthetical);
-                    FormatParagraphAsParenthetical(emptyParenthetical, "", normalizeNow: true);
+                    FormatParagraphAsParenthetical(emptyParenthetical, "");
                 }
                 else
                 {
-                    FormatParagraphAsParenthetical(paragraph, visibleText, normalizeNow: true);
+                    FormatParagraphAsParenthetical(paragraph, visibleText);
                 }
             }
             else
@@ -369,7 +369,7 @@ namespace ValvoLor
                 }
             }
             _editorChanged = true;
-            MarkDirty(coalesce: true);
+            MarkDirty();
             SyncBlockType(force:false);
             ScriptEditor.Focus();
             Keyboard.Focus(ScriptEditor);

@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         Grid.SetRow(actions, 2);
         root.Children.Add(actions);
 
-        window.Loaded += (_, _) => MotionServices.PlayEnter(window, 22);
+        window.Loaded += (_, _) => AnimateChildrenIn(root, 0, 22);
         window.Content = root;
         window.ShowDialog();
     }

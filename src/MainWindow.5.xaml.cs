@@ -31,6 +31,136 @@ namespace ValvoLor;
 
 public partial class MainWindow : Window
 {
+    private void ExportPdf_Click(object sender, RoutedEventArgs e) => ExportOne(".pdf", this);
+    private void ExportText_Click(object sender, RoutedEventArgs e) => ExportOne(".txt", this);
+
+    private void SetExportTitlePage(bool on)
+    {
+        if (_project.TitlePage.Enabled == on) return;
+        CaptureCurrent();
+        RecordHistory();
+        _project.TitlePage.Enabled = on;
+        MarkDirty(true);
+    }
+
+    // Экспорт и импорт в одном окне: плитки форматов по группам ExportGroups и поле для файла. Каждый экспорт
+    // идёт через ExportOne / ExportAll, то есть через лимит бесплатной версии (EnsureCanExport, CountExport).
+    private void OpenExchange(bool importMode)
+    {
+        CaptureCurrent();
+        var d = new ExportDialogScope
+        {
+            main = this, importing = importMode, tiles = [], window = NewToolWindow("Экспорт и импорт", 880, 640),
+            layoutSnapshot = ProjectStorage.Deserialize(ProjectStorage.Serialize(_project)),
+            exportList = new StackPanel { Margin = new Thickness(24, 8, 12, 20) },
+            paper = UiText("", 12, true), facts = UiText("", 13),
+            primary = new Button { Height = 40, Margin = new Thickness(0, 14, 0, 8), Style = (Style)FindResource("PrimaryButton") },
+            staged = new StackPanel(), actions = new WrapPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 4, 0, 0) },
+            dash = new Rectangle { StrokeThickness = 2, StrokeDashArray = [6, 4], RadiusX = 16, RadiusY = 16 },
+            exportTab = new Button { Content = "Экспорт", Height = 34, MinWidth = 120, BorderThickness = new Thickness(0) },
+            importTab = new Button { Content = "Импорт", Height = 34, MinWidth = 120, BorderThickness = new Thickness(0), Margin = new Thickness(6, 0, 0, 0) },
+        };
+        d.window.MinWidth = 720;
+        d.window.MinHeight = 520;
+        d.exportTab.Click += d.OnExportTab;
+        d.importTab.Click += d.OnImportTab;
+        d.primary.Click += d.OnExportSelected;
+        foreach (var (group, formats) in ExportGroups)
+        {
+            var head = UiText(group, 12, true, true);
+            head.Margin = new Thickness(2, 14, 0, 8);
+            d.exportList.Children.Add(head);
+            var row = new WrapPanel();
+            foreach (var format in formats)
+            {
+                var glyph = new TextBlock { Text = format.Label, FontSize = 10.5, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+                var frame = new Border { Child = glyph, Width = 48, Height = 40, CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1.5), Margin = new Thickness(0, 0, 12, 0) };
+                var words = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+                words.Children.Add(UiText(format.Name, 13.5, false, true));
+                words.Children.Add(UiText(format.Description, 11.5, true));
+                var tile = new Border { Child = new DockPanel { Children = { frame, words } }, Width = 250, CornerRadius = new CornerRadius(12), Margin = new Thickness(0, 0, 10, 10), Focusable = true, Cursor = Cursors.Hand, ToolTip = format.Extension };
+                var handlers = new ExportTileHandlers { format = format, dialog = d };
+                tile.MouseLeftButtonDown += new ExportTileFocus { tile = tile, handlers = handlers }.OnTileClick;
+                tile.MouseLeftButtonDown += handlers.OnTileMouseDown;
+                tile.KeyDown += handlers.OnTileKeyDown;
+                d.tiles.Add((format, tile, frame, glyph));
+                row.Children.Add(tile);
+            }
+            d.exportList.Children.Add(row);
+        }
+        d.SelectFormat(ExportGroups[0].Item2[0]);
+
+        // Справа: факты о сценарии, титульный лист и кнопки экспорта.
+        var side = new StackPanel { Margin = new Thickness(12, 22, 24, 20) };
+        side.Children.Add(d.facts);
+        var titleOn = new RadioButton { Content = "С титульным листом", IsChecked = _project.TitlePage.Enabled, Margin = new Thickness(0, 16, 0, 4) };
+        var titleOff = new RadioButton { Content = "Без титульного листа", IsChecked = !_project.TitlePage.Enabled };
+        titleOn.Checked += d.TitlePageOn_Click;
+        titleOff.Checked += d.TitlePageOff_Click;
+        side.Children.Add(titleOn);
+        side.Children.Add(titleOff);
+        side.Children.Add(d.primary);
+        var all = d.MakeActionButton("\uE8B7", "Все 9 форматов", "В новую папку");
+        all.Click += d.OnExportAll;
+        var title = d.MakeActionButton("\uE8A5", "Титульный лист…", "Название, автор, контакты");
+        title.Click += (_, _) => d.OpenTitlePage();
+        var stats = d.MakeActionButton("\uE9D2", "Статистика CSV", "Сцены, слова, хронометраж");
+        stats.Click += (_, _) => d.OpenStats();
+        side.Children.Add(all);
+        side.Children.Add(title);
+        side.Children.Add(stats);
+        d.paper.Text = d.PaperLine();
+        d.paper.Margin = new Thickness(0, 10, 0, 0);
+        side.Children.Add(d.paper);
+        d.exportPane = new Grid();
+        d.exportPane.ColumnDefinitions.Add(new ColumnDefinition());
+        d.exportPane.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(280) });
+        d.exportPane.Children.Add(new ScrollViewer { Content = d.exportList, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        Grid.SetColumn(side, 1);
+        d.exportPane.Children.Add(side);
+
+        // Импорт: поле для файла (перетащить или выбрать), затем карточка с найденными сценами и два действия.
+        var zoneText = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var zoneTitle = UiText("Перетащите файл сюда", 16, false, true);
+        zoneTitle.HorizontalAlignment = HorizontalAlignment.Center;
+        zoneText.Children.Add(zoneTitle);
+        var zoneHint = UiText("DOCX, ODT, FDX, Fountain, TXT или Markdown", 12, true);
+        zoneHint.Margin = new Thickness(0, 4, 0, 12);
+        zoneText.Children.Add(zoneHint);
+        var browse = new Button { Content = "Выбрать файл…", Height = 36, MinWidth = 140, HorizontalAlignment = HorizontalAlignment.Center };
+        browse.Click += d.OnBrowseImport;
+        zoneText.Children.Add(browse);
+        d.dash.SetResourceReference(Shape.StrokeProperty, "InputBorder");
+        var zone = new Grid { Height = 200, AllowDrop = true, Background = Brushes.Transparent, Children = { d.dash, zoneText } };
+        zone.DragOver += d.OnDragOver;
+        zone.DragLeave += d.OnDragLeave;
+        zone.Drop += d.OnDrop;
+        d.stagedCard = UiCard(d.staged, 18);
+        d.stagedCard.Margin = new Thickness(0, 16, 0, 8);
+        d.stagedCard.Visibility = Visibility.Collapsed;
+        var asNew = new Button { Content = "Открыть как новый проект", Height = 38, Padding = new Thickness(16, 0, 16, 0), Margin = new Thickness(0, 0, 8, 0), Style = (Style)FindResource("PrimaryButton") };
+        asNew.Click += d.OnOpenAsNew;
+        var append = new Button { Content = "Добавить сцены в текущий", Height = 38, Padding = new Thickness(16, 0, 16, 0) };
+        append.Click += d.OnAppendScenes;
+        d.actions.Children.Add(asNew);
+        d.actions.Children.Add(append);
+        var openInstead = new Button { Content = "Открыть проект ValvoLor…", Margin = new Thickness(0, 14, 0, 0), BorderThickness = new Thickness(0), Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Left };
+        openInstead.SetResourceReference(Control.ForegroundProperty, "Accent");
+        openInstead.Click += (_, _) => d.OpenProjectInstead();
+        d.importPane = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = new StackPanel { Margin = new Thickness(24, 20, 24, 20), Children = { zone, d.stagedCard, d.actions, openInstead } },
+        };
+
+        var tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(24, 16, 24, 4), Children = { d.exportTab, d.importTab } };
+        DockPanel.SetDock(tabs, Dock.Top);
+        d.window.Content = new DockPanel { Children = { tabs, new Grid { Children = { d.exportPane, d.importPane } } } };
+        d.ShowPane(importMode);
+        d.window.Loaded += d.OnLoaded;
+        d.window.ShowDialog();
+    }
+
     private sealed partial class ExportDialogScope
     {
         internal void OnExportAll(object sender, RoutedEventArgs e) {
@@ -107,7 +237,7 @@ public partial class MainWindow : Window
             {
                 StoryStructure.AssignActs(pending);
                 main.DeleteRecovery();
-                main.LoadProject(pending);
+                main.LoadProject(pending, null);
                 main._savedSignature = "";
                 main.MarkDirty(true);
                 main.RegisterNewProject();
@@ -131,10 +261,10 @@ public partial class MainWindow : Window
             string savedSignature = main._savedSignature;
             DateTime? fileStamp = main._fileStamp;
             int num = main._project.Scenes.Count;
-            main.LoadProject(result, main._filePath, preserveStoryModel: true);
+            main.LoadProject(result, main._filePath, preserveHistory: true);
             main._savedSignature = savedSignature;
             main._fileStamp = fileStamp;
-            main.MarkDirty(preserveDraftSources: true);
+            main.MarkDirty();
             main.SelectScene(main._project.Scenes[num]);
             window.Close();
         }

@@ -24,8 +24,67 @@ namespace ValvoLor
 {
     public partial class MainWindow
     {
+        // Окно настроек; F1 и «Клавиши» (keys или page = -1) открывают последнюю страницу.
+        private void SettingsWorkspace(bool keys = false, int page = 0) => new gp { owner = this }.Show(keys, page);
+
         private sealed partial class gp
         {
+            // --- Window --------------------------------------------------
+            internal void Show(bool showKeys, int page)
+            {
+                window = owner.NewToolWindow("Настройки", 1000, 700);
+                window.MinWidth = 760; window.MinHeight = 520;
+                pages = []; builders = []; built = []; tabs = []; tabTiles = []; pageTitles = []; rows = []; fixedPaint = [];
+                current = -1;
+                glide = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut };
+                pillShift = new System.Windows.Media.TranslateTransform();
+                pill = new Border { Width = 3, CornerRadius = new CornerRadius(2), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Opacity = 0, RenderTransform = pillShift };
+                pill.SetResourceReference(Border.BackgroundProperty, "Accent");
+                host = new Grid(); nav = new StackPanel();
+                navHost = new Grid { Margin = new Thickness(12, 0, 12, 12), Children = { nav, pill } };
+                search = new TextBox { Height = 36, Margin = new Thickness(12, 16, 12, 10), VerticalContentAlignment = VerticalAlignment.Center, Tag = owner.TranslateUi("Поиск настроек") };
+                search.TextChanged += OnSearchTextChanged;
+                results = new StackPanel { Margin = new Thickness(36, 30, 36, 28), MaxWidth = 780, HorizontalAlignment = HorizontalAlignment.Left };
+                resultsScroll = new ScrollViewer { Content = results, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Visibility = Visibility.Collapsed };
+                host.Children.Add(resultsScroll);
+                look = PageHeader("\uE790", "Оформление", "Тема, цвет акцента, язык и панели окна."); Lazy(BuildAppearancePage);
+                edit = PageHeader("\uE70F", "Письмо", "Подсказки, автоформат, орфография и лист."); Lazy(BuildWritingPage);
+                focus = PageHeader("\uE890", "Фокус", "Режим фокуса, цель сессии и передышки."); Lazy(BuildFocusPage);
+                timing = PageHeader("\uE916", "Хронометраж", "Как считается время сцен этого проекта."); Lazy(BuildTimingPage);
+                files = PageHeader("\uE8B7", "Файлы", "Новые проекты, автосохранение и восстановление."); Lazy(BuildFilesPage);
+                accountPage = PageHeader("\uE77B", "Аккаунт", "Вход, облако и тариф."); Lazy(BuildAccountPage);
+                guard = PageHeader("\uE72E", "Безопасность", "Защита сценария, автоблокировка и обновления."); Lazy(BuildSafetyPage);
+                keys = PageHeader("\uE765", "Клавиши", "Сочетания клавиш ValvoLor."); Lazy(BuildShortcutsPage);
+
+                savedNote = owner.UiText("", 12, true);
+                savedNote.VerticalAlignment = VerticalAlignment.Center;
+                var footer = new DockPanel { Margin = new Thickness(36, 10, 24, 14) };
+                var close = new Button { Content = owner.TranslateUi("Закрыть"), Height = 36, MinWidth = 110, IsCancel = true };
+                close.Click += OnCloseClick;
+                DockPanel.SetDock(close, Dock.Right); footer.Children.Add(close);
+                if (owner._availableUpdate is { } update && UpdateService.IsNewer(update))
+                {
+                    var install = new Button { Content = "ValvoLor " + update.Version + "…", Height = 36, Margin = new Thickness(0, 0, 8, 0), Style = (Style)owner.FindResource("PrimaryButton") };
+                    install.Click += OnUpdateClick;
+                    DockPanel.SetDock(install, Dock.Right); footer.Children.Add(install);
+                }
+                footer.Children.Add(savedNote);
+                var side = new DockPanel { Width = 250 };
+                side.SetResourceReference(Panel.BackgroundProperty, "SurfaceAlt");
+                DockPanel.SetDock(search, Dock.Top); side.Children.Add(search);
+                side.Children.Add(new ScrollViewer { Content = navHost, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+                var body = new DockPanel();
+                DockPanel.SetDock(footer, Dock.Bottom); body.Children.Add(footer); body.Children.Add(host);
+                var root = new DockPanel();
+                DockPanel.SetDock(side, Dock.Left); root.Children.Add(side); root.Children.Add(body);
+                window.Content = root;
+                window.PreviewKeyDown += OnSearchPreviewKeyDown;
+                window.Loaded += OnLoaded;
+                window.SizeChanged += OnSizeChanged;
+                ShowPage(showKeys || page < 0 ? pages.Count - 1 : Math.Min(page, pages.Count - 1));
+                window.ShowDialog();
+            }
+
             // --- Writing -------------------------------------------------
             internal void BuildWritingPage()
             {
@@ -128,6 +187,12 @@ namespace ValvoLor
                 timing.Children.Add(stubTiming);
             }
 
+            static TimingPreferences Clone(TimingPreferences t) => new()
+            {
+                Automatic = t.Automatic, DialogueWordsPerMinute = t.DialogueWordsPerMinute,
+                ActionWordsPerMinute = t.ActionWordsPerMinute, PausePerCueSeconds = t.PausePerCueSeconds,
+            };
+
             internal void UpdateTiming(Func<TimingPreferences, TimingPreferences> change)
             {
                 owner.CaptureCurrent();
@@ -169,11 +234,11 @@ namespace ValvoLor
                 new AccountSection { accountBody = accountBody, cloudBody = cloudBody, scope = this }.Rebuild();
                 var card = new Border { Child = accountBody, Padding = new Thickness(18, 16, 18, 16) };
                 accountSection.Children.Add(card);
-                rows.Add(new SettingRow(pages.Count - 1, "Аккаунт", "Вход Google Apple выйти", card));
+                rows.Add(new SettingRow(building, "Аккаунт", "Вход Google Apple выйти", card));
                 var cloudSection = SettingsGroup(accountPage, "");
                 var cloudCardBorder = new Border { Child = cloudBody, Padding = new Thickness(18, 16, 18, 16) };
                 cloudSection.Children.Add(cloudCardBorder);
-                rows.Add(new SettingRow(pages.Count - 1, "Облако", "облако копии проекты другой компьютер версии место", cloudCardBorder));
+                rows.Add(new SettingRow(building, "Облако", "облако копии проекты другой компьютер версии место", cloudCardBorder));
                 SettingsButton(accountSection, "Мой аккаунт",
                     "Фото или анимированная аватарка, имя, подписка, компьютеры, удаление аккаунта.",
                     "Открыть…", () => owner.ShowAccountWindow(), false);

@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     private async Task RunAiAsync(AiKind kind)
     {
         if (_aiRunning != null) return;
-        if (!Account.SignedIn) { ShowSignIn(); return; }
+        if (!Account.SignedIn) { ShowSignIn(false); return; }
         if (!Usage.IsPro)
         {
             OfferPro(TranslateUi("ИИ-анализ"), TranslateUi("ИИ-анализ входит в ValvoLor Pro: 20 разборов сценария в месяц."));
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         catch (AiException ex)
         {
             if (ex.Code == "limit") _aiLeft = 0;
-            if (ex.Code == "pro_required") RefreshPlanAsync();
+            if (ex.Code == "pro_required") _ = RefreshPlanAsync(false);
             _aiError = TranslateUi(ex.Message) + (ex.Detail != null ? " (" + ex.Detail + ")" : "");
         }
         catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
@@ -222,16 +222,14 @@ public partial class MainWindow : Window
         }));
     }
 
-    // Panels by window width and settings: the sidebar narrows below 1060 px and hides below 760 px,
+    // Panels by window width and settings (also after full screen): the sidebar narrows below 1060 px,
     // the inspector (ShowSceneCards) needs 1180 px, the timeline follows ShowTimeline. Full screen keeps its own layout.
     private void ApplyResponsiveLayout()
     {
         if (_editorFullscreen || Content is not Border { Child: Grid root } || BodyGrid == null) return;
         var width = ActualWidth > 0 ? ActualWidth : Width;
-        var sidebar = width >= 760;
         var inspector = _settings.ShowSceneCards && width >= 1180;
-        root.ColumnDefinitions[0].Width = new GridLength(!sidebar ? 0 : width < 1060 ? SidebarCompactWidth : SidebarWidth);
-        LeftPanel.Visibility = sidebar ? Visibility.Visible : Visibility.Collapsed;
+        root.ColumnDefinitions[0].Width = new GridLength(width < 1060 ? SidebarCompactWidth : SidebarWidth);
         BodyGrid.ColumnDefinitions[0].Width = GridLength.Auto;
         BodyGrid.ColumnDefinitions[2].Width = new GridLength(inspector ? InspectorWidth : 0);
         RightPanel.Visibility = inspector ? Visibility.Visible : Visibility.Collapsed;
@@ -241,6 +239,13 @@ public partial class MainWindow : Window
     private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
     {
         if (e.WidthChanged) ApplyResponsiveLayout();
+    }
+
+    private void Window_StateChanged(object? sender, EventArgs e)
+    {
+        var maximized = WindowState == WindowState.Maximized;
+        MaximizeButton.Content = maximized ? "❐" : "☐";
+        MaximizeButton.ToolTip = TranslateUi(maximized ? "Восстановить" : "Развернуть");
     }
 
     private void AnimateFullscreenDockIn()

@@ -325,7 +325,7 @@ public partial class MainWindow
         if (FullscreenAutoCorrectMenuItem != null)
             FullscreenAutoCorrectMenuItem.IsChecked = enabled;
         _settings.Save();
-        SetSaveState(enabled ? "Автоисправление включено" : "Автоисправление выключено", manual: true);
+        SetSaveState(enabled ? "Автоисправление включено" : "Автоисправление выключено", pulse: true);
     }
 
     private void TryAutoCorrectBeforeCaret()
@@ -534,7 +534,7 @@ public partial class MainWindow
         _settings.TypewriterSound = !_settings.TypewriterSound;
         _settings.Save();
         UpdateTypewriterSoundButtonState();
-        SetSaveState(_settings.TypewriterSound ? "Звук клавиш включён" : "Звук клавиш выключен", manual: true);
+        SetSaveState(_settings.TypewriterSound ? "Звук клавиш включён" : "Звук клавиш выключен", pulse: true);
         ScriptEditor.Focus();
     }
 

@@ -72,7 +72,7 @@ public partial class MainWindow
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        grid.Children.Add(new Border { Background = Color(StripeColors[scene.Phase]), CornerRadius = new CornerRadius(3) });
+        grid.Children.Add(new Border { Background = HexBrush(StripeColors[scene.Phase]), CornerRadius = new CornerRadius(3) });
         var body = new StackPanel { Margin = new Thickness(12, 0, 0, 0) };
         Grid.SetColumn(body, 1); grid.Children.Add(body);
         var head = new DockPanel();
@@ -167,6 +167,124 @@ public partial class MainWindow
     private void RenderTimeline()
     {
         RenderInteractiveTimeline();
+    }
+
+    // The timeline: a ruler (the top 18 px are the scrub strip), a card per scene as wide as its time (TimelineMap),
+    // a handle on each card's right edge that sets the time by hand, the playhead. Rebuilt only when the layout changed.
+    private void RenderInteractiveTimeline()
+    {
+        if (_renderingTimeline || _timelineResizing || !_settings.ShowTimeline) return;
+        var timings = Timings();
+        var viewport = TimelineScroll.ViewportWidth > 0 ? TimelineScroll.ViewportWidth : TimelineScroll.ActualWidth;
+        var layout = new TimelineLayout { owner = this, newMap = new TimelineMap(timings, viewport, _timelineZoom) };
+        var signature = string.Join("|", timings.Select(layout.SceneSignature));
+        if (_timelineRenderRevision == _timingRevision && signature == _lastTimelineLayoutSig)
+        {
+            HighlightTimelineSelection();
+            UpdateTimelinePlayhead();
+            return;
+        }
+        _renderingTimeline = true;
+        try
+        {
+            var map = _timelineMap = layout.newMap;
+            _timelineRenderRevision = _timingRevision;
+            _lastTimelineLayoutSig = signature;
+            TimelineCanvas.Children.Clear();
+            _timelineCards.Clear();
+            _dropIndicator = null;
+            TimelineCanvas.Width = map.Width;
+            var cardHeight = double.IsNaN(TimelineCanvas.Height) ? 44 : TimelineCanvas.Height - 32;
+            var muted = ThemeBrush("Muted");
+            layout.raw = 80 / map.Scale;
+            var step = new double[] { 5, 10, 15, 30, 60, 120, 300, 600, 900, 1800, 3600 }.FirstOrDefault(layout.ReachesRaw, 7200);
+            for (var t = 0.0; t <= map.Total; t += step)
+            {
+                PlaceOnTimeline(new System.Windows.Shapes.Line { Y2 = 5, Stroke = muted, StrokeThickness = 1 }, map.XAt(t), 13);
+                PlaceOnTimeline(new TextBlock { Text = RuntimeEstimate.Clock(t), FontSize = 10, Foreground = muted }, map.XAt(t) + 3, 1);
+            }
+            for (var i = 0; i < timings.Count; i++)
+            {
+                var scene = _project.Scenes[i];
+                var slot = map.Slots[i];
+                var block = new TimelineSceneBlock { layout = layout, scene = scene, time = timings[i], width = slot.Width };
+                block.grid = new Grid { Width = Math.Max(14, slot.Width - 4), Height = cardHeight, ClipToBounds = true };
+                var name = new TextBlock { Text = scene.Number + "  " + scene.Title, FontSize = 11.5, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(7, 5, 7, 0) };
+                name.SetResourceReference(TextBlock.ForegroundProperty, "PrimaryText");
+                block.grid.Children.Add(name);
+                block.grid.Children.Add(new TextBlock { Text = (timings[i].Manual ? "" : "≈ ") + RuntimeEstimate.Clock(timings[i].Seconds), FontSize = 10.5, Foreground = muted, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(7, 0, 7, 5) });
+                var menu = new ContextMenu();
+                var manual = new MenuItem { Header = "Задать время вручную…" };
+                manual.Click += block.ManualTiming_Click;
+                var auto = new MenuItem { Header = "Время по тексту" };
+                auto.Click += block.AutoTiming_Click;
+                menu.Items.Add(manual);
+                menu.Items.Add(auto);
+                block.button = new Button
+                {
+                    Content = block.grid, Padding = new Thickness(0), HorizontalContentAlignment = HorizontalAlignment.Left, Focusable = false,
+                    ContextMenu = menu, Cursor = System.Windows.Input.Cursors.Hand,
+                    ToolTip = $"{scene.Number}. {scene.Title}\n{RuntimeEstimate.Clock(timings[i].Start)} – {RuntimeEstimate.Clock(timings[i].End)}",
+                };
+                block.button.PreviewMouseLeftButtonDown += block.Button_PreviewMouseLeftButtonDown;
+                block.button.MouseMove += block.Button_MouseMove;
+                block.button.Click += block.Button_Click;
+                block.button.MouseDoubleClick += block.Button_MouseDoubleClick;
+                _timelineCards[scene.Id] = block.button;
+                PlaceOnTimeline(block.button, slot.X + 2, 22);
+                var handle = new Thumb { Width = 6, Height = cardHeight, Opacity = 0, Cursor = System.Windows.Input.Cursors.SizeWE, ToolTip = "Потяните, чтобы задать время сцены" };
+                var resize = new TimelineResize { block = block, scale = map.Scale };
+                handle.DragStarted += resize.Thumb_DragStarted;
+                handle.DragDelta += resize.Thumb_DragDelta;
+                handle.DragCompleted += resize.Thumb_DragCompleted;
+                PlaceOnTimeline(handle, slot.X + slot.Width - 5, 22);
+            }
+            _playheadLine = new System.Windows.Shapes.Line { Y2 = cardHeight + 26, StrokeThickness = 2, IsHitTestVisible = false };
+            _playheadTriangle = new System.Windows.Shapes.Ellipse { Width = 10, Height = 10, IsHitTestVisible = false };
+            _playheadLine.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "Accent");
+            _playheadTriangle.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, "Accent");
+            foreach (var mark in new UIElement[] { _playheadLine, _playheadTriangle })
+            {
+                PlaceOnTimeline(mark, 0, 0);
+                Panel.SetZIndex(mark, 10);
+            }
+            TimelineDuration.Text = TranslateUi("Всего") + " · " + RuntimeEstimate.Clock(map.Total);
+            HighlightTimelineSelection();
+            UpdateTimelinePlayhead();
+            if (_timelineIntroPending && IsLoaded)
+            {
+                _timelineIntroPending = false;
+                AnimateChildrenIn(TimelineCanvas, 0, 12, 40);
+            }
+        }
+        finally { _renderingTimeline = false; }
+    }
+
+    // Dragging a scene (from the list or the timeline) over the timeline: a line where it would land.
+    private void Timeline_DragOver(object sender, DragEventArgs e)
+    {
+        e.Handled = true;
+        if (_timelineMap is not { Slots.Count: > 0 } map || !e.Data.GetDataPresent(SceneDragFormat)) { e.Effects = DragDropEffects.None; return; }
+        e.Effects = DragDropEffects.Move;
+        var index = map.InsertionAt(e.GetPosition(TimelineCanvas).X);
+        var x = index < map.Slots.Count ? map.Slots[index].X : map.Slots[^1].X + map.Slots[^1].Width;
+        if (_dropIndicator is null)
+        {
+            _dropIndicator = new System.Windows.Shapes.Line { Y1 = 18, Y2 = TimelineCanvas.ActualHeight - 4, StrokeThickness = 3, IsHitTestVisible = false };
+            _dropIndicator.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "Accent");
+            PlaceOnTimeline(_dropIndicator, x, 0);
+        }
+        Canvas.SetLeft(_dropIndicator, x);
+    }
+
+    private void Timeline_Drop(object sender, DragEventArgs e)
+    {
+        ClearDropIndicator();
+        if (_timelineMap is null || e.Data.GetData(SceneDragFormat) is not string id) return;
+        var index = _timelineMap.InsertionAt(e.GetPosition(TimelineCanvas).X);
+        if (_project.Scenes.ToList().FindIndex(s => s.Id == id) < index) index--;
+        MoveTimelineScene(id, index);
+        e.Handled = true;
     }
 
     private void TimelineZoomIn_Click(object sender, RoutedEventArgs e) =>

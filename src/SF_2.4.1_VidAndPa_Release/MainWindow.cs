@@ -21,6 +21,77 @@ namespace ValvoLor;
 
 public partial class MainWindow : Window
 {
+    // The AI section: plan and monthly quota, the actions, the analysis under way, an error, then the kept results
+    // (one at a time) or what the AI looks at, and the quick facts that need no AI. Running it stays behind
+    // sign-in, Pro and the server quota (RunAiAsync).
+    private void RenderAIAnalysis()
+    {
+        AIHost.Children.Clear();
+        _aiElapsed = null;
+        var signedIn = Account.SignedIn;
+        if (signedIn && Usage.IsPro && _aiUsage is null) _ = LoadAiUsageAsync();
+        var hero = new StackPanel();
+        var title = UiText(TranslateUi("ИИ-анализ"), 26, bold: true);
+        title.Foreground = Brushes.White;
+        title.Margin = new Thickness(0, 0, 0, 12);
+        hero.Children.Add(title);
+        var usage = Callout(!signedIn ? TranslateUi("Войдите, чтобы ИИ прочитал сценарий.")
+            : !Usage.IsPro ? TranslateUi("ИИ-анализ входит в ValvoLor Pro: 20 разборов сценария в месяц.")
+            : _aiLeft < 0 ? TranslateUi("Проверяем, сколько разборов осталось…")
+            : TranslateUi("Осталось разборов в этом месяце:") + " " + _aiLeft + " / " + _aiLimit, signedIn && Usage.IsPro && _aiLeft > 0);
+        usage.HorizontalAlignment = HorizontalAlignment.Left;
+        hero.Children.Add(usage);
+        var actions = new AiActions { owner = this, idle = _aiRunning is null, white = new SolidColorBrush(Colors.White), buttons = new WrapPanel { Margin = new Thickness(0, 18, 0, 0) } };
+        actions.AddButton(TranslateUi("Разобрать сценарий"), true, actions.RunScript);
+        actions.AddButton(TranslateUi("Разобрать эту сцену"), false, actions.RunScene);
+        actions.AddButton(TranslateUi("Логлайн и синопсис"), false, actions.RunPitch);
+        if (!signedIn || !Usage.IsPro) actions.AddButton(TranslateUi(signedIn ? "Тарифы Pro…" : "Войти"), false, () => actions.OnPlans(this, new RoutedEventArgs()));
+        hero.Children.Add(actions.buttons);
+        AIHost.Children.Add(new Border
+        {
+            Child = hero, Padding = new Thickness(28, 24, 28, 18), CornerRadius = new CornerRadius(18), Margin = new Thickness(0, 0, 0, 18),
+            Background = new LinearGradientBrush(Color.FromRgb(63, 62, 184), Color.FromRgb(124, 92, 230), 20),
+        });
+        if (_aiRunning is not null)
+        {
+            var running = new StackPanel();
+            running.Children.Add(UiText(_aiRunningLabel, 15, bold: true));
+            _aiElapsed = UiText(AiElapsedText(), 12.5, muted: true);
+            _aiElapsed.Margin = new Thickness(0, 4, 0, 0);
+            running.Children.Add(_aiElapsed);
+            running.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 4, Margin = new Thickness(0, 12, 0, 0) });
+            AIHost.Children.Add(UiCard(running, 18));
+        }
+        if (_aiError is not null) AIHost.Children.Add(AiErrorCard(_aiError));
+        var results = _project.AiResults;
+        if (results.Count == 0) AiPlan();
+        else
+        {
+            var shown = _aiShown is not null && results.Contains(_aiShown) ? _aiShown : results[0];
+            var picker = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
+            foreach (var result in results)
+            {
+                var chip = new Button { Content = AiResultName(result), Padding = new Thickness(12, 4, 12, 5), Margin = new Thickness(0, 0, 8, 6), BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand };
+                chip.SetResourceReference(Control.BackgroundProperty, result == shown ? "AccentSoft" : "SurfaceAlt");
+                chip.SetResourceReference(Control.ForegroundProperty, result == shown ? "Accent" : "PrimaryText");
+                chip.Click += (_, _) => { _aiShown = result; RenderAIAnalysis(); };
+                picker.Children.Add(chip);
+            }
+            if (results.Count > 1) AIHost.Children.Add(picker);
+            AIHost.Children.Add(AiResultView(shown));
+        }
+        AiFacts();
+    }
+
+    // "Весь сценарий · 12 мая, 14:30", "Сцена 07 · …", "Питч · …".
+    private string AiResultName(AiResult result) =>
+        (result.Kind switch
+        {
+            AiKind.Scene => TranslateUi("Сцена") + " " + (_project.Scenes.FirstOrDefault(s => s.Id == result.SceneId)?.Number ?? "—"),
+            AiKind.Pitch => TranslateUi("Питч"),
+            _ => TranslateUi("Весь сценарий"),
+        }) + " · " + result.CreatedAt.ToString("d MMMM, HH:mm", Culture);
+
     private string AiElapsedText()
     {
         var elapsed = DateTime.Now - _aiStarted;
@@ -65,7 +136,7 @@ public partial class MainWindow : Window
         };
         DockPanel.SetDock(delete, Dock.Right);
         head.Children.Add(delete);
-        var name = UiText(AiResultName(result), 20, heavy: true);
+        var name = UiText(AiResultName(result), 20, bold: true);
         name.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
         head.Children.Add(name);
         stack.Children.Add(head);
@@ -113,7 +184,7 @@ public partial class MainWindow : Window
         if (result.Strengths.Count > 0)
         {
             var strengths = new StackPanel();
-            strengths.Children.Add(UiText(TranslateUi("Что уже работает"), 14, heavy: true));
+            strengths.Children.Add(UiText(TranslateUi("Что уже работает"), 14, bold: true));
             foreach (var item in result.Strengths)
             {
                 var row = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
@@ -142,7 +213,7 @@ public partial class MainWindow : Window
             var mark = new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 15, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
             mark.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
             head2.Children.Add(mark);
-            head2.Children.Add(UiText(TranslateUi(label), 15, heavy: true));
+            head2.Children.Add(UiText(TranslateUi(label), 15, bold: true));
             stack.Children.Add(head2);
             foreach (var finding in group)
             {
@@ -152,7 +223,7 @@ public partial class MainWindow : Window
 
         if (result.Cut)
         {
-            var note = UiText(TranslateUi("ИИ упёрся в предел длины ответа — замечаний могло быть больше."), 12, dim: true);
+            var note = UiText(TranslateUi("ИИ упёрся в предел длины ответа — замечаний могло быть больше."), 12, muted: true);
             note.Margin = new Thickness(2, 6, 0, 0);
             stack.Children.Add(note);
         }
@@ -173,12 +244,12 @@ public partial class MainWindow : Window
         var priority = Chip(TranslateUi(label), background, foreground);
         priority.Margin = new Thickness(0, 0, 10, 0);
         titleRow.Children.Add(priority);
-        var title = UiText(finding.Title, 13.5, heavy: true);
+        var title = UiText(finding.Title, 13.5, bold: true);
         title.TextWrapping = TextWrapping.Wrap;
         title.VerticalAlignment = VerticalAlignment.Center;
         titleRow.Children.Add(title);
         stack.Children.Add(titleRow);
-        var detail = UiText(finding.Detail, 13, dim: true);
+        var detail = UiText(finding.Detail, 13, muted: true);
         detail.TextWrapping = TextWrapping.Wrap;
         detail.LineHeight = 20;
         detail.Margin = new Thickness(0, 6, 0, 0);
@@ -242,7 +313,7 @@ public partial class MainWindow : Window
         copy.Click += (_, _) => AiCopy(text);
         DockPanel.SetDock(copy, Dock.Right);
         header.Children.Add(copy);
-        var name = UiText(TranslateUi(title), 12.5, dim: true, heavy: true);
+        var name = UiText(TranslateUi(title), 12.5, muted: true, bold: true);
         name.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(name);
         stack.Children.Add(header);
@@ -269,11 +340,11 @@ public partial class MainWindow : Window
         try
         {
             Clipboard.SetText(text);
-            SetSaveState(TranslateUi("Скопировано"), flash: true);
+            SetSaveState(TranslateUi("Скопировано"), pulse: true);
         }
         catch (Exception)
         {
-            SetSaveState(TranslateUi("Не удалось скопировать — попробуйте ещё раз"), flash: true);
+            SetSaveState(TranslateUi("Не удалось скопировать — попробуйте ещё раз"), pulse: true);
         }
     }
 
@@ -287,17 +358,17 @@ public partial class MainWindow : Window
     {
         var analysis = LocalScriptAnalyzer.Analyze(_project);
         var facts = analysis.Facts;
-        var caption = UiText(TranslateUi("Уже видно без ИИ"), 16, heavy: true);
+        var caption = UiText(TranslateUi("Уже видно без ИИ"), 16, bold: true);
         caption.Margin = new Thickness(2, 14, 0, 10);
         AIHost.Children.Add(caption);
         var grid = new UniformGrid { Columns = 4, Margin = new Thickness(0, 0, 0, 8) };
         void Fact(string value, string label)
         {
             var stack = new StackPanel();
-            var number = UiText(value, 22, heavy: true);
+            var number = UiText(value, 22, bold: true);
             number.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
             stack.Children.Add(number);
-            var text = UiText(TranslateUi(label), 12, dim: true);
+            var text = UiText(TranslateUi(label), 12, muted: true);
             text.TextWrapping = TextWrapping.Wrap;
             text.Margin = new Thickness(0, 2, 0, 0);
             stack.Children.Add(text);
@@ -314,8 +385,8 @@ public partial class MainWindow : Window
         foreach (var finding in analysis.Findings)
         {
             var stack = new StackPanel();
-            stack.Children.Add(UiText(TranslateUi(finding.Title), 13.5, heavy: true));
-            var detail = UiText(finding.Detail, 12.5, dim: true);
+            stack.Children.Add(UiText(TranslateUi(finding.Title), 13.5, bold: true));
+            var detail = UiText(finding.Detail, 12.5, muted: true);
             detail.TextWrapping = TextWrapping.Wrap;
             detail.Margin = new Thickness(0, 3, 0, 0);
             stack.Children.Add(detail);
@@ -327,7 +398,7 @@ public partial class MainWindow : Window
 
     private void AiPlan()
     {
-        var caption = UiText(TranslateUi("Что смотрит ИИ"), 16, heavy: true);
+        var caption = UiText(TranslateUi("Что смотрит ИИ"), 16, bold: true);
         caption.Margin = new Thickness(2, 18, 0, 10);
         AIHost.Children.Add(caption);
         var grid = new UniformGrid { Columns = 3 };
@@ -345,10 +416,10 @@ public partial class MainWindow : Window
             var mark = new TextBlock { Text = icon, FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 18 };
             mark.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
             stack.Children.Add(mark);
-            var head = UiText(TranslateUi(title), 13.5, heavy: true);
+            var head = UiText(TranslateUi(title), 13.5, bold: true);
             head.Margin = new Thickness(0, 10, 0, 0);
             stack.Children.Add(head);
-            var text = UiText(TranslateUi(detail), 12.5, dim: true);
+            var text = UiText(TranslateUi(detail), 12.5, muted: true);
             text.TextWrapping = TextWrapping.Wrap;
             text.LineHeight = 18;
             text.Margin = new Thickness(0, 4, 0, 0);

@@ -592,4 +592,42 @@ public partial class MainWindow
     {
         ShowTipsWindow();
     }
+
+    // Все советы по одному, с того, что после _tipCursor; стрелки и кнопки листают (NextTip).
+    private void ShowTipsWindow()
+    {
+        var window = NewToolWindow("Советы", 540, 300);
+        window.ResizeMode = ResizeMode.NoResize;
+        var group = UiText("", 11.5, false, true);
+        group.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
+        var text = UiText("", 15);
+        text.LineHeight = 23;
+        text.Margin = new Thickness(0, 8, 0, 0);
+        var counter = UiText("", 12, true);
+        counter.VerticalAlignment = VerticalAlignment.Center;
+        void Show(int step)
+        {
+            var (tag, body) = NextTip(null, step);
+            group.Text = TranslateUi(tag, false).ToUpperInvariant();
+            text.Text = TranslateUi(body, false);
+            counter.Text = $"{_tipCursor + 1} / {Tips.Length}";
+        }
+        var back = new Button { Content = "Назад", Height = 36, MinWidth = 96 };
+        var next = new Button { Content = "Ещё совет", Height = 36, MinWidth = 120, Margin = new Thickness(8, 0, 0, 0), IsDefault = true, Style = (Style)FindResource("PrimaryButton") };
+        back.Click += (_, _) => Show(-1);
+        next.Click += (_, _) => Show(1);
+        window.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key is Key.Left or Key.Right) { Show(e.Key == Key.Left ? -1 : 1); e.Handled = true; }
+            else if (e.Key == Key.Escape) window.Close();
+        };
+        var foot = new DockPanel { Margin = new Thickness(0, 20, 0, 0), Children = { counter, new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { back, next } } } };
+        var panel = new DockPanel { Margin = new Thickness(28, 24, 28, 22) };
+        DockPanel.SetDock(foot, Dock.Bottom);
+        panel.Children.Add(foot);
+        panel.Children.Add(new StackPanel { Children = { group, text } });
+        window.Content = panel;
+        Show(1);
+        window.ShowDialog();
+    }
 }

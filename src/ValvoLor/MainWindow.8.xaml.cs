@@ -149,6 +149,65 @@ namespace ValvoLor
             }
         }
 
+        private void CommandPalette_Click(object sender, RoutedEventArgs e) => ShowCommandPalette();
+
+        // Ctrl+K: любое действие по словам названия, группы или клавиш; без запроса недавние идут первыми.
+        private void ShowCommandPalette()
+        {
+            var e = new RoutedEventArgs();
+            var palette = new CommandPaletteScope
+            {
+                main = this, window = NewToolWindow("Палитра команд", 620, 460),
+                box = new TextBox { Height = 44, FontSize = 15, Padding = new Thickness(12, 0, 12, 0), VerticalContentAlignment = VerticalAlignment.Center },
+                listBox = new ListBox { BorderThickness = new Thickness(0), Background = Brushes.Transparent, Margin = new Thickness(0, 10, 0, 0) },
+                commands =
+                [
+                    new("Новый проект", "Файл", "Ctrl+N", () => NewProject_Click(this, e)),
+                    new("Открыть проект", "Файл", "Ctrl+O", () => OpenProject_Click(this, e)),
+                    new("Сохранить", "Файл", "Ctrl+S", () => SaveProject()),
+                    new("Сохранить как", "Файл", "Ctrl+Shift+S", () => SaveProject(true)),
+                    new("Экспорт", "Файл", "Ctrl+E", () => OpenExchange(false)),
+                    new("Импорт сценария", "Файл", "", () => OpenExchange(true)),
+                    new("Экспорт в PDF", "Файл", "", () => ExportOne(".pdf", this)),
+                    new("Предпросмотр", "Файл", "Ctrl+P", () => Preview_Click(this, e)),
+                    new("Печать", "Файл", "", () => Print_Click(this, e)),
+                    new("История версий", "Файл", "", () => History_Click(this, e)),
+                    new("Поиск и замена", "Правка", "Ctrl+H", () => Navigate("Search")),
+                    new("Новая сцена", "Сцены", "Ctrl+Enter", () => AddScene_Click(this, e)),
+                    new("Перейти к сцене", "Сцены", "Ctrl+G", () => GoToScene_Click(this, e)),
+                    new("Титульный лист", "Сценарий", "", () => TitlePage_Click(this, e)),
+                    new("Автоформат сцены", "Сценарий", "Ctrl+Shift+F", () => SmartFormatScene_Click(this, e)),
+                    new("Режим фокуса", "Фокус", "Ctrl+Shift+T", () => ApplyTypewriterMode(!_settings.Typewriter, true)),
+                    new("Полный экран", "Фокус", "F11", () => SetEditorFullscreen(!_editorFullscreen)),
+                    new("Медитация", "Фокус", "Ctrl+Shift+M", () => ShowMeditation()),
+                    new("Заблокировать экран", "Защита", "Ctrl+Shift+L", LockScreenOrExplain),
+                    new("Защита сценария", "Защита", "", ShowProtectionWindow),
+                    new("Отчёт за рабочий день", "Отчёты", "Ctrl+Shift+R", ShowWorkdayReport),
+                    new("Статистика CSV", "Отчёты", "", () => ExportStats_Click(this, e)),
+                    new("Настройки", "ValvoLor", "", () => SettingsWorkspace()),
+                    new("Горячие клавиши", "ValvoLor", "F1", () => SettingsWorkspace(true, -1)),
+                    new("Советы", "ValvoLor", "", ShowTipsWindow),
+                    new("Проверить обновления", "ValvoLor", "", CheckForUpdates),
+                    new("О программе", "ValvoLor", "", () => About_Click(this, e)),
+                ],
+            };
+            palette.window.ResizeMode = ResizeMode.NoResize;
+            palette.box.TextChanged += palette.Box_TextChanged;
+            palette.box.PreviewKeyDown += palette.Box_KeyDown;
+            palette.listBox.MouseDoubleClick += palette.ListBox_MouseDoubleClick;
+            DockPanel.SetDock(palette.box, Dock.Top);
+            palette.card = new Border { Padding = new Thickness(16), Child = new DockPanel { Children = { palette.box, palette.listBox } } };
+            palette.window.Content = palette.card;
+            palette.window.Loaded += palette.Window_Loaded;
+            palette.window.Deactivated += palette.Window_Deactivated;
+            palette.window.ShowDialog();
+            if (palette.chosen is null) return;
+            _recentCommands.Remove(palette.chosen.Title);
+            _recentCommands.Insert(0, palette.chosen.Title);
+            if (_recentCommands.Count > 8) _recentCommands.RemoveAt(8);
+            palette.RunChosen();
+        }
+
         private sealed class CommandPaletteScope
         {
             public TextBox box;

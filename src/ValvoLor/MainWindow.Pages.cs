@@ -45,7 +45,7 @@ public partial class MainWindow
         var title = owner.UiText(label, StatusBarHeight, bold: true);
         title.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
         words.Children.Add(title);
-        var lead = owner.UiText(description, 13, secondary: true);
+        var lead = owner.UiText(description, 13, muted: true);
         lead.TextWrapping = TextWrapping.Wrap;
         lead.Margin = new Thickness(0, 3, 0, 0);
         words.Children.Add(lead);
@@ -110,7 +110,7 @@ public partial class MainWindow
         text.Children.Add(owner.UiText(rowTitle, 13.5, bold: true));
         if (!string.IsNullOrWhiteSpace(description))
         {
-            var desc = owner.UiText(description, 12, secondary: true);
+            var desc = owner.UiText(description, 12, muted: true);
             desc.TextWrapping = TextWrapping.Wrap;
             desc.LineHeight = 18; desc.Margin = new Thickness(0, 3, 0, 0);
             text.Children.Add(desc);
@@ -172,7 +172,7 @@ public partial class MainWindow
         var panel = new StackPanel { Orientation = Orientation.Horizontal };
         var box = new TextBox { Width = 84, Height = 36, Text = value.ToString(format, CultureInfo.InvariantCulture), TextAlignment = TextAlignment.Center };
         panel.Children.Add(box);
-        var label = owner.UiText(unit, 12.5, secondary: true);
+        var label = owner.UiText(unit, 12.5, muted: true);
         label.VerticalAlignment = VerticalAlignment.Center;
         label.Margin = new Thickness(8, 0, 0, 0);
         label.MinWidth = 54;

@@ -209,7 +209,6 @@ public partial class MainWindow : Window
         protection.Children.Add(honest);
         list.Children.Add(UiCard(protection, 18));
         window.Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        window.Loaded += (_, _) => OwnerDialogs.Push(owner);
 
         window.ShowDialog();
     }

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
     {
         await RefreshAuthConfigAsync();
         await CloudAccount.FetchPromoAsync(CancellationToken.None);
-        await RefreshPlanAsync(announce: false, force: true);
+        await RefreshPlanAsync(manual: false, atLaunch: true);
         HookPlanRefresh();
         MaybeWarnProEnding();
     }
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
         _timelineRenderRevision = -1;
         RenderTimeline();
         UpdateStats();
-        MarkDirty(countAsChange: true);
+        MarkDirty(affectsScript: true);
         if (lost != null)
         {
             var who = _collab?.LockedByOther(lost)?.Name ?? TranslateUi("соавтор");

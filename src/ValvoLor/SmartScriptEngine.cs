@@ -379,7 +379,7 @@ public static class SmartScriptEngine
             {
                 if (Math.Abs(names[i].Length - names[j].Length) > 1) continue;
                 if (!NearlySame(names[i], names[j])) continue;
-                string rare = counts[names[i]] >= counts[names[j]] ? names[i] : names[j];
+                string rare = counts[names[i]] < counts[names[j]] ? names[i] : names[j];
                 string common = rare == names[i] ? names[j] : names[i];
                 list.Add(new SmartDiagnosticItem($"Похожие имена: {common} и {rare}", $"Возможно, это опечатка: {common} встречается {counts[common]} {Times(counts[common])}, {rare} — {counts[rare]} {Times(counts[rare])}. Если это разные герои, всё в порядке.", "Warn"));
                 reported++;

@@ -91,7 +91,7 @@ public static class ScriptSearch
                 var keep = Math.Min(run.Text.Length, start - offset);
                 if (keep > 0) list.Add(Slice(run, run.Text[..keep]));
             }
-            if (!inserted && start >= offset && start <= end)
+            if (!inserted && start >= offset && start < end)
             {
                 if (replacement.Length > 0) list.Add(Slice(run, replacement));
                 inserted = true;

@@ -102,7 +102,12 @@ public partial class MainWindow : Window
     private static readonly Brush BrownieCrust = HexBrush("#8B5A2B");
     private static readonly Brush BrownieNut = HexBrush("#3E2A14");
     private static readonly Brush BrownieCard = HexBrush("#2A2522");
-    private static readonly (string, ExportFormat[])[] ExportGroups;
+    private static readonly (string, ExportFormat[])[] ExportGroups =
+    [
+        ("Читать и печатать", [new("PDF", ".pdf", "PDF", "Страницы как при печати"), new("Веб-страница", ".html", "HTML", "Откроется в любом браузере"), new("Текст", ".txt", "TXT", "Без оформления")]),
+        ("Редактировать", [new("Word", ".docx", "DOCX", "Word и Google Документы"), new("OpenDocument", ".odt", "ODT", "LibreOffice"), new("RTF", ".rtf", "RTF", "Любой редактор")]),
+        ("Другие программы", [new("Final Draft", ".fdx", "FDX", "Сценарный формат"), new("Fountain", ".fountain", "Fountain", "Разметка сценария"), new("Markdown", ".md", "MD", "Заметки и вики")]),
+    ];
     private DateTime? _fileStamp;
     private const bool _focusMode = false;
     private bool _historyRestore;
@@ -122,10 +127,34 @@ public partial class MainWindow : Window
     private bool _focusGoalReached;
     private bool _focusSessionInitialized;
     private bool _focusSessionRunning;
-    private static readonly ConditionalWeakTable<DependencyObject, Dictionary<DependencyProperty, UiTextState>> TranslationMemory;
-    private static readonly Dictionary<string, (string, string)> Labels;
-    private static readonly (string, string, string)[] Words;
-    private static readonly System.Text.RegularExpressions.Regex[] WordPatterns;
+    private static readonly ConditionalWeakTable<DependencyObject, Dictionary<DependencyProperty, UiTextState>> TranslationMemory = new();
+    // Интерфейс написан по-русски; казахский и английский — для меню, панели разделов и кнопок.
+    private static readonly Dictionary<string, (string Kk, string En)> Labels = new()
+    {
+        ["Файл"] = ("Файл", "File"), ["Правка"] = ("Түзету", "Edit"), ["Вид"] = ("Көрініс", "View"), ["Сцены"] = ("Сахналар", "Scenes"),
+        ["Инструменты"] = ("Құралдар", "Tools"), ["Справка"] = ("Анықтама", "Help"), ["Сценарий"] = ("Сценарий", "Script"),
+        ["Доска"] = ("Тақта", "Board"), ["Персонажи"] = ("Кейіпкерлер", "Characters"), ["Статистика"] = ("Статистика", "Statistics"),
+        ["Материалы"] = ("Материалдар", "Materials"), ["Заметки"] = ("Жазбалар", "Notes"), ["Поиск"] = ("Іздеу", "Search"),
+        ["Таймлайн"] = ("Таймлайн", "Timeline"), ["Новый проект"] = ("Жаңа жоба", "New project"), ["Открыть…"] = ("Ашу…", "Open…"),
+        ["Открыть"] = ("Ашу", "Open"), ["Сохранить"] = ("Сақтау", "Save"), ["Сохранить как…"] = ("Басқаша сақтау…", "Save as…"),
+        ["Экспорт…"] = ("Экспорт…", "Export…"), ["Экспорт"] = ("Экспорт", "Export"), ["Импорт…"] = ("Импорт…", "Import…"),
+        ["Импорт"] = ("Импорт", "Import"), ["Экспорт в"] = ("Экспорт:", "Export to"), ["Предпросмотр"] = ("Алдын ала қарау", "Preview"),
+        ["Печать…"] = ("Басып шығару…", "Print…"), ["Настройки"] = ("Баптаулар", "Settings"), ["Палитра команд"] = ("Пәрмендер палитрасы", "Command palette"),
+        ["Защита сценария"] = ("Сценарийді қорғау", "Script protection"), ["Проверить обновления"] = ("Жаңартуларды тексеру", "Check for updates"),
+        ["О программе"] = ("Бағдарлама туралы", "About"), ["Выход"] = ("Шығу", "Exit"), ["Отменить"] = ("Болдырмау", "Undo"),
+        ["Повторить"] = ("Қайталау", "Retry"), ["Закрыть"] = ("Жабу", "Close"), ["Отмена"] = ("Бас тарту", "Cancel"), ["Готово"] = ("Дайын", "Done"),
+        ["Да"] = ("Иә", "Yes"), ["Нет"] = ("Жоқ", "No"), ["Позже"] = ("Кейінірек", "Later"), ["Сохранено"] = ("Сақталды", "Saved"),
+        ["Войти…"] = ("Кіру…", "Sign in…"), ["Выйти"] = ("Шығу", "Sign out"), ["Совет"] = ("Кеңес", "Tip"), ["Ещё совет"] = ("Тағы кеңес", "Another tip"),
+        ["Советы"] = ("Кеңестер", "Tips"), ["Обновления"] = ("Жаңартулар", "Updates"), ["Скачать и установить"] = ("Жүктеп орнату", "Download and install"),
+        ["Оформление"] = ("Безендіру", "Appearance"), ["Письмо"] = ("Жазу", "Writing"), ["Фокус"] = ("Фокус", "Focus"),
+        ["Хронометраж"] = ("Хронометраж", "Timing"), ["Файлы"] = ("Файлдар", "Files"), ["Аккаунт"] = ("Аккаунт", "Account"),
+        ["Безопасность"] = ("Қауіпсіздік", "Safety"), ["Клавиши"] = ("Пернелер", "Shortcuts"), ["Тема"] = ("Тақырып", "Theme"),
+        ["Язык интерфейса"] = ("Интерфейс тілі", "Interface language"),
+    };
+    private static readonly (string Ru, string Kk, string En)[] Words =
+        [("сцен", "сахна", "scenes"), ("сцены", "сахна", "scenes"), ("слов", "сөз", "words"), ("стр.", "бет", "pp."), ("мин", "мин", "min"), ("персонажей", "кейіпкер", "characters")];
+    private static readonly System.Text.RegularExpressions.Regex[] WordPatterns = Words
+        .Select(w => new System.Text.RegularExpressions.Regex(@"(?<!\p{L})" + System.Text.RegularExpressions.Regex.Escape(w.Ru) + @"(?!\p{L})", System.Text.RegularExpressions.RegexOptions.IgnoreCase)).ToArray();
     private bool _materialCountInitialized;
     private bool _loadingMaterials;
     private ProjectData? _materialsProject;
@@ -177,13 +206,17 @@ public partial class MainWindow : Window
     private string? _chatRoom;
     private bool _marksBusy;
     private Action? _marksRefresh;
-    private static readonly Dictionary<string, (string, string)> SocialLabels;
+    private static readonly Dictionary<string, (string Kk, string En)> SocialLabels = new()
+    {
+        ["Друзья"] = ("Достар", "Friends"), ["Чат проекта"] = ("Жоба чаты", "Project chat"), ["Совместная работа"] = ("Бірлескен жұмыс", "Collaboration"),
+        ["Облако"] = ("Бұлт", "Cloud"), ["Отправить"] = ("Жіберу", "Send"), ["Пометки"] = ("Белгілер", "Marks"),
+    };
     private Task<StatisticsResult>? _statisticsTask;
     private long _statisticsRequest;
     private ProjectData? _statisticsProject;
     private int _statStagger;
     private DispatcherTimer? _statTimer;
-    private static readonly string[] ActColorKeys;
+    private static readonly string[] ActColorKeys = ["Accent", "ChartTeal", "ChartAmber", "ChartPink"];
     private Popup? _headingPopup;
     private System.Windows.Controls.ListBox? _headingChoices;
     private TextBlock? _headingStage;
@@ -213,7 +246,20 @@ public partial class MainWindow : Window
     private const string TipCraft = "Сценарий";
     private const string TipApp = "ValvoLor";
     private const string TipRest = "Передышка";
-    private static readonly (string, string)[] Tips;
+    private static readonly (string, string)[] Tips =
+    [
+        (TipApp, "Ctrl+K открывает палитру команд: начните печатать название действия."),
+        (TipApp, "Tab и Shift+Tab меняют тип блока, Enter сам выбирает следующий: заголовок, действие, персонаж, диалог."),
+        (TipApp, "Ctrl+Shift+T включает режим фокуса: строка набора в центре, остальное приглушено."),
+        (TipApp, "Сцену можно растянуть или сжать прямо на таймлайне, «По тексту» возвращает расчёт."),
+        (TipApp, "Защита паролем шифрует файл, а «только чтение» бережёт текст от случайных правок."),
+        (TipCraft, "Заголовок сцены отвечает на три вопроса: где, когда, внутри или снаружи."),
+        (TipCraft, "Страница сценария — примерно минута экранного времени."),
+        (TipCraft, "Ремарка описывает то, что видно и слышно, а не мысли героя."),
+        (TipCraft, "Входите в сцену как можно позже и выходите как можно раньше."),
+        (TipRest, "Раз в час встаньте и посмотрите вдаль: глазам нужна передышка."),
+        (TipRest, "Минута спокойного дыхания (Ctrl+Shift+M) помогает вернуться к тексту."),
+    ];
     private static readonly Random TipRandom = new();
     private long _lastWritingTick;
     private long _breakSnoozedUntil;
@@ -280,7 +326,7 @@ public partial class MainWindow : Window
     private double _focusParaWidth;
     private Rect _focusParaStart;
     private Rect _focusParaEnd;
-    private static readonly string[] ExportExtensions;
+    private static readonly string[] ExportExtensions = ExportGroups.SelectMany(g => g.Item2).Select(f => f.Extension).ToArray();
     private SceneData? _current;
     private string? _filePath;
     private bool _updatingType;
@@ -290,7 +336,7 @@ public partial class MainWindow : Window
     private bool _dirty;
     private static readonly string[] PhaseNames = ["Акт I", "Акт II", "Акт III", "Эпилог"];
     private static readonly string[] PhaseColors;
-    private static readonly string[] StripeColors;
+    private static readonly string[] StripeColors = ["#5B5BD6", "#14B8A6", "#F59E0B", "#EC4899"];
     private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = ProjectStorage.Options;
     private int _previousParagraphCount;
     private bool _closing;
@@ -420,6 +466,7 @@ public partial class MainWindow : Window
             else StopCollab();
         }
         CloudOnSignIn();
+        EnsureSocialPolling();     // friends badge: starts after sign-in, stops after sign-out
         if (AccountButton == null) return;
         var account = Account.Current;
         AccountButton.Visibility = Visibility.Visible;

@@ -72,7 +72,7 @@ public partial class MainWindow
                 $"{inAct.Sum(s => s.Words):N0} слов"));
         }
         var longest = UiText($"Самая длинная сцена — {RuntimeEstimate.Clock(scenes.Count == 0 ? 0 : scenes.Max(s => s.Seconds))}. {scenes.Count(s => s.BodyWords == 0)} сцен без действия и диалогов.",
-            11.5, secondary: true);
+            11.5, muted: true);
         longest.Margin = new Thickness(0, 6, 0, 0);
         acts.Children.Add(longest);
 
@@ -88,7 +88,7 @@ public partial class MainWindow
                 (double)inStatus.Length / Math.Max(1, scenes.Count), row[1]));
         }
         status.Children.Add(new Border { Height = 10 });
-        status.Children.Add(StatisticsTitle("Время суток"));
+        status.Children.Add(StatisticsTitle("Время суток", ""));
         foreach (var g in scenes.GroupBy(s => s.Time.Length > 0 ? s.Time : "НЕ УКАЗАНО").OrderByDescending(g => g.Count()).Take(5))
             status.Children.Add(StatisticsInlineBar(g.Key, $"{g.Count()} сц.", (double)g.Count() / Math.Max(1, scenes.Count), "ChartTeal"));
         StatsContent.Children.Add(StatisticsTwoColumns(StatisticsSectionCard(acts), StatisticsSectionCard(status)));
@@ -96,7 +96,7 @@ public partial class MainWindow
         // голоса и локации
         var voices = new StackPanel();
         voices.Children.Add(StatisticsTitle("Голоса персонажей", "Доля слов в диалогах и количество реплик."));
-        if (d.Speakers.Count == 0) voices.Children.Add(UiText("В сценарии пока нет диалогов с указанным персонажем.", 12, secondary: true));
+        if (d.Speakers.Count == 0) voices.Children.Add(UiText("В сценарии пока нет диалогов с указанным персонажем.", 12, muted: true));
         else
         {
             int top = Math.Max(1, d.Speakers.Max(s => s.Words));
@@ -105,14 +105,14 @@ public partial class MainWindow
                     (double)s.Words / top, "Accent", $"{s.Words:N0} слов · {s.Cues:N0} реплик · {s.Scenes} сц."));
             if (d.Speakers.Count > 8)
             {
-                var more = UiText($"и ещё {d.Speakers.Count - 8} персонажей — полный список в CSV.", 11.5, secondary: true);
+                var more = UiText($"и ещё {d.Speakers.Count - 8} персонажей — полный список в CSV.", 11.5, muted: true);
                 more.Margin = new Thickness(0, 4, 0, 0);
                 voices.Children.Add(more);
             }
         }
         var locations = new StackPanel();
         locations.Children.Add(StatisticsTitle("Локации", "Где проходит история и сколько времени там."));
-        if (d.Locations.Count == 0) locations.Children.Add(UiText("Локации появятся после заполнения заголовков сцен.", 12, secondary: true));
+        if (d.Locations.Count == 0) locations.Children.Add(UiText("Локации появятся после заполнения заголовков сцен.", 12, muted: true));
         else
         {
             double maxSeconds = Math.Max(1, d.Locations.Max(l => l.Seconds));
@@ -135,14 +135,14 @@ public partial class MainWindow
         StatsContent.Children.Add(StatisticsKicker("Проверка"));
         int incomplete = scenes.Count(s => s.Issues.Count > 0);
         var attention = incomplete > 0
-            ? StatisticsList(scenes.Where(s => s.Issues.Count > 0), s => new StatisticsRow(s.Number + ". " + s.Title, s.Warning, s.Duration, s.Id))
+            ? StatisticsList(scenes.Where(s => s.Issues.Count > 0).Select(s => new StatisticsRow(s.Number + ". " + s.Title, s.Warning, s.Duration, s.Id)))
             : StatisticsAllGood();
         StatsContent.Children.Add(StatisticsSectionCard(incomplete > 0 ? $"Требуют внимания · {incomplete}" : "Проверка сцен",
             "Заголовки, локации, время суток и основной текст. Это проверка заполнения, а не оценка истории.", attention));
         StatsContent.Children.Add(StatisticsSectionCard("Все сцены", "Нажмите на строку, чтобы открыть сцену.",
-            StatisticsList(scenes, s => new StatisticsRow(s.Number + ". " + s.Title, s.Detail, s.Duration + " · " + (s.Place.Length > 0 ? s.Place : "Локация не указана"), s.Id))));
+            StatisticsList(scenes.Select(s => new StatisticsRow(s.Number + ". " + s.Title, s.Detail, s.Duration + " · " + (s.Place.Length > 0 ? s.Place : "Локация не указана"), s.Id)))));
 
-        var basis = UiText($"Оценка времени: диалог {_project.Timing.DialogueWordsPerMinute} слов/мин, действие {_project.Timing.ActionWordsPerMinute} слов/мин, пауза {_project.Timing.PausePerCueSeconds:0.0} с на реплику. Фактическое время зависит от исполнения и монтажа.", 11, secondary: true);
+        var basis = UiText($"Оценка времени: диалог {_project.Timing.DialogueWordsPerMinute} слов/мин, действие {_project.Timing.ActionWordsPerMinute} слов/мин, пауза {_project.Timing.PausePerCueSeconds:0.0} с на реплику. Фактическое время зависит от исполнения и монтажа.", 11, muted: true);
         basis.Margin = new Thickness(2, 4, 0, 24);
         StatsContent.Children.Add(basis);
         LocalizeUi(StatsContent);
@@ -202,7 +202,7 @@ public partial class MainWindow
             Canvas.SetTop(cap, 72); ring.Children.Add(cap);
         });
         ringBox.Children.Add(ring);
-        var goalLabel = UiText($"{d.Words:N0} / {_settings.WordGoal:N0} слов", 11.5, secondary: true);
+        var goalLabel = UiText($"{d.Words:N0} / {_settings.WordGoal:N0} слов", 11.5, muted: true);
         goalLabel.HorizontalAlignment = HorizontalAlignment.Center;
         goalLabel.TextAlignment = TextAlignment.Center;
         goalLabel.Margin = new Thickness(0, 8, 0, 0);
@@ -238,7 +238,7 @@ public partial class MainWindow
         number.SetResourceReference(TextBlock.ForegroundProperty, "PrimaryText");
         StatAnimate(900, NextStagger(70), p => number.Text = format(value * p));
         box.Children.Add(number);
-        var caption = UiText(label, 12, secondary: true);
+        var caption = UiText(label, 12, muted: true);
         caption.Margin = new Thickness(1, 0, 0, 0);
         box.Children.Add(caption);
         return box;

@@ -131,7 +131,7 @@ public partial class MainWindow {
             _autoFormatting = wasFormatting;
         }
         _editorChanged = true; MarkDirty();
-        SyncBlockType(); QueueBlockMarginTag(GetKind(para)); QueueTypewriterLayout(); ScriptEditor.Focus();
+        SyncBlockType(); QueueBlockMarginTag(GetKind(para)); QueueTypewriterLayout(false); ScriptEditor.Focus();
     }
 
     private void ImportCenter_Click(object sender, RoutedEventArgs e) => OpenExchange(importMode: true);

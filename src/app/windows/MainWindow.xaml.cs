@@ -225,6 +225,92 @@ namespace ValvoLor
             }
         }
 
+        private void CheckUpdates_Click(object sender, RoutedEventArgs e) => ShowUpdateWindow(_availableUpdate);
+        private void UpdateBadge_Click(object sender, RoutedEventArgs e) => ShowUpdateWindow(_availableUpdate);
+        private void CheckForUpdates() => ShowUpdateWindow(_availableUpdate);
+
+        // Окно обновления: шаги «проверка → загрузка → установка», шапка с версиями, текст и кнопки внизу.
+        // Известный манифест новее текущей версии открывается сразу, иначе окно проверяет заново.
+        private void ShowUpdateWindow(UpdateManifest? known)
+        {
+            var d = new UpdateDialog
+            {
+                owner = this, known = known!, current = UpdateService.CurrentVersion.ToString(3), cts = new CancellationTokenSource(),
+                window = NewToolWindow("Обновления", 560, 640), stepDots = [], stepLabels = [], stepLines = [],
+                heroKicker = new TextBlock { FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, Opacity = 0.8 },
+                heroTitle = new TextBlock { FontSize = 26, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI"), TextWrapping = TextWrapping.Wrap },
+                heroSub = new TextBlock { FontSize = 12.5, Foreground = Brushes.White, Opacity = 0.85, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) },
+                versions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) },
+                logoHost = new ContentControl { Width = 64, Height = 64, Margin = new Thickness(0, 0, 18, 0), VerticalAlignment = VerticalAlignment.Top, Focusable = false },
+                body = new StackPanel { Margin = new Thickness(28, 8, 28, 12) },
+                bar = new Grid { Margin = new Thickness(28, 12, 28, 18) },
+                auto = new CheckBox { Content = TranslateUi("Проверять при запуске"), IsChecked = _settings.AutoCheckUpdates, VerticalAlignment = VerticalAlignment.Center },
+            };
+            d.window.ResizeMode = ResizeMode.NoResize;
+            d.auto.Checked += d.AutoCheck_Checked;
+            d.auto.Unchecked += d.AutoCheck_Unchecked;
+            d.bar.ColumnDefinitions.Add(new ColumnDefinition());
+            d.bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            d.heroText = new StackPanel { Children = { d.heroKicker, d.heroTitle, d.heroSub, d.versions } };
+            var hero = new DockPanel { Children = { d.logoHost, d.heroText } };
+            var steps = new Grid { Margin = new Thickness(28, 18, 28, 8) };
+            string[] names = ["Проверка", "Загрузка", "Установка"];
+            for (int i = 0; i < names.Length; i++)
+            {
+                if (i > 0)
+                {
+                    var line = new Border { Height = 2, Margin = new Thickness(10, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
+                    steps.ColumnDefinitions.Add(new ColumnDefinition());
+                    Grid.SetColumn(line, steps.ColumnDefinitions.Count - 1);
+                    steps.Children.Add(line);
+                    d.stepLines.Add(line);
+                }
+                var dot = new Border { Width = 24, Height = 24, CornerRadius = new CornerRadius(12), Child = new TextBlock { FontSize = 11.5, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
+                var label = new TextBlock { Text = TranslateUi(names[i]), FontSize = 12.5, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+                var step = new StackPanel { Orientation = Orientation.Horizontal, Children = { dot, label } };
+                steps.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                Grid.SetColumn(step, steps.ColumnDefinitions.Count - 1);
+                steps.Children.Add(step);
+                d.stepDots.Add(dot);
+                d.stepLabels.Add(label);
+            }
+            var top = new Border
+            {
+                Child = hero, Padding = new Thickness(28, 24, 28, 22),
+                Background = new LinearGradientBrush(Color.FromRgb(0x72, 0x70, 0xf0), Color.FromRgb(0x45, 0x44, 0xc2), new Point(0, 0), new Point(0.4, 1)),
+            };
+            var root = new DockPanel();
+            foreach (var (part, dock) in new (FrameworkElement, Dock)[] { (top, Dock.Top), (steps, Dock.Top), (d.bar, Dock.Bottom) })
+            {
+                DockPanel.SetDock(part, dock);
+                root.Children.Add(part);
+            }
+            root.Children.Add(new ScrollViewer { Content = d.body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+            d.window.Content = root;
+            d.window.Loaded += d.Window_Loaded;
+            d.window.Closed += d.Window_Closed;
+            d.window.ShowDialog();
+        }
+
+        // При запуске, не чаще раза в день: значок в заголовке и баннер, если вышла версия, которую не пропустили.
+        private async void ScheduleStartupUpdateCheck()
+        {
+            if (!_settings.AutoCheckUpdates || _settings.LastUpdateCheck is { } last && DateTime.Now - last < TimeSpan.FromDays(1)) return;
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(8));
+                var manifest = await UpdateService.CheckAsync(CancellationToken.None);
+                _settings.LastUpdateCheck = DateTime.Now;
+                _settings.Save();
+                if (_closing || !UpdateService.IsNewer(manifest) || manifest.Version == _settings.SkippedUpdateVersion) return;
+                _availableUpdate = manifest;
+                UpdateBadgeText.Text = manifest.Version;
+                UpdateBadge.Visibility = Visibility.Visible;
+                ShowUpdateBanner(manifest);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or TaskCanceledException or JsonException) { Diagnostics.Log(ex); }
+        }
+
         private sealed partial class UpdateDialog
         {
             public List<Border> stepDots;
@@ -461,6 +547,65 @@ namespace ValvoLor
             internal void Window_Closed(object sender, EventArgs e)
             {
                 cts.Cancel();
+            }
+
+            // Версия в шапке: текущая — полупрозрачная плашка, новая — белая.
+            internal Border ReleaseBadge(string version, bool isNew)
+            {
+                var text = new TextBlock { Text = version, FontSize = 12.5, FontWeight = FontWeights.SemiBold, Foreground = isNew ? new SolidColorBrush(Color.FromRgb(63, 62, 184)) : Brushes.White };
+                return new Border { Child = text, CornerRadius = new CornerRadius(11), Padding = new Thickness(10, 3, 10, 3), VerticalAlignment = VerticalAlignment.Center, Background = isNew ? Brushes.White : new SolidColorBrush(Color.FromArgb(56, 255, 255, 255)) };
+            }
+
+            internal async Task CheckForUpdateAsync()
+            {
+                try
+                {
+                    var manifest = await UpdateService.CheckAsync(cts.Token);
+                    owner._settings.LastUpdateCheck = DateTime.Now;
+                    owner._settings.Save();
+                    owner._availableUpdate = manifest;
+                    if (UpdateService.IsNewer(manifest)) ShowAvailable(manifest);
+                    else ShowLatest();
+                }
+                catch (OperationCanceledException) when (cts.IsCancellationRequested) { }
+                catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or TaskCanceledException or JsonException)
+                {
+                    Diagnostics.Log(ex);
+                    ShowError(owner.TranslateUi(ex is InvalidDataException ? ex.Message : "Нет связи с сайтом обновлений. Проверьте интернет и попробуйте ещё раз."));
+                }
+            }
+
+            // Скачивание с проверкой SHA-256 (UpdateService.DownloadAsync); отмена возвращает к описанию версии.
+            internal async Task DownloadUpdateAsync(UpdateManifest manifest)
+            {
+                SetSteps(1);
+                SetHero("Загрузка", "ValvoLor " + manifest.Version, owner.TranslateUi("Скачиваем установщик…"), manifest.Version);
+                var progress = new ProgressBar { Height = 6, Maximum = 1, Margin = new Thickness(0, 18, 0, 0) };
+                var status = BodyText(owner.TranslateUi("Перед запуском установщик сверяется с контрольной суммой SHA-256."));
+                SetBody(progress, status);
+                var cancel = SecondaryButton("Отмена");
+                cancel.Click += CancelDownload_Click;
+                SetFooter(cancel);
+                try
+                {
+                    var installer = await UpdateService.DownloadAsync(manifest, new Progress<(long Received, long Total)>(p =>
+                    {
+                        progress.Value = p.Total > 0 ? (double)p.Received / p.Total : 0;
+                        status.Text = MegaBytes(p.Received) + (p.Total > 0 ? " / " + MegaBytes(p.Total) : "");
+                    }), cts.Token);
+                    ShowReady(manifest, installer);
+                }
+                catch (OperationCanceledException) when (cts.IsCancellationRequested)
+                {
+                    if (!window.IsVisible) return;
+                    cts = new CancellationTokenSource();
+                    ShowAvailable(manifest);
+                }
+                catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or IOException or UnauthorizedAccessException or TaskCanceledException)
+                {
+                    Diagnostics.Log(ex);
+                    ShowError(owner.TranslateUi(ex is InvalidDataException ? ex.Message : "Не удалось скачать установщик. Проверьте интернет и попробуйте ещё раз."));
+                }
             }
 
             internal void Window_Loaded(object sender, RoutedEventArgs e)

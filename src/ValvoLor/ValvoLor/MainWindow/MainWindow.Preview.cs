@@ -17,6 +17,59 @@ public partial class MainWindow
             _previewTimer.Start();
     }
 
+    // Предпросмотр (Ctrl+P): страницы как при печати, 1 или 2 на экран, масштаб; листы обновляются после паузы в наборе.
+    private void Preview_Click(object sender, RoutedEventArgs e)
+    {
+        if (_previewWindow != null) { _previewWindow.Activate(); RefreshPreview(true); return; }
+        var window = NewToolWindow("Предпросмотр", 980, 820);
+        var controls = new PreviewControls
+        {
+            owner = this, controlsWrap = new WrapPanel { Margin = new Thickness(16, 10, 16, 10) },
+            live = new CheckBox { Content = "Обновлять сам", IsChecked = _settings.PreviewAutoRefresh, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 12, 0) },
+        };
+        Button Small(string text, Action act)
+        {
+            var button = new Button { Content = text, MinWidth = 30, Height = 29, Padding = new Thickness(8, 0, 8, 0), BorderThickness = new Thickness(0), Background = System.Windows.Media.Brushes.Transparent };
+            button.Click += (_, _) => act();
+            return button;
+        }
+        _previewPageBadge = UiText("", 12);
+        _previewZoomBadge = UiText("", 12);
+        _previewMetaBadge = UiText("", 12, true);
+        _previewState = UiText("", 12, true);
+        foreach (var badge in new[] { _previewPageBadge, _previewZoomBadge }) { badge.VerticalAlignment = VerticalAlignment.Center; badge.Margin = new Thickness(6, 0, 6, 0); }
+        _previewOnePageBtn = Small("1 стр.", controls.OnePage);
+        _previewTwoPagesBtn = Small("2 стр.", controls.TwoPages);
+        var wrap = controls.controlsWrap;
+        wrap.Children.Add(controls.Group(Small("‹", controls.PreviousPage), _previewPageBadge, Small("›", controls.NextPage)));
+        wrap.Children.Add(controls.Group(Small("−", controls.ZoomOut), _previewZoomBadge, Small("+", controls.ZoomIn)));
+        wrap.Children.Add(controls.Group(_previewOnePageBtn, _previewTwoPagesBtn));
+        wrap.Children.Add(controls.live);
+        controls.live.Checked += controls.OnLiveChanged;
+        controls.live.Unchecked += controls.OnLiveChanged;
+        controls.AddButton("Обновить", controls.Refresh);
+        controls.AddButton("Титульный лист…", controls.TitlePage);
+        controls.AddButton("Печать…", controls.Print);
+        controls.AddButton("Экспорт в PDF…", controls.ExportPdf, true);
+        _previewPagesHost = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(24), LayoutTransform = _previewScaleTransform };
+        _previewScroll = new ScrollViewer { Content = _previewPagesHost, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        _previewScroll.SetResourceReference(Control.BackgroundProperty, "AppBackground");
+        _previewScroll.ScrollChanged += controls.OnScrollChanged;
+        _previewScroll.PreviewMouseWheel += controls.OnMouseWheel;
+        _previewState.TextAlignment = TextAlignment.Right;
+        var status = new DockPanel { Margin = new Thickness(16, 6, 16, 8), Children = { _previewMetaBadge, _previewState } };
+        DockPanel.SetDock(wrap, Dock.Top);
+        DockPanel.SetDock(status, Dock.Bottom);
+        window.Content = new DockPanel { Children = { wrap, status, _previewScroll } };
+        window.PreviewKeyDown += controls.OnKeyDown;
+        window.Closed += controls.OnClosed;
+        _previewWindow = window;
+        UpdateSpreadButtonsVisualState();
+        SetPreviewZoom(_previewZoom);
+        RefreshPreview();
+        window.Show();
+    }
+
     private void RefreshPreview() => RefreshPreview(false);
 
     private void RefreshPreview(bool animate)

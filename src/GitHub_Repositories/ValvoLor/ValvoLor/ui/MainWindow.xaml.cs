@@ -43,12 +43,12 @@ public partial class MainWindow
     _flyoutTip = TipOfTheDay();
     var title = UiText(TranslateUi("Совет дня"), 12.5, bold: true);
     title.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
-    var datee = UiText(DateTime.Today.ToString("d MMMM", System.Globalization.CultureInfo.GetCultureInfo(_settings.UiLanguage switch { "kk" => "kk-KZ", "en" => "en-US", _ => "ru-RU" })), 12, dim: true);
+    var datee = UiText(DateTime.Today.ToString("d MMMM", System.Globalization.CultureInfo.GetCultureInfo(_settings.UiLanguage switch { "kk" => "kk-KZ", "en" => "en-US", _ => "ru-RU" })), 12, muted: true);
     var head = new DockPanel();
     DockPanel.SetDock(datee, Dock.Right);
     head.Children.Add(datee);
     head.Children.Add(title);
-    var category = UiText("", 11.5, dim: true, bold: true);
+    var category = UiText("", 11.5, muted: true, bold: true);
     category.Margin = new Thickness(0, 12, 0, 0);
     var text = new TextBlock
     {
@@ -82,7 +82,7 @@ public partial class MainWindow
 
     var prev = arrow("\uE76B", "Предыдущий совет");
     var next = arrow("\uE76C", "Следующий совет");
-    var count = UiText("", 11.5, dim: true);
+    var count = UiText("", 11.5, muted: true);
     count.VerticalAlignment = VerticalAlignment.Center;
     count.Margin = new Thickness(4, 0, 0, 0);
     count.FontFamily = new FontFamily("Segoe UI Variable Small, Segoe UI");
@@ -233,7 +233,7 @@ public partial class MainWindow
     badge.Margin = new Thickness(12, 4, 0, 0);
     titleRow.Children.Add(badge);
     panel.Children.Add(titleRow);
-    var description = UiText(TranslateUi(lede), 13.5, dim: true);
+    var description = UiText(TranslateUi(lede), 13.5, muted: true);
     description.TextWrapping = TextWrapping.Wrap;
     description.LineHeight = 21;
     description.MaxWidth = 760;
@@ -317,13 +317,13 @@ public partial class MainWindow
       DockPanel.SetDock(accent, Dock.Left);
       meta.Children.Add(accent);
       var metaStack = new StackPanel();
-      var num = UiText($"{scene.Number} · {TranslateUi(PhaseNames[Math.Clamp(scene.Phase, 0, 3)])}", 11.5, dim: true, bold: true);
+      var num = UiText($"{scene.Number} · {TranslateUi(PhaseNames[Math.Clamp(scene.Phase, 0, 3)])}", 11.5, muted: true, bold: true);
       metaStack.Children.Add(num);
       var title = UiText(scene.Title, 14, bold: true);
       title.TextWrapping = TextWrapping.Wrap;
       title.Margin = new Thickness(0, 3, 0, 0);
       metaStack.Children.Add(title);
-      var duration = UiText("≈ " + RuntimeEstimate.Clock(timings.TryGetValue(scene.Id, out var s) ? s : 0), 12, dim: true);
+      var duration = UiText("≈ " + RuntimeEstimate.Clock(timings.TryGetValue(scene.Id, out var s) ? s : 0), 12, muted: true);
       duration.Margin = new Thickness(0, 4, 0, 0);
       metaStack.Children.Add(duration);
       var open = new Button
@@ -352,7 +352,7 @@ public partial class MainWindow
         pic.SetResourceReference(Border.BackgroundProperty, "SurfaceSubtle");
         pic.SetResourceReference(Border.BorderBrushProperty, "Line");
         var picStack = new Grid();
-        var label = UiText(TranslateUi("Кадр") + " " + i.ToString() + " · " + TranslateUi(plan), 11, dim: true, bold: true);
+        var label = UiText(TranslateUi("Кадр") + " " + i.ToString() + " · " + TranslateUi(plan), 11, muted: true, bold: true);
         label.Margin = new Thickness(10, 8, 10, 0);
         label.VerticalAlignment = VerticalAlignment.Top;
         picStack.Children.Add(label);
