@@ -281,6 +281,32 @@ public partial class MainWindow : Window
         internal bool Contains(WorkSlot x) => x.Added > 0 && x.Start >= from && x.Start < to;
     }
 
+    private void TitlePage_Click(object sender, RoutedEventArgs e)
+    {
+        if (BlockedByEditLock()) return;
+        var window = NewToolWindow("Титульный лист", 520, 720);
+        var form = new TitlePageForm { owner = this, window = window, form = new StackPanel { Margin = new Thickness(26, 18, 26, 18) } };
+        var page = _project.TitlePage;
+        form.title = form.AddField(TranslateUi("Название"), _project.Title);
+        form.enabled = new CheckBox { Content = TranslateUi("Печатать титульный лист"), IsChecked = page.Enabled, Margin = new Thickness(2, 14, 0, 0) };
+        form.form.Children.Add(form.enabled);
+        form.subtitle = form.AddField(TranslateUi("Подзаголовок"), page.Subtitle);
+        form.author = form.AddField(TranslateUi("Автор"), page.Author);
+        form.based = form.AddField(TranslateUi("По мотивам"), page.BasedOn);
+        form.draft = form.AddField(TranslateUi("Редакция"), page.Draft);
+        form.contact = form.AddField(TranslateUi("Контакты"), page.Contact, true);
+        form.copyright = form.AddField(TranslateUi("Права"), page.Copyright);
+        form.paper = new ComboBox { ItemsSource = new[] { "A4", "Letter" }, SelectedItem = _project.PaperSize, Height = 36, Margin = new Thickness(0, 14, 0, 0) };
+        form.form.Children.Add(form.paper);
+        form.breaks = new CheckBox { Content = TranslateUi("Каждая сцена с новой страницы"), IsChecked = _project.ScenePageBreaks, Margin = new Thickness(2, 14, 0, 0) };
+        form.form.Children.Add(form.breaks);
+        var save = new Button { Content = TranslateUi("Сохранить"), Margin = new Thickness(0, 18, 0, 0), HorizontalAlignment = HorizontalAlignment.Right, IsDefault = true, Style = (Style)FindResource("PrimaryButton") };
+        save.Click += form.OnSave;
+        form.form.Children.Add(save);
+        window.Content = new ScrollViewer { Content = form.form, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        window.ShowDialog();
+    }
+
     private sealed class TitlePageForm
     {
         public StackPanel form;

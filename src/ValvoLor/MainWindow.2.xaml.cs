@@ -248,7 +248,7 @@ public partial class MainWindow : Window
 
     static Brush MarkBrush(int color)
     {
-        var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(MarkPalette.Colors[MarkPalette.Clamp(color)].Hex);
+        var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(MarkPalette.Colors[MarkPalette.Clamp(color)].Light);
         brush.Freeze();
         return brush;
     }

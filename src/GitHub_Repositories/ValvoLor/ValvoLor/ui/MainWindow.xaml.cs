@@ -118,17 +118,17 @@ public partial class MainWindow
       var tip = Tips[_flyoutTip];
       category.Text = TranslateUi(tip.Section);
       text.Text = TranslateUi(tip.Text);
-      count.Text = $"{_flyoutTip + 1} / {Tips.Count}";
+      count.Text = $"{_flyoutTip + 1} / {Tips.Length}";
     }
 
     prev.Click += (_, _) =>
     {
-      _flyoutTip = (_flyoutTip + Tips.Count - 1) % Tips.Count;
+      _flyoutTip = (_flyoutTip + Tips.Length - 1) % Tips.Length;
       show();
     };
     next.Click += (_, _) =>
     {
-      _flyoutTip = (_flyoutTip + 1) % Tips.Count;
+      _flyoutTip = (_flyoutTip + 1) % Tips.Length;
       show();
     };
 
@@ -170,7 +170,8 @@ public partial class MainWindow
     };
     all.Click += (_, _) =>
     {
-      Tips.Open(_flyoutTip);
+      _tipCursor = (_flyoutTip - 1 + Tips.Length) % Tips.Length;
+      ShowTipsWindow();
       popup.IsOpen = false;
     };
     popup.Closed += (_, _) => TipsButton.Focus();
