@@ -298,6 +298,7 @@ public partial class MainWindow : Window
         close.Click += (_, _) => window.Close();
         var notes = new System.Windows.Controls.Button { Content = "Что нового…", Height = 38, MinWidth = 120, Margin = new Thickness(0, 0, 8, 0), BorderThickness = new Thickness(1) };
         notes.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty, "Line");
+        notes.Click += state.WhatsNew_Click;
         var updates = new System.Windows.Controls.Button { Content = "Проверить обновления", Height = 38, MinWidth = 120, Margin = new Thickness(0, 0, 8, 0), BorderThickness = new Thickness(1) };
         updates.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty, "Line");
         updates.Click += (_, _) => CheckForUpdates();

@@ -285,6 +285,7 @@ public partial class MainWindow : Window
             removal.path = path;
             if (!SystemParameters.MenuAnimation)
             {
+                host.Visibility = Visibility.Collapsed;
                 removal.Remove();
                 return;
             }

@@ -554,7 +554,7 @@ public partial class MainWindow : Window
             try
             {
                 joined = await CollabSession.JoinAsync(box.Text, CancellationToken.None);
-                window.DialogResult = true;
+                if (window.IsVisible) window.DialogResult = true;     // closed while joining: DialogResult would throw
             }
             catch (Exception ex) when (ex is CollabException or HttpRequestException or TaskCanceledException or JsonException)
             {

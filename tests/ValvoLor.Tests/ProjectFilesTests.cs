@@ -121,18 +121,16 @@ public class ProjectFilesTests
         Assert.False(Directory.Exists(ProjectStorage.BackupDirectory(path)));
     }
 
-    // Задача 7: восстановление сеанса: окно пишет конверт {FilePath, SavedAt, Project} через AtomicWrite и читает проект обратно.
+    // Задача 7: восстановление сеанса — конверт, который окно пишет через AtomicWrite (RecoveryJson) и читает в ReadRecovery.
     [Fact]
     public void ARecoverySnapshotBringsBackTheUnsavedProjectAndAHalfWrittenOneIsRefused()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Recovery", "last-session.valvolor");
         var state = ProjectStorage.Serialize(Sample());
-        ProjectStorage.AtomicWrite(path, "{\"FilePath\":null,\"SavedAt\":\"2025-01-01T00:00:00+00:00\",\"Project\":" + state + "}");
-        using (var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path)))
-        {
-            var project = ProjectStorage.Deserialize(document.RootElement.GetProperty("Project").GetRawText());
-            Assert.Equal("Анна варит кофе.", ScreenplayRules.Text(project.Scenes[0].Blocks[1]));
-        }
+        ProjectStorage.AtomicWrite(path, "{\"FilePath\":\"/нет/файла.valvolor\",\"SavedAt\":\"2025-01-02T03:04:05+00:00\",\"Project\":" + state + "}");
+        var session = System.Text.Json.JsonSerializer.Deserialize<RecoverySession>(File.ReadAllText(path), ProjectStorage.Options)!;
+        ProjectStorage.Validate(session.Project);
+        Assert.Equal(("/нет/файла.valvolor", 2025, "Анна варит кофе."), (session.FilePath, session.SavedAt.Year, ScreenplayRules.Text(session.Project.Scenes[0].Blocks[1])));
         Assert.Equal("Пробный", ProjectStorage.Deserialize(state).Title);
         Assert.ThrowsAny<System.Text.Json.JsonException>(() => ProjectStorage.Deserialize(state[..(state.Length / 2)]));
     }
