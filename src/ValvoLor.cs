@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         {
             string? error = null;
             if (labels[i] is "Название" or "Имя" && string.IsNullOrWhiteSpace(values[i])) error = "Заполните поле «" + labels[i] + "».";
-            if (labels[i].StartsWith("Длительность") &&
+            if (labels[i].StartsWith("Длительность") && !labels[i].Contains("секунд") &&
                 (!int.TryParse(values[i], out int d) || d < 1 || d > 240)) error = "Длительность: от 1 до 240 минут.";
             if (labels[i].StartsWith("Цель") &&
                 (!int.TryParse(values[i], out int g) || g < 50 || g > 100000)) error = "Цель: от 50 до 100 000 слов.";

@@ -16,6 +16,7 @@ public partial class MainWindow
 {
     private void InitializeWriter()
     {
+        _zoom = Math.Clamp(_settings.EditorZoom, .45, 1.5); // the zoom SetZoom keeps, back on the next start
         ScriptEditor.PreviewTextInput += (_, e) =>
         {
             if (ScriptEditor.IsReadOnly)

@@ -439,9 +439,6 @@ public partial class MainWindow : Window
         window.Show();
     }
 
-    void RenderMarksList(Window window, StackPanel list, string sceneId) =>
-        new im { owner = this, window = window, list = list, sceneId = sceneId }.Render();
-
     async void RenderStatistics()
     {
         if (StatsContent is null || _project.Scenes.Count == 0 || _closing) return;

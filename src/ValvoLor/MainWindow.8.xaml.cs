@@ -280,7 +280,8 @@ namespace ValvoLor
             }
 
             internal void ListBox_MouseDoubleClick(object sender, MouseButtonEventArgs e) => Choose();
-            internal void Window_Deactivated(object sender, EventArgs e) { if (window.IsVisible) window.Close(); }
+            // Closing (Enter, Esc) deactivates the window too: Close again inside it throws, so it waits until that close is over.
+            internal void Window_Deactivated(object sender, EventArgs e) => window.Dispatcher.BeginInvoke(() => { if (window.IsVisible) window.Close(); });
             internal void Window_Loaded(object sender, RoutedEventArgs e)
             {
                 Refresh(); box.Focus(); Keyboard.Focus(box); main.LocalizeUi(card);

@@ -168,6 +168,17 @@ public partial class MainWindow
             window.DialogResult = true;
         };
         actions.Children.Add(demo);
+
+        // Тариф: сколько проектов бесплатной версии занято (fw.UpdatePlan), щелчок открывает окно тарифа.
+        hub.planLine = new TextBlock { Margin = new Thickness(0, 18, 0, 6), Cursor = Input.Cursors.Hand, TextWrapping = TextWrapping.Wrap };
+        hub.planLine.MouseLeftButtonUp += hub.OnPlanLineClick;
+        hub.fill = new Border { HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(3), Background = (Brush)FindResource("Accent") };
+        hub.meter = new Grid { Width = 252, Height = 6, HorizontalAlignment = HorizontalAlignment.Left };
+        hub.meter.Children.Add(new Border { CornerRadius = new CornerRadius(3), Background = (Brush)FindResource("Line") });
+        hub.meter.Children.Add(hub.fill);
+        actions.Children.Add(hub.planLine);
+        actions.Children.Add(hub.meter);
+        hub.UpdatePlan();
         Grid.SetColumn(actions, 0); root.Children.Add(actions);
 
         // ── RIGHT: Recent Projects ──

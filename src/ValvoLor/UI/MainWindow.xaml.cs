@@ -116,7 +116,7 @@ public partial class MainWindow : Window
     private const int FocusBurstKeys = 4;
     private const long FocusBurstWindowMs = 1500L;
     private const double FocusIdleSeconds = 60d;
-    private static readonly int[] FocusGoalChoices;
+    private static readonly int[] FocusGoalChoices = [150, 300, 500, 750, 1000];
     private bool _focusChromeDimmed;
     private long _focusLastKeyTick;
     private DateTime _focusSessionStart;
