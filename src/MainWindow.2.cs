@@ -131,17 +131,7 @@ public partial class MainWindow
     void SetEditLock(bool locked)
     {
         if (locked == _project.EditLocked) return;
-        if (!locked && IsEncrypted)
-        {
-            string? error = null;
-            while (true)
-            {
-                var password = AskPassword("Разрешить правки", "Снять запрет можно только с паролем. Введите пароль проекта.", error);
-                if (password is null) return;
-                if (password == _privatePassword) break;
-                error = "Неверный пароль.";
-            }
-        }
+        if (!locked && IsEncrypted && !CheckPassword("Разрешить правки")) return;
         CaptureCurrent();
         RecordHistory();
         _project.EditLocked = locked;

@@ -174,24 +174,18 @@ namespace ValvoLor
                 var timingSection = SettingsGroup(timing, "Расчёт времени");
                 SettingsCheck(timingSection, "Считать время сцен по тексту",
                     "Ручное время сцены всегда главнее.",
-                    owner._project.Timing.Automatic, v => UpdateTiming(t => { var copy = Clone(t); copy.Automatic = v; return copy; }));
+                    owner._project.Timing.Automatic, v => UpdateTiming(t => { var copy = CloneTiming(t); copy.Automatic = v; return copy; }));
                 SettingsNumber(timingSection, "Темп диалога", null, owner._project.Timing.DialogueWordsPerMinute, FocusIdleSeconds, BreakResetIdleSeconds, "слов/мин",
-                    v => UpdateTiming(t => { var copy = Clone(t); copy.DialogueWordsPerMinute = (int)v; return copy; }), "0");
+                    v => UpdateTiming(t => { var copy = CloneTiming(t); copy.DialogueWordsPerMinute = (int)v; return copy; }), "0");
                 SettingsNumber(timingSection, "Темп действия", null, owner._project.Timing.ActionWordsPerMinute, FocusIdleSeconds, 360, "слов/мин",
-                    v => UpdateTiming(t => { var copy = Clone(t); copy.ActionWordsPerMinute = (int)v; return copy; }), "0");
+                    v => UpdateTiming(t => { var copy = CloneTiming(t); copy.ActionWordsPerMinute = (int)v; return copy; }), "0");
                 SettingsNumber(timingSection, "Пауза на смену реплики", null, owner._project.Timing.PausePerCueSeconds, 0, 5, "с",
-                    v => UpdateTiming(t => { var copy = Clone(t); copy.PausePerCueSeconds = v; return copy; }), "0.0");
+                    v => UpdateTiming(t => { var copy = CloneTiming(t); copy.PausePerCueSeconds = v; return copy; }), "0.0");
                 var stubTiming = owner.UiText("Сцену можно растянуть или сжать прямо на таймлайне либо задать время в инспекторе. «По тексту» возвращает расчёт.", 12, true, false);
                 stubTiming.TextWrapping = TextWrapping.Wrap;
                 stubTiming.Margin = new Thickness(2, 12, 0, 0);
                 timing.Children.Add(stubTiming);
             }
-
-            static TimingPreferences Clone(TimingPreferences t) => new()
-            {
-                Automatic = t.Automatic, DialogueWordsPerMinute = t.DialogueWordsPerMinute,
-                ActionWordsPerMinute = t.ActionWordsPerMinute, PausePerCueSeconds = t.PausePerCueSeconds,
-            };
 
             internal void UpdateTiming(Func<TimingPreferences, TimingPreferences> change)
             {

@@ -3,10 +3,9 @@
 // issuer and the AI provider are not rebuilt: signin.php always answers 503 not_configured, no licence is ever
 // issued, every user stays on the free plan, and the AI answer is computed from the text it is sent.
 // Start:  dotnet run --project stubs -- 5123   (or --urls http://127.0.0.1:5123)
-// Options: --quota BYTES, --max-file BYTES, --page N (pull page size), --ai-limit N,
-//          --manifest-version X.Y.Z or --manifest-file PATH (a file holding the version, read on every request).
+// Options: --quota BYTES, --max-file BYTES, --page N (pull page size), --ai-limit N.
 // Test-only routes: POST /api/test/session {provider, subject, name, email}, /api/test/ai {proRequired},
-//          /api/test/manifest {version, sha256}.
+//          /api/test/manifest {version}.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -76,7 +75,7 @@ namespace ValvoLor.Stubs
         static readonly Dictionary<string, Job> Jobs = new();
         static int _userId, _sessionId;
         static bool _proRequired;
-        static string? _manifestVersion, _manifestSha;
+        static string? _manifestVersion;
         static long Cfg(string key, long fallback) => long.TryParse(Config[key], out var v) ? v : fallback;
 
         /// <summary>Reads the JSON body, runs the handler under one lock, and writes {ok:true, …} or the error.</summary>
@@ -397,19 +396,18 @@ namespace ValvoLor.Stubs
             && !Regex.IsMatch(l, @"^(INT|EXT|ИНТ|НАТ|ЭКСТ|INT\./EXT)[\. ]");
 
         // ------------------------------------------------------------------ update manifest
-        public static object? TestManifest(JsonElement b) { (_manifestVersion, _manifestSha) = (b.S("version"), b.S("sha256")); return null; }
+        public static object? TestManifest(JsonElement b) { _manifestVersion = b.S("version"); return null; }
 
         public static IResult Manifest()
         {
-            string? version, sha;
-            lock (Gate) (version, sha) = (_manifestVersion, _manifestSha);
-            if (string.IsNullOrEmpty(version) && Config["manifest-file"] is { } file && File.Exists(file)) version = File.ReadAllText(file).Trim();
-            if (string.IsNullOrEmpty(version)) version = Config["manifest-version"] ?? "0.1.0";
+            string? version;
+            lock (Gate) version = _manifestVersion;
+            if (string.IsNullOrEmpty(version)) version = "0.1.0";
             var url = $"https://selvarel.example/downloads/ValvoLor-{version}-setup.exe";
             return Results.Json(new
             {
                 version, url, size = 0L, date = Now.ToString("yyyy-MM-dd"), notes = new[] { $"Версия {version} (тестовая замена ленты обновлений)" },
-                sha256 = string.IsNullOrEmpty(sha) ? Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url))).ToLowerInvariant() : sha,
+                sha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url))).ToLowerInvariant(),
             });
         }
     }

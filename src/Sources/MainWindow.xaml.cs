@@ -203,7 +203,7 @@ public partial class MainWindow
 
                     var info = new StackPanel();
                     string format = file.Ext == ".valvolorx" ? bjw.TranslateUi("защищённый проект", false) : "ValvoLor";
-                    string subtitle = $"{format} · {CloudDrive.Age(file.Updated).ToLower()} · {CloudDrive.Size(file.Size)}" +
+                    string subtitle = $"{format} · {bjw.AgoText(file.Updated).ToLower()} · {CloudSize(file.Size)}" +
                                       (file.Versions > 1 ? $" · {file.Versions} {bjw.TranslateUi("версии", false)}" : "");
                     info.Children.Add(bjw.UiText(file.Title + file.Ext, 15, false, true));
                     info.Children.Add(bjw.UiText(subtitle, 12, true, false));

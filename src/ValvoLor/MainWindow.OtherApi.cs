@@ -1,6 +1,7 @@
-// Окна облака и соавторов, написанные для другого API (CloudDrive.Entry с Guid, BackStrip, MakeSharedAsync,
-// LocalizationRuntime ...), как они стояли в ValvoLor/MainWindow.xaml.cs и Sources/MainWindow.xaml.cs.
-// Не собираются: окна строятся на CloudDialog и CollabDialog (Sources/MainWindow.xaml.cs).
+// Окна облака, соавторов и входа, написанные для другого API (CloudDrive.Entry с Guid, BackStrip, MakeSharedAsync,
+// LocalizationRuntime, Account.BeginSignInAsync, Urls ...), как они стояли в ValvoLor/MainWindow.xaml.cs,
+// Sources/MainWindow.xaml.cs и ValvoLor_Avalonia/MainWindow.cs. Не собираются: окна строятся на CloudDialog
+// и CollabDialog (Sources/MainWindow.xaml.cs) и на SignInDialog (ShowSignIn в ValvoLor_Avalonia/MainWindow.cs).
 using System.Windows;
 using System.Windows.Controls;
 namespace ValvoLor;
@@ -178,5 +179,118 @@ public partial class MainWindow
 
         foreach (var child in menu.Items.OfType<MenuItem>())
             LocalizationRuntime.ApplyLanguage(child, _uiLang);
+    }
+
+    private void ShowSignIn(bool firstRun, bool preview = false, bool again = false)
+    {
+        var window = NewToolWindow("Вход в ValvoLor", 560, 600);
+        window.ResizeMode = ResizeMode.NoResize;
+        CancellationTokenSource? cts = null;
+
+        var content = new Grid { Margin = new Thickness(40, 34, 40, StatusBarHeight) };
+        content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var body = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        content.Children.Add(body);
+        var foot = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
+        Grid.SetRow(foot, 1); content.Children.Add(foot);
+        window.Content = content;
+        window.Closed += (_, _) =>
+        {
+            // Закрыл, пока вход ещё идёт, — не оставляем поток слушать и блокировать порт до таймаута.
+            cts?.Cancel();
+            if (preview) { if (IsLoaded) LoadSettingsIntoUi(); return; }
+            if (Account.SignedIn) return;
+            if (firstRun) Close();
+            else if (_settings.Entitlement is { IsFresh: true, IsPro: true }) RefreshPlanAsync();
+        };
+
+        window.Loaded += (_, _) =>
+        {
+            AnimateChildrenIn(body, 38, 55, 9);
+            var title = UiText(again && !preview ? "Войти ещё раз" : "Войдите, чтобы начать",
+                               25, bold: true);
+            title.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
+            body.Children.Add(title);
+            var lead = UiText(again && !preview
+                ? "Откроется браузер. Войдите там в этот же аккаунт — откроем ValvoLor сами."
+                : "Откроется браузер. Когда войдёте — вернёмся сюда сами, ничего переносить не придётся.",
+                13.5, muted: true);
+            lead.Margin = new Thickness(0, 10, 0, 0);
+            body.Children.Add(lead);
+
+            var wait = UiText("", 13, muted: true);
+            wait.Margin = new Thickness(0, 16, 0, 10);
+            body.Children.Add(wait);
+
+            Button? signIn = null;
+            signIn = UiButton(preview ? "Войти (пример)" : "Войти", async () =>
+            {
+                if (preview) { window.Close(); return; }
+                if (signIn is not null) signIn.IsEnabled = false;
+                cts?.Cancel();
+                cts = new CancellationTokenSource();
+                wait.Text = "Возьмите JSON здесь и проверьте браузер: если он снова открыл Play, сделайте его браузером по умолчанию.";
+                try
+                {
+                    await Account.BeginSignInAsync(cts.Token);
+                    window.Close();
+                    Info("Вы вошли. Открывается ValvoLor.");
+                }
+                catch (Exception e) when (e is not OutOfMemoryException)
+                {
+                    if (e is OperationCanceledException) { wait.Text = ""; }
+                    else { Diagnostics.Log(e); wait.Text = Account.PublicText(e); }
+                    if (signIn is not null) signIn.IsEnabled = true;
+                }
+            }, primary: true);
+            body.Children.Add(signIn);
+
+            var links = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
+                Margin = new Thickness(0, 28, 0, 0), HorizontalAlignment = HorizontalAlignment.Center };
+            links.Children.Add(TermsLink(TranslateUi("Условия", false), Urls.Terms));
+            links.Children.Add(UiText("  ·  ", 12, muted: true));
+            links.Children.Add(TermsLink(TranslateUi("Конфиденциальность", false), Urls.Privacy));
+            links.Children.Add(UiText("  ·  ", 12, muted: true));
+            links.Children.Add(TermsLink(TranslateUi("site.example", false), Urls.Site));
+            body.Children.Add(links);
+
+            var ver = UiText(CheckUpdates.CurrentDisplay, 11, muted: true);
+            ver.Margin = new Thickness(0, 10, 0, 0);
+            ver.Opacity = 0.7;
+            ver.ToolTip = TranslateUi("Нажмите, чтобы проверить обновления", false);
+            ver.Cursor = System.Windows.Input.Cursors.Hand;
+            ver.MouseLeftButtonUp += (_, _) => ShowUpdatesWindow(false);
+            body.Children.Add(ver);
+
+            var foot2 = UiButton("Скопировать ссылку на вход", () =>
+            {
+                var account = Account.Current;
+                if (account is null) return;
+                try { System.Windows.Clipboard.SetText(AccountApi.OpenUrl(account.Key).AbsoluteUri); }
+                catch (Exception e) when (e is System.Runtime.InteropServices.COMException or System.Runtime.InteropServices.ExternalException) { }
+                wait.Text = "Ссылка скопирована.";
+            });
+            foot2.Height = 28; foot2.MinWidth = 0; foot2.Padding = new Thickness(12, 0, 12, 0);
+            foot2.FontSize = 11.5; foot2.Foreground = ByKey("Subtle");
+            foot2.Margin = new Thickness(0, 10, 0, 0);
+            body.Children.Add(foot2);
+
+            if (!firstRun)
+            {
+                var back = UiButton("Отмена", window.Close);
+                back.HorizontalAlignment = HorizontalAlignment.Center;
+                back.Margin = new Thickness(0, 14, 0, 0);
+                body.Children.Add(back);
+            }
+
+            foot.Children.Add(StatusBarBorder());
+            AddThemeSwitcher(foot);
+
+            if (again && !preview)
+                signIn.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+        };
+
+        window.ShowDialog();
     }
 }

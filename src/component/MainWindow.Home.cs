@@ -410,7 +410,7 @@ public partial class MainWindow
     {
         var hash = 0;
         foreach (var c in name) hash = unchecked(hash * 31 + c);
-        return new SolidColorBrush((Color)ColorConverter.ConvertFromString(HubTileColors[(hash & int.MaxValue) % HubTileColors.Length]));
+        return HexBrush(HubTileColors[(hash & int.MaxValue) % HubTileColors.Length]);
     }
 
     string HubWhen(DateTime when) => (DateTime.Today - when.Date).Days switch

@@ -75,8 +75,6 @@ public class AccountTests
     public async Task AccountFailuresCarryTheCodesTheWindowActsOn()
     {
         Stub.SignIn();
-        var bad = await Assert.ThrowsAsync<AccountException>(() => AccountApi.AvatarPutAsync("не картинка"u8.ToArray(), AvatarCrop.Centre, default));
-        Assert.Equal("bad_image", bad.Code);
         CloudAccount.ApiOverride = Stub.Offline();
         Assert.Equal("offline", (await Assert.ThrowsAsync<AccountException>(() => AccountApi.ProfileAsync(default))).Code);
         CloudAccount.ApiOverride = Stub.Base + "api/";

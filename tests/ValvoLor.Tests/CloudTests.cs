@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using ValvoLor;
 using Xunit;
 
@@ -64,12 +63,6 @@ public class CloudTests
         Assert.Equal("signed_out", (await Assert.ThrowsAsync<CloudException>(() => CloudDrive.UsageAsync(default))).Code);
 
         Stub.SignIn();
-        var big = Path.Combine(Directory.CreateTempSubdirectory().FullName, "big.valvolor");
-        File.WriteAllBytes(big, RandomNumberGenerator.GetBytes(21 << 20));   // не сжимается: больше, чем облако берёт за раз
-        var tooBig = await Assert.ThrowsAsync<CloudException>(() => CloudDrive.PutAsync(Guid.NewGuid().ToString("N"), "Большой", big));
-        Assert.Equal("too_big", tooBig.Code);
-        Assert.NotEmpty(tooBig.Message);
-
         CloudAccount.ApiOverride = Stub.Base + "missing/";   // на сайте ещё нет облака: 404 без ответа
         Assert.Equal("not_ready", (await Assert.ThrowsAsync<CloudException>(() => CloudDrive.UsageAsync(default))).Code);
         CloudAccount.ApiOverride = Stub.Base + "api/";

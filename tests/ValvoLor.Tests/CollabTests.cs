@@ -31,7 +31,7 @@ public class CollabTests
         var (owner, writer, anna, boris) = await SharedAsync(editing: 0);
         string[] Titles(CollabSession s) => s.Project.Scenes.Select(x => x.Title).ToArray();
         Assert.Equal(Titles(owner), Titles(writer));
-        Assert.Equal((true, false), (owner.IAmOwner, writer.IAmOwner));
+        Assert.Equal(("owner", "writer"), (owner.Link.Role, writer.Link.Role));
         string first = owner.Project.Scenes[0].Id, second = owner.Project.Scenes[1].Id;
 
         Assert.Equal("Анна", await writer.TryLockAsync(first));   // сцену правит автор: Борису только читать
@@ -58,11 +58,11 @@ public class CollabTests
     public async Task TheOwnerRotatesTheCodeRemovesAMemberAndClosesTheRoomByLeaving()
     {
         var (owner, writer, anna, boris) = await SharedAsync();
-        Assert.Equal("owner_only", (await Assert.ThrowsAsync<CollabException>(() => writer.RotateCodeAsync())).Code);
+        Assert.Equal("owner_only", (await Assert.ThrowsAsync<CollabException>(() => CollabClient.NewInviteAsync(writer.Link.RoomId, default))).Code);
 
         Stub.As(anna);
         var oldCode = owner.Link.Code;
-        await owner.RotateCodeAsync();
+        owner.Link.Invite = (await CollabClient.NewInviteAsync(owner.Link.RoomId, default)).Invite;   // как CollabRoomScope.IssueNewCode
         Assert.NotEqual(oldCode, owner.Link.Code);
         await CollabClient.RemoveAsync(owner.Link.RoomId, boris.Id, default);
 
@@ -121,7 +121,6 @@ public class CollabTests
         Assert.Equal((link.RoomId, link.Invite, link.Key), CollabCrypto.ReadCode("Код: " + code[..20] + "\r\n " + code[20..]));
         Assert.Equal("bad_code", Assert.Throws<CollabException>(() => CollabCrypto.ReadCode(code[..^4])).Code);
         Assert.Equal("bad_code", Assert.Throws<CollabException>(() => CollabCrypto.ReadCode("SFJ2-" + code[5..])).Code);
-        Assert.Equal("", new CollabLink { RoomId = "short", Invite = link.Invite, Key = link.Key }.Code);
     }
 
     [Fact]

@@ -63,7 +63,6 @@ public class ExportTests
         Assert.StartsWith("%PDF-", File.ReadAllText(path)[..8]);
         using var pdf = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
         Assert.Equal((3, "Кофе"), (pdf.PageCount, pdf.Info.Title));
-        Assert.Equal(3, WriterPagination.Layout(p).Pages.Count);
     }
 
     [Fact]

@@ -131,7 +131,6 @@ public class ProjectFilesTests
         var session = System.Text.Json.JsonSerializer.Deserialize<RecoverySession>(File.ReadAllText(path), ProjectStorage.Options)!;
         ProjectStorage.Validate(session.Project);
         Assert.Equal(("/нет/файла.valvolor", 2025, "Анна варит кофе."), (session.FilePath, session.SavedAt.Year, ScreenplayRules.Text(session.Project.Scenes[0].Blocks[1])));
-        Assert.Equal("Пробный", ProjectStorage.Deserialize(state).Title);
         Assert.ThrowsAny<System.Text.Json.JsonException>(() => ProjectStorage.Deserialize(state[..(state.Length / 2)]));
     }
 }

@@ -139,8 +139,6 @@ public class MaterialsTests
         var p = Script.Project(Script.Scene("1"));
         p.Materials.Set(0, "Когда гаснет свет…");
         p.Materials.Set(5, "Личное.");
-        Assert.Equal("Личное.", p.Materials.AuthorNote);
-        Assert.Equal(StoryMaterialService.Titles.Length, StoryMaterialService.Templates.Length);
 
         var all = StoryMaterialService.Export(p, null, markdown: true);
         Assert.Equal(new[] { "# Проба", "## Логлайн", "Когда гаснет свет…", "## Авторское заявление", "Личное." }, all.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));

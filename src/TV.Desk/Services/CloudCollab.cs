@@ -29,8 +29,6 @@ public sealed class CollabMember
     public bool Online { get; set; }
     [JsonPropertyName("me")]
     public bool Me { get; set; }
-    [JsonIgnore]
-    public bool IsOwner => Role == "owner";
 }
 
 public sealed class CollabItem

@@ -183,21 +183,6 @@ public static class CloudDrive
         return path;
     }
 
-    // ------------------------------------------------------------------------------ подписи
-
-    public static string Size(long bytes) => bytes >= 1048576 ? (bytes / 1048576.0).ToString("0.#") + " МБ" : Math.Max(1, (int)Math.Round(bytes / 1024.0)) + " КБ";
-
-    // Когда сохранено: «Только что», «5 мин назад», «Вчера», иначе дата.
-    public static string Age(DateTime when)
-    {
-        var age = DateTime.Now - when;
-        if (age.TotalMinutes < 2) return "Только что";
-        if (age.TotalHours < 1) return (int)age.TotalMinutes + " мин назад";
-        if (age.TotalDays < 1) return (int)age.TotalHours + " ч назад";
-        if (when.Date == DateTime.Today.AddDays(-1)) return "Вчера";
-        return when.ToString("d MMMM");
-    }
-
     public sealed record Space(long Used, long Quota, int Count);
     public sealed record Head(int Rev, string Title, string DeviceName, bool Here, DateTime? Updated);
 

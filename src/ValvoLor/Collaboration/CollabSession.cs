@@ -29,21 +29,6 @@ public sealed class CollabSession
     /// <summary>Связь комнаты с проектом; она хранится в самом проекте.</summary>
     public CollabLink Link => Project.Collab;
 
-    /// <summary>Этот участник — автор проекта (создал комнату).</summary>
-    public bool IAmOwner => Link.Role == "owner";
-
-    public string RoleText() => IAmOwner ? "вы автор проекта" : "вы соавтор";
-
-    /// <summary>Как в окне называются участники и автор.</summary>
-    public CollabTerm Term { get; } = new("Соавторы", "автор проекта");
-
-    /// <summary>Выдаёт новый код приглашения; старый перестаёт работать.</summary>
-    public async Task RotateCodeAsync(CancellationToken token = default)
-    {
-        CollabReply reply = await CollabClient.NewInviteAsync(Link.RoomId, token);
-        Link.Invite = reply.Invite;
-    }
-
     /// <summary>
     /// Идентификатор сцены, чья отправленная правка проиграла конфликт
     /// соавтору при последней синхронизации.
@@ -305,5 +290,3 @@ public sealed class CollabSession
         finally { _gate.Release(); }
     }
 }
-
-public sealed record CollabTerm(string Plural, string Title);
