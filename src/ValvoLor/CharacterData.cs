@@ -171,14 +171,3 @@ internal static XElement Doc(string name, params object[] nodes)
         w.Write(value);
     }
 }
-
-public sealed class TitlePageData
-{
-    public bool Enabled { get; set; }
-    public string Subtitle { get; set; } = "";
-    public string Author { get; set; } = "";
-    public string BasedOn { get; set; } = "";
-    public string Draft { get; set; } = "";
-    public string Contact { get; set; } = "";
-    public string Copyright { get; set; } = "";
-}

@@ -505,3 +505,14 @@ public static class MemoryCare
         }
     }
 }
+
+public sealed class TitlePageData
+{
+    public bool Enabled { get; set; }
+    public string Subtitle { get; set; } = "";
+    public string Author { get; set; } = "";
+    public string BasedOn { get; set; } = "";
+    public string Draft { get; set; } = "";
+    public string Contact { get; set; } = "";
+    public string Copyright { get; set; } = "";
+}
