@@ -356,10 +356,10 @@ public partial class MainWindow : Window
             }
             void Text(string value, double x, double yy, bool strong, bool italic, bool underline)
             {
-                var label = new TextBlock { Text = value, FontFamily = new FontFamily("Courier New"), FontSize = ScreenplayLayout.Pixels(12), LineHeight = WriterPagination.LineHeight, FontWeight = strong ? FontWeights.Bold : FontWeights.Normal, FontStyle = italic ? FontStyles.Italic : FontStyles.Normal, TextDecorations = underline ? TextDecorations.Underline : null, Foreground = Brushes.Black, Background = Brushes.Transparent };
+                var label = new TextBlock { Text = value, FontFamily = new FontFamily("Courier New"), FontSize = ScreenplayLayout.Pixels(12), LineHeight = ScreenplayLayout.Pixels(WriterPagination.LineHeight), FontWeight = strong ? FontWeights.Bold : FontWeights.Normal, FontStyle = italic ? FontStyles.Italic : FontStyles.Normal, TextDecorations = underline ? TextDecorations.Underline : null, Foreground = Brushes.Black, Background = Brushes.Transparent };
                 TextOptions.SetTextFormattingMode(label, TextFormattingMode.Display);
-                label.Measure(new Size(layout.Width, double.PositiveInfinity));
-                FixedPage.SetLeft(label, x); FixedPage.SetTop(label, yy); fixedPage.Children.Add(label);
+                label.Measure(new Size(fixedPage.Width, double.PositiveInfinity));
+                FixedPage.SetLeft(label, ScreenplayLayout.Pixels(x)); FixedPage.SetTop(label, ScreenplayLayout.Pixels(yy)); fixedPage.Children.Add(label);
             }
             var content = new PageContent(); ((System.Windows.Markup.IAddChild)content).AddChild(fixedPage); doc.Pages.Add(content);
         }

@@ -311,7 +311,11 @@ public partial class MainWindow : Window
             var applied = await session.SyncAsync(CancellationToken.None);
             if (session != _collab) return;
             _collabOnline = DateTime.Now;
-            CollabApply(applied, session.LostWork);
+            var lost = session.LostWork;
+            // The scene being written is no longer held (a push conflict, or its lock ran out and a co-author took it): it is read-only now.
+            if (_collabScene is { } writing && !session.Held.Contains(CollabEngine.SceneKey(writing)))
+            { _collabScene = null; SetCollabReadOnly(); lost = writing; }
+            CollabApply(applied, lost);
             await MarksSyncAsync();
         }
         catch (CollabException ex) when (ex.Code is "gone" or "not_member" or "removed")
@@ -530,6 +534,11 @@ public partial class MainWindow : Window
             if (ShowModernDialog("Присоединиться к проекту", "Совместная работа доступна после входа в аккаунт ValvoLor.",
                     MessageBoxButton.OKCancel, MessageBoxImage.Information, "Войти", "Отмена") == MessageBoxResult.OK)
                 ShowSignIn(false);
+            return;
+        }
+        if (!Usage.IsPro)
+        {
+            OfferPro(TranslateUi("Присоединиться к проекту"), TranslateUi("Соавторство входит в ValvoLor Pro — он нужен вам и каждому соавтору."));
             return;
         }
         if (!ConfirmLeave()) return;

@@ -248,6 +248,7 @@ public static class SmartScriptEngine
                 if (b.Kind is BlockKind.Action or BlockKind.Shot)
                 {
                     actionWords += words;
+                    pendingSpeaker = "";
                     if (words > 85) list.Add(new SmartDiagnosticItem($"Плотное описание ({words} слов)", "Длинный блок действия труднее читать на площадке. Разбейте его на 2–3 визуальных кадра.", "Info", currentScene.Id, i));
                 }
                 else if (b.Kind == BlockKind.Character)

@@ -131,6 +131,8 @@ public class WritingHelpTests
         Assert.Contains("Две реплики МАРИНА подряд", titles);
         Assert.Contains("Новые герои в тексте (2)", titles);
         Assert.Contains("Похожие имена: МАРИНА и МАРННА", titles);
+        var afterAction = Script.Scene("3", (K.Heading, "ИНТ. ДОМ — ДЕНЬ"), (K.Character, "АННА"), (K.Dialogue, "Да."), (K.Action, "Пауза."), (K.Dialogue, "Кто это сказал?"));
+        Assert.Contains("Реплика без персонажа", SmartScriptEngine.AnalyzeSceneAndProject(Script.Project(afterAction), afterAction).Select(d => d.Title));
         var clean = Script.Scene("2", (K.Heading, "ИНТ. ДОМ — ДЕНЬ"), (K.Action, "Тихо."));
         Assert.Equal("Ритм и структура в порядке", SmartScriptEngine.AnalyzeSceneAndProject(Script.Project(clean), clean).Single().Title);
     }

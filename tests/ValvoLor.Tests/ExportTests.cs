@@ -113,6 +113,7 @@ public class ImportTests
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var p = ExportTests.Sample();
+        p.Scenes[1].Blocks[1].Runs[0].Text = "Темно. Знак #.";
         var expected = Blocks(p);
         foreach (var ext in new[] { ".docx", ".odt", ".fdx", ".fountain", ".md" })
         {

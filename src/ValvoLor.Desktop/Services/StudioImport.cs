@@ -357,7 +357,7 @@ public static class StudioImport
     // Курсив, полужирный и подчёркивание Fountain: * _ ** *** с рекурсией внутрь.
     private static List<RunData> ParseEmphasis(string text, int depth = 0)
     {
-        static string Unescape(string value) => Regex.Replace(value, @"\\([\\*_])", "$1");
+        static string Unescape(string value) => Regex.Replace(value, @"\\([\\*_#])", "$1");
         var runs = new List<RunData>();
         int pos = 0;
         if (depth < 8)  // Лимит глубины: начиная с 8 текст читается без разметки.

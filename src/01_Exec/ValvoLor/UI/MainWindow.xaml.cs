@@ -302,5 +302,5 @@ public partial class MainWindow : Window
         public string Last = "";
     }
 
-    private sealed record ScriptTemplate(string Name, string Meta, string Description, string Glyph, int Scenes);
+    private sealed partial record ScriptTemplate(string Name, string Meta, string Description, string Glyph, int Scenes);
 }

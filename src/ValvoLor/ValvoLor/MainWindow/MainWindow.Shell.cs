@@ -47,6 +47,7 @@ public partial class MainWindow
         Set("SurfaceSubtle", dark ? "#1A1E27" : "#EEF0F5");
         Set("EditorBackdrop", dark ? "#08090D" : "#ECEEF3");
         Set("PrimaryText", dark ? "#ECEEF4" : "#111827"); Set("Muted", dark ? "#8B93A7" : "#6B7280");
+        Set("Canvas", dark ? "#0B0D12" : "#F4F5F9"); Set("Ink", dark ? "#ECEEF4" : "#111827");
         Set("Line", dark ? "#222734" : "#E5E7EE"); Set("InputBackground", dark ? "#151922" : "#FFFFFF");
         // В тёмном режиме контур заметно светлее фона — иначе инпуты визуально
         // сливаются с поверхностью, даже если их border нарисован.
