@@ -1,7 +1,9 @@
 // Stand-in for the product's servers, for tests only: status/signin/signout, account.php, cloud.php, ai.php and the
-// update manifest (room.php and social.php are in Rooms.cs). State lives in memory. Sign-in, billing, the licence
-// issuer and the AI provider are not rebuilt: signin.php always answers 503 not_configured, no licence is ever
-// issued, every user stays on the free plan, and the AI answer is computed from the text it is sent.
+// update manifest with the installer it names (room.php and social.php are in Rooms.cs). State lives in memory. Sign-in,
+// billing, the licence issuer and the AI provider are not rebuilt: signin.php always answers 503 not_configured, the
+// browser sign-in page login.php sends the browser back to the app's loopback address with a "not configured" error, no
+// licence is ever issued, every user stays on the free plan, and the AI answer is computed from the text it is sent.
+// The installer at /downloads/ValvoLor-<version>-setup.exe is a stand-in body made for that version; it installs nothing.
 // Start:  dotnet run --project stubs -- 5123   (or --urls http://127.0.0.1:5123)
 // Options: --quota BYTES, --max-file BYTES, --page N (pull page size), --ai-limit N.
 // Test-only routes: POST /api/test/session {provider, subject, name, email}, /api/test/ai {proRequired},
@@ -28,7 +30,9 @@ foreach (var (name, handler) in new Dictionary<string, Func<JsonElement, object?
 })
     app.MapPost("/api/" + name, c => Stub.Handle(c, handler));
 app.MapGet("/api/status.php", () => Results.Json(new { ok = true, accounts = true, promoTotal = 100, promoLeft = 0 }));
+app.MapGet("/api/login.php", Stub.Login);
 app.MapGet("/downloads/latest.json", Stub.Manifest);
+app.MapGet("/downloads/ValvoLor-{version}-setup.exe", Stub.Setup);
 app.Run();
 
 namespace ValvoLor.Stubs
@@ -120,6 +124,19 @@ namespace ValvoLor.Stubs
         // ------------------------------------------------------------------ sign-in (not rebuilt)
         public static object? SignIn(JsonElement b) =>
             throw new Fail("not_configured", "Вход через сервер аккаунтов здесь не настроен (тестовая замена: лицензии не выдаются).", 503);
+
+        /// <summary>The browser sign-in page: Google and Apple are not rebuilt, so the browser goes back to the app's
+        /// loopback address with its state and the error of a provider that is not configured. No session is made.</summary>
+        public static IResult Login(string? provider, string? redirect, string? state)
+        {
+            if (!Uri.TryCreate(redirect, UriKind.Absolute, out var back) || back.Scheme != Uri.UriSchemeHttp || !back.IsLoopback)
+                return Results.BadRequest("redirect must be an http loopback address");
+            var name = string.IsNullOrEmpty(provider) ? "провайдера" : char.ToUpperInvariant(provider[0]) + provider[1..];
+            return Results.Redirect(Microsoft.AspNetCore.WebUtilities.QueryHelpers.AddQueryString(redirect!, new Dictionary<string, string?>
+            {
+                ["state"] = state ?? "", ["error"] = "not_configured", ["error_description"] = $"Вход через {name} на этом сервере не настроен.",
+            }));
+        }
 
         public static object? SignOut(JsonElement b) { Sessions.Remove(b.S("session")); return null; }
 
@@ -404,11 +421,16 @@ namespace ValvoLor.Stubs
             lock (Gate) version = _manifestVersion;
             if (string.IsNullOrEmpty(version)) version = "0.1.0";
             var url = $"https://selvarel.example/downloads/ValvoLor-{version}-setup.exe";
+            var installer = Installer(version);
             return Results.Json(new
             {
-                version, url, size = 0L, date = Now.ToString("yyyy-MM-dd"), notes = new[] { $"Версия {version} (тестовая замена ленты обновлений)" },
-                sha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(url))).ToLowerInvariant(),
+                version, url, size = (long)installer.Length, date = Now.ToString("yyyy-MM-dd"), notes = new[] { $"Версия {version} (тестовая замена ленты обновлений)" },
+                sha256 = Convert.ToHexString(SHA256.HashData(installer)).ToLowerInvariant(),
             });
         }
+
+        /// <summary>The installer that the manifest names: a stand-in body made for that version, which installs nothing.</summary>
+        public static IResult Setup(string version) => Results.Bytes(Installer(version), "application/octet-stream");
+        static byte[] Installer(string version) => Encoding.UTF8.GetBytes($"MZ ValvoLor {version} setup: a stand-in installer from the stub server; it installs nothing.\n");
     }
 }
