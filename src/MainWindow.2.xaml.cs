@@ -224,6 +224,7 @@ public partial class MainWindow : Window
         if (involvedTimings.Any(t => t.Manual))
             _current.RuntimeOverrideSeconds = target;
         _current.Blocks.AddRange(next.Blocks);
+        _wordCounts.Remove(_current.Id); _sceneTimingCache.Invalidate(_current.Id);
         foreach (var comment in _project.WriterComments.Where(c => c.SceneId == next.Id)) comment.SceneId = _current.Id;
         foreach (var comment in _project.DialogueProposals.Where(c => c.SceneId == next.Id)) comment.SceneId = _current.Id;
         foreach (var relation in _project.Relations)
@@ -239,6 +240,7 @@ public partial class MainWindow : Window
             WithUnfilteredScenes(() =>
             {
                 _project.Scenes.Remove(next);
+                Renumber();
                 SceneList.SelectedItem = _current;
             });
         }
