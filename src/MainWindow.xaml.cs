@@ -18,9 +18,11 @@ namespace ValvoLor;
 
 public partial class MainWindow : Window
 {
+    private bool _aiPending;
+
     private async Task RunAiAsync(AiKind kind)
     {
-        if (_aiRunning != null) return;
+        if (_aiRunning != null || _aiPending) return;
         if (!Account.SignedIn) { ShowSignIn(false); return; }
         if (!Usage.IsPro)
         {
@@ -65,6 +67,9 @@ public partial class MainWindow : Window
             }
         }
 
+        _aiPending = true;
+        try
+        {
         // Snachala proverim limit na servere.
         AiUsage usage;
         try
@@ -98,6 +103,9 @@ public partial class MainWindow : Window
                     "Отмена") != MessageBoxResult.Yes) return;
             if (!project.PrivateModeEnabled) { _settings.AiConsentProvider = usage.Provider; _settings.Save(); }
         }
+
+        }
+        finally { _aiPending = false; }
 
         _aiRunning = kind;
         _aiStarted = DateTime.Now;
