@@ -124,6 +124,16 @@ public class ImportTests
             Assert.Equal(new[] { "ИНТ. КУХНЯ — ДЕНЬ", "НАТ. ДВОР — НОЧЬ" }, read.Scenes.Select(s => s.Title));
             if (ext != ".md") Assert.Equal("варит", read.Scenes[0].Blocks[1].Runs.Single(r => r.Bold == true).Text);
         }
+        var odt = Path.Combine(dir, "Кофе.odt");
+        using (var zip = ZipFile.Open(odt, ZipArchiveMode.Update))   // resaved by an office suite: named styles get a base style
+        {
+            var styles = zip.GetEntry("styles.xml")!;
+            string xml; using (var reader = new StreamReader(styles.Open())) xml = reader.ReadToEnd();
+            styles.Delete();
+            using var writer = new StreamWriter(zip.CreateEntry("styles.xml").Open());
+            writer.Write(xml.Replace("style:family=\"paragraph\">", "style:family=\"paragraph\" style:parent-style-name=\"Standard\">"));
+        }
+        Assert.Equal(expected, Blocks(StudioImport.Read(odt)));
         Assert.Equal(("Кофе", "Анна Ли"), (StudioImport.Read(Path.Combine(dir, "Кофе.fountain")).Title, StudioImport.Read(Path.Combine(dir, "Кофе.fountain")).TitlePage.Author));
         p.TitlePage.Enabled = false;
         ExportService.Write(Path.Combine(dir, "Кофе.txt"), p);

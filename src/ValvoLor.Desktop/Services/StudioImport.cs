@@ -238,6 +238,7 @@ public static class StudioImport
         {
             var seen = new HashSet<string>();
             while (seen.Add(name) && named.TryGetValue(name, out XElement? style)
+                && style.Parent?.Name == O + "automatic-styles"
                 && style.Attribute(S + "parent-style-name") is { } parent)
             {
                 name = parent.Value;
