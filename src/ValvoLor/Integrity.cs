@@ -38,7 +38,7 @@ namespace ValvoLor
             string ver = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0";
 
             // факт подписи
-            var sig = SignatureState(Environment.ProcessPath ?? path);
+            var sig = SignatureState(path);
             SignaturePresent = sig == IntegrityState.Ok || sig == IntegrityState.Modified;
             if (sig == IntegrityState.Modified) return IntegrityState.Modified;
 
