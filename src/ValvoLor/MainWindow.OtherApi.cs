@@ -137,9 +137,9 @@ public partial class MainWindow
                 {
                     await UploadSaveAsync();
                     var mine = ++_toolSeq;
-                    window.Close();       // the window is gone by the time the call answers
                     var made = await CloudDrive.MakeSharedAsync(_project.ProjectId);
                     if (mine != _toolSeq) return;
+                    window.Close();       // the window closes once the call has answered
                     _project.Collab = new CollabState { Role = CollabRole.Owner };
                     _settings.CloudRevs[_project.ProjectId] = made.Rev; _settings.Save();
                     StartCollabIfShared();
@@ -164,7 +164,7 @@ public partial class MainWindow
             return b;
         }
         Render();
-        window.Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        window.Content = new ScrollViewer { Content = new StackPanel { Children = { list, status } }, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         window.Loaded += async (_, _) => { if (CollabActive) await RefreshCodeAsync(window); };
         window.ShowDialog();
     }
