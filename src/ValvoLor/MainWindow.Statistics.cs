@@ -21,7 +21,7 @@ public partial class MainWindow
         durationStack.Children.Add(StatisticsTitle("Хронометраж по сценам", $"{points.Length} сцен · самая длинная — {longest.Scene.Number} ({RuntimeEstimate.Clock(longest.Seconds)}). Нажмите на точку, чтобы открыть сцену."));
         Canvas? chart = null; var reveal = 0.0; RectangleGeometry? clip = null;
         chart = new Canvas { Height = 210, ClipToBounds = true, Margin = new Thickness(0, 4, 0, 0) }; clip = new RectangleGeometry(); chart.Clip = clip;
-        chart.SizeChanged += (_, _) => DrawSceneDurationGraph(chart, points);
+        chart.SizeChanged += (_, _) => { DrawSceneDurationGraph(chart, points); clip.Rect = new Rect(0, 0, chart.ActualWidth * reveal, chart.ActualHeight); };
         StatAnimate(1100, NextStagger(80), progress => { reveal = progress; if (clip is not null) clip.Rect = new Rect(0, 0, chart.ActualWidth * reveal, chart.ActualHeight); });
         durationStack.Children.Add(chart);
         var durationCard = StatisticsSectionCard(durationStack);
@@ -33,7 +33,7 @@ public partial class MainWindow
         var actStack = new StackPanel();
         actStack.Children.Add(StatisticsTitle(timed ? "Акты по времени" : "Сцены по актам", timed ? "Баланс четырёх частей истории." : "Время появится после добавления текста."));
         var ring = new Canvas { Width = 168, Height = 168, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 2, 0, 14) };
-        StatAnimate(1000, NextStagger(80), progress => DrawActRing(ring, values, colors, timed ? RuntimeEstimate.Clock(phaseSeconds.Sum()) : phaseCounts.Sum().ToString(), timed ? "всего" : "сцен", progress));
+        StatAnimate(1000, NextStagger(80), progress => { ring.Children.Clear(); DrawActRing(ring, values, colors, timed ? RuntimeEstimate.Clock(phaseSeconds.Sum()) : phaseCounts.Sum().ToString(), timed ? "всего" : "сцен", progress); });
         actStack.Children.Add(ring);
         for (var index = 0; index < 4; index++)
         {
@@ -185,7 +185,7 @@ public partial class MainWindow
         graph = new Canvas { Height = 150, ClipToBounds = true };
         // The progress curve draws progressively on entry too (clipped growth).
         double reveal = 0; clip = new RectangleGeometry(); graph.Clip = clip;
-        graph.SizeChanged += (_, _) => DrawActivityGraph(graph, history);
+        graph.SizeChanged += (_, _) => { DrawActivityGraph(graph, history); clip.Rect = new Rect(0, 0, graph.ActualWidth * reveal, graph.ActualHeight); };
         StatAnimate(1000, NextStagger(80), progress => { reveal = progress; if (clip is not null) clip.Rect = new Rect(0, 0, graph.ActualWidth * reveal, graph.ActualHeight); });
         graphStack.Children.Add(graph);
         StatsContent.Children.Add(StatisticsSectionCard(graphStack));
