@@ -43,7 +43,7 @@ public static class MarkAnchor
             var near = Nearest(t0, q, mark.Start);
             if (near >= 0) return new Place(mark.Block, near, q.Length);
         }
-        for (var d = 1; d < paragraphs.Count; d++)
+        for (var d = 1; d < paragraphs.Count + Math.Abs(mark.Block); d++)
         {
             foreach (var b in new[] { mark.Block - d, mark.Block + d })
             {

@@ -89,6 +89,8 @@ public class CollabTests
         Assert.Equal([scene], await MarksSync.PullAsync(writer.Link, members, boris.Id, default));
         var (user, mark) = Assert.Single(MarksSync.All(writer.Link, scene));
         Assert.Equal((anna.Id, "Смешнее?", 2), (user, mark.Note, mark.Color));
+        mark.Block = 3;   // the paragraphs before it were deleted since
+        Assert.Equal(new MarkAnchor.Place(1, 5, 16), MarkAnchor.Locate(["Ночь.", "Всё. Анна варит кофе."], mark));
 
         Stub.As(anna);
         MarksSync.Set(owner.Link, scene, anna.Id, []);
