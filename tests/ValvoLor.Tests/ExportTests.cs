@@ -98,6 +98,9 @@ public class ExportTests
         Assert.Equal("НАТ. ДВОР — НОЧЬ", string.Concat(layout.Pages[2].Lines[0].Runs.Select(r => r.Text)));
         p.ScenePageBreaks = false;
         Assert.Equal(2, WriterPagination.Layout(p).Pages.Count);
+        p.Title = "";
+        Assert.Contains("Автор: Анна Ли", ExportService.Markdown(p));
+        Assert.Contains("<p>Автор: Анна Ли</p>", ExportService.Html(p));
         p.TitlePage.Subtitle = string.Join(' ', Enumerable.Repeat("очень длинный подзаголовок", 100));
         Assert.Throws<InvalidOperationException>(() => WriterPagination.Layout(p));
     }

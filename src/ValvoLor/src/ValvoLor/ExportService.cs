@@ -54,7 +54,7 @@ public static class ExportService
         if (p.TitlePage.Enabled)
         {
             sb.AppendLine("# " + Escape(p.Title));
-            foreach (var x in Cover(p).Skip(1)) sb.AppendLine().AppendLine(Escape(x));
+            foreach (var x in Cover(p).Skip(string.IsNullOrWhiteSpace(p.Title) ? 0 : 1)) sb.AppendLine().AppendLine(Escape(x));
             sb.AppendLine().AppendLine("---");
         }
         foreach (var b in p.Scenes.SelectMany(s => s.Blocks))
@@ -116,7 +116,7 @@ public static class ExportService
         if (p.TitlePage.Enabled)
         {
             sb.Append("<section class=\"page cover\"><h1>").Append(E(p.Title)).Append("</h1>");
-            foreach (var line in Cover(p).Skip(1)) sb.Append("<p>").Append(E(line)).Append("</p>"); sb.Append("</section>");
+            foreach (var line in Cover(p).Skip(string.IsNullOrWhiteSpace(p.Title) ? 0 : 1)) sb.Append("<p>").Append(E(line)).Append("</p>"); sb.Append("</section>");
         }
         if (!string.IsNullOrWhiteSpace(p.Watermark)) sb.Append("<div aria-hidden=\"true\" style=\"position:fixed;inset:0;display:flex;align-items:center;justify-content:center;pointer-events:none;z-index:9;\"><div style=\"transform:rotate(-35deg);font:700 54px/1.1 'Courier New',monospace;color:rgba(120,120,120,.18);text-align:center;max-width:90vw;user-select:none\">").Append(E(p.Watermark)).Append("</div></div>");
         sb.Append("<main class=\"page\">"); int scene = 0;
