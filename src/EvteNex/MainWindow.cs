@@ -419,7 +419,7 @@ public partial class MainWindow
         if (index < 0) return;
         PauseTimeline();
         _loading = true;
-        try { WithUnfilteredScenes(() => { _project.Scenes.RemoveAt(index); _sceneScroll.Remove(removed.Id); _sceneCaret.Remove(removed.Id); _current = _project.Scenes[Math.Min(index, _project.Scenes.Count - 1)]; SceneList.SelectedItem = _current; }); }
+        try { WithUnfilteredScenes(() => { _project.Scenes.RemoveAt(index); Renumber(); _sceneScroll.Remove(removed.Id); _sceneCaret.Remove(removed.Id); _current = _project.Scenes[Math.Min(index, _project.Scenes.Count - 1)]; SceneList.SelectedItem = _current; }); }
         finally { _loading = false; }
         LoadCurrentDocument(true); MarkDirty(true); RefreshVisuals(); UpdateStats();
     }
@@ -432,7 +432,7 @@ public partial class MainWindow
         if (target < 0 || target >= _project.Scenes.Count) return;
         CaptureCurrent(); RecordHistory();
         _loading = true;
-        try { WithUnfilteredScenes(() => { _project.Scenes.Move(index, target); SceneList.SelectedItem = _current; }); }
+        try { WithUnfilteredScenes(() => { _project.Scenes.Move(index, target); Renumber(); SceneList.SelectedItem = _current; }); }
         finally { _loading = false; }
         MarkDirty(true); RefreshVisuals(); UpdateStats();
     }
