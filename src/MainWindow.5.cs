@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         public List<(Border, bool)> tiles;
         public List<(Border, string)> accentRings;
         public ComboBox langBox;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void RefreshThemeTiles()
         {
             foreach ((var b, bool dark) in tiles)
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
     {
         public int[] goals;
         public int[] lengths;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void SetFocusGoal(int i)
         {
             scope.owner._settings.FocusGoalWords = goals[i];
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
     private sealed class AuthorField
     {
         public TextBox authorBox;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void OnAuthorLostFocus(object? a, KeyboardFocusChangedEventArgs b)
         {
             if (authorBox.Text.Trim() != scope.owner._settings.DefaultAuthor)
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
     {
         public ContentControl accountBody;
         public ContentControl cloudBody;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void Rebuild()
         {
             var acc = Account.Current;
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
     private sealed class PageLoader
     {
         public int i;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void Load()
         {
             if (scope.owner._settings.DarkTheme) scope.owner.ApplyDarkThemeTree(scope.pages[i]);
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
     private sealed class AutoLockChoices
     {
         public int[] lockChoices;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void SetAutoLock(int i)
         {
             scope.owner._settings.AutoLockMinutes = lockChoices[i];
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
     private sealed class SearchQuery
     {
         public string q;
-        public gp scope;
+        public SettingsWindowScope scope;
         public bool Matches(string s) => s.Contains(q, StringComparison.CurrentCultureIgnoreCase)
                                     || scope.owner.TranslateUi(s).Contains(q, StringComparison.CurrentCultureIgnoreCase);
         public bool RowMatches(SettingRow r) => Matches(r.Title) || Matches(r.Description);
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
     private sealed class PageLink
     {
         public int index;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void OnClick(object? a, RoutedEventArgs b)
         {
             scope.search.Text = "";
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
     {
         public Action<bool> changed;
         public string rowTitle;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void OnChecked(object? a, RoutedEventArgs b)
         {
             changed(true);
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
         public ComboBox box;
         public Action<int> changed;
         public string rowTitle;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void OnSelectionChanged(object? a, SelectionChangedEventArgs b) { if (box.SelectedIndex >= 0) { changed(box.SelectedIndex); scope.Saved(rowTitle); } }
     }
 
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         public string unit;
         public Action<double> changed;
         public string rowTitle;
-        public gp scope;
+        public SettingsWindowScope scope;
         public void Commit()
         {
             if (!double.TryParse(box.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)

@@ -691,7 +691,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class fu
+    private sealed partial class ProCardScope
     {
         public MainWindow owner;
 

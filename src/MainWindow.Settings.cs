@@ -25,9 +25,9 @@ namespace ValvoLor
     public partial class MainWindow
     {
         // Окно настроек; F1 и «Клавиши» (keys или page = -1) открывают последнюю страницу.
-        private void SettingsWorkspace(bool keys = false, int page = 0) => new gp { owner = this }.Show(keys, page);
+        private void SettingsWorkspace(bool keys = false, int page = 0) => new SettingsWindowScope { owner = this }.Show(keys, page);
 
-        private sealed partial class gp
+        private sealed partial class SettingsWindowScope
         {
             // --- Window --------------------------------------------------
             internal void Show(bool showKeys, int page)

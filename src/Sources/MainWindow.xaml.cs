@@ -22,51 +22,51 @@ public partial class MainWindow
 {
     private sealed class CloudDialog
     {
-        private readonly MainWindow bjw;
+        private readonly MainWindow main;
         private List<CloudFile>? files;
         private CloudDrive.Space? space;
         private string? openVersions;
         private List<CloudVersion>? versions;
         private string? chosen;
 
-        public CloudDialog(MainWindow bjw) => this.bjw = bjw;
+        public CloudDialog(MainWindow main) => this.main = main;
 
         // Returns the path of the downloaded copy to open, or null.
         public string? Show()
         {
             if (!Account.SignedIn)
             {
-                if (bjw.ShowModernDialog(
-                        bjw.TranslateUi("Нужен аккаунт ValvoLor", false),
-                        bjw.TranslateUi("Облако проектов доступно после входа в аккаунт ValvoLor. Сохранение на свой компьютер не требует регистрации.", false),
+                if (main.ShowModernDialog(
+                        main.TranslateUi("Нужен аккаунт ValvoLor", false),
+                        main.TranslateUi("Облако проектов доступно после входа в аккаунт ValvoLor. Сохранение на свой компьютер не требует регистрации.", false),
                         MessageBoxButton.OKCancel, MessageBoxImage.Information, "Войти", "Отмена") == MessageBoxResult.OK)
-                    bjw.ShowSignIn(false, false);
+                    main.ShowSignIn(false, false);
                 return null;
             }
 
             var list = new StackPanel();
-            var window = bjw.UiModal("Облако ValvoLor", list, 720, 600);
+            var window = main.UiModal("Облако ValvoLor", list, 720, 600);
             var status = new TextBlock { Margin = new Thickness(0, 16, 0, 0) };
 
-            var meter = new Grid { Height = 4, Background = bjw.ThemeBrush("Line") };
-            var fill = new Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Background = bjw.ThemeBrush("Accent") };
+            var meter = new Grid { Height = 4, Background = main.ThemeBrush("Line") };
+            var fill = new Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Background = main.ThemeBrush("Accent") };
             meter.Children.Add(fill);
             meter.Loaded += (_, _) => fill.Width = space == null || space.Quota == 0 ? 0
                 : Math.Max(space.Used > 0 ? 4 : 0, meter.ActualWidth * Math.Clamp((double)space.Used / space.Quota, 0, 1));
             var auto = new CheckBox
             {
-                Content = bjw.TranslateUi("Автоматическая синхронизация", false),
-                IsChecked = bjw._settings.CloudAuto,
+                Content = main.TranslateUi("Автоматическая синхронизация", false),
+                IsChecked = main._settings.CloudAuto,
                 Margin = new Thickness(0, 12, 0, 0)
             };
             auto.Click += (_, _) =>
             {
-                bjw._settings.CloudAuto = auto.IsChecked == true;
-                bjw._settings.Save();
-                if (!bjw._settings.CloudAuto)
+                main._settings.CloudAuto = auto.IsChecked == true;
+                main._settings.Save();
+                if (!main._settings.CloudAuto)
                 {
-                    bjw._cloudPending = null;
-                    bjw._cloudTimer?.Stop();
+                    main._cloudPending = null;
+                    main._cloudTimer?.Stop();
                 }
             };
 
@@ -83,7 +83,7 @@ public partial class MainWindow
                 catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
                 {
                     files ??= [];
-                    status.Text = ex is CloudException ? bjw.TranslateUi(ex.Message, false) : bjw.TranslateUi("Нет связи с selvarel.kz. Проверьте интернет и попробуйте ещё раз.", false);
+                    status.Text = ex is CloudException ? main.TranslateUi(ex.Message, false) : main.TranslateUi("Нет связи с selvarel.kz. Проверьте интернет и попробуйте ещё раз.", false);
                 }
                 Render();
             }
@@ -101,60 +101,60 @@ public partial class MainWindow
                 catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
                 {
                     versions = [];
-                    status.Text = bjw.TranslateUi(ex.Message, false);
+                    status.Text = main.TranslateUi(ex.Message, false);
                 }
                 Render();
             }
 
             async Task Open(CloudFile file, int rev)
             {
-                if (bjw._dirty && !bjw.ConfirmLeave()) return;
-                status.Text = bjw.TranslateUi("Скачиваем проект…", false);
+                if (main._dirty && !main.ConfirmLeave()) return;
+                status.Text = main.TranslateUi("Скачиваем проект…", false);
                 try
                 {
                     var doc = await CloudDrive.GetAsync(file.Project, rev, CancellationToken.None);
                     string dest;
                     if (rev == 0)
                     {
-                        dest = bjw._settings.CloudPaths.TryGetValue(file.Project, out var known) && File.Exists(known)
+                        dest = main._settings.CloudPaths.TryGetValue(file.Project, out var known) && File.Exists(known)
                             ? known : CloudDrive.LocalPath(doc.Title, doc.Ext, null);
                         WriteFromCloud(dest, doc.File);
-                        bjw._settings.CloudPaths[file.Project] = dest;
-                        bjw._settings.CloudRevs[file.Project] = doc.Rev;
+                        main._settings.CloudPaths[file.Project] = dest;
+                        main._settings.CloudRevs[file.Project] = doc.Rev;
                     }
                     else
                     {
                         dest = CloudDrive.LocalPath(doc.Title, doc.Ext,
-                            $"{bjw.TranslateUi("версия от", false)} {doc.Updated?.ToString("dd.MM HH-mm") ?? DateTime.Now.ToString("dd.MM HH-mm")}");
+                            $"{main.TranslateUi("версия от", false)} {doc.Updated?.ToString("dd.MM HH-mm") ?? DateTime.Now.ToString("dd.MM HH-mm")}");
                         File.WriteAllBytes(dest, doc.File);
                     }
-                    bjw._settings.Save();
+                    main._settings.Save();
                     chosen = dest;
                     window.DialogResult = true;
                 }
                 catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException
                     or IOException or UnauthorizedAccessException)
                 {
-                    status.Text = ex is HttpRequestException ? bjw.TranslateUi("Нет связи с selvarel.kz. Проверьте интернет и попробуйте ещё раз.", false) : bjw.TranslateUi(ex.Message, false);
+                    status.Text = ex is HttpRequestException ? main.TranslateUi("Нет связи с selvarel.kz. Проверьте интернет и попробуйте ещё раз.", false) : main.TranslateUi(ex.Message, false);
                 }
             }
 
             async Task Delete(CloudFile file)
             {
-                if (bjw.ShowModernDialog("Удалить из облака",
-                    bjw.TranslateUi("Удалить из облака проект", false) + " «" + file.Title + "» " +
-                    bjw.TranslateUi("и все его версии? Файлы на компьютерах останутся. Если сохранить проект снова, его копия появится опять.", false),
+                if (main.ShowModernDialog("Удалить из облака",
+                    main.TranslateUi("Удалить из облака проект", false) + " «" + file.Title + "» " +
+                    main.TranslateUi("и все его версии? Файлы на компьютерах останутся. Если сохранить проект снова, его копия появится опять.", false),
                     MessageBoxButton.YesNo, MessageBoxImage.Question, "Удалить", "Отмена") != MessageBoxResult.Yes) return;
                 try
                 {
                     space = await CloudDrive.DeleteAsync(file.Project, CancellationToken.None);
                     files?.Remove(file);
-                    bjw._settings.CloudRevs.Remove(file.Project);
-                    bjw._settings.Save();
+                    main._settings.CloudRevs.Remove(file.Project);
+                    main._settings.Save();
                 }
                 catch (Exception ex) when (ex is CloudException or HttpRequestException or TaskCanceledException)
                 {
-                    status.Text = bjw.TranslateUi(ex.Message, false);
+                    status.Text = main.TranslateUi(ex.Message, false);
                 }
                 Render();
             }
@@ -174,17 +174,17 @@ public partial class MainWindow
             {
                 list.Children.Clear();
                 RenderMeter();
-                AddHeader(list, bjw, "Облако ValvoLor", "Хранение и синхронизация · даже Free-аккаунт хранит 50 МБ в облаке");
+                AddHeader(list, main, "Облако ValvoLor", "Хранение и синхронизация · даже Free-аккаунт хранит 50 МБ в облаке");
 
                 if (files == null)
                 {
-                    list.Children.Add(bjw.UiButton("Обновить список", () => _ = LoadAsync(), true));
+                    list.Children.Add(main.UiButton("Обновить список", () => _ = LoadAsync(), true));
                     list.Children.Add(status);
                     return;
                 }
                 if (files.Count == 0)
                 {
-                    var empty = bjw.UiText(bjw.TranslateUi("В облаке пока нет проектов. Сохраняйте проект через меню «Файл» — он появится здесь с полной историей версий.", false), 13, true, false);
+                    var empty = main.UiText(main.TranslateUi("В облаке пока нет проектов. Сохраняйте проект через меню «Файл» — он появится здесь с полной историей версий.", false), 13, true, false);
                     empty.TextWrapping = TextWrapping.Wrap;
                     list.Children.Add(empty);
                     list.Children.Add(status);
@@ -195,30 +195,30 @@ public partial class MainWindow
                 {
                     var card = new StackPanel();
                     var head = new DockPanel();
-                    var open = bjw.UiButton(bjw.TranslateUi("Открыть", false), () => _ = Open(file, 0), true);
+                    var open = main.UiButton(main.TranslateUi("Открыть", false), () => _ = Open(file, 0), true);
                     open.Padding = new Thickness(28, 10, 28, 10);
                     open.Margin = new Thickness(0, 0, 10, 0);
                     DockPanel.SetDock(open, Dock.Right);
                     head.Children.Add(open);
 
                     var info = new StackPanel();
-                    string format = file.Ext == ".valvolorx" ? bjw.TranslateUi("защищённый проект", false) : "ValvoLor";
-                    string subtitle = $"{format} · {bjw.AgoText(file.Updated).ToLower()} · {CloudSize(file.Size)}" +
-                                      (file.Versions > 1 ? $" · {file.Versions} {bjw.TranslateUi("версии", false)}" : "");
-                    info.Children.Add(bjw.UiText(file.Title + file.Ext, 15, false, true));
-                    info.Children.Add(bjw.UiText(subtitle, 12, true, false));
+                    string format = file.Ext == ".valvolorx" ? main.TranslateUi("защищённый проект", false) : "ValvoLor";
+                    string subtitle = $"{format} · {main.AgoText(file.Updated).ToLower()} · {CloudSize(file.Size)}" +
+                                      (file.Versions > 1 ? $" · {file.Versions} {main.TranslateUi("версии", false)}" : "");
+                    info.Children.Add(main.UiText(file.Title + file.Ext, 15, false, true));
+                    info.Children.Add(main.UiText(subtitle, 12, true, false));
                     head.Children.Add(info);
                     card.Children.Add(head);
 
                     var links = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
-                    var versionsButton = bjw.UiButton(openVersions == file.Project
-                        ? bjw.TranslateUi("▾ История версий", false)
-                        : bjw.TranslateUi("▸ История версий", false), () => _ = OpenVersions(file));
+                    var versionsButton = main.UiButton(openVersions == file.Project
+                        ? main.TranslateUi("▾ История версий", false)
+                        : main.TranslateUi("▸ История версий", false), () => _ = OpenVersions(file));
                     versionsButton.Margin = new Thickness(0, 0, 8, 0);
                     links.Children.Add(versionsButton);
                     var delete = new Button
                     {
-                        Content = bjw.TranslateUi("Удалить из облака", false),
+                        Content = main.TranslateUi("Удалить из облака", false),
                         Margin = new Thickness(0, 0, 8, 0)
                     };
                     delete.Click += (_, _) => _ = Delete(file);
@@ -229,20 +229,20 @@ public partial class MainWindow
                     {
                         var panel = new StackPanel { Margin = new Thickness(0, 12, 0, 2) };
                         if (versions == null)
-                            panel.Children.Add(bjw.UiText(bjw.TranslateUi("Загружаем историю…", false), 13, true, false));
+                            panel.Children.Add(main.UiText(main.TranslateUi("Загружаем историю…", false), 13, true, false));
                         else if (versions.Count == 0)
-                            panel.Children.Add(bjw.UiText(bjw.TranslateUi("Независимых снимков пока нет — каждое сохранение перезаписывает текущую версию.", false), 13, true, false));
+                            panel.Children.Add(main.UiText(main.TranslateUi("Независимых снимков пока нет — каждое сохранение перезаписывает текущую версию.", false), 13, true, false));
                         else
                         {
-                            panel.Children.Add(bjw.UiText(bjw.TranslateUi("Сохранённые версии проекта. Если что-то пошло не так, откройте любую из них — она скачается байт-в-байт, как была.", false), 13, true, true));
+                            panel.Children.Add(main.UiText(main.TranslateUi("Сохранённые версии проекта. Если что-то пошло не так, откройте любую из них — она скачается байт-в-байт, как была.", false), 13, true, true));
                             var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
                             var seen = new HashSet<string>();
-                            var unique = versions.Where(v => seen.Add(CloudDrive.LocalPath(file.Title, file.Ext, $"{bjw.TranslateUi("версия от", false)} {v.Updated:dd.MM HH-mm}"))).ToList();
+                            var unique = versions.Where(v => seen.Add(CloudDrive.LocalPath(file.Title, file.Ext, $"{main.TranslateUi("версия от", false)} {v.Updated:dd.MM HH-mm}"))).ToList();
                             foreach (var version in unique)
                             {
                                 bool latest = version.Rev == file.Rev;
-                                string label = $"{version.Updated:dd.MM · HH:mm}" + (latest ? " " + bjw.TranslateUi("(текущая)", false) : "");
-                                var b = bjw.UiButton(label, () => _ = Open(file, latest ? 0 : version.Rev));
+                                string label = $"{version.Updated:dd.MM · HH:mm}" + (latest ? " " + main.TranslateUi("(текущая)", false) : "");
+                                var b = main.UiButton(label, () => _ = Open(file, latest ? 0 : version.Rev));
                                 b.Margin = new Thickness(0, 0, 6, 6);
                                 row.Children.Add(b);
                             }
@@ -250,17 +250,17 @@ public partial class MainWindow
                         }
                         card.Children.Add(panel);
                     }
-                    list.Children.Add(bjw.UiCard(card, 16));
+                    list.Children.Add(main.UiCard(card, 16));
                     list.Children.Add(new Border { Height = 8 });
                 }
                 list.Children.Add(meter);
                 list.Children.Add(auto);
                 list.Children.Add(new Border { Height = 10 });
-                list.Children.Add(bjw.UiText(bjw.TranslateUi("Сервер хранит по каждому проекту несколько последних версий — по ним же сверяется синхронизация: если ваш компьютер был не в сети, проект подтянется сам. Объём занятого места не показываем по принципу.", false), 12, true, false));
+                list.Children.Add(main.UiText(main.TranslateUi("Сервер хранит по каждому проекту несколько последних версий — по ним же сверяется синхронизация: если ваш компьютер был не в сети, проект подтянется сам. Объём занятого места не показываем по принципу.", false), 12, true, false));
                 list.Children.Add(status);
             }
 
-            window.Loaded += (_, _) => bjw.AnimateChildrenIn(list, 40);
+            window.Loaded += (_, _) => main.AnimateChildrenIn(list, 40);
             _ = LoadAsync();
             window.ShowDialog();
             return chosen;
@@ -296,35 +296,35 @@ public partial class MainWindow
 
     private sealed class CollabDialog
     {
-        private readonly MainWindow bjw;
+        private readonly MainWindow main;
 
-        public CollabDialog(MainWindow bjw) => this.bjw = bjw;
+        public CollabDialog(MainWindow main) => this.main = main;
 
         public void Show()
         {
             var list = new StackPanel();
-            var window = bjw.UiModal("Совместная работа", list, 720, 600);
+            var window = main.UiModal("Совместная работа", list, 720, 600);
             var status = new TextBlock { Margin = new Thickness(0, 16, 0, 0) };
-            var view = new CollabWindowScope { window = bjw, status = status };
+            var view = new CollabWindowScope { window = main, status = status };
             view.Refresh = Render;
 
             void Render()
             {
                 list.Children.Clear();
-                var kicker = bjw.UiText(bjw.TranslateUi("Совместная работа", false), 13, false, true);
+                var kicker = main.UiText(main.TranslateUi("Совместная работа", false), 13, false, true);
                 kicker.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
                 list.Children.Add(kicker);
-                var title = bjw.UiText(bjw.CollabActive
-                    ? bjw.TranslateUi("Проект открыт для соавторов", false)
-                    : bjw.TranslateUi("Пишите сценарий вместе", false), 24, false, true);
+                var title = main.UiText(main.CollabActive
+                    ? main.TranslateUi("Проект открыт для соавторов", false)
+                    : main.TranslateUi("Пишите сценарий вместе", false), 24, false, true);
                 title.FontFamily = new System.Windows.Media.FontFamily("Segoe UI Variable Display, Segoe UI");
                 title.TextWrapping = TextWrapping.Wrap;
                 title.Margin = new Thickness(0, 6, 0, 0);
                 list.Children.Add(title);
 
-                if (!bjw.CollabActive)
+                if (!main.CollabActive)
                 {
-                    var about = bjw.UiText("Соавторы работают над одним проектом из разных городов и стран. Каждую сцену пишет один человек — остальные видят её текст через пару секунд. Сценарий шифруется на вашем компьютере: ключ есть только у соавторов, сервер SelvaRel прочитать текст не может.", 13, true, false);
+                    var about = main.UiText("Соавторы работают над одним проектом из разных городов и стран. Каждую сцену пишет один человек — остальные видят её текст через пару секунд. Сценарий шифруется на вашем компьютере: ключ есть только у соавторов, сервер SelvaRel прочитать текст не может.", 13, true, false);
                     about.TextWrapping = TextWrapping.Wrap;
                     about.LineHeight = 20;
                     about.Margin = new Thickness(0, 8, 0, 18);
@@ -339,17 +339,17 @@ public partial class MainWindow
                     })
                     {
                         var row = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
-                        var index = bjw.UiText(number, 13, false, true);
+                        var index = main.UiText(number, 13, false, true);
                         index.Width = 22;
                         index.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
                         DockPanel.SetDock(index, Dock.Left);
                         row.Children.Add(index);
-                        var body = bjw.UiText(bjw.TranslateUi(text, false), 13, false, false);
+                        var body = main.UiText(main.TranslateUi(text, false), 13, false, false);
                         body.TextWrapping = TextWrapping.Wrap;
                         row.Children.Add(body);
                         steps.Children.Add(row);
                     }
-                    list.Children.Add(bjw.UiCard(steps, 16));
+                    list.Children.Add(main.UiCard(steps, 16));
 
                     string? licenceNote = !Account.SignedIn
                         ? "Для соавторства нужен аккаунт ValvoLor и тариф Pro — у каждого соавтора."
@@ -359,13 +359,13 @@ public partial class MainWindow
                     var accessRow = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
                     if (licenceNote != null)
                     {
-                        var note = bjw.UiText(bjw.TranslateUi(licenceNote, false), 13, false, true);
+                        var note = main.UiText(main.TranslateUi(licenceNote, false), 13, false, true);
                         note.TextWrapping = TextWrapping.Wrap;
                         note.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
                         list.Children.Add(note);
                         var upgrade = Account.SignedIn
-                            ? bjw.UiButton(bjw.TranslateUi("Тариф и лимиты…", false), () => { window.Close(); bjw.ShowPlanWindow(); }, true)
-                            : bjw.UiButton(bjw.TranslateUi("Войти", false), () => { window.Close(); bjw.ShowSignIn(false, false, false); }, true);
+                            ? main.UiButton(main.TranslateUi("Тариф и лимиты…", false), () => { window.Close(); main.ShowPlanWindow(); }, true)
+                            : main.UiButton(main.TranslateUi("Войти", false), () => { window.Close(); main.ShowSignIn(false, false, false); }, true);
                         upgrade.Margin = new Thickness(0, 0, 8, 0);
                         accessRow.Children.Add(upgrade);
                     }
@@ -373,7 +373,7 @@ public partial class MainWindow
                     {
                         // Комната, ключ и первая отправка — CollabSession.ShareAsync.
                         var sharing = new ShareScope { dashboard = new CollabRoomScope { view = view } };
-                        sharing.share = bjw.UiButton(bjw.TranslateUi("Открыть доступ соавторам", false), sharing.Share, true);
+                        sharing.share = main.UiButton(main.TranslateUi("Открыть доступ соавторам", false), sharing.Share, true);
                         accessRow.Children.Add(sharing.share);
                     }
                     list.Children.Add(accessRow);
@@ -381,35 +381,35 @@ public partial class MainWindow
                     return;
                 }
 
-                var session = bjw._collab!;
+                var session = main._collab!;
                 var owner = session.Link.Role == "owner";
                 var room = new CollabRoomScope { view = view, session = session, owner = owner };
                 string code = session.Link.Code;     // CollabCrypto.MakeCode: комната, приглашение и ключ
 
                 var inviteBody = new StackPanel();
-                inviteBody.Children.Add(bjw.UiText(bjw.TranslateUi("Код приглашения", false), 14, false, true));
-                var inviteNote = bjw.UiText("Отправьте его соавтору. Он открывает ValvoLor → Файл → «Присоединиться к проекту…» и вставляет код. В коде — ключ шифрования: передавайте его только тем, кому доверяете.", 12, true, false);
+                inviteBody.Children.Add(main.UiText(main.TranslateUi("Код приглашения", false), 14, false, true));
+                var inviteNote = main.UiText("Отправьте его соавтору. Он открывает ValvoLor → Файл → «Присоединиться к проекту…» и вставляет код. В коде — ключ шифрования: передавайте его только тем, кому доверяете.", 12, true, false);
                 inviteNote.TextWrapping = TextWrapping.Wrap;
                 inviteNote.Margin = new Thickness(0, 4, 0, 10);
                 inviteBody.Children.Add(inviteNote);
                 var box = new TextBox { Text = code, IsReadOnly = true, FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Padding = new Thickness(10, 8, 10, 8) };
                 inviteBody.Children.Add(box);
                 var actionRow = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-                var copy = bjw.UiButton(bjw.TranslateUi("Скопировать код", false), () =>
+                var copy = main.UiButton(main.TranslateUi("Скопировать код", false), () =>
                 {
-                    try { Clipboard.SetText(code); status.Text = bjw.TranslateUi("Код скопирован.", false); }
+                    try { Clipboard.SetText(code); status.Text = main.TranslateUi("Код скопирован.", false); }
                     catch (Exception) { box.SelectAll(); box.Focus(); }
                 }, true);
                 copy.Margin = new Thickness(0, 0, 8, 0);
                 actionRow.Children.Add(copy);
                 if (owner)
-                    actionRow.Children.Add(bjw.UiButton(bjw.TranslateUi("Новый код", false), room.IssueNewCode, false));
+                    actionRow.Children.Add(main.UiButton(main.TranslateUi("Новый код", false), room.IssueNewCode, false));
                 inviteBody.Children.Add(actionRow);
                 list.Children.Add(new Border { Height = 14 });
-                list.Children.Add(bjw.UiCard(inviteBody, 16));
+                list.Children.Add(main.UiCard(inviteBody, 16));
 
                 var people = new StackPanel();
-                people.Children.Add(bjw.UiText(bjw.TranslateUi("Соавторы", false), 14, false, true));
+                people.Children.Add(main.UiText(main.TranslateUi("Соавторы", false), 14, false, true));
                 foreach (var m in session.Members)
                 {
                     var memberScope = new MemberScope { member = m, dashboard = room };
@@ -421,46 +421,46 @@ public partial class MainWindow
                     row.Children.Add(color);
                     if (owner && !m.Me)
                     {
-                        var remove = bjw.UiButton(bjw.TranslateUi("Убрать", false), new RemovalScope { name = m.Name, id = m.Id, writingScope = writingScope }.Remove, false);
+                        var remove = main.UiButton(main.TranslateUi("Убрать", false), new RemovalScope { name = m.Name, id = m.Id, writingScope = writingScope }.Remove, false);
                         DockPanel.SetDock(remove, Dock.Right);
                         row.Children.Add(remove);
                     }
                     var texts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-                    texts.Children.Add(bjw.UiText(m.Name + (m.Me ? " (" + bjw.TranslateUi("вы", false) + ")" : ""), 13.5, false, true));
-                    string line = (m.Title.Length > 0 ? m.Title : (m.Role == "owner" ? bjw.TranslateUi("автор проекта", false) : bjw.TranslateUi("соавтор", false))) + " · " + (m.Online ? bjw.TranslateUi("в сети", false) : bjw.TranslateUi("не в сети", false));
+                    texts.Children.Add(main.UiText(m.Name + (m.Me ? " (" + main.TranslateUi("вы", false) + ")" : ""), 13.5, false, true));
+                    string line = (m.Title.Length > 0 ? m.Title : (m.Role == "owner" ? main.TranslateUi("автор проекта", false) : main.TranslateUi("соавтор", false))) + " · " + (m.Online ? main.TranslateUi("в сети", false) : main.TranslateUi("не в сети", false));
 
                     if (writingScope.writing != null)
                     {
-                        var scene = bjw._project.Scenes.FirstOrDefault(writingScope.IsWritingScene);
+                        var scene = main._project.Scenes.FirstOrDefault(writingScope.IsWritingScene);
                         if (scene != null)
-                            line += " · " + bjw.TranslateUi("пишет сцену", false) + " " + scene.Number;
+                            line += " · " + main.TranslateUi("пишет сцену", false) + " " + scene.Number;
                     }
-                    texts.Children.Add(bjw.UiText(line, 12, true, false));
+                    texts.Children.Add(main.UiText(line, 12, true, false));
                     row.Children.Add(texts);
                     people.Children.Add(row);
                 }
                 list.Children.Add(new Border { Height = 14 });
-                list.Children.Add(bjw.UiCard(people, 16));
+                list.Children.Add(main.UiCard(people, 16));
 
-                list.Children.Add(bjw.UiCard(bjw.BuildTitleEditor(session, status, () =>
+                list.Children.Add(main.UiCard(main.BuildTitleEditor(session, status, () =>
                 {
                     Render();
-                    if (window.IsLoaded) bjw.LocalizeUi(list);
+                    if (window.IsLoaded) main.LocalizeUi(list);
                 }), 16));
 
                 var chatRow = new WrapPanel { Margin = new Thickness(0, 0, 0, 4) };
-                chatRow.Children.Add(bjw.UiButton(bjw.TranslateUi("Чат проекта…", false), () => bjw.ShowProjectChat(), false));
-                chatRow.Children.Add(bjw.UiButton(bjw.TranslateUi("Друзья и сообщения…", false), () => bjw.ShowFriendsWindow(), false));
+                chatRow.Children.Add(main.UiButton(main.TranslateUi("Чат проекта…", false), () => main.ShowProjectChat(), false));
+                chatRow.Children.Add(main.UiButton(main.TranslateUi("Друзья и сообщения…", false), () => main.ShowFriendsWindow(), false));
                 list.Children.Add(chatRow);
 
                 var finish = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
-                finish.Children.Add(bjw.UiButton(bjw.TranslateUi(owner ? "Закрыть совместную работу" : "Выйти из проекта", false), room.Leave, false));
+                finish.Children.Add(main.UiButton(main.TranslateUi(owner ? "Закрыть совместную работу" : "Выйти из проекта", false), room.Leave, false));
                 list.Children.Add(finish);
                 list.Children.Add(status);
             }
 
             Render();
-            window.Loaded += (_, _) => bjw.AnimateChildrenIn(list, 40, 50, 8);
+            window.Loaded += (_, _) => main.AnimateChildrenIn(list, 40, 50, 8);
             window.ShowDialog();
         }
     }

@@ -431,7 +431,7 @@ public partial class MainWindow : Window
         var window = NewToolWindow(TranslateUi("Метки в сцене"), 520, 600);
         var list = new StackPanel { Margin = new Thickness(StatusBarHeight, 22, StatusBarHeight, 22) };
         string sceneId = _current.Id;
-        var marks = new im { owner = this, window = window, list = list, sceneId = sceneId };
+        var marks = new MarksWindowScope { owner = this, window = window, list = list, sceneId = sceneId };
         marks.Render();
         window.Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         _marksRefresh = marks.RefreshIfLoaded;

@@ -11,7 +11,7 @@ namespace ValvoLor;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class fu
+    private sealed partial class ProCardScope
     {
         internal void AddButton(Button button)
         {
@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     {
         public Button button;
 
-        public fu owner;
+        public ProCardScope owner;
 
         internal async void Run()
         {
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
 
     private sealed class HubRemoval
     {
-        public fw hub;
+        public HubScope hub;
 
         public string path;
 
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         internal void OnCollapsed(object? sender, EventArgs e) => Remove();
     }
 
-    private sealed partial class fw
+    private sealed partial class HubScope
     {
         public MainWindow owner;
 

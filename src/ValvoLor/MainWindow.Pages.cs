@@ -26,8 +26,8 @@ namespace ValvoLor;
 /// </summary>
 public partial class MainWindow
 {
-    // Страницы строятся внутри окна настроек (gp): страницы, вкладки, поиск и строки — его поля.
-    private sealed partial class gp
+    // Страницы строятся внутри окна настроек (SettingsWindowScope): страницы, вкладки, поиск и строки — его поля.
+    private sealed partial class SettingsWindowScope
     {
     /// <summary>Обложка страницы: круглая плашка-глиф, заголовок и подзаголовок.</summary>
     StackPanel PageHeader(string glyph, string label, string description)

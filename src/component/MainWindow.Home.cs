@@ -58,7 +58,7 @@ public partial class MainWindow
         ApplyDialogOwner(window);
 
         var shell = new Grid();
-        var hub = new fw { owner = this, window = window, dataFolder = Path.GetFullPath(UserSettings.DataFolder), paths = [] };
+        var hub = new HubScope { owner = this, window = window, dataFolder = Path.GetFullPath(UserSettings.DataFolder), paths = [] };
         List<string> RecentPaths() => _settings.RecentFiles.Where(hub.IsProjectFile).ToList();
         void PruneRecent() { foreach (var stale in _settings.RecentFiles.Where(p => !hub.IsProjectFile(p)).ToList()) hub.ForgetRecent(stale); }
 
@@ -169,7 +169,7 @@ public partial class MainWindow
         };
         actions.Children.Add(demo);
 
-        // Тариф: сколько проектов бесплатной версии занято (fw.UpdatePlan), щелчок открывает окно тарифа.
+        // Тариф: сколько проектов бесплатной версии занято (HubScope.UpdatePlan), щелчок открывает окно тарифа.
         hub.planLine = new TextBlock { Margin = new Thickness(0, 18, 0, 6), Cursor = Input.Cursors.Hand, TextWrapping = TextWrapping.Wrap };
         hub.planLine.MouseLeftButtonUp += hub.OnPlanLineClick;
         hub.fill = new Border { HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(3), Background = (Brush)FindResource("Accent") };

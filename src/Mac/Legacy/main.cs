@@ -16,7 +16,7 @@ namespace ValvoLor
 {
 public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
 {
-    private sealed partial class im
+    private sealed partial class MarksWindowScope
     {
         public MainWindow owner;
         public StackPanel list;

@@ -260,7 +260,7 @@ public partial class MainWindow : Window
         status.TextWrapping = TextWrapping.Wrap;
         status.Margin = new Thickness(0, 10, 0, 0);
         status.Visibility = Visibility.Collapsed;
-        var scope = new fu { owner = this, status = status, buttons = buttons, window = window };
+        var scope = new ProCardScope { owner = this, status = status, buttons = buttons, window = window };
 
         if (Usage.IsPro && account is not null)
         {
