@@ -1,7 +1,7 @@
 // Окна облака, соавторов и входа, написанные для другого API (CloudDrive.Entry с Guid, BackStrip, MakeSharedAsync,
-// LocalizationRuntime, Account.BeginSignInAsync, Urls ...), как они стояли в ValvoLor/MainWindow.xaml.cs,
-// Sources/MainWindow.xaml.cs и ValvoLor_Avalonia/MainWindow.cs. Не собираются: окна строятся на CloudDialog
-// и CollabDialog (Sources/MainWindow.xaml.cs) и на SignInDialog (ShowSignIn в ValvoLor_Avalonia/MainWindow.cs).
+// LocalizationRuntime, Account.BeginSignInAsync, Urls ...), как они стояли в MainWindow.Collaboration.cs,
+// MainWindow.CloudDialogs.cs и MainWindow.AccountWindow.cs. Не собираются: окна строятся на CloudDialog
+// и CollabDialog (MainWindow.CloudDialogs.cs) и на SignInDialog (ShowSignIn в MainWindow.AccountWindow.cs).
 using System.Windows;
 using System.Windows.Controls;
 namespace ValvoLor;

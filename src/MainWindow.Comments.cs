@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 namespace ValvoLor;
 
-// Комментарии к публикациям (Social.Comments): ветка, которую ничто не создаёт; вынесена из MainWindow.5.cs и не собирается.
+// Комментарии к публикациям (Social.Comments): ветка, которую ничто не создаёт; вынесена из MainWindow.SettingsScopes.cs и не собирается.
 public partial class MainWindow
 {
     private sealed partial class CommentThread

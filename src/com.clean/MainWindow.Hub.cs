@@ -1,5 +1,0 @@
-namespace ValvoLor;
-
-public partial class MainWindow
-{
-}
