@@ -23,7 +23,7 @@ public partial class MainWindow
     {
         var window = NewToolWindow("Вход в ValvoLor", 560, 600);
         window.ResizeMode = ResizeMode.NoResize;
-        var content = new Grid { Margin = new Thickness(40, 34, 40, StatusBarHeight) };
+        var content = new Grid { Margin = new Thickness(40, 34, 40, 26) };
         content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var body = new StackPanel { VerticalAlignment = VerticalAlignment.Center };

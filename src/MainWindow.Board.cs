@@ -172,7 +172,7 @@ public partial class MainWindow : Window
     {
         var owner = this;
         var window = NewToolWindow("Тариф и лимиты", 660, 640);
-        var list = new StackPanel { Margin = new Thickness(32, StatusBarHeight, 32, 24) };
+        var list = new StackPanel { Margin = new Thickness(32, 26, 32, 24) };
         var panel = new UsagePanel { owner = this, list = list };
         var badge = UiText(Usage.IsPro ? "ValvoLor Pro" : TranslateUi("Бесплатная версия", false), 13, false, true);
         badge.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
@@ -255,8 +255,8 @@ public partial class MainWindow : Window
 
             var words = ScreenplayRules.WordCount(new TextRange(paragraph.ContentStart, paragraph.ContentEnd).Text);
             var seconds = kind == BlockKind.Dialogue
-                ? (words > 0 ? words * FocusIdleSeconds / dialogueRate + cuePause : 0)
-                : words * FocusIdleSeconds / actionRate;
+                ? (words > 0 ? words * 60 / dialogueRate + cuePause : 0)
+                : words * 60 / actionRate;
             var first = kind == BlockKind.Dialogue ? character ?? paragraph : paragraph;
             character = null;
             if (seconds <= 0) continue;

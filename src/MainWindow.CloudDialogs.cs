@@ -271,7 +271,7 @@ public partial class MainWindow
     private Window UiModal(string title, FrameworkElement content, double width, double height)
     {
         var window = NewToolWindow(title, width, height);
-        content.Margin = new Thickness(32, StatusBarHeight, 32, 24);
+        content.Margin = new Thickness(32, 26, 32, 24);
         window.Content = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         return window;
     }

@@ -380,7 +380,7 @@ namespace ValvoLor
                     var match = ReferenceEquals(entry.format, format);
                     entry.border.SetResourceReference(Border.BorderBrushProperty, match ? "Accent" : "Line");
                     entry.border.BorderThickness = new Thickness(match ? 2 : 1);
-                    entry.border.Padding = new Thickness(match ? 11 : AiKeep);
+                    entry.border.Padding = new Thickness(match ? 11 : 12);
                     entry.border.SetResourceReference(Border.BackgroundProperty, match ? "AccentSoft" : "Surface");
                     entry.glyphFrame.SetResourceReference(Border.BorderBrushProperty, match ? "Accent" : "InputBorder");
                     entry.glyph.SetResourceReference(TextBlock.ForegroundProperty, match ? "Accent" : "Muted");

@@ -96,7 +96,7 @@ public partial class MainWindow : Window
                 (!int.TryParse(values[i], out int g) || g < 50 || g > 100000)) error = "Цель: от 50 до 100 000 слов.";
             if (labels[i].StartsWith("Резервная") &&
                 (!int.TryParse(values[i], out int s) || s < 10 || s > 300)) error = "Интервал: от 10 до 300 секунд.";
-            if (error != null) { ShowModernDialog(TipApp, error, icon: MessageBoxImage.Information); return false; }
+            if (error != null) { ShowModernDialog("ValvoLor", error, icon: MessageBoxImage.Information); return false; }
         }
         return true;
     }
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
         if (!_focusSessionRunning) return;
         _focusSessionRunning = false;
         UpdateFocusSession(true);
-        var minutes = (int)Math.Round(_focusActiveSeconds / FocusIdleSeconds);
+        var minutes = (int)Math.Round(_focusActiveSeconds / 60);
         if (_focusLastDelta != 0 || minutes > 0)
         {
             var sign = _focusLastDelta >= 0 ? "+" : "−";
@@ -422,10 +422,10 @@ public partial class MainWindow : Window
         var words = ProjectWordCount();
         var delta = words - _focusSessionBaseWords;
         _focusLastDelta = delta;
-        var minutes = (int)(_focusActiveSeconds / FocusIdleSeconds);
+        var minutes = (int)(_focusActiveSeconds / 60);
         var sign = delta >= 0 ? "+" : "−";
         var text = $"{sign}{Math.Abs(delta):N0} {WordsLabel(Math.Abs(delta))} · {minutes} мин";
-        if (minutes >= 3 && delta > 0) text += $" · {delta / Math.Max(1, _focusActiveSeconds / FocusIdleSeconds):0} сл/мин";
+        if (minutes >= 3 && delta > 0) text += $" · {delta / Math.Max(1, _focusActiveSeconds / 60):0} сл/мин";
         if (idle >= FocusIdleSeconds && _focusLastKeyTick != 0) text += " · пауза";
         if (TypewriterSessionText.Text != text)
         {

@@ -318,7 +318,7 @@ public partial class MainWindow : Window
         {
             if (!importing)
             {
-                main.AnimateChildrenIn(exportList, 40, 18, AiKeep);
+                main.AnimateChildrenIn(exportList, 40, 18, 12);
             }
             try
             {

@@ -29,7 +29,7 @@ public partial class MainWindow
     Border Card(string glyph, string title, string text, bool on, UIElement actions)
     {
         var grid = new Grid();
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(EditorToolbarHeight) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(46) });
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         var icon = new Border { Width = 34, Height = 34, CornerRadius = new CornerRadius(10), VerticalAlignment = VerticalAlignment.Top };
         icon.SetResourceReference(Border.BackgroundProperty, on ? "AccentSoft" : "SurfaceSubtle");

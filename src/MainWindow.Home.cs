@@ -389,7 +389,7 @@ public partial class MainWindow
             var shellLogo = StartupSplash.LoadLogo();
             if (shellLogo != null) logoHost.Content = new Image { Source = shellLogo, Width = 44, Height = 44 };
             LocalizeUi(shell);
-            AnimateChildrenIn(recentStack, stepMs: 15, maxAnimated: AiKeep);
+            AnimateChildrenIn(recentStack, stepMs: 15, maxAnimated: 12);
             AnimateChildrenIn(actions, stepMs: 60, maxAnimated: 6);
         };
         window.PreviewKeyDown += (_, e) => {

@@ -24,7 +24,7 @@ public partial class MainWindow
             lockIcon.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
             sp.Children.Add(lockIcon);
             sp.Children.Add(UiText(TranslateUi("Только чтение — правки запрещены"), 12.5, false, true));
-            var unlock = new Button { Content = TranslateUi("Разрешить"), Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(12, 0, 0, 0), Height = StatusBarHeight, BorderThickness = new Thickness(0), Background = Brushes.Transparent, Cursor = Cursors.Hand };
+            var unlock = new Button { Content = TranslateUi("Разрешить"), Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(12, 0, 0, 0), Height = 26, BorderThickness = new Thickness(0), Background = Brushes.Transparent, Cursor = Cursors.Hand };
             unlock.SetResourceReference(Button.ForegroundProperty, "Accent");
             unlock.Click += (_, _) => SetEditLock(false);
             sp.Children.Add(unlock);
@@ -327,7 +327,7 @@ public partial class MainWindow
             Margin = new Thickness(0, 0, 24, 24),
             Child = panel,
             Opacity = 0,
-            RenderTransform = new TranslateTransform(0, StatusBarHeight),
+            RenderTransform = new TranslateTransform(0, 26),
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 30, ShadowDepth = 8, Direction = 270, Opacity = 0.32, Color = System.Windows.Media.Color.FromRgb(0x18, 0x16, 0x55) }
         };
         Grid.SetRowSpan(card, Math.Max(1, grid.RowDefinitions.Count));

@@ -429,7 +429,7 @@ public partial class MainWindow : Window
             return;
         }
         var window = NewToolWindow(TranslateUi("Метки в сцене"), 520, 600);
-        var list = new StackPanel { Margin = new Thickness(StatusBarHeight, 22, StatusBarHeight, 22) };
+        var list = new StackPanel { Margin = new Thickness(26, 22, 26, 22) };
         string sceneId = _current.Id;
         var marks = new MarksWindowScope { owner = this, window = window, list = list, sceneId = sceneId };
         marks.Render();

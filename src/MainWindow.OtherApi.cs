@@ -12,7 +12,7 @@ public partial class MainWindow
     {
         var window = NewToolWindow("Облако", 720, 640);
         string? chosen = null;
-        var list = new StackPanel { Margin = new Thickness(32, StatusBarHeight, 32, 24) };
+        var list = new StackPanel { Margin = new Thickness(32, 26, 32, 24) };
         var status = UiText("", 12.5, muted: true); status.TextWrapping = TextWrapping.Wrap; status.Margin = new Thickness(2, 8, 0, 0);
         // Versions are reached from a file's own row — never fetched or shown on their own.
         System.Action? files = null, space = null;
@@ -69,7 +69,7 @@ public partial class MainWindow
     void ShowCollabWindow()
     {
         var window = NewToolWindow("Соавторство", 600, 640);
-        var list = new StackPanel { Margin = new Thickness(32, StatusBarHeight, 32, 24) };
+        var list = new StackPanel { Margin = new Thickness(32, 26, 32, 24) };
         var status = UiText("", 12.5, muted: true); status.TextWrapping = TextWrapping.Wrap; status.Margin = new Thickness(0, 10, 0, 0);
         void Render()
         {
@@ -187,7 +187,7 @@ public partial class MainWindow
         window.ResizeMode = ResizeMode.NoResize;
         CancellationTokenSource? cts = null;
 
-        var content = new Grid { Margin = new Thickness(40, 34, 40, StatusBarHeight) };
+        var content = new Grid { Margin = new Thickness(40, 34, 40, 26) };
         content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var body = new StackPanel { VerticalAlignment = VerticalAlignment.Center };

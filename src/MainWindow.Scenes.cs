@@ -138,7 +138,7 @@ public partial class MainWindow
             buttons.Children.Add(reply); buttons.Children.Add(edit); buttons.Children.Add(remove); grid.Children.Add(buttons);
             CharacterCards.Children.Add(new Border { Background = ThemeBrush("Surface"), BorderBrush = ThemeBrush("Line"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 0, 10), Child = grid });
         }
-        if (_view == "Characters") AnimateChildrenIn(CharacterCards, 0, 18, AiKeep);
+        if (_view == "Characters") AnimateChildrenIn(CharacterCards, 0, 18, 12);
         foreach (var character in _project.Characters.Take(2))
         {
             var content = new Grid();

@@ -152,7 +152,7 @@ namespace ValvoLor
                     Math.Max(0, Array.IndexOf(goals, owner._settings.FocusGoalWords)),
                     i => owner._settings.FocusGoalWords = goals[i], 200);
 
-                var body = SettingsGroup(focus, TipRest);
+                var body = SettingsGroup(focus, "Передышка");
                 SettingsCheck(body, "Предлагать передышку после 50 минут работы",
                     "Тихое предложение внизу листа: минута дыхания или «позже».",
                     owner._settings.BreakReminders, v => owner._settings.BreakReminders = v);
@@ -175,9 +175,9 @@ namespace ValvoLor
                 SettingsCheck(timingSection, "Считать время сцен по тексту",
                     "Ручное время сцены всегда главнее.",
                     owner._project.Timing.Automatic, v => UpdateTiming(t => { var copy = CloneTiming(t); copy.Automatic = v; return copy; }));
-                SettingsNumber(timingSection, "Темп диалога", null, owner._project.Timing.DialogueWordsPerMinute, FocusIdleSeconds, BreakResetIdleSeconds, "слов/мин",
+                SettingsNumber(timingSection, "Темп диалога", null, owner._project.Timing.DialogueWordsPerMinute, 60, 300, "слов/мин",
                     v => UpdateTiming(t => { var copy = CloneTiming(t); copy.DialogueWordsPerMinute = (int)v; return copy; }), "0");
-                SettingsNumber(timingSection, "Темп действия", null, owner._project.Timing.ActionWordsPerMinute, FocusIdleSeconds, 360, "слов/мин",
+                SettingsNumber(timingSection, "Темп действия", null, owner._project.Timing.ActionWordsPerMinute, 60, 360, "слов/мин",
                     v => UpdateTiming(t => { var copy = CloneTiming(t); copy.ActionWordsPerMinute = (int)v; return copy; }), "0");
                 SettingsNumber(timingSection, "Пауза на смену реплики", null, owner._project.Timing.PausePerCueSeconds, 0, 5, "с",
                     v => UpdateTiming(t => { var copy = CloneTiming(t); copy.PausePerCueSeconds = v; return copy; }), "0.0");
@@ -215,7 +215,7 @@ namespace ValvoLor
                     owner._settings.AutoSave, v => owner._settings.AutoSave = v);
                 SettingsNumber(saveSection, "Интервал автосохранения", null, owner._settings.AutoSaveSeconds, 30, 900, "с",
                     v => { owner._settings.AutoSaveSeconds = (int)v; owner._autosaveTimer.Interval = TimeSpan.FromSeconds(v); }, "0");
-                SettingsNumber(saveSection, "Снимок восстановления", "На случай сбоя — не чаще этого интервала.", owner._settings.RecoverySeconds, 10, BreakResetIdleSeconds, "с",
+                SettingsNumber(saveSection, "Снимок восстановления", "На случай сбоя — не чаще этого интервала.", owner._settings.RecoverySeconds, 10, 300, "с",
                     v => { owner._settings.RecoverySeconds = (int)v; owner._recoveryTimer.Interval = TimeSpan.FromSeconds(v); }, "0");
             }
 

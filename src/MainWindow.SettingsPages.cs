@@ -42,7 +42,7 @@ public partial class MainWindow
         DockPanel.SetDock(bubble, Dock.Left);
         head.Children.Add(bubble);
         var words = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        var title = owner.UiText(label, StatusBarHeight, bold: true);
+        var title = owner.UiText(label, 26, bold: true);
         title.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
         words.Children.Add(title);
         var lead = owner.UiText(description, 13, muted: true);
@@ -67,7 +67,7 @@ public partial class MainWindow
         tabTiles.Add(tile);
         tabPanel.Children.Add(tile);
         tabPanel.Children.Add(new TextBlock { Text = owner.TranslateUi(label), FontSize = 13.5, VerticalAlignment = VerticalAlignment.Center });
-        var tab = new Button { Content = tabPanel, Style = (Style)owner.FindResource("RailButton"), Height = EditorToolbarHeight, Margin = new Thickness(0, 1, 0, 1), Padding = new Thickness(8, 0, 10, 0), HorizontalContentAlignment = HorizontalAlignment.Left, Background = Brushes.Transparent };
+        var tab = new Button { Content = tabPanel, Style = (Style)owner.FindResource("RailButton"), Height = 46, Margin = new Thickness(0, 1, 0, 1), Padding = new Thickness(8, 0, 10, 0), HorizontalContentAlignment = HorizontalAlignment.Left, Background = Brushes.Transparent };
         tab.Click += (_, _) => { search.Text = ""; ShowPage(index); };
         tabs.Add(tab);
         nav.Children.Add(tab);

@@ -245,9 +245,9 @@ public partial class MainWindow : Window
         hero.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var center = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         var presents = state.Text("SelvaRel представляет", 12.5, false, false, 0);
-        var title = state.Text("VALVOLOR", EditorToolbarHeight, true, false, 16);
+        var title = state.Text("VALVOLOR", 46, true, false, 16);
         var subtitle = state.Text("редактор сценариев для Windows", 13.5, false, false, 14);
-        var based = state.Text("по мотивам тысячи пустых страниц", 11.5, false, true, StatusBarHeight);
+        var based = state.Text("по мотивам тысячи пустых страниц", 11.5, false, true, 26);
         based.Foreground = new SolidColorBrush(Color.FromRgb(74, 74, 80));
         foreach (var part in new[] { presents, title, subtitle, based }) center.Children.Add(part);
         hero.Children.Add(center);
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
         Grid.SetRow(corners, 1);
         hero.Children.Add(corners);
 
-        var board = new Border { Child = hero, Background = System.Windows.Media.Brushes.White, CornerRadius = new CornerRadius(6), Padding = new Thickness(34, 40, 34, StatusBarHeight), MinHeight = 330, BorderBrush = new SolidColorBrush(Color.FromArgb(26, 0, 0, 0)), BorderThickness = new Thickness(1) };
+        var board = new Border { Child = hero, Background = System.Windows.Media.Brushes.White, CornerRadius = new CornerRadius(6), Padding = new Thickness(34, 40, 34, 26), MinHeight = 330, BorderBrush = new SolidColorBrush(Color.FromArgb(26, 0, 0, 0)), BorderThickness = new Thickness(1) };
         root.Children.Add(board);
 
         var news = new StackPanel { Margin = new Thickness(4, 20, 4, 0) };

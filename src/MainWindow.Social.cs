@@ -174,7 +174,7 @@ namespace ValvoLor
             if (_friendsWindow != null) { _friendsWindow.Activate(); return; }
             var window = NewToolWindow("Друзья", 560, 640);
             _friendsWindow = window;
-            var list = new StackPanel { Margin = new Thickness(28, StatusBarHeight, 28, 24) };
+            var list = new StackPanel { Margin = new Thickness(28, 26, 28, 24) };
             window.Content = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             var status = UiText("", 12.5, true);
             status.TextWrapping = TextWrapping.Wrap;

@@ -189,7 +189,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             double centreY = baseY + baseD / 2.0;
             cx = centreX / pw;
             cy = centreY / ph;
-            double scale = BreakResetIdleSeconds / baseD;
+            double scale = 300 / baseD;
             image.Width = pw * scale;
             image.Height = ph * scale;
             Canvas.SetLeft(image, -baseX * scale);
@@ -229,7 +229,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
 
             Point start = dragFrom.Value;
             Point position = e.GetPosition(stage);
-            double scale = Math.Min(pw, ph) / zoom.Value / BreakResetIdleSeconds;
+            double scale = Math.Min(pw, ph) / zoom.Value / 300;
             cx = Math.Clamp(fromX - (position.X - start.X) * scale / pw, 0.0, 1.0);
             cy = Math.Clamp(fromY - (position.Y - start.Y) * scale / ph, 0.0, 1.0);
             Redraw();

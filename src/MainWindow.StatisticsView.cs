@@ -219,7 +219,7 @@ public partial class MainWindow
             ringBox.HorizontalAlignment = narrow ? HorizontalAlignment.Left : HorizontalAlignment.Center;
         };
 
-        var hero = UiCard(grid, StatusBarHeight);
+        var hero = UiCard(grid, 26);
         hero.Margin = new Thickness(0, 0, 0, 14); hero.CornerRadius = new CornerRadius(18);
         var accent = (ThemeBrush("Accent") as SolidColorBrush)?.Color ?? Colors.SlateBlue;
         var surface = (ThemeBrush("Surface") as SolidColorBrush)?.Color ?? Colors.White;

@@ -38,7 +38,7 @@ public partial class MainWindow
             {
                 IsIndeterminate = true,
                 Height = 4,
-                Margin = new Thickness(0, StatusBarHeight, 0, 0)
+                Margin = new Thickness(0, 26, 0, 0)
             });
 
             var skip = new Button
@@ -65,7 +65,7 @@ public partial class MainWindow
             {
                 IsIndeterminate = true,
                 Height = 4,
-                Margin = new Thickness(0, StatusBarHeight, 0, 0)
+                Margin = new Thickness(0, 26, 0, 0)
             });
 
             var cancel = new Button

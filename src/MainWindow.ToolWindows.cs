@@ -511,7 +511,7 @@ public partial class MainWindow : Window
 
         internal TextBlock Heading(string text)
         {
-            var heading = owner.UiText(owner.TranslateUi(text, false), StatusBarHeight, false, true);
+            var heading = owner.UiText(owner.TranslateUi(text, false), 26, false, true);
             heading.FontFamily = new FontFamily("Segoe UI Variable Display, Segoe UI");
             heading.TextWrapping = TextWrapping.Wrap;
             return heading;
@@ -531,7 +531,7 @@ public partial class MainWindow : Window
             var button = new Button
             {
                 Content = owner.TranslateUi(label, false),
-                Height = EditorToolbarHeight,
+                Height = 46,
                 FontSize = 14.5,
                 FontWeight = FontWeights.SemiBold,
                 Margin = new Thickness(0, 0, 0, 10),
@@ -574,7 +574,7 @@ public partial class MainWindow : Window
                 ? "Теперь аккаунт хранится на сервере SelvaRel и переносит ValvoLor Pro на любой ваш компьютер. Войдите ещё раз — это нужно сделать один раз."
                 : "Аккаунт сохранит ваш тариф и пригодится для ValvoLor Pro. Сценарии по-прежнему хранятся только на этом компьютере.", 10d));
 
-            var providers = new StackPanel { Margin = new Thickness(0, StatusBarHeight, 0, 0) };
+            var providers = new StackPanel { Margin = new Thickness(0, 26, 0, 0) };
             var google = ProviderButton("Продолжить с Google", false, AuthConfig.GoogleEnabled);
             google.Click += (_, _) => LogIn("Google", AuthService.SignInWithGoogleAsync);
             providers.Children.Add(google);

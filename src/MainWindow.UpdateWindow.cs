@@ -31,7 +31,7 @@ namespace ValvoLor
 
             internal double X(StatisticScenePoint p)
             {
-                return EditorToolbarHeight + (data.Length == 1 ? plotWidth / 2 : (p.Index - 1) * plotWidth / (data.Length - 1));
+                return 46 + (data.Length == 1 ? plotWidth / 2 : (p.Index - 1) * plotWidth / (data.Length - 1));
             }
 
             internal double Y(double seconds)

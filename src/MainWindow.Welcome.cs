@@ -499,7 +499,7 @@ public partial class MainWindow
         {
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(16, 12, 16, 12),
-            Margin = new Thickness(0, StatusBarHeight, 0, 0),
+            Margin = new Thickness(0, 26, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Left,
         };
         note.SetResourceReference(Border.BackgroundProperty, "SurfaceSubtle");

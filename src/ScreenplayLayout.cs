@@ -7,7 +7,7 @@ public static class ScreenplayLayout
     public const double LinePoints = 14;
     public const double LeftMarginPoints = 108;
     public const double OtherMarginPoints = 72;
-    public static double Pixels(double points) => points * 96 / OtherMarginPoints;
+    public static double Pixels(double points) => points * 96 / 72;
     public static int Twips(double points) => (int)Math.Round(points * 20);
     public static Metrics For(BlockKind kind) => kind switch
     {
