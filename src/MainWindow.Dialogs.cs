@@ -328,7 +328,7 @@ public partial class MainWindow : Window
         _focusKeyTicks.Enqueue(now);
         while (_focusKeyTicks.Count > 0 && now - _focusKeyTicks.Peek() > FocusBurstWindowMs)
             _focusKeyTicks.Dequeue();
-        if (_focusKeyTicks.Count < 4) return;
+        if (_focusKeyTicks.Count < FocusBurstKeys) return;
         if (!_settings.Typewriter || _focusChromeDimmed || _editorFullscreen || _view != "Editor") return;
         if (Mouse.LeftButton == MouseButtonState.Pressed) return;
         _focusChromeDimmed = true;

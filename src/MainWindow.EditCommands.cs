@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         if (p.Tag is BlockKind kind) return kind;
         double screenScale = double.IsNaN(p.LineHeight) || p.LineHeight <= 0
             ? 1
-            : p.LineHeight / ScreenplayLayout.Pixels(14);
+            : p.LineHeight / ScreenplayLayout.Pixels(ScreenplayLayout.LinePoints);
         if (p.TextAlignment == TextAlignment.Center) return BlockKind.Character;
         if (p.Margin.Left >= 190 * screenScale) return BlockKind.Character;
         if (p.TextAlignment == TextAlignment.Right) return BlockKind.Transition;

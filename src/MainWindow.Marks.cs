@@ -403,7 +403,7 @@ public partial class MainWindow : Window
         var hint = UiText("Необязательно: объясните соавторам, что тут не так или что понравилось.", 12, true);
         hint.Margin = new Thickness(0, 4, 0, 10);
         panel.Children.Add(hint);
-        var box = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 70, MaxLength = 300, Padding = new Thickness(8, 6, 8, 6) };
+        var box = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 70, MaxLength = MarkPalette.MaxNote, Padding = new Thickness(8, 6, 8, 6) };
         panel.Children.Add(box);
         string result = null;
         var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };

@@ -313,7 +313,7 @@ public partial class MainWindow
         _loading = true;
         try
         {
-            ScriptEditor.Document.FontSize = ScreenplayLayout.Pixels(12) * _zoom;
+            ScriptEditor.Document.FontSize = ScreenplayLayout.Pixels(ScreenplayLayout.FontPoints) * _zoom;
             _settings.EditorZoom = _zoom;
             foreach (var paragraph in ScriptEditor.Document.Blocks.OfType<Paragraph>()) StyleParagraph(paragraph, GetKind(paragraph), _zoom);
         }

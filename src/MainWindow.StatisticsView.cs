@@ -62,13 +62,12 @@ public partial class MainWindow
         // акты
         var acts = new StackPanel();
         acts.Children.Add(StatisticsTitle("Акты", "Сцены, слова и экранное время по частям истории."));
-        string[] actColors = ["Accent", "ChartTeal", "ChartAmber", "ChartPink"];
-        for (int act = 0; act < actColors.Length; act++)
+        for (int act = 0; act < ActColorKeys.Length; act++)
         {
             var inAct = scenes.Where(s => s.Phase == act).ToArray();
             double actSeconds = inAct.Sum(s => s.Seconds);
             acts.Children.Add(StatisticsInlineBar(PhaseNames[act],
-                $"{inAct.Length} сц. · {RuntimeEstimate.Clock(actSeconds)}", actSeconds / Math.Max(1, total), actColors[act],
+                $"{inAct.Length} сц. · {RuntimeEstimate.Clock(actSeconds)}", actSeconds / Math.Max(1, total), ActColorKeys[act],
                 $"{inAct.Sum(s => s.Words):N0} слов"));
         }
         var longest = UiText($"Самая длинная сцена — {RuntimeEstimate.Clock(scenes.Count == 0 ? 0 : scenes.Max(s => s.Seconds))}. {scenes.Count(s => s.BodyWords == 0)} сцен без действия и диалогов.",

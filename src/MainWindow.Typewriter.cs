@@ -180,7 +180,7 @@ public partial class MainWindow : Window
             double activeBottom = Math.Round(Math.Clamp(paper.Y + EditorPaper.ActualHeight - 1, activeTop, oh));
             double caretH = double.IsFinite(caret.Height) && caret.Height > 4 ? caret.Height : 20 * _zoom;
             double caretCenter = local.Y + caretH * 0.5;
-            double lineH = Math.Max(caretH, ScreenplayLayout.Pixels(14) * _zoom);
+            double lineH = Math.Max(caretH, ScreenplayLayout.Pixels(ScreenplayLayout.LinePoints) * _zoom);
             double focusHalf = Math.Ceiling(Math.Max(15, lineH * 0.5 + Math.Max(7, 9 * _zoom)));
             double focusTop = Math.Floor(Math.Clamp(caretCenter - focusHalf, activeTop, activeBottom));
             double focusBottom = Math.Ceiling(Math.Clamp(caretCenter + focusHalf, focusTop, activeBottom));
@@ -356,7 +356,7 @@ public partial class MainWindow : Window
             }
             void Text(string value, double x, double yy, bool strong, bool italic, bool underline)
             {
-                var label = new TextBlock { Text = value, FontFamily = new FontFamily("Courier New"), FontSize = ScreenplayLayout.Pixels(12), LineHeight = ScreenplayLayout.Pixels(WriterPagination.LineHeight), FontWeight = strong ? FontWeights.Bold : FontWeights.Normal, FontStyle = italic ? FontStyles.Italic : FontStyles.Normal, TextDecorations = underline ? TextDecorations.Underline : null, Foreground = Brushes.Black, Background = Brushes.Transparent };
+                var label = new TextBlock { Text = value, FontFamily = new FontFamily(ScreenplayLayout.FontFamily), FontSize = ScreenplayLayout.Pixels(ScreenplayLayout.FontPoints), LineHeight = ScreenplayLayout.Pixels(WriterPagination.LineHeight), FontWeight = strong ? FontWeights.Bold : FontWeights.Normal, FontStyle = italic ? FontStyles.Italic : FontStyles.Normal, TextDecorations = underline ? TextDecorations.Underline : null, Foreground = Brushes.Black, Background = Brushes.Transparent };
                 TextOptions.SetTextFormattingMode(label, TextFormattingMode.Display);
                 label.Measure(new Size(fixedPage.Width, double.PositiveInfinity));
                 FixedPage.SetLeft(label, ScreenplayLayout.Pixels(x)); FixedPage.SetTop(label, ScreenplayLayout.Pixels(yy)); fixedPage.Children.Add(label);

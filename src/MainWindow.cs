@@ -95,7 +95,6 @@ public partial class MainWindow : Window
         var cards = form.cards = new List<(Border, Border)>();
         var gallery = new UniformGrid { Columns = 2 };
         right.Children.Add(gallery);
-        var accents = new[] { "Accent", "ChartTeal", "ChartAmber", "ChartPink" };
         for (var n = 0; n < ScriptTemplates.Length; n++)
         {
             var index = n;
@@ -122,7 +121,7 @@ public partial class MainWindow : Window
                 bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 var segment = new Border { CornerRadius = new CornerRadius(4), Margin = new Thickness(act == 0 ? 0 : 2, 0, 0, 0) };
                 var actIndex = template.Scenes == 1 ? 0 : StoryStructure.TemplateAct(act, template.Scenes);
-                segment.SetResourceReference(Border.BackgroundProperty, template.Scenes == 1 ? "Line" : accents[actIndex]);
+                segment.SetResourceReference(Border.BackgroundProperty, template.Scenes == 1 ? "Line" : ActColorKeys[actIndex]);
                 Grid.SetColumn(segment, act);
                 bar.Children.Add(segment);
             }

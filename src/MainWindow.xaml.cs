@@ -44,7 +44,7 @@ public partial class MainWindow : Window
             }
             text = AiText.Scene(_current);
             sceneId = _current.Id;
-            if (text.Length > 40000)
+            if (text.Length > AiText.SceneMax)
             {
                 Info(TranslateUi("Сцена слишком длинная для одного разбора. Разделите её или разберите весь сценарий."));
                 return;
@@ -58,11 +58,11 @@ public partial class MainWindow : Window
                 return;
             }
             text = AiText.Script(project, out ids);
-            if (text.Length > 350000)
+            if (text.Length > AiText.ScriptMax)
             {
                 Info(TranslateUi("Сценарий длиннее, чем ИИ может прочитать за раз:") + " "
                     + text.Length.ToString("N0", Culture) + " " + TranslateUi("знаков из") + " "
-                    + 350000.ToString("N0", Culture) + ".");
+                    + AiText.ScriptMax.ToString("N0", Culture) + ".");
                 return;
             }
         }

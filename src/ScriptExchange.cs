@@ -50,7 +50,7 @@ public static class ScriptSearch
         foreach (var (_, matches) in blocks)
             foreach (var m in matches)
                 expected += Encoding.UTF8.GetByteCount(replacement) - Encoding.UTF8.GetByteCount(m.Value);
-        if (expected > 80 * 1024 * 1024) throw new InvalidDataException("После замены проект превысит 80 МБ. Уменьшите текст замены.");
+        if (expected > ProjectStorage.MaxBytes) throw new InvalidDataException("После замены проект превысит 80 МБ. Уменьшите текст замены.");
         var count = 0;
         foreach (var (block, matches) in blocks)
             foreach (var m in matches.Reverse())

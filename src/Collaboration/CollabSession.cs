@@ -191,7 +191,7 @@ public sealed class CollabSession
         var batch = new List<object>();
         long size = 0;
         // сцены отправляются раньше остальных объектов
-        foreach (CollabEngine.Change c in changes.OrderBy(c => c.Key.StartsWith("scene:", StringComparison.Ordinal) ? 0 : 1))
+        foreach (CollabEngine.Change c in changes.OrderBy(c => c.Key.StartsWith(CollabEngine.ScenePrefix, StringComparison.Ordinal) ? 0 : 1))
         {
             string data = c.Deleted ? "" : CollabCrypto.Encrypt(Link.Key, Link.RoomId, c.Key, c.Json);
             if (batch.Count > 0 && (size + data.Length > PushBytes || batch.Count >= 40))
@@ -218,10 +218,10 @@ public sealed class CollabSession
             (string Key, string Data, bool Deleted) change = Open(item);
             conflicts.Add(change);
             Remember(item.Key, item.Rev, change.Data);
-            if (item.Key.StartsWith("scene:", StringComparison.Ordinal))
+            if (item.Key.StartsWith(CollabEngine.ScenePrefix, StringComparison.Ordinal))
             {
                 Held.Remove(item.Key);
-                LostWork = item.Key["scene:".Length..];
+                LostWork = item.Key[CollabEngine.ScenePrefix.Length..];
             }
         }
         if (conflicts.Count > 0)
