@@ -19,13 +19,13 @@ public static class AutoCorrectEngine
     private static readonly Regex Hushing = new("(?<=[жш])ы|(?<=[чщ])[яю]", RegexOptions.Compiled);
     private static readonly Regex Word = new(@"\p{L}+(?:-\p{L}+)*", RegexOptions.Compiled);
 
-    /// <summary>The word just typed before the caret. dialogueSafe: it starts a sentence in action/dialogue;
-    /// isVisible: a caps block (heading, character, transition, shot).</summary>
-    public static bool TryCorrectWord(string word, bool dialogueSafe, bool isVisible, out string corrected)
+    /// <summary>The word just typed before the caret. startsSentence: it starts a sentence in action/dialogue;
+    /// capsBlock: a caps block (heading, character, transition, shot).</summary>
+    public static bool TryCorrectWord(string word, bool startsSentence, bool capsBlock, out string corrected)
     {
         corrected = word.Length == 0 || IsCaps(word) ? word : FixWord(word);
-        if (isVisible) corrected = corrected.ToUpperInvariant();
-        else if (dialogueSafe && corrected.Length > 0 && char.IsLower(corrected[0]))
+        if (capsBlock) corrected = corrected.ToUpperInvariant();
+        else if (startsSentence && corrected.Length > 0 && char.IsLower(corrected[0]))
             corrected = char.ToUpperInvariant(corrected[0]) + corrected[1..];
         return corrected != word;
     }

@@ -43,10 +43,10 @@ public partial class MainWindow
     _flyoutTip = TipOfTheDay();
     var title = UiText(TranslateUi("Совет дня"), 12.5, bold: true);
     title.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
-    var datee = UiText(DateTime.Today.ToString("d MMMM", System.Globalization.CultureInfo.GetCultureInfo(_settings.UiLanguage switch { "kk" => "kk-KZ", "en" => "en-US", _ => "ru-RU" })), 12, muted: true);
+    var date = UiText(DateTime.Today.ToString("d MMMM", System.Globalization.CultureInfo.GetCultureInfo(_settings.UiLanguage switch { "kk" => "kk-KZ", "en" => "en-US", _ => "ru-RU" })), 12, muted: true);
     var head = new DockPanel();
-    DockPanel.SetDock(datee, Dock.Right);
-    head.Children.Add(datee);
+    DockPanel.SetDock(date, Dock.Right);
+    head.Children.Add(date);
     head.Children.Add(title);
     var category = UiText("", 11.5, muted: true, bold: true);
     category.Margin = new Thickness(0, 12, 0, 0);

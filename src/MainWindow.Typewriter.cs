@@ -171,13 +171,13 @@ public partial class MainWindow : Window
             }
             else if (double.IsNaN(_lastCaretDocY))
                 _lastCaretDocY = caretDocY;
-            double oh = TypewriterFocusOverlay.ActualHeight;
-            double ow = TypewriterFocusOverlay.ActualWidth;
-            double activeLeft = Math.Round(Math.Clamp(paper.X + 1, 0, ow));
-            double activeRight = Math.Round(Math.Clamp(paper.X + EditorPaper.ActualWidth - 1, activeLeft, ow));
+            double overlayHeight = TypewriterFocusOverlay.ActualHeight;
+            double overlayWidth = TypewriterFocusOverlay.ActualWidth;
+            double activeLeft = Math.Round(Math.Clamp(paper.X + 1, 0, overlayWidth));
+            double activeRight = Math.Round(Math.Clamp(paper.X + EditorPaper.ActualWidth - 1, activeLeft, overlayWidth));
             double activeWidth = Math.Max(0, activeRight - activeLeft);
-            double activeTop = Math.Round(Math.Clamp(paper.Y + 1, 0, oh));
-            double activeBottom = Math.Round(Math.Clamp(paper.Y + EditorPaper.ActualHeight - 1, activeTop, oh));
+            double activeTop = Math.Round(Math.Clamp(paper.Y + 1, 0, overlayHeight));
+            double activeBottom = Math.Round(Math.Clamp(paper.Y + EditorPaper.ActualHeight - 1, activeTop, overlayHeight));
             double caretH = double.IsFinite(caret.Height) && caret.Height > 4 ? caret.Height : 20 * _zoom;
             double caretCenter = local.Y + caretH * 0.5;
             double lineH = Math.Max(caretH, ScreenplayLayout.Pixels(ScreenplayLayout.LinePoints) * _zoom);
@@ -205,8 +205,8 @@ public partial class MainWindow : Window
                 _cachedTopHeight = topShadeHeight;
                 TypewriterShadeTop.Height = topShadeHeight;
                 Canvas.SetTop(TypewriterShadeTop, activeTop);
-                Visibility tothShade = topShadeHeight > 0.5 ? Visibility.Visible : Visibility.Collapsed;
-                if (TypewriterShadeTop.Visibility != tothShade) TypewriterShadeTop.Visibility = tothShade;
+                Visibility topShadeVisibility = topShadeHeight > 0.5 ? Visibility.Visible : Visibility.Collapsed;
+                if (TypewriterShadeTop.Visibility != topShadeVisibility) TypewriterShadeTop.Visibility = topShadeVisibility;
             }
             if (Math.Abs(focusBottom - _cachedBotTop) >= 1.0 || Math.Abs(bottomShadeHeight - _cachedBotHeight) >= 1.0)
             {
@@ -214,13 +214,13 @@ public partial class MainWindow : Window
                 _cachedBotHeight = bottomShadeHeight;
                 TypewriterShadeBottom.Height = bottomShadeHeight;
                 Canvas.SetTop(TypewriterShadeBottom, focusBottom);
-                Visibility tobShade = bottomShadeHeight > 0.5 ? Visibility.Visible : Visibility.Collapsed;
-                if (TypewriterShadeBottom.Visibility != tobShade) TypewriterShadeBottom.Visibility = tobShade;
+                Visibility bottomShadeVisibility = bottomShadeHeight > 0.5 ? Visibility.Visible : Visibility.Collapsed;
+                if (TypewriterShadeBottom.Visibility != bottomShadeVisibility) TypewriterShadeBottom.Visibility = bottomShadeVisibility;
             }
-            Visibility tclVis = focusHeight >= 8 && activeWidth > 40
+            Visibility currentLineVisibility = focusHeight >= 8 && activeWidth > 40
                 ? Visibility.Visible : Visibility.Collapsed;
-            if (TypewriterCurrentLine.Visibility != tclVis) TypewriterCurrentLine.Visibility = tclVis;
-            if (tclVis == Visibility.Visible)
+            if (TypewriterCurrentLine.Visibility != currentLineVisibility) TypewriterCurrentLine.Visibility = currentLineVisibility;
+            if (currentLineVisibility == Visibility.Visible)
             {
                 if (Math.Abs(focusTop - _cachedLineTop) >= 1.0 || Math.Abs(focusHeight - _cachedLineHeight) >= 1.0)
                 {
@@ -230,17 +230,17 @@ public partial class MainWindow : Window
                     Canvas.SetTop(TypewriterCurrentLine, focusTop);
                 }
             }
-            Paragraph curParaOv = ScriptEditor.CaretPosition?.Paragraph;
-            if (TypewriterParagraphBar is not null && curParaOv is not null && tclVis == Visibility.Visible)
+            Paragraph caretParagraph = ScriptEditor.CaretPosition?.Paragraph;
+            if (TypewriterParagraphBar is not null && caretParagraph is not null && currentLineVisibility == Visibility.Visible)
             {
-                if (!ReferenceEquals(curParaOv, _focusParaRef) ||
+                if (!ReferenceEquals(caretParagraph, _focusParaRef) ||
                     _focusParaRevision != _scriptRevision ||
                     _focusParaZoom != _zoom ||
                     _focusParaWidth != ScriptEditor.ActualWidth)
                 {
-                    _focusParaStart = curParaOv.ContentStart.GetCharacterRect(LogicalDirection.Forward);
-                    _focusParaEnd = curParaOv.ContentEnd.GetCharacterRect(LogicalDirection.Backward);
-                    _focusParaRef = curParaOv;
+                    _focusParaStart = caretParagraph.ContentStart.GetCharacterRect(LogicalDirection.Forward);
+                    _focusParaEnd = caretParagraph.ContentEnd.GetCharacterRect(LogicalDirection.Backward);
+                    _focusParaRef = caretParagraph;
                     _focusParaRevision = _scriptRevision;
                     _focusParaZoom = _zoom;
                     _focusParaWidth = ScriptEditor.ActualWidth;
@@ -250,11 +250,11 @@ public partial class MainWindow : Window
                 if (!rStart.IsEmpty && !rEnd.IsEmpty && rEnd.Bottom - rStart.Top > caretH * 1.45)
                 {
                     const double padY = 2.0;
-                    Point pS = ScriptEditor.TranslatePoint(new Point(0, rStart.Top), TypewriterFocusOverlay);
-                    Point pE = ScriptEditor.TranslatePoint(new Point(0, rEnd.Bottom), TypewriterFocusOverlay);
-                    double top = Math.Round(Math.Clamp(pS.Y - padY, activeTop, activeBottom));
-                    double bot = Math.Round(Math.Clamp(pE.Y + padY, top, activeBottom));
-                    double height = Math.Max(0, bot - top);
+                    Point startPoint = ScriptEditor.TranslatePoint(new Point(0, rStart.Top), TypewriterFocusOverlay);
+                    Point endPoint = ScriptEditor.TranslatePoint(new Point(0, rEnd.Bottom), TypewriterFocusOverlay);
+                    double top = Math.Round(Math.Clamp(startPoint.Y - padY, activeTop, activeBottom));
+                    double bottom = Math.Round(Math.Clamp(endPoint.Y + padY, top, activeBottom));
+                    double height = Math.Max(0, bottom - top);
                     if (height >= 12)
                     {
                         double left = Math.Round(activeLeft + Math.Max(8, 28 * _zoom));
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
             }
             if (TypewriterHudDetail is not null)
             {
-                string detail = GetKind(curParaOv) switch
+                string detail = GetKind(caretParagraph) switch
                 {
                     BlockKind.Heading => "Место действия",
                     BlockKind.Character => "Персонаж",
@@ -354,12 +354,12 @@ public partial class MainWindow : Window
                     x += WriterPagination.Measure([run]);
                 }
             }
-            void Text(string value, double x, double yy, bool strong, bool italic, bool underline)
+            void Text(string value, double x, double y, bool bold, bool italic, bool underline)
             {
-                var label = new TextBlock { Text = value, FontFamily = new FontFamily(ScreenplayLayout.FontFamily), FontSize = ScreenplayLayout.Pixels(ScreenplayLayout.FontPoints), LineHeight = ScreenplayLayout.Pixels(WriterPagination.LineHeight), FontWeight = strong ? FontWeights.Bold : FontWeights.Normal, FontStyle = italic ? FontStyles.Italic : FontStyles.Normal, TextDecorations = underline ? TextDecorations.Underline : null, Foreground = Brushes.Black, Background = Brushes.Transparent };
+                var label = new TextBlock { Text = value, FontFamily = new FontFamily(ScreenplayLayout.FontFamily), FontSize = ScreenplayLayout.Pixels(ScreenplayLayout.FontPoints), LineHeight = ScreenplayLayout.Pixels(WriterPagination.LineHeight), FontWeight = bold ? FontWeights.Bold : FontWeights.Normal, FontStyle = italic ? FontStyles.Italic : FontStyles.Normal, TextDecorations = underline ? TextDecorations.Underline : null, Foreground = Brushes.Black, Background = Brushes.Transparent };
                 TextOptions.SetTextFormattingMode(label, TextFormattingMode.Display);
                 label.Measure(new Size(fixedPage.Width, double.PositiveInfinity));
-                FixedPage.SetLeft(label, ScreenplayLayout.Pixels(x)); FixedPage.SetTop(label, ScreenplayLayout.Pixels(yy)); fixedPage.Children.Add(label);
+                FixedPage.SetLeft(label, ScreenplayLayout.Pixels(x)); FixedPage.SetTop(label, ScreenplayLayout.Pixels(y)); fixedPage.Children.Add(label);
             }
             var content = new PageContent(); ((System.Windows.Markup.IAddChild)content).AddChild(fixedPage); doc.Pages.Add(content);
         }

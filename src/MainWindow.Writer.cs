@@ -356,14 +356,14 @@ public partial class MainWindow
             return;
 
         var kind = GetKind(para);
-        var isVisible = kind is BlockKind.Heading or BlockKind.Character or BlockKind.Transition or BlockKind.Shot;
+        var capsBlock = kind is BlockKind.Heading or BlockKind.Character or BlockKind.Transition or BlockKind.Shot;
         var beforeWord = beforeChar[..wordStart].TrimEnd();
-        var dialogueSafe = kind is BlockKind.Action or BlockKind.Dialogue
+        var startsSentence = kind is BlockKind.Action or BlockKind.Dialogue
                            && (beforeWord.Length == 0
                                || beforeWord.All(c => c is ' ' or '"' or '\'' or '(' or '-' or '«' or '—')
                                || beforeWord[^1] is '!' or '.' or '?' or '…');
 
-        if (!AutoCorrectEngine.TryCorrectWord(word, dialogueSafe, isVisible, out var corrected))
+        if (!AutoCorrectEngine.TryCorrectWord(word, startsSentence, capsBlock, out var corrected))
             return;
 
         var wordStartPos = FindBackwardTextPosition(caret, word.Length, para.ContentStart);

@@ -100,9 +100,9 @@ public class WritingHelpTests
     {
         Assert.True(AutoCorrectEngine.TryCorrectWord("Тчо", false, false, out var word));
         Assert.Equal("Что", word);
-        Assert.True(AutoCorrectEngine.TryCorrectWord("жызнь", dialogueSafe: true, isVisible: false, out word));
+        Assert.True(AutoCorrectEngine.TryCorrectWord("жызнь", startsSentence: true, capsBlock: false, out word));
         Assert.Equal("Жизнь", word);
-        Assert.True(AutoCorrectEngine.TryCorrectWord("чяща", false, isVisible: true, out word));
+        Assert.True(AutoCorrectEngine.TryCorrectWord("чяща", false, capsBlock: true, out word));
         Assert.Equal("ЧАЩА", word);
         Assert.False(AutoCorrectEngine.TryCorrectWord("ЖЫВОЙ", false, false, out _));
         Assert.Equal("Он ушёл, что ли? Конечно. Нет! ВАСЯ", AutoCorrectEngine.CorrectSentence("Он ушёл ,тчо ли ? Конечно.  нет ! ВАСЯ", skipUppercase: true));
