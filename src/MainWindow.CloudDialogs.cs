@@ -382,8 +382,8 @@ public partial class MainWindow
                 }
 
                 var session = main._collab!;
-                var owner = session.Link.Role == "owner";
-                var room = new CollabRoomScope { view = view, session = session, owner = owner };
+                var isOwner = session.Link.Role == "owner";
+                var room = new CollabRoomScope { view = view, session = session, isOwner = isOwner };
                 string code = session.Link.Code;     // CollabCrypto.MakeCode: комната, приглашение и ключ
 
                 var inviteBody = new StackPanel();
@@ -402,7 +402,7 @@ public partial class MainWindow
                 }, true);
                 copy.Margin = new Thickness(0, 0, 8, 0);
                 actionRow.Children.Add(copy);
-                if (owner)
+                if (isOwner)
                     actionRow.Children.Add(main.UiButton(main.TranslateUi("Новый код", false), room.IssueNewCode, false));
                 inviteBody.Children.Add(actionRow);
                 list.Children.Add(new Border { Height = 14 });
@@ -419,7 +419,7 @@ public partial class MainWindow
                     color.Child = new TextBlock { Text = m.Name.Length > 0 ? m.Name.Substring(0, 1).ToUpperInvariant() : "?", Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
                     DockPanel.SetDock(color, Dock.Left);
                     row.Children.Add(color);
-                    if (owner && !m.Me)
+                    if (isOwner && !m.Me)
                     {
                         var remove = main.UiButton(main.TranslateUi("Убрать", false), new RemovalScope { name = m.Name, id = m.Id, writingScope = writingScope }.Remove, false);
                         DockPanel.SetDock(remove, Dock.Right);
@@ -454,7 +454,7 @@ public partial class MainWindow
                 list.Children.Add(chatRow);
 
                 var finish = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
-                finish.Children.Add(main.UiButton(main.TranslateUi(owner ? "Закрыть совместную работу" : "Выйти из проекта", false), room.Leave, false));
+                finish.Children.Add(main.UiButton(main.TranslateUi(isOwner ? "Закрыть совместную работу" : "Выйти из проекта", false), room.Leave, false));
                 list.Children.Add(finish);
                 list.Children.Add(status);
             }

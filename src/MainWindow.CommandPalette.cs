@@ -25,7 +25,7 @@ namespace ValvoLor
         {
             public CollabWindowScope view;
             public CollabSession session;
-            public bool owner;
+            public bool isOwner;
 
             internal async void IssueNewCode()
             {
@@ -48,11 +48,11 @@ namespace ValvoLor
 
             internal async void Leave()
             {
-                string body = owner
+                string body = isOwner
                     ? "Совместная копия на сервере будет удалена, соавторы перестанут получать изменения. У каждого останется его файл."
                     : "Вы перестанете получать изменения соавторов. Ваш файл останется у вас как обычный проект.";
-                if (view.window.ShowModernDialog(owner ? "Закрыть совместную работу" : "Выйти из проекта", body,
-                        MessageBoxButton.YesNo, MessageBoxImage.Question, owner ? "Закрыть" : "Выйти", "Отмена") != MessageBoxResult.Yes)
+                if (view.window.ShowModernDialog(isOwner ? "Закрыть совместную работу" : "Выйти из проекта", body,
+                        MessageBoxButton.YesNo, MessageBoxImage.Question, isOwner ? "Закрыть" : "Выйти", "Отмена") != MessageBoxResult.Yes)
                     return;
                 try
                 {

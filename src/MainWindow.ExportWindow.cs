@@ -224,9 +224,9 @@ public partial class MainWindow : Window
         internal void OnDrop(object sender, DragEventArgs e)
         {
             dash.SetResourceReference(Shape.StrokeProperty, "InputBorder");
-            if (e.Data.GetData(DataFormats.FileDrop) is string[] { Length: > 0 } array)
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] { Length: > 0 } files)
             {
-                StageImport(array[0]);
+                StageImport(files[0]);
             }
             e.Handled = true;
         }
@@ -260,12 +260,12 @@ public partial class MainWindow : Window
             main.RecordHistory();
             string savedSignature = main._savedSignature;
             DateTime? fileStamp = main._fileStamp;
-            int num = main._project.Scenes.Count;
+            int firstAppended = main._project.Scenes.Count;
             main.LoadProject(result, main._filePath, preserveHistory: true);
             main._savedSignature = savedSignature;
             main._fileStamp = fileStamp;
             main.MarkDirty();
-            main.SelectScene(main._project.Scenes[num]);
+            main.SelectScene(main._project.Scenes[firstAppended]);
             window.Close();
         }
 
@@ -277,30 +277,16 @@ public partial class MainWindow : Window
 
         internal void ShowPane(bool imp)
         {
-            bool? flag = selected;
-            bool flag2 = imp;
-            bool flag3 = !(flag.GetValueOrDefault() == flag2 && flag.HasValue);
+            bool changed = selected != imp;
             selected = imp;
             importPane.Visibility = ((!imp) ? Visibility.Collapsed : Visibility.Visible);
             exportPane.Visibility = ((!imp) ? Visibility.Visible : Visibility.Collapsed);
             importTab.SetResourceReference(Control.BackgroundProperty, (imp ? "Pressed" : "SurfaceAlt"));
             exportTab.SetResourceReference(Control.BackgroundProperty, (!imp) ? "Pressed" : "SurfaceAlt");
             primary.IsDefault = !imp;
-            if (flag3 && window.IsLoaded)
+            if (changed && window.IsLoaded)
             {
-                MainWindow main = this.main;
-                FrameworkElement element;
-                if (!imp)
-                {
-                    FrameworkElement exportPane = this.exportPane;
-                    element = exportPane;
-                }
-                else
-                {
-                    FrameworkElement importPane = this.importPane;
-                    element = importPane;
-                }
-                main.AnimateIn(element);
+                main.AnimateIn(imp ? importPane : exportPane);
             }
         }
 
@@ -409,16 +395,16 @@ public partial class MainWindow : Window
                 used.Text = $"{owner.TranslateUi("Занято")} {CloudSize(space.Used)} {owner.TranslateUi("из")} {CloudSize(space.Quota)}" + ((space.Count > 0) ? $" · {owner.TranslateUi("проектов:")} {space.Count}" : "");
                 if (meter.IsLoaded)
                 {
-                    on();
+                    ShowFill();
                 }
                 else
                 {
                     meter.Loaded += delegate
                     {
-                        on();
+                        ShowFill();
                     };
                 }
-                void on()
+                void ShowFill()
                 {
                     fill.Width = ((space.Quota == 0L) ? 0.0 : Math.Max((space.Used > 0L) ? 4.0 : 0.0, meter.ActualWidth * Math.Clamp((double)space.Used / (double)space.Quota, 0.0, 1.0)));
                 }
@@ -508,31 +494,29 @@ public partial class MainWindow : Window
 
         internal TextBox AddField(string label, string value, string hint)
         {
-            TextBlock textBlock = owner.UiText(owner.TranslateUi(label), 12.0, true, true);
-            textBlock.Margin = new Thickness(2.0, 12.0, 0.0, 6.0);
-            left.Children.Add(textBlock);
-            TextBox textBox = new TextBox
+            TextBlock caption = owner.UiText(owner.TranslateUi(label), 12.0, true, true);
+            caption.Margin = new Thickness(2.0, 12.0, 0.0, 6.0);
+            left.Children.Add(caption);
+            TextBox box = new TextBox
             {
                 Text = value,
                 MaxLength = 160
             };
-            textBox.Height = 42.0;
-            textBox.Tag = owner.TranslateUi(hint);
-            TextBox textBox2 = textBox;
-            left.Children.Add(textBox2);
-            return textBox2;
+            box.Height = 42.0;
+            box.Tag = owner.TranslateUi(hint);
+            left.Children.Add(box);
+            return box;
         }
 
         internal void RefreshPaperChips()
         {
-            foreach (var chipButton in chipButtons)
+            foreach (var (button, size) in chipButtons)
             {
-                Button item = chipButton.Item1;
-                bool flag = chipButton.Item2 == paper;
-                item.SetResourceReference(Control.BackgroundProperty, flag ? "AccentSoft" : "Surface");
-                item.SetResourceReference(Control.BorderBrushProperty, flag ? "Accent" : "Line");
-                item.SetResourceReference(Control.ForegroundProperty, flag ? "Accent" : "PrimaryText");
-                item.FontWeight = ((!flag) ? FontWeights.Normal : FontWeights.SemiBold);
+                bool selected = size == paper;
+                button.SetResourceReference(Control.BackgroundProperty, selected ? "AccentSoft" : "Surface");
+                button.SetResourceReference(Control.BorderBrushProperty, selected ? "Accent" : "Line");
+                button.SetResourceReference(Control.ForegroundProperty, selected ? "Accent" : "PrimaryText");
+                button.FontWeight = ((!selected) ? FontWeights.Normal : FontWeights.SemiBold);
             }
         }
 
@@ -561,7 +545,7 @@ public partial class MainWindow : Window
                 title.Focus();
                 return;
             }
-            ProjectData projectData = new ProjectData
+            ProjectData project = new ProjectData
             {
                 Title = title.Text.Trim(),
                 PaperSize = paper,
@@ -572,24 +556,21 @@ public partial class MainWindow : Window
                     Draft = "Первая редакция · " + DateTime.Now.ToString("dd.MM.yyyy")
                 }
             };
-            int templateScenes;
+            int templateScenes = ScriptTemplates[chosen].Scenes;
+            for (int i = 0; i < templateScenes; i++)
             {
-                templateScenes = ScriptTemplates[chosen].Scenes;
-                for (int i = 0; i < templateScenes; i++)
+                project.Scenes.Add(new SceneData
                 {
-                    projectData.Scenes.Add(new SceneData
+                    Title = ((templateScenes == 1) ? "Первая сцена" : (PhaseNames[StoryStructure.TemplateAct(i, templateScenes)] + " · Сцена " + (i + 1))),
+                    Phase = StoryStructure.TemplateAct(i, templateScenes),
+                    Blocks = new List<BlockData>
                     {
-                        Title = ((templateScenes == 1) ? "Первая сцена" : (PhaseNames[StoryStructure.TemplateAct(i, templateScenes)] + " · Сцена " + (i + 1))),
-                        Phase = StoryStructure.TemplateAct(i, templateScenes),
-                        Blocks = new List<BlockData>
-                        {
-                            BlockData.TextBlock(BlockKind.Heading, "ИНТ. МЕСТО — ДЕНЬ"),
-                            BlockData.TextBlock(BlockKind.Action, "")
-                        }
-                    });
-                }
+                        BlockData.TextBlock(BlockKind.Heading, "ИНТ. МЕСТО — ДЕНЬ"),
+                        BlockData.TextBlock(BlockKind.Action, "")
+                    }
+                });
             }
-            result = projectData;
+            result = project;
             window.DialogResult = true;
         }
 
@@ -602,12 +583,12 @@ public partial class MainWindow : Window
 
     private sealed class PaperChipHandler
     {
-        public string k;
+        public string paper;
 
         public NewProjectForm form;
 
         internal void OnClick(object sender, RoutedEventArgs e) {
-            form.paper = k;
+            form.paper = paper;
             form.RefreshPaperChips();
         }
     }
@@ -650,14 +631,14 @@ public partial class MainWindow : Window
 
         internal UIElement UsageCard(string title, int used, int limit, string note)
         {
-            StackPanel stackPanel = new StackPanel();
-            DockPanel dockPanel = new DockPanel();
-            TextBlock textBlock = owner.UiText(Usage.IsPro ? "∞" : $"{used} / {limit}", 15.0, false, true);
-            textBlock.FontFamily = new FontFamily("Consolas");
-            DockPanel.SetDock(textBlock, Dock.Right);
-            dockPanel.Children.Add(textBlock);
-            dockPanel.Children.Add(owner.UiText(title, 14.5, false, true));
-            stackPanel.Children.Add(dockPanel);
+            StackPanel card = new StackPanel();
+            DockPanel header = new DockPanel();
+            TextBlock count = owner.UiText(Usage.IsPro ? "∞" : $"{used} / {limit}", 15.0, false, true);
+            count.FontFamily = new FontFamily("Consolas");
+            DockPanel.SetDock(count, Dock.Right);
+            header.Children.Add(count);
+            header.Children.Add(owner.UiText(title, 14.5, false, true));
+            card.Children.Add(header);
             Border track = new Border
             {
                 Height = 6.0,
@@ -678,11 +659,11 @@ public partial class MainWindow : Window
             {
                 fill.Width = Math.Max((share > 0.0) ? 6 : 0, track.ActualWidth * share);
             };
-            stackPanel.Children.Add(track);
-            TextBlock textBlock2 = owner.UiText(note, 12.0, true, false);
-            textBlock2.TextWrapping = TextWrapping.Wrap;
-            stackPanel.Children.Add(textBlock2);
-            return owner.UiCard(stackPanel, 18.0);
+            card.Children.Add(track);
+            TextBlock noteText = owner.UiText(note, 12.0, true, false);
+            noteText.TextWrapping = TextWrapping.Wrap;
+            card.Children.Add(noteText);
+            return owner.UiCard(card, 18.0);
         }
 
         internal void OnLoaded(object sender, RoutedEventArgs e)
@@ -704,9 +685,8 @@ public partial class MainWindow : Window
         internal Button CheckPlanButton()
         {
             PlanCheck state = new PlanCheck();
-            state.owner = this;
-            state.button = null;
-            state.button = owner.UiButton(owner.TranslateUi("Проверить тариф"), new Action(state.Run), false);
+            state.card = this;
+            state.button = owner.UiButton(owner.TranslateUi("Проверить тариф"), state.Run, false);
             return state.button;
         }
     }

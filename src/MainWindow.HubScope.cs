@@ -30,15 +30,14 @@ public partial class MainWindow : Window
     {
         public Button button;
 
-        public ProCardScope owner;
+        public ProCardScope card;
 
         internal async void Run()
         {
             button.IsEnabled = false;
-            owner.status.Text = owner.owner.TranslateUi("Проверяем тариф…", false);
-            owner.status.Visibility = Visibility.Visible;
-            TextBlock textBlock = owner.status;
-            textBlock.Text = await owner.owner.RefreshPlanAsync(true, false);
+            card.status.Text = card.owner.TranslateUi("Проверяем тариф…", false);
+            card.status.Visibility = Visibility.Visible;
+            card.status.Text = await card.owner.RefreshPlanAsync(true, false);
             button.IsEnabled = true;
         }
     }

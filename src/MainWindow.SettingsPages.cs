@@ -257,7 +257,7 @@ public partial class MainWindow
             var swatch = new Border { Width = 24, Height = 24, CornerRadius = new CornerRadius(12), Background = HexBrush(hex) };
             var ring = new Border { Child = swatch, Padding = new Thickness(3), CornerRadius = new CornerRadius(17), Margin = new Thickness(0, 0, 4, 0), Cursor = Cursors.Hand, ToolTip = owner.TranslateUi(name), Background = Brushes.Transparent };
             ring.SetResourceReference(Border.BorderBrushProperty, "PrimaryText");
-            ring.MouseLeftButtonUp += new AccentHandler { k = key, section = section }.OnAccentClick;
+            ring.MouseLeftButtonUp += new AccentHandler { key = key, section = section }.OnAccentClick;
             section.accentRings.Add((ring, key));
             accentPanel.Children.Add(ring);
         }

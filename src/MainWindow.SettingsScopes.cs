@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             foreach ((var b, var key) in accentRings)
                 b.BorderThickness = new Thickness(key == (scope.owner._settings.AccentColor == "Teal" ? "Mint" : scope.owner._settings.AccentColor) ? 2 : 0);
         }
-        public void OnLanguageChanged(object a, SelectionChangedEventArgs b)
+        public void OnLanguageChanged(object sender, SelectionChangedEventArgs e)
         {
             scope.owner._settings.UiLanguage = langBox.SelectedIndex == 1 ? "kk" : langBox.SelectedIndex == 2 ? "en" : "ru";
             scope.owner.Language = System.Windows.Markup.XmlLanguage.GetLanguage(scope.owner._settings.UiLanguage switch { "kk" => "kk-KZ", "en" => "en-US", _ => "ru-RU" });
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     {
         public bool isDark;
         public AppearanceSection section;
-        public void OnTileClick(object? a, MouseButtonEventArgs b)
+        public void OnTileClick(object? sender, MouseButtonEventArgs e)
         {
             if (section.scope.owner._settings.DarkTheme == isDark) return;
             section.scope.owner._settings.DarkTheme = isDark;
@@ -64,11 +64,11 @@ public partial class MainWindow : Window
 
     private sealed class AccentHandler
     {
-        public string k;
+        public string key;
         public AppearanceSection section;
-        public void OnAccentClick(object? a, MouseButtonEventArgs b)
+        public void OnAccentClick(object? sender, MouseButtonEventArgs e)
         {
-            section.scope.owner._settings.AccentColor = k;
+            section.scope.owner._settings.AccentColor = key;
             section.scope.owner.ApplyAppearance();
             section.scope.owner.RefreshVisuals();
             section.scope.owner.Navigate(section.scope.owner._view);
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
     {
         public TextBox authorBox;
         public SettingsWindowScope scope;
-        public void OnAuthorLostFocus(object? a, KeyboardFocusChangedEventArgs b)
+        public void OnAuthorLostFocus(object? sender, KeyboardFocusChangedEventArgs e)
         {
             if (authorBox.Text.Trim() != scope.owner._settings.DefaultAuthor)
             {
@@ -162,12 +162,12 @@ public partial class MainWindow : Window
             cloudBody.Content = scope.owner.CloudSettingsBlock();   // слой облака зависит от того, вошёл ли
             if (scope.window.IsLoaded) scope.owner.LocalizeUi(cloudBody);
         }
-        public void OnSignOut(object? a, RoutedEventArgs b)
+        public void OnSignOut(object? sender, RoutedEventArgs e)
         {
             scope.owner.SignOutAccount();
             Rebuild();
         }
-        public void OnSignIn(object? a, RoutedEventArgs b)
+        public void OnSignIn(object? sender, RoutedEventArgs e)
         {
             scope.owner.ShowSignIn(false, false, false);
             Rebuild();
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
     {
         public SettingRow r;
         public SearchQuery query;
-        public void OnHitClick(object? a, RoutedEventArgs b)
+        public void OnHitClick(object? sender, RoutedEventArgs e)
         {
             query.scope.search.Text = "";
             query.scope.ShowPage(r.Page);
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
     {
         public int index;
         public SettingsWindowScope scope;
-        public void OnClick(object? a, RoutedEventArgs b)
+        public void OnClick(object? sender, RoutedEventArgs e)
         {
             scope.search.Text = "";
             scope.ShowPage(index);
@@ -233,8 +233,8 @@ public partial class MainWindow : Window
     private sealed class CellHover
     {
         public Border cell;
-        public void OnEnter(object? a, MouseEventArgs b) => cell.SetResourceReference(Border.BackgroundProperty, "Hover");
-        public void OnLeave(object? a, MouseEventArgs b) => cell.Background = Brushes.Transparent;
+        public void OnEnter(object? sender, MouseEventArgs e) => cell.SetResourceReference(Border.BackgroundProperty, "Hover");
+        public void OnLeave(object? sender, MouseEventArgs e) => cell.Background = Brushes.Transparent;
     }
 
     private sealed class ToggleRow
@@ -242,12 +242,12 @@ public partial class MainWindow : Window
         public Action<bool> changed;
         public string rowTitle;
         public SettingsWindowScope scope;
-        public void OnChecked(object? a, RoutedEventArgs b)
+        public void OnChecked(object? sender, RoutedEventArgs e)
         {
             changed(true);
             scope.Saved(rowTitle);
         }
-        public void OnUnchecked(object? a, RoutedEventArgs b)
+        public void OnUnchecked(object? sender, RoutedEventArgs e)
         {
             changed(false);
             scope.Saved(rowTitle);
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
         public Action<int> changed;
         public string rowTitle;
         public SettingsWindowScope scope;
-        public void OnSelectionChanged(object? a, SelectionChangedEventArgs b) { if (box.SelectedIndex >= 0) { changed(box.SelectedIndex); scope.Saved(rowTitle); } }
+        public void OnSelectionChanged(object? sender, SelectionChangedEventArgs e) { if (box.SelectedIndex >= 0) { changed(box.SelectedIndex); scope.Saved(rowTitle); } }
     }
 
     private sealed class NumberRow
@@ -290,8 +290,8 @@ public partial class MainWindow : Window
             changed(v);
             scope.Saved(rowTitle);
         }
-        public void OnLostFocus(object? a, KeyboardFocusChangedEventArgs b) => Commit();
-        public void OnKeyDown(object? a, KeyEventArgs e)
+        public void OnLostFocus(object? sender, KeyboardFocusChangedEventArgs e) => Commit();
+        public void OnKeyDown(object? sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter) { Commit(); e.Handled = true; }
         }

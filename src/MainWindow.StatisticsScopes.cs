@@ -131,7 +131,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             }
         }
 
-        internal void OnWindowClosed(object a, EventArgs b)
+        internal void OnWindowClosed(object sender, EventArgs e)
         {
             owner._marksRefresh = null;
         }
@@ -201,18 +201,18 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             }
         }
 
-        internal void OnZoomChanged(object a, RoutedPropertyChangedEventArgs<double> b)
+        internal void OnZoomChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             Redraw();
         }
 
-        internal void OnStageWheel(object a, MouseWheelEventArgs e)
+        internal void OnStageWheel(object sender, MouseWheelEventArgs e)
         {
             zoom.Value = Math.Clamp(zoom.Value + ((e.Delta > 0) ? 0.15 : (-0.15)), zoom.Minimum, zoom.Maximum);
             e.Handled = true;
         }
 
-        internal void OnStageMouseDown(object a, MouseButtonEventArgs e)
+        internal void OnStageMouseDown(object sender, MouseButtonEventArgs e)
         {
             dragFrom = e.GetPosition(stage);
             fromX = cx;
@@ -220,7 +220,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             stage.CaptureMouse();
         }
 
-        internal void OnStageMouseMove(object a, MouseEventArgs e)
+        internal void OnStageMouseMove(object sender, MouseEventArgs e)
         {
             if (!dragFrom.HasValue || e.LeftButton != MouseButtonState.Pressed)
             {
@@ -235,19 +235,19 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             Redraw();
         }
 
-        internal void OnStageMouseUp(object a, MouseButtonEventArgs b)
+        internal void OnStageMouseUp(object sender, MouseButtonEventArgs e)
         {
             dragFrom = null;
             stage.ReleaseMouseCapture();
         }
 
-        internal void OnOtherClick(object a, RoutedEventArgs b)
+        internal void OnOtherClick(object sender, RoutedEventArgs e)
         {
             window.Close();
             owner.ShowAvatarEditor(false);
         }
 
-        internal async void OnSaveClick(object a, RoutedEventArgs b)
+        internal async void OnSaveClick(object sender, RoutedEventArgs e)
         {
             save.IsEnabled = false;
             other.IsEnabled = false;
@@ -336,7 +336,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             }
         }
 
-        internal void OnLoaded(object a, RoutedEventArgs b)
+        internal void OnLoaded(object sender, RoutedEventArgs e)
         {
             UpdateTileWidths();
         }
@@ -389,7 +389,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             ring.Children.Add(cap);
         }
 
-        internal void OnSizeChanged(object a, SizeChangedEventArgs e)
+        internal void OnSizeChanged(object sender, SizeChangedEventArgs e)
         {
             bool vertical = e.NewSize.Width < 560;
             Grid.SetColumn(ringBox, vertical ? 0 : 1);
@@ -431,7 +431,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             right.Margin = narrow ? new Thickness(0.0, 0.0, 0.0, 14.0) : new Thickness(7.0, 0.0, 0.0, 14.0);
         }
 
-        internal void OnSizeChanged(object a, SizeChangedEventArgs e)
+        internal void OnSizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (e.WidthChanged)
             {
@@ -439,7 +439,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             }
         }
 
-        internal void OnLoaded(object a, RoutedEventArgs b)
+        internal void OnLoaded(object sender, RoutedEventArgs e)
         {
             Arrange(grid.ActualWidth);
         }
@@ -458,7 +458,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             clip.Rect = new Rect(0.0, 0.0, Math.Max(0.0, bar.ActualWidth * reveal), bar.Height);
         }
 
-        internal void OnSizeChanged(object a, SizeChangedEventArgs b)
+        internal void OnSizeChanged(object sender, SizeChangedEventArgs e)
         {
             UpdateClip();
         }
@@ -510,7 +510,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             clip.Rect = new Rect(0.0, 0.0, Math.Max(0.0, chart.ActualWidth * reveal), chart.Height);
         }
 
-        internal void OnChartSizeChanged(object a, SizeChangedEventArgs e)
+        internal void OnChartSizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (e.WidthChanged)
             {
@@ -542,7 +542,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             actCard.Margin = narrow ? new Thickness(0.0, 0.0, 0.0, 14.0) : new Thickness(7.0, 0.0, 0.0, 14.0);
         }
 
-        internal void OnGridSizeChanged(object a, SizeChangedEventArgs e)
+        internal void OnGridSizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (e.WidthChanged)
             {
@@ -550,7 +550,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             }
         }
 
-        internal void OnGridLoaded(object a, RoutedEventArgs b)
+        internal void OnGridLoaded(object sender, RoutedEventArgs e)
         {
             Arrange(grid.ActualWidth);
         }
