@@ -174,7 +174,7 @@ public sealed class AvatarFrames
                 }
                 else
                 {
-                    var background = previousDisposal == 3 ? (System.Windows.Media.ImageSource?)restore : canvas;
+                    var background = previousDisposal == 3 ? restore : canvas;
                     if (background != null) dc.DrawImage(background, full);
                 }
             }

@@ -203,7 +203,7 @@ public partial class MainWindow : Window
 
         foreach (var (topic, label, icon) in AiTopics.Concat(new[] { ("", "Другое", "\uE946") }))
         {
-            var group = result.Findings.Where(f => topic.Length > 0 ? f.Topic == topic : !AiTopics.Any(t => t.Item1 == f.Topic)).ToList();
+            var group = result.Findings.Where(f => topic.Length > 0 ? f.Topic == topic : !AiTopics.Any(t => t.Key == f.Topic)).ToList();
             if (group.Count == 0)
             {
                 continue;

@@ -170,7 +170,6 @@ public partial class MainWindow : Window
 
     void ShowPlanWindow()
     {
-        var owner = this;
         var window = NewToolWindow("Тариф и лимиты", 660, 640);
         var list = new StackPanel { Margin = new Thickness(32, 26, 32, 24) };
         var panel = new UsagePanel { owner = this, list = list };

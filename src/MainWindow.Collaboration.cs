@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         _cloudPending = null;
         try
         {
-            var rev = (await CloudDrive.PutAsync(job.Project, job.Title, job.Path)).Item1;
+            var rev = (await CloudDrive.PutAsync(job.Project, job.Title, job.Path)).Rev;
             _settings.CloudRevs[job.Project] = rev;
             _settings.Save();
             if (!_dirty && _project.ProjectId == job.Project) SetSaveState(TranslateUi("Сохранено · копия в облаке"), false);
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         try
         {
             var task = Task.Run(() => CloudDrive.PutAsync(job.Project, job.Title, job.Path));
-            if (task.Wait(TimeSpan.FromSeconds(6))) { _settings.CloudRevs[job.Project] = task.Result.Item1; _settings.Save(); }
+            if (task.Wait(TimeSpan.FromSeconds(6))) { _settings.CloudRevs[job.Project] = task.Result.Rev; _settings.Save(); }
         }
         catch (AggregateException) { }
     }

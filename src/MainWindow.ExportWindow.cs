@@ -406,7 +406,7 @@ public partial class MainWindow : Window
                 }
                 void ShowFill()
                 {
-                    fill.Width = ((space.Quota == 0L) ? 0.0 : Math.Max((space.Used > 0L) ? 4.0 : 0.0, meter.ActualWidth * Math.Clamp((double)space.Used / (double)space.Quota, 0.0, 1.0)));
+                    fill.Width = ((space.Quota == 0L) ? 0.0 : Math.Max((space.Used > 0L) ? 4.0 : 0.0, meter.ActualWidth * Math.Clamp((double)space.Used / space.Quota, 0.0, 1.0)));
                 }
             }
             catch (Exception ex) when (ex is CloudException || ex is HttpRequestException || ex is TaskCanceledException)
@@ -444,7 +444,7 @@ public partial class MainWindow : Window
             image.Source = frames.Frames[0];
             if (frames.Animation != null && owner._settings.AvatarAnimate && !owner._editorFullscreen)
             {
-                image.BeginAnimation(Image.SourceProperty, (AnimationTimeline)frames.Animation);
+                image.BeginAnimation(Image.SourceProperty, frames.Animation);
             }
         }
 
@@ -646,7 +646,7 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0.0, 10.0, 0.0, 8.0)
             };
             track.SetResourceReference(Border.BackgroundProperty, "SurfaceSubtle");
-            double share = (Usage.IsPro || limit <= 0) ? 0.0 : Math.Clamp((double)used / (double)limit, 0.0, 1.0);
+            double share = (Usage.IsPro || limit <= 0) ? 0.0 : Math.Clamp((double)used / limit, 0.0, 1.0);
             Border fill = new Border
             {
                 Height = 6.0,

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         if (targetKind == BlockKind.Heading)
         {
             var parts = HeadingAssist.Parts(text);
-            if (!force && (HeadingAssist.Times.Contains(parts.Item2) || parts.Item2 is "MORNING" or "DAY" or "EVENING" or "NIGHT" or "DAWN" or "DUSK" or "LATER" or "CONTINUOUS"))
+            if (!force && (HeadingAssist.Times.Contains(parts.Time) || parts.Time is "MORNING" or "DAY" or "EVENING" or "NIGHT" or "DAWN" or "DUSK" or "LATER" or "CONTINUOUS"))
             { CloseHeadingHints(); return; }
         }
         else if (targetKind == BlockKind.Parenthetical)

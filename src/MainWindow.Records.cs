@@ -15,20 +15,6 @@ using Microsoft.Win32;
 namespace ValvoLor;
 
 public partial class MainWindow : Window {
-    // ====================================================================
-    // Template gallery.
-    // ====================================================================
-
-    private sealed partial record ScriptTemplate {
-        public void Deconstruct(out string Name, out string Meta, out string Description, out string Glyph, out int Scenes) {
-            Name = this.Name;
-            Meta = this.Meta;
-            Description = this.Description;
-            Glyph = this.Glyph;
-            Scenes = this.Scenes;
-        }
-    }
-
     private sealed record PlaybackSpan(Paragraph First, Paragraph Last, double Start, double End);
 
     // ====================================================================

@@ -19,8 +19,7 @@ public partial class MainWindow
         var durationStack = new StackPanel();
         var longest = points.OrderByDescending(point => point.Seconds).First();
         durationStack.Children.Add(StatisticsTitle("Хронометраж по сценам", $"{points.Length} сцен · самая длинная — {longest.Scene.Number} ({RuntimeEstimate.Clock(longest.Seconds)}). Нажмите на точку, чтобы открыть сцену."));
-        Canvas? chart = null; var reveal = 0.0; RectangleGeometry? clip = null;
-        chart = new Canvas { Height = 210, ClipToBounds = true, Margin = new Thickness(0, 4, 0, 0) }; clip = new RectangleGeometry(); chart.Clip = clip;
+        var chart = new Canvas { Height = 210, ClipToBounds = true, Margin = new Thickness(0, 4, 0, 0) }; var reveal = 0.0; var clip = new RectangleGeometry(); chart.Clip = clip;
         chart.SizeChanged += (_, _) => { DrawSceneDurationGraph(chart, points); clip.Rect = new Rect(0, 0, chart.ActualWidth * reveal, chart.ActualHeight); };
         StatAnimate(1100, NextStagger(80), progress => { reveal = progress; if (clip is not null) clip.Rect = new Rect(0, 0, chart.ActualWidth * reveal, chart.ActualHeight); });
         durationStack.Children.Add(chart);
@@ -181,10 +180,9 @@ public partial class MainWindow
         }
         var totalDelta = history.Length > 1 ? history[^1].Words - history[0].Words : 0;
         graphStack.Children.Add(StatisticsTitle("Прогресс написания", $"{history.Length} дн. с сохранениями · сейчас {history[^1].Words:N0} слов" + (history.Length > 1 ? $" · {(totalDelta >= 0 ? "+" : "−")}{Math.Abs(totalDelta):N0} за период" : "")));
-        Canvas? graph = null; RectangleGeometry? clip = null;
-        graph = new Canvas { Height = 150, ClipToBounds = true };
+        var graph = new Canvas { Height = 150, ClipToBounds = true };
         // The progress curve draws progressively on entry too (clipped growth).
-        double reveal = 0; clip = new RectangleGeometry(); graph.Clip = clip;
+        double reveal = 0; var clip = new RectangleGeometry(); graph.Clip = clip;
         graph.SizeChanged += (_, _) => { DrawActivityGraph(graph, history); clip.Rect = new Rect(0, 0, graph.ActualWidth * reveal, graph.ActualHeight); };
         StatAnimate(1000, NextStagger(80), progress => { reveal = progress; if (clip is not null) clip.Rect = new Rect(0, 0, graph.ActualWidth * reveal, graph.ActualHeight); });
         graphStack.Children.Add(graph);

@@ -38,7 +38,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             var blocks = owner._current?.Id != sceneId ? (new List<string>()) : owner.SceneParagraphs().Select(ParagraphText).ToList();
             int me = owner.MyCollabId;
             var all = MarksSync.All(owner._collab.Link, sceneId);
-            var resolved = MarkAnchor.Resolve(blocks, all.Select(a => a.Item2)).ToList();
+            var resolved = MarkAnchor.Resolve(blocks, all.Select(a => a.Mark)).ToList();
             if (resolved.Count == 0)
             {
                 TextBlock empty = owner.UiText("Пока без меток. Выделите слова в тексте, нажмите правую кнопку мыши → «Выделить цветом».", 13, true, false);
@@ -49,7 +49,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
 
             foreach (var (mark, place) in resolved)
             {
-                int authorId = all.First(a => ReferenceEquals(a.Item2, mark)).Item1;
+                int authorId = all.First(a => ReferenceEquals(a.Mark, mark)).User;
                 bool mine = authorId == me;
                 var content = new StackPanel();
                 var header = new DockPanel();
@@ -57,7 +57,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
                 {
                     Width = 14, Height = 14, CornerRadius = new CornerRadius(7),
                     Margin = new Thickness(0, 2, 8, 0),
-                    Background = (Brush)new BrushConverter().ConvertFromString(MarkPalette.Colors[MarkPalette.Clamp(mark.Color)].Item3),
+                    Background = (Brush)new BrushConverter().ConvertFromString(MarkPalette.Colors[MarkPalette.Clamp(mark.Color)].Dark),
                     VerticalAlignment = VerticalAlignment.Top
                 };
                 DockPanel.SetDock(dot, Dock.Left);
@@ -258,7 +258,7 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
                 byte[] upload;
                 AvatarCrop uploadCrop;
                 int revision;
-                if (reuse && AvatarStore.For(account) is { } kept && kept.Item1 == data)
+                if (reuse && AvatarStore.For(account) is { } kept && kept.Data == data)
                 {
                     if (animated)
                     {

@@ -259,9 +259,7 @@ public partial class MainWindow
       switch (block.Kind)
       {
         case BlockKind.Heading:
-          var h = HeadingAssist.Parts(text);
-          var where = h.Item1;
-          var time = h.Item2;
+          var (where, time, _) = HeadingAssist.Parts(text);
           frames.Add(("Общий план", where.Length > 0 ? where + (time.Length > 0 ? ", " + time.ToLowerInvariant() : "") : text));
           break;
         case BlockKind.Shot:

@@ -525,7 +525,7 @@ public partial class MainWindow
     private (string, string) NextTip(Func<string, bool>? filter = null, int step = 1)
     {
         var indices = Enumerable.Range(0, Tips.Length)
-            .Where(i => filter == null || filter(Tips[i].Item1))
+            .Where(i => filter == null || filter(Tips[i].Section))
             .ToArray();
         if (indices.Length == 0)
         {
