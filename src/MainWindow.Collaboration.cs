@@ -8,7 +8,6 @@ using WpfControl = System.Windows.Controls.Control;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Brushes = System.Windows.Media.Brushes;
-using SwPath = System.Windows.Shapes.Path;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using Cursors = System.Windows.Input.Cursors;
 

@@ -16,13 +16,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using WpfPoint = System.Windows.Point;
-using WpfRect = System.Windows.Rect;
-using WpfRectangle = System.Windows.Shapes.Rectangle;
-using WpfPen = System.Windows.Media.Pen;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfDashStyles = System.Windows.Media.DashStyles;
-using WpfAlignment = System.Windows.VerticalAlignment;
-using WpfMatrix = System.Windows.Media.Matrix;
 namespace ValvoLor;
 
 public partial class MainWindow : Window
@@ -551,7 +544,7 @@ public partial class MainWindow : Window
         if (BreakToast is null || BreakToast.Visibility == Visibility.Visible) return;
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         var text = UiText(TranslateUi("Вы пишете уже 50 минут. Минута дыхания?"), 13);
-        text.VerticalAlignment = WpfAlignment.Center;
+        text.VerticalAlignment = VerticalAlignment.Center;
         text.Margin = new Thickness(0, 0, 14, 0);
         row.Children.Add(text);
         row.Children.Add(UiButton(TranslateUi("Подышать"), () => ShowMeditation(1), true));

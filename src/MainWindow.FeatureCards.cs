@@ -14,13 +14,10 @@ using System.Windows.Threading;
 using CommandManager = System.Windows.Input.CommandManager;
 using Threading = System.Threading;
 using Documents = System.Windows.Documents;
-using FormControls = System.Windows.Forms;
 using Input = System.Windows.Input;
 using Linq = System.Linq;
 using PdfSharp.Drawing;
 using RegistryKey = Microsoft.Win32.RegistryKey;
-using PdfSharpPdfDocument = PdfSharp.Pdf.PdfDocument;
-using PdfSharpPdfPage = PdfSharp.Pdf.PdfPage;
 
 namespace ValvoLor;
 

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
-using ApplicationShell = System.Windows.Application;
 
 namespace ValvoLor;
 

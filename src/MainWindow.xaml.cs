@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         _aiPending = true;
         try
         {
-        // Snachala proverim limit na servere.
+        // Сначала проверим лимит на сервере.
         AiUsage usage;
         try
         {
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         if (!usage.Ready) { Info(TranslateUi("ИИ-анализ ещё не подключён на сервере. Попробуйте позже.")); return; }
         if (usage.Left <= 0) { Info(TranslateUi("В этом месяце разборы закончились. Новые появятся 1-го числа.")); return; }
 
-        // Predupreditelnoe soglasie: tekst uxodit v drugoi servis.
+        // Предупредительное согласие: текст уходит в другой сервис.
         if (_settings.AiConsentProvider != usage.Provider || project.PrivateModeEnabled)
         {
             string what = kind == AiKind.Scene ? TranslateUi("Текст этой сцены") : TranslateUi("Текст сценария");
@@ -166,14 +166,14 @@ public partial class MainWindow : Window
     {
         if (_editorFullscreen == enabled) return;
 
-        // Polnyi rezhim imeet smysl tolko v redaktore.
+        // Полный режим имеет смысл только в редакторе.
         if (enabled && _view != "Editor") Navigate("Editor");
 
         var root = Content as Border;
         var grid = root?.Child as Grid;
         if (grid == null || BodyGrid == null || EditorPanel == null) return;
 
-        // Zapominaem sostoyanie okna do polnogo ekrana.
+        // Запоминаем состояние окна до полного экрана.
         if (enabled) _stateBeforeFullscreen = WindowState;
 
         _editorFullscreen = enabled;
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
                 FullscreenToolbar.Opacity = 1;
                 FullscreenToolbar.Visibility = Visibility.Collapsed;
             }
-            // Posle polnogo ekrana — vernut' okno kak bylo (v tom chisle maksimalizirovannym).
+            // После полного экрана — вернуть окно как было (в том числе максимизированным).
             WindowState = _stateBeforeFullscreen;
             ApplyResponsiveLayout();
             AnimatePaperTransition();
