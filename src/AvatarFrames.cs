@@ -91,8 +91,8 @@ public sealed class AvatarFrames
 
         var image = Decode(data);
         if (image == null) return null;
-        var half = Cut(image, image.PixelWidth, image.PixelHeight, crop, px);
-        return new AvatarFrames(new[] { half }, new[] { System.TimeSpan.Zero });
+        var square = Cut(image, image.PixelWidth, image.PixelHeight, crop, px);
+        return new AvatarFrames(new[] { square }, new[] { System.TimeSpan.Zero });
     }
 
     public static System.Windows.Media.Imaging.BitmapSource? Decode(byte[] data)

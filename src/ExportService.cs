@@ -193,10 +193,10 @@ public static class ExportService
             foreach (var b in s.Blocks)
             {
                 var props = ParagraphProperties(b.Kind);
-                if (pageBreak) { var br = new XElement(W + "pageBreakBefore"); var keep = props.Element(W + "keepNext"); if (keep != null) keep.AddAfterSelf(br); else { var proc = props.Element(W + "pStyle"); if (proc != null) proc.AddAfterSelf(br); else props.AddFirst(br); } pageBreak = false; }
-                var para = new XElement(W + "p", props); bool b0 = b.Kind is BlockKind.Character or BlockKind.Shot;
-                if (b.Runs.Count == 0) para.Add(Run("", b0));
-                else foreach (var r in b.Runs) para.Add(Run(r.Text, r.Bold ?? b0, r.Italic == true, r.Underline == true));
+                if (pageBreak) { var br = new XElement(W + "pageBreakBefore"); var keep = props.Element(W + "keepNext"); if (keep != null) keep.AddAfterSelf(br); else { var styleElement = props.Element(W + "pStyle"); if (styleElement != null) styleElement.AddAfterSelf(br); else props.AddFirst(br); } pageBreak = false; }
+                var para = new XElement(W + "p", props); bool defaultBold = b.Kind is BlockKind.Character or BlockKind.Shot;
+                if (b.Runs.Count == 0) para.Add(Run("", defaultBold));
+                else foreach (var r in b.Runs) para.Add(Run(r.Text, r.Bold ?? defaultBold, r.Italic == true, r.Underline == true));
                 body.Add(para);
             }
         }

@@ -83,7 +83,7 @@ public partial class MainWindow : Window
                 cardFooter.Children.Add(colorButton);
                 cardFooter.Children.Add(UiText(scene.RuntimeLabel, 12, true, false));
                 body.Children.Add(cardFooter);
-                var bar = new Border { Child = body, Padding = new Thickness(15), AllowDrop = true, Background = CardSurface(scene.CardColor), BorderBrush = CardBrush(scene.CardColor, 102) ?? ThemeBrush("Line"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 0, 12), Cursor = Cursors.Hand, ToolTip = "Нажмите, чтобы открыть. Перетащите на другую карточку, чтобы изменить порядок." };
+                var card = new Border { Child = body, Padding = new Thickness(15), AllowDrop = true, Background = CardSurface(scene.CardColor), BorderBrush = CardBrush(scene.CardColor, 102) ?? ThemeBrush("Line"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 0, 12), Cursor = Cursors.Hand, ToolTip = "Нажмите, чтобы открыть. Перетащите на другую карточку, чтобы изменить порядок." };
                 var cardMenu = new ContextMenu();
                 var openScene = new MenuItem { Header = TranslateUi("Открыть сцену", false) };
                 openScene.Click += (_, _) => { SelectScene(scene); };
@@ -93,25 +93,25 @@ public partial class MainWindow : Window
                 cardMenu.Items.Add(editCardDescription);
                 cardMenu.Items.Add(new Separator());
                 AddColorMenuItems(cardMenu, scene);
-                bar.ContextMenu = cardMenu;
+                card.ContextMenu = cardMenu;
                 var origin = new Point();
                 var dragged = false;
-                bar.PreviewMouseLeftButtonDown += (_, e) => { origin = e.GetPosition(bar); dragged = false; };
-                bar.PreviewMouseMove += (_, e) =>
+                card.PreviewMouseLeftButtonDown += (_, e) => { origin = e.GetPosition(card); dragged = false; };
+                card.PreviewMouseMove += (_, e) =>
                 {
-                    if (e.LeftButton != MouseButtonState.Pressed || dragged || (e.GetPosition(bar) - origin).Length < 9) return;
+                    if (e.LeftButton != MouseButtonState.Pressed || dragged || (e.GetPosition(card) - origin).Length < 9) return;
                     dragged = true;
-                    DragDrop.DoDragDrop(bar, new DataObject(SceneDragFormat, scene.Id), DragDropEffects.Move);
+                    DragDrop.DoDragDrop(card, new DataObject(SceneDragFormat, scene.Id), DragDropEffects.Move);
                 };
-                bar.MouseLeftButtonUp += (_, _) => { if (!dragged) SelectScene(scene); };
-                bar.DragOver += (_, e) => { e.Effects = e.Data.GetDataPresent(SceneDragFormat) ? DragDropEffects.Move : DragDropEffects.None; e.Handled = true; };
-                bar.Drop += (_, e) =>
+                card.MouseLeftButtonUp += (_, _) => { if (!dragged) SelectScene(scene); };
+                card.DragOver += (_, e) => { e.Effects = e.Data.GetDataPresent(SceneDragFormat) ? DragDropEffects.Move : DragDropEffects.None; e.Handled = true; };
+                card.Drop += (_, e) =>
                 {
                     var draggedId = e.Data.GetData(SceneDragFormat) as string;
-                    if (draggedId != null) MoveBoardCard(draggedId, scene, actLocal, e.GetPosition(bar).Y > bar.ActualHeight / 2);
+                    if (draggedId != null) MoveBoardCard(draggedId, scene, actLocal, e.GetPosition(card).Y > card.ActualHeight / 2);
                     e.Handled = true;
                 };
-                column.Children.Add(bar);
+                column.Children.Add(card);
             }
 
             if (shown.Length == 0 && filter.Length != 0) column.Children.Add(UiText(TranslateUi("Нет совпадений в этом акте", false), 12, true, false));

@@ -124,8 +124,8 @@ public partial class MainWindow : Window
         if (paragraph == null || paragraph.ContentStart.GetOffsetToPosition(paragraph.ContentEnd) > 512) { CloseHeadingHints(); return; }
         string text = new TextRange(paragraph.ContentStart, paragraph.ContentEnd).Text;
         string key = text.TrimStart().ToUpperInvariant(); var currentKind = GetKind(paragraph);
-        bool shotType = currentKind == BlockKind.Action && (key.StartsWith("ИН") || key.StartsWith("НА") || key.StartsWith("IN") || key.StartsWith("EX")) && key.Length <= 10;
-        var targetKind = shotType ? BlockKind.Heading : currentKind;
+        bool typingHeading = currentKind == BlockKind.Action && (key.StartsWith("ИН") || key.StartsWith("НА") || key.StartsWith("IN") || key.StartsWith("EX")) && key.Length <= 10;
+        var targetKind = typingHeading ? BlockKind.Heading : currentKind;
         bool contentAccepts = targetKind is BlockKind.Heading or BlockKind.Character or BlockKind.Parenthetical or BlockKind.Transition or BlockKind.Shot;
         string caretTail = new TextRange(ScriptEditor.CaretPosition, paragraph.ContentEnd).Text.Trim();
         bool caretAtEnd = string.IsNullOrEmpty(caretTail) || targetKind == BlockKind.Parenthetical && caretTail == ")";

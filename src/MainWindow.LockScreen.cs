@@ -233,7 +233,7 @@ public partial class MainWindow
         var white = Brushes.White;
         var muted = Frozen(255, 255, 255, 217);
         var faint = Frozen(255, 255, 255, 166);
-        var serif = new System.Windows.Media.FontFamily("Segoe UI Variable Display, Segoe UI");
+        var display = new System.Windows.Media.FontFamily("Segoe UI Variable Display, Segoe UI");
         var panel = new StackPanel();
         var header = new DockPanel { LastChildFill = true };
         var close = new Button
@@ -271,7 +271,7 @@ public partial class MainWindow
         header.Children.Add(glyph);
         header.Children.Add(new TextBlock { Text = TranslateUi("Вышло обновление"), FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = muted, VerticalAlignment = VerticalAlignment.Center });
         panel.Children.Add(header);
-        panel.Children.Add(new TextBlock { Text = "ValvoLor " + manifest.Version, FontFamily = serif, FontSize = 32, FontWeight = FontWeights.SemiBold, Foreground = white, Margin = new Thickness(0, 14, 0, 0) });
+        panel.Children.Add(new TextBlock { Text = "ValvoLor " + manifest.Version, FontFamily = display, FontSize = 32, FontWeight = FontWeights.SemiBold, Foreground = white, Margin = new Thickness(0, 14, 0, 0) });
         var sub = TranslateUi("Сейчас у вас") + ' ' + UpdateService.CurrentVersion.ToString(3)
                   + (manifest.Size > 0 ? " · " + ((double)manifest.Size / 1_048_576).ToString("0") + ' ' + TranslateUi("МБ") : "")
                   + (manifest.Date.Length > 0 ? " · " + manifest.Date : "");

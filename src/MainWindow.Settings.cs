@@ -181,10 +181,10 @@ namespace ValvoLor
                     v => UpdateTiming(t => { var copy = CloneTiming(t); copy.ActionWordsPerMinute = (int)v; return copy; }), "0");
                 SettingsNumber(timingSection, "Пауза на смену реплики", null, owner._project.Timing.PausePerCueSeconds, 0, 5, "с",
                     v => UpdateTiming(t => { var copy = CloneTiming(t); copy.PausePerCueSeconds = v; return copy; }), "0.0");
-                var stubTiming = owner.UiText("Сцену можно растянуть или сжать прямо на таймлайне либо задать время в инспекторе. «По тексту» возвращает расчёт.", 12, true, false);
-                stubTiming.TextWrapping = TextWrapping.Wrap;
-                stubTiming.Margin = new Thickness(2, 12, 0, 0);
-                timing.Children.Add(stubTiming);
+                var timingNote = owner.UiText("Сцену можно растянуть или сжать прямо на таймлайне либо задать время в инспекторе. «По тексту» возвращает расчёт.", 12, true, false);
+                timingNote.TextWrapping = TextWrapping.Wrap;
+                timingNote.Margin = new Thickness(2, 12, 0, 0);
+                timing.Children.Add(timingNote);
             }
 
             internal void UpdateTiming(Func<TimingPreferences, TimingPreferences> change)

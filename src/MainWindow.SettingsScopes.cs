@@ -214,8 +214,8 @@ public partial class MainWindow : Window
             query.scope.ShowPage(r.Page);
             r.Element.BringIntoView();
             // подсветка найденной строки: смена фона, которая плавно гаснет.
-            var positions = new SolidColorBrush((query.scope.owner.ThemeBrush("AccentSoft") as SolidColorBrush)?.Color ?? Colors.Transparent);
-            if (r.Element is Panel p) { p.Background = positions; positions.BeginAnimation(Brush.OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(1600)) { BeginTime = TimeSpan.FromMilliseconds(400) }); }
+            var highlight = new SolidColorBrush((query.scope.owner.ThemeBrush("AccentSoft") as SolidColorBrush)?.Color ?? Colors.Transparent);
+            if (r.Element is Panel p) { p.Background = highlight; highlight.BeginAnimation(Brush.OpacityProperty, new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(1600)) { BeginTime = TimeSpan.FromMilliseconds(400) }); }
         }
     }
 

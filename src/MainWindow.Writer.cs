@@ -95,23 +95,23 @@ public partial class MainWindow
 
             // Backspace в пустой ремарке «()» возвращает абзац к диалогу или действию.
             if (noModifiers && key == Key.Back && !_loading && ScriptEditor.Selection.IsEmpty
-                && ScriptEditor.CaretPosition?.Paragraph is { } pbc && GetKind(pbc) == BlockKind.Parenthetical)
+                && ScriptEditor.CaretPosition?.Paragraph is { } parenthetical && GetKind(parenthetical) == BlockKind.Parenthetical)
             {
-                var inner = new TextRange(pbc.ContentStart, pbc.ContentEnd).Text.Trim().Trim('(', ')', ' ');
+                var inner = new TextRange(parenthetical.ContentStart, parenthetical.ContentEnd).Text.Trim().Trim('(', ')', ' ');
                 if (inner.Length == 0)
                 {
                     var wasFormatting = _autoFormatting;
                     _autoFormatting = true;
                     try
                     {
-                        pbc.Inlines.Clear();
-                        pbc.Inlines.Add(new Run(""));
-                        var prev = pbc.PreviousBlock as Paragraph;
-                        StyleParagraph(pbc, prev != null
+                        parenthetical.Inlines.Clear();
+                        parenthetical.Inlines.Add(new Run(""));
+                        var prev = parenthetical.PreviousBlock as Paragraph;
+                        StyleParagraph(parenthetical, prev != null
                             && GetKind(prev) is BlockKind.Character or BlockKind.Dialogue or BlockKind.Parenthetical
                                 ? BlockKind.Dialogue
                                 : BlockKind.Action, _zoom);
-                        ScriptEditor.CaretPosition = pbc.ContentStart;
+                        ScriptEditor.CaretPosition = parenthetical.ContentStart;
                     }
                     finally
                     {
@@ -126,9 +126,9 @@ public partial class MainWindow
                 }
 
                 if (inner.Length == 1
-                    && new TextRange(ScriptEditor.CaretPosition, pbc.ContentEnd).Text.Trim() == ")")
+                    && new TextRange(ScriptEditor.CaretPosition, parenthetical.ContentEnd).Text.Trim() == ")")
                 {
-                    FormatParagraphAsParenthetical(pbc, "", true);
+                    FormatParagraphAsParenthetical(parenthetical, "", true);
                     _editorChanged = true;
                     MarkDirty(true);
                     CloseHeadingHints();
@@ -339,25 +339,25 @@ public partial class MainWindow
         if (para == null)
             return;
 
-        var beforeChar = new TextRange(para.ContentStart, caret).Text;
-        if (string.IsNullOrEmpty(beforeChar))
+        var beforeCaret = new TextRange(para.ContentStart, caret).Text;
+        if (string.IsNullOrEmpty(beforeCaret))
             return;
 
-        var wordEnd = beforeChar.Length;
+        var wordEnd = beforeCaret.Length;
         var wordStart = wordEnd;
-        while (wordStart > 0 && (char.IsLetter(beforeChar[wordStart - 1])
-                                 || (beforeChar[wordStart - 1] == '-' && wordStart >= 2 && char.IsLetter(beforeChar[wordStart - 2]))))
+        while (wordStart > 0 && (char.IsLetter(beforeCaret[wordStart - 1])
+                                 || (beforeCaret[wordStart - 1] == '-' && wordStart >= 2 && char.IsLetter(beforeCaret[wordStart - 2]))))
             wordStart--;
         if (wordStart >= wordEnd)
             return;
 
-        var word = beforeChar[wordStart..^0][..(wordEnd - wordStart)];
+        var word = beforeCaret[wordStart..^0][..(wordEnd - wordStart)];
         if (word.Length < 1)
             return;
 
         var kind = GetKind(para);
         var capsBlock = kind is BlockKind.Heading or BlockKind.Character or BlockKind.Transition or BlockKind.Shot;
-        var beforeWord = beforeChar[..wordStart].TrimEnd();
+        var beforeWord = beforeCaret[..wordStart].TrimEnd();
         var startsSentence = kind is BlockKind.Action or BlockKind.Dialogue
                            && (beforeWord.Length == 0
                                || beforeWord.All(c => c is ' ' or '"' or '\'' or '(' or '-' or '«' or '—')

@@ -41,7 +41,7 @@ public static class PdfExport
         var paginated=WriterPagination.Layout(project);
         int number=0;
         var fonts=new Dictionary<(bool,bool),XFont>();
-        XFont Font(bool b,bool t){if(!fonts.TryGetValue((b,t),out var font)){font=new XFont("Liberation Mono",12,(b?XFontStyleEx.Bold:XFontStyleEx.Regular)|(t?XFontStyleEx.Italic:XFontStyleEx.Regular),new XPdfFontOptions(PdfFontEncoding.Unicode));fonts[(b,t)]=font;}return font;}
+        XFont Font(bool bold,bool italic){if(!fonts.TryGetValue((bold,italic),out var font)){font=new XFont("Liberation Mono",12,(bold?XFontStyleEx.Bold:XFontStyleEx.Regular)|(italic?XFontStyleEx.Italic:XFontStyleEx.Regular),new XPdfFontOptions(PdfFontEncoding.Unicode));fonts[(bold,italic)]=font;}return font;}
         foreach(var pageLayout in paginated.Pages)
         {
             var pdfPage=document.AddPage();

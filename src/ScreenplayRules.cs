@@ -141,10 +141,10 @@ public static class ScreenplayRules
             {
                 if (WriterAnalysis.SpeakerName(Text(block)).Equals(oldName, StringComparison.OrdinalIgnoreCase))
                 {
-                    string suffix = Text(block).Trim();
-                    int p = suffix.IndexOf('(');
-                    string extra = p >= 0 ? " " + suffix[p..] :
-                        suffix.EndsWith('^') ? " ^" : "";
+                    string cue = Text(block).Trim();
+                    int p = cue.IndexOf('(');
+                    string extra = p >= 0 ? " " + cue[p..] :
+                        cue.EndsWith('^') ? " ^" : "";
                     block.Runs = new List<RunData> { new() { Text = name.ToUpperInvariant() + extra } };
                 }
             }

@@ -302,8 +302,8 @@ public static class SmartScriptEngine
             {
                 case BlockKind.Character:
                     string speaker = WriterAnalysis.SpeakerName(t);
-                    bool even = t.Contains("(ПРОД.)", StringComparison.OrdinalIgnoreCase) || t.Contains("(CONT'D)", StringComparison.OrdinalIgnoreCase);
-                    if (speaker.Length > 0 && lastBlockIndex >= 0 && dialogueSinceLast && !even && speaker.Equals(last, StringComparison.OrdinalIgnoreCase) && OnlyDialogueBetween(scene, lastBlockIndex, i))
+                    bool continued = t.Contains("(ПРОД.)", StringComparison.OrdinalIgnoreCase) || t.Contains("(CONT'D)", StringComparison.OrdinalIgnoreCase);
+                    if (speaker.Length > 0 && lastBlockIndex >= 0 && dialogueSinceLast && !continued && speaker.Equals(last, StringComparison.OrdinalIgnoreCase) && OnlyDialogueBetween(scene, lastBlockIndex, i))
                         list.Add(new SmartDiagnosticItem($"Две реплики {speaker} подряд", "Один и тот же герой говорит дважды без чужой реплики или действия между ними. Объедините реплики или добавьте (ПРОД.).", "Info", scene.Id, i));
                     last = speaker;
                     lastBlockIndex = i;
@@ -313,8 +313,8 @@ public static class SmartScriptEngine
                     dialogueSinceLast = true;
                     break;
                 case BlockKind.Parenthetical:
-                    int pw = ScreenplayRules.WordCount(t);
-                    if (pw > 12) list.Add(new SmartDiagnosticItem($"Длинная ремарка ({pw} слов)", "Ремарка в диалоге — короткая подсказка актёру. Длинное описание лучше вынести в блок действия.", "Info", scene.Id, i));
+                    int words = ScreenplayRules.WordCount(t);
+                    if (words > 12) list.Add(new SmartDiagnosticItem($"Длинная ремарка ({words} слов)", "Ремарка в диалоге — короткая подсказка актёру. Длинное описание лучше вынести в блок действия.", "Info", scene.Id, i));
                     break;
                 case BlockKind.Action:
                 case BlockKind.Shot:

@@ -203,14 +203,14 @@ public sealed class StartupSplash
 
         root.Children.Add(content);
 
-        var duo = new Border
+        var card = new Border
         {
             Width = 560, Height = 320, CornerRadius = new CornerRadius(18),
             Background = panel, ClipToBounds = true, Child = root, Margin = new Thickness(28),
             Effect = new DropShadowEffect { BlurRadius = 36, ShadowDepth = 10, Direction = 270, Opacity = .35,
                 Color = Color.FromRgb(0x14, 0x12, 0x50) }
         };
-        duo.Loaded += (_, _) => root.Clip = new RectangleGeometry(new Rect(0, 0, duo.ActualWidth, duo.ActualHeight),
+        card.Loaded += (_, _) => root.Clip = new RectangleGeometry(new Rect(0, 0, card.ActualWidth, card.ActualHeight),
             18, 18);
 
         var window = new Window
@@ -224,7 +224,7 @@ public sealed class StartupSplash
             SizeToContent = SizeToContent.WidthAndHeight,
             WindowStartupLocation = WindowStartupLocation.CenterScreen,
             Title = "ValvoLor",
-            Content = duo,
+            Content = card,
             ShowActivated = false,
             Opacity = 0
         };
@@ -232,10 +232,10 @@ public sealed class StartupSplash
         {
             window.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(220)));
             var grow = new ScaleTransform(.97, .97);
-            duo.RenderTransformOrigin = new Point(.5, .5);
-            duo.RenderTransform = grow;
-            var ease = TimeSpan.FromMilliseconds(320);
-            var settle = new DoubleAnimation(1, ease)
+            card.RenderTransformOrigin = new Point(.5, .5);
+            card.RenderTransform = grow;
+            var duration = TimeSpan.FromMilliseconds(320);
+            var settle = new DoubleAnimation(1, duration)
             { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
             grow.BeginAnimation(ScaleTransform.ScaleXProperty, settle);
             grow.BeginAnimation(ScaleTransform.ScaleYProperty, settle);

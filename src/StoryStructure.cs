@@ -20,12 +20,12 @@ public static class StoryStructure
             return false;
         }
         var seconds = RuntimeEstimate.Build(p).ToDictionary(t => t.SceneId, t => Math.Max(1.0, t.Seconds));
-        double scenario(SceneData s) => seconds.TryGetValue(s.Id, out double v) ? v : 1;
-        double total = p.Scenes.Sum(scenario);
+        double SecondsOf(SceneData s) => seconds.TryGetValue(s.Id, out double v) ? v : 1;
+        double total = p.Scenes.Sum(SecondsOf);
         double acc = 0;
         foreach (SceneData s in p.Scenes)
         {
-            double by = scenario(s);
+            double by = SecondsOf(s);
             s.Phase = ActAt((acc + by / 2) / total);
             acc += by;
         }

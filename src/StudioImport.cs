@@ -283,7 +283,7 @@ public static class StudioImport
     {
         string text = source.Replace("\r\n", "\n").Replace('\r', '\n').TrimStart('\uFEFF');
         // В начале документа записи «Название: значение» задают титульный лист.
-        var tp = new TitlePageData();
+        var titlePage = new TitlePageData();
         List<string> head = text.Split('\n').ToList();
         int split = head.FindIndex(string.IsNullOrWhiteSpace);
         if (split < 0)
@@ -304,15 +304,15 @@ public static class StudioImport
                 switch (key)
                 {
                     case "title": title = val; break;
-                    case "credit": tp.Subtitle = val; break;
-                    case "source": tp.BasedOn = val; break;
-                    case "author" or "authors": tp.Author = val; break;
-                    case "date" or "draft date": tp.Draft = val; break;
-                    case "contact": tp.Contact = val; break;
-                    case "copyright": tp.Copyright = val; break;
+                    case "credit": titlePage.Subtitle = val; break;
+                    case "source": titlePage.BasedOn = val; break;
+                    case "author" or "authors": titlePage.Author = val; break;
+                    case "date" or "draft date": titlePage.Draft = val; break;
+                    case "contact": titlePage.Contact = val; break;
+                    case "copyright": titlePage.Copyright = val; break;
                 }
             }
-            tp.Enabled = true;
+            titlePage.Enabled = true;
             text = string.Join('\n', head.Skip(split + 1));
         }
         text = Regex.Replace(text, @"/\*[\s\S]*?\*/", "");
@@ -352,7 +352,7 @@ public static class StudioImport
             block.Runs = ParseEmphasis(ScreenplayRules.Text(block));
         }
         ProjectData proj = FromBlocks(blocks, title);
-        proj.TitlePage = tp;
+        proj.TitlePage = titlePage;
         return proj;
     }
     // Курсив, полужирный и подчёркивание Fountain: * _ ** *** с рекурсией внутрь.
@@ -400,10 +400,10 @@ public static class StudioImport
     {
         string text = source.Replace("\r\n", "\n").Replace('\r', '\n').TrimStart('\uFEFF');
         // Шапка документа до разделителя «---» пропускается.
-        int fp = text.IndexOf("\n---\n", StringComparison.Ordinal);
-        if (text.StartsWith("# ") && fp >= 0)
+        int rule = text.IndexOf("\n---\n", StringComparison.Ordinal);
+        if (text.StartsWith("# ") && rule >= 0)
         {
-            text = text[(fp + 5)..];
+            text = text[(rule + 5)..];
         }
         var blocks = new List<BlockData>();
         foreach (string chunk in Regex.Split(text.Trim(), @"\n\s*\n"))
