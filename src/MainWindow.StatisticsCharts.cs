@@ -21,7 +21,7 @@ public partial class MainWindow
         durationStack.Children.Add(StatisticsTitle("Хронометраж по сценам", $"{points.Length} сцен · самая длинная — {longest.Scene.Number} ({RuntimeEstimate.Clock(longest.Seconds)}). Нажмите на точку, чтобы открыть сцену."));
         var chart = new Canvas { Height = 210, ClipToBounds = true, Margin = new Thickness(0, 4, 0, 0) }; var reveal = 0.0; var clip = new RectangleGeometry(); chart.Clip = clip;
         chart.SizeChanged += (_, _) => { DrawSceneDurationGraph(chart, points); clip.Rect = new Rect(0, 0, chart.ActualWidth * reveal, chart.ActualHeight); };
-        StatAnimate(1100, NextStagger(80), progress => { reveal = progress; if (clip is not null) clip.Rect = new Rect(0, 0, chart.ActualWidth * reveal, chart.ActualHeight); });
+        StatAnimate(1100, NextStagger(80), progress => { reveal = progress; clip.Rect = new Rect(0, 0, chart.ActualWidth * reveal, chart.ActualHeight); });
         durationStack.Children.Add(chart);
         var durationCard = StatisticsSectionCard(durationStack);
         var phaseSeconds = new double[4]; var phaseCounts = new int[4];
@@ -184,7 +184,7 @@ public partial class MainWindow
         // The progress curve draws progressively on entry too (clipped growth).
         double reveal = 0; var clip = new RectangleGeometry(); graph.Clip = clip;
         graph.SizeChanged += (_, _) => { DrawActivityGraph(graph, history); clip.Rect = new Rect(0, 0, graph.ActualWidth * reveal, graph.ActualHeight); };
-        StatAnimate(1000, NextStagger(80), progress => { reveal = progress; if (clip is not null) clip.Rect = new Rect(0, 0, graph.ActualWidth * reveal, graph.ActualHeight); });
+        StatAnimate(1000, NextStagger(80), progress => { reveal = progress; clip.Rect = new Rect(0, 0, graph.ActualWidth * reveal, graph.ActualHeight); });
         graphStack.Children.Add(graph);
         StatsContent.Children.Add(StatisticsSectionCard(graphStack));
     }

@@ -70,40 +70,39 @@ public partial class MainWindow : Window
         _aiPending = true;
         try
         {
-        // Сначала проверим лимит на сервере.
-        AiUsage usage;
-        try
-        {
-            _aiUsage = usage = await AiClient.UsageAsync();
-            _aiLeft = usage.Left;
-            _aiLimit = usage.Limit;
-        }
-        catch (AiException ex) { _aiError = TranslateUi(ex.Message) + (ex.Detail != null ? " (" + ex.Detail + ")" : ""); if (_view == "AI") RenderAIAnalysis(); return; }
-        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException) { _aiError = TranslateUi("Нет связи с selvarel.kz. Проверьте интернет и попробуйте ещё раз."); if (_view == "AI") RenderAIAnalysis(); return; }
-        if (!usage.Ready) { Info(TranslateUi("ИИ-анализ ещё не подключён на сервере. Попробуйте позже.")); return; }
-        if (usage.Left <= 0) { Info(TranslateUi("В этом месяце разборы закончились. Новые появятся 1-го числа.")); return; }
+            // Сначала проверим лимит на сервере.
+            AiUsage usage;
+            try
+            {
+                _aiUsage = usage = await AiClient.UsageAsync();
+                _aiLeft = usage.Left;
+                _aiLimit = usage.Limit;
+            }
+            catch (AiException ex) { _aiError = TranslateUi(ex.Message) + (ex.Detail != null ? " (" + ex.Detail + ")" : ""); if (_view == "AI") RenderAIAnalysis(); return; }
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException) { _aiError = TranslateUi("Нет связи с selvarel.kz. Проверьте интернет и попробуйте ещё раз."); if (_view == "AI") RenderAIAnalysis(); return; }
+            if (!usage.Ready) { Info(TranslateUi("ИИ-анализ ещё не подключён на сервере. Попробуйте позже.")); return; }
+            if (usage.Left <= 0) { Info(TranslateUi("В этом месяце разборы закончились. Новые появятся 1-го числа.")); return; }
 
-        // Предупредительное согласие: текст уходит в другой сервис.
-        if (_settings.AiConsentProvider != usage.Provider || project.PrivateModeEnabled)
-        {
-            string what = kind == AiKind.Scene ? TranslateUi("Текст этой сцены") : TranslateUi("Текст сценария");
-            string ask = what + " " + TranslateUi("уйдёт на сервер SelvaRel и оттуда — в") + " " + usage.ProviderName
-                + (usage.Company.Length > 0 && usage.Company != usage.ProviderName ? " (" + usage.Company + ")" : "") + ". "
-                + TranslateUi("SelvaRel текст не хранит: на сутки остаётся только ответ ИИ, чтобы программа его забрала.")
-                + "\n\n" + (usage.Trains
-                    ? TranslateUi("Важно: анализ идёт на бесплатном тарифе. На нём компания может использовать присланные тексты для обучения своих моделей. Не отправляйте то, что должно остаться в тайне.")
-                    : TranslateUi("Компания не обучает свои модели на этих текстах."));
-            if (project.PrivateModeEnabled) ask += "\n\n" + TranslateUi("Проект защищён паролем — поэтому спрашиваем каждый раз.");
-            if (ShowModernDialog(
-                    "Отправить на ИИ-анализ?",
-                    ask,
-                    MessageBoxButton.YesNo,
-                    MessageBoxImage.Question,
-                    "Отправить",
-                    "Отмена") != MessageBoxResult.Yes) return;
-            if (!project.PrivateModeEnabled) { _settings.AiConsentProvider = usage.Provider; _settings.Save(); }
-        }
-
+            // Предупредительное согласие: текст уходит в другой сервис.
+            if (_settings.AiConsentProvider != usage.Provider || project.PrivateModeEnabled)
+            {
+                string what = kind == AiKind.Scene ? TranslateUi("Текст этой сцены") : TranslateUi("Текст сценария");
+                string ask = what + " " + TranslateUi("уйдёт на сервер SelvaRel и оттуда — в") + " " + usage.ProviderName
+                    + (usage.Company.Length > 0 && usage.Company != usage.ProviderName ? " (" + usage.Company + ")" : "") + ". "
+                    + TranslateUi("SelvaRel текст не хранит: на сутки остаётся только ответ ИИ, чтобы программа его забрала.")
+                    + "\n\n" + (usage.Trains
+                        ? TranslateUi("Важно: анализ идёт на бесплатном тарифе. На нём компания может использовать присланные тексты для обучения своих моделей. Не отправляйте то, что должно остаться в тайне.")
+                        : TranslateUi("Компания не обучает свои модели на этих текстах."));
+                if (project.PrivateModeEnabled) ask += "\n\n" + TranslateUi("Проект защищён паролем — поэтому спрашиваем каждый раз.");
+                if (ShowModernDialog(
+                        "Отправить на ИИ-анализ?",
+                        ask,
+                        MessageBoxButton.YesNo,
+                        MessageBoxImage.Question,
+                        "Отправить",
+                        "Отмена") != MessageBoxResult.Yes) return;
+                if (!project.PrivateModeEnabled) { _settings.AiConsentProvider = usage.Provider; _settings.Save(); }
+            }
         }
         finally { _aiPending = false; }
 
