@@ -79,7 +79,7 @@ public sealed class AvatarFrames
     private static Task<AvatarFrames?> RunOnSta(System.Func<AvatarFrames?> work)
     {
         var done = new TaskCompletionSource<AvatarFrames?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var thread = new Thread(() => { try { done.SetResult(work()); } catch (System.Exception e) when (e is System.NotSupportedException or System.IO.FileFormatException or System.IO.IOException or System.ArgumentException or System.InvalidOperationException or System.OverflowException or System.UnauthorizedAccessException) { Diagnostics.Log(e); done.SetResult(null); } }) { IsBackground = true, Name = "ValvoLor avatar" };
+        var thread = new Thread(() => { try { done.SetResult(work()); } catch (System.Exception e) when (e is System.NotSupportedException or System.IO.FileFormatException or System.IO.IOException or System.ArgumentException or System.InvalidOperationException or System.OverflowException or System.UnauthorizedAccessException) { Diagnostics.Log(e); done.SetResult(null); } catch (System.Exception e) { done.SetException(e); } }) { IsBackground = true, Name = "ValvoLor avatar" };
         thread.SetApartmentState(System.Threading.ApartmentState.STA);
         thread.Start();
         return done.Task;
