@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -73,14 +74,48 @@ namespace ValvoLor
             return sig == IntegrityState.Ok ? IntegrityState.Ok : IntegrityState.Unsigned;
         }
 
+        // WinVerifyTrust: подпись файла сверяется с его содержимым.
+        private const int TrustBadDigest = unchecked((int)0x80096010);
+        private static Guid VerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct TrustFile { public int Size; public nint Path; public nint Handle; public nint Subject; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct TrustData
+        {
+            public int Size; public nint Policy; public nint Sip; public int UiChoice; public int Revocation;
+            public int UnionChoice; public nint File; public int StateAction; public nint State; public nint Url;
+            public int ProvFlags; public int UiContext; public nint Signature;
+        }
+
+        [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust")]
+        private static extern int WinVerifyTrust(nint window, ref Guid action, ref TrustData data);
+
+        private static int VerifyFile(string path)
+        {
+            var file = new TrustFile { Size = Marshal.SizeOf<TrustFile>(), Path = Marshal.StringToHGlobalUni(path) };
+            var filePtr = Marshal.AllocHGlobal(file.Size);
+            try
+            {
+                Marshal.StructureToPtr(file, filePtr, false);
+                // Без окон (2), файл (1), без проверки отзыва (0x10).
+                var data = new TrustData { Size = Marshal.SizeOf<TrustData>(), UiChoice = 2, UnionChoice = 1, File = filePtr, ProvFlags = 0x10 };
+                return WinVerifyTrust(0, ref VerifyV2, ref data);
+            }
+            finally { Marshal.FreeHGlobal(filePtr); Marshal.FreeHGlobal(file.Path); }
+        }
+
         /// <summary>
-        /// Authenticode PE + проверка цепочки до корня (без проверки отзыва).
+        /// Authenticode PE: подпись сверяется с файлом, затем цепочка до корня (без проверки отзыва).
         /// </summary>
         private static IntegrityState SignatureState(string path)
         {
             try
             {
                 using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+                if (OperatingSystem.IsWindows() && VerifyFile(path) is var trust and not 0)
+                    return trust == TrustBadDigest ? IntegrityState.Modified : IntegrityState.BadChain;
                 using var chain = new X509Chain
                 {
                     // Без сети проверка отзыва (CRL) всё равно не пройдёт; проверяем только цепочку до корня.
